@@ -9,6 +9,12 @@ namespace HopSlash
     public sealed partial class DiscordPresence : MonoBehaviour
     {
         internal const string ApplicationId = "YOUR_DISCORD_APPLICATION_ID";
+        /// <summary>
+        /// The user's own Discord application id, from HOPSLASH_DISCORD_APPLICATION_ID; without it
+        /// the placeholder stays, which the transport refuses.
+        /// </summary>
+        internal static string ConfiguredApplicationId =>
+            Environment.GetEnvironmentVariable("HOPSLASH_DISCORD_APPLICATION_ID") is string id && id.Length > 0 ? id : ApplicationId;
         internal const string ImageKey = "hopslash_logo";
 
         HopSlashApp app;
@@ -31,7 +37,7 @@ namespace HopSlash
             }
             app = GetComponent<HopSlashApp>();
             if (!app) { enabled = false; return; }
-            Transport = new DiscordRpcTransport(ApplicationId, System.Diagnostics.Process.GetCurrentProcess().Id);
+            Transport = new DiscordRpcTransport(ConfiguredApplicationId, System.Diagnostics.Process.GetCurrentProcess().Id);
             Refresh();
         }
 
@@ -73,7 +79,7 @@ namespace HopSlash
             LastActivityJson = pending;
         }
 
-        internal static bool ShouldPublish(bool editor, bool supported, bool verification, string[] arguments)
+        internal static bool ShouldPublish(bool editor, bool supported, bool verification, params string[] arguments)
         {
             if (editor || !supported) return false;
             arguments ??= Array.Empty<string>();
@@ -148,6 +154,27 @@ namespace HopSlash
                         Mathf.Clamp(Mathf.Max(members, capacity == 0 ? 64 : capacity), 1, 64)),
                 };
             return activity;
+        }
+
+        /// <summary>
+        /// Activity text: control characters become spaces, blank text falls back to "HopSlash",
+        /// and the rest is cut at whole characters to Discord's 128 UTF-8 bytes.
+        /// </summary>
+        internal static string Field(string value)
+        {
+            var text = new string((value ?? "").Select(c => char.IsControl(c) ? ' ' : c).ToArray()).Trim();
+            if (text.Length == 0) return "HopSlash";
+            var field = new System.Text.StringBuilder();
+            int bytes = 0;
+            for (int i = 0; i < text.Length;)
+            {
+                // A lone surrogate becomes U+FFFD, so the field always encodes as valid UTF-8.
+                System.Text.Rune.DecodeFromUtf16(text.AsSpan(i), out var rune, out int used);
+                if (bytes + rune.Utf8SequenceLength > 128) break;
+                bytes += rune.Utf8SequenceLength; i += used;
+                field.Append(rune.ToString());
+            }
+            return field.ToString();
         }
 
         void OnDisable() => StopPresence();

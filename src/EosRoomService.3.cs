@@ -199,9 +199,9 @@ namespace HopSlash
             if (!MatchRules.ValidSnapshot(state)) return false;
             // Each chat line needs a sender, a positive server sequence and 1..240 characters
             // containing at least one letter or digit.
-            return !state.chat.Any(m => m == null || string.IsNullOrEmpty(m.memberId) || m.serverSequence < 1
-                || !string.IsNullOrEmpty(MultiplayerProfile.NameError(m.memberName)) // ModKit-ignore(public-enum-validation) ローカル参加者名の検証。公開Enum再定義ではない
-                || m.message == null || m.message.Length > 240 || !m.message.Any(char.IsLetterOrDigit));
+            return !state.chat.Any(m => m == null || string.IsNullOrEmpty(m.memberId) || m.utc < 1
+                || !string.IsNullOrEmpty(MultiplayerProfile.NameError(m.name)) // ModKit-ignore(public-enum-validation) ローカル参加者名の検証。公開Enum再定義ではない
+                || m.text == null || m.text.Length > 240 || !m.text.Any(char.IsLetterOrDigit));
         }
 
         /// <summary>Expires stale reassembly buffers, retries queued outgoing

@@ -188,7 +188,7 @@ namespace HopSlash
 			for (int i = 0; i < 16 && outgoing.Count > 0; i++)
 			{
 				var item = outgoing.Dequeue();
-				try { Send(item.peer, item.message); } catch {}
+				try { Send(item.peer, item.value); } catch {}
 			}
 
 			if (Current == null && Lobby == null)

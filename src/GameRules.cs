@@ -43,7 +43,8 @@ namespace HopSlash
 		Idle,
 		MapSelection,
 		MapCreation,
-		Away
+		Away,
+		Playing
 	}
 	public enum MultiPage
 	{
@@ -55,7 +56,11 @@ namespace HopSlash
 		/// <summary>
 		/// Alias of Lobby, so both names share the value 4 and compare equal.
 		/// </summary>
-		Entered = Lobby
+		Entered = Lobby,
+		/// <summary>
+		/// Alias of Profile: the multiplayer menu a player returns to after leaving a room.
+		/// </summary>
+		Menu = Profile
 	}
 	public enum UiSymbol
 	{
@@ -78,7 +83,8 @@ namespace HopSlash
 		Sword,
 		Multi,
 		Lock,
-		Hidden
+		Hidden,
+		Room
 	}
 	public interface IRoomService : IDisposable
 	{
@@ -151,6 +157,37 @@ namespace HopSlash
 		Results,
 		Failing,
 		Multiplayer
+	}
+	/// <summary>
+	/// Values of GameSettings.stage, in the order of the settings choice GLACIER / OCEAN / SKY RUINS.
+	/// </summary>
+	public enum StageTheme
+	{
+		Glacier,
+		Ocean,
+		SkyRuins
+	}
+	/// <summary>
+	/// Values of GameSettings.quality, in the order of the settings choice LOW / BALANCED / HIGH.
+	/// </summary>
+	public enum GraphicsTier
+	{
+		Low,
+		Balanced,
+		Premium
+	}
+	/// <summary>
+	/// 0 is a result that needs no status line, so an unset value reads as settled.
+	/// </summary>
+	public enum ResultStanding
+	{
+		Settled,
+		PendingConfirmation,
+		Reconnecting
+	}
+	public enum MatchPhase
+	{
+		Lobby
 	}
 	/// <summary>
 	/// Byte-sized with values starting at 1, so 0 is not a valid kind.

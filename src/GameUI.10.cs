@@ -68,18 +68,19 @@ public partial class GameUI:MonoBehaviour {
   Label(panel,"再生速度",32,speedY,130,31,16,White,TextAnchor.MiddleLeft);var speedLabel=Label(panel,practiceDraftSpeed.ToString("0.00")+"×",588,speedY-2,101,32,18,Pink,TextAnchor.MiddleRight);
   SliderControl(panel,"Practice speed",175,speedY+2,391,27,.6f,1.2f,practiceDraftSpeed,v=>{practiceDraftSpeed=v;speedLabel.text=v.ToString("0.00")+"×";});
   Label(panel,"BPM  /  0 = AUTO",32,bpmY+7,213,29,12,Muted,TextAnchor.MiddleLeft);var bpm=Input(panel,"BPM",259,bpmY,153,42);bpm.contentType=InputField.ContentType.DecimalNumber;bpm.text=practiceDraftBpm;bpm.onValueChanged.AddListener(text=>practiceDraftBpm=text);
-  // Resetting also turns off the loop and restores the applied speed, but the BPM draft is kept.
-  Button(panel,"全曲に戻す",467,bpmY,223,42,()=>{practiceDraftStart=0;practiceDraftEnd=app.PlaybackEnd;practiceDraftLoop=false;practiceDraftSpeed=app.PlaybackSpeed;DrawPractice();},Panel,15);
+  // PracticeSetup carries the dialog's commands. Resetting also turns off the loop and returns to
+  // normal speed, but the BPM draft is kept.
+  var setup=new PracticeSetup{bpv=this,loop=loop,speed=speedLabel};
+  Button(panel,"全曲に戻す",467,bpmY,223,42,setup.ResetDraft,Panel,15);
   Label(panel,"ループ・途中開始・速度変更はスコア／履歴の記録対象外です",32,practiceFromResults?515:467,660,29,13,Muted);
-  var cancel=Button(panel,"CANCEL",32,footerY,164,footerH,()=>Modal(null),Panel,17);
-  // Apply commits the drafts but leaves the dialog open; an empty or invalid BPM becomes 0 (AUTO),
-  // and negative values are raised to 0. Outside a practice session the preview is paused.
-  Button(panel,"適用",209,footerY,166,footerH,()=>{app.SetPlaybackSpeed(practiceDraftSpeed);app.SetPractice(practiceDraftStart,practiceDraftEnd,practiceDraftLoop);app.Selected.bpmOverride=float.TryParse(practiceDraftBpm,NumberStyles.Float,CultureInfo.InvariantCulture,out float value)?Mathf.Max(0,value):0;app.bpmOverride=app.Selected.bpmOverride;if(!app.IsPractice){app.Preview?.Pause();}DrawPractice();},Panel,17);
-  // The run is started only after the dialog closes. From results it restarts from the practice
-  // start; elsewhere it plays normally.
-  Button(panel,"練習を開始",389,footerY,301,footerH,()=>{app.SetPlaybackSpeed(practiceDraftSpeed);app.SetPractice(practiceDraftStart,practiceDraftEnd,practiceDraftLoop);app.Selected.bpmOverride=float.TryParse(practiceDraftBpm,NumberStyles.Float,CultureInfo.InvariantCulture,out float value)?Mathf.Max(0,value):0;app.bpmOverride=app.Selected.bpmOverride;Modal(null);if(practiceFromResults)app.PracticeFromStart();else app.Play();},Pink,19);
+  var cancel=Button(panel,"CANCEL",32,footerY,164,footerH,setup.Cancel,Panel,17);
+  // Apply and start both commit the drafts through PracticeSetup.Confirm, which refuses an
+  // unfinished A–B selection or a bad BPM and keeps the dialog open for them; the run is started
+  // only after the dialog closes.
+  Button(panel,"適用",209,footerY,166,footerH,setup.Save,Panel,17);
+  Button(panel,"練習を開始",389,footerY,301,footerH,setup.Play,Pink,19);
   // Focus starts on CANCEL, so a stray confirm press cannot start practice.
-  popup.gameObject.AddComponent<ModalFocusTrap>().close=()=>Modal(null);ConfigureTrainingFocus(panel);EventSystem.current?.SetSelectedGameObject(cancel.gameObject);}
+  popup.gameObject.AddComponent<ModalFocusTrap>().close=setup.Cancel;ConfigureTrainingFocus(panel);EventSystem.current?.SetSelectedGameObject(cancel.gameObject);}
  /// <summary>
  /// Appends tenths to FormatTime; the +.001f keeps values such as 2.3, stored as 2.29999…, from
  /// showing as ".2". Example: 75.3 gives FormatTime(75.3) + ".3".

@@ -45,9 +45,10 @@ public partial class GameUI : MonoBehaviour {
         // An explicit initial offset takes precedence over the saved setting, which allows
         // reopening with a value that has not been applied yet.
         guide.Initialize(app, initial ?? app.Settings.offsetMs, flash, marker, travel);
+        SyncGuideControls controls = new SyncGuideControls { session = guide, ui = this };
         Slider slider = null;
         Action<float> offsetChanged = v => {
-            guide.SetOffset(v);
+            guide.OffsetMs = v; v = guide.OffsetMs;
             value.text = Mathf.RoundToInt(v) + " ms";
             // Within plus or minus 5 ms the offset counts as aligned; e.g. 5.0 reads as aligned,
             // 5.1 as late.
@@ -60,23 +61,23 @@ public partial class GameUI : MonoBehaviour {
         // value after Initialize.
         slider = SliderControl(p, "Sync guide offset", 75, 407, 574, 29, -250, 250, guide.OffsetMs, offsetChanged);
         slider.wholeNumbers = true;
-        Button(p, "−10", 32, 453, LevelStart, 39, () => guide.SetOffset(guide.OffsetMs - 10), Panel, 14);
-        Button(p, "−1", 140, 453, LevelStart, 39, () => guide.SetOffset(guide.OffsetMs - 1), Panel, 14);
-        Button(p, "0 ms", 248, 453, 108, 39, () => guide.SetOffset(0), Panel, 14);
-        Button(p, "+1", 366, 453, LevelStart, 39, () => guide.SetOffset(guide.OffsetMs + 1), Panel, 14);
-        Button(p, "+10", 474, 453, LevelStart, 39, () => guide.SetOffset(guide.OffsetMs + 10), Panel, 14);
+        Button(p, "−10", 32, 453, LevelStart, 39, () => offsetChanged(guide.OffsetMs - 10), Panel, 14);
+        Button(p, "−1", 140, 453, LevelStart, 39, () => offsetChanged(guide.OffsetMs - 1), Panel, 14);
+        Button(p, "0 ms", 248, 453, 108, 39, () => offsetChanged(0), Panel, 14);
+        Button(p, "+1", 366, 453, LevelStart, 39, () => offsetChanged(guide.OffsetMs + 1), Panel, 14);
+        Button(p, "+10", 474, 453, LevelStart, 39, () => offsetChanged(guide.OffsetMs + 10), Panel, 14);
         Button transport = Button(p, preview ? "停止" : "再生", 582, 453, 108, 39, null, Panel, 14);
         transport.name = "Sync guide preview";
         transport.onClick.AddListener(() => {
-            guide.SetPreview(!guide.Previewing);
-            transport.GetComponentInChildren<Text>().text = guide.Previewing ? "停止" : "再生";
+            guide.SetPreview(!guide.PreviewPlaying);
+            transport.GetComponentInChildren<Text>().text = guide.PreviewPlaying ? "停止" : "再生";
         });
         Label(p, "光が音より早い → ＋    /    光が音より遅い → −", 32, 507, 660, 26, 13, Muted, TextAnchor.MiddleCenter);
-        Button main = Button(p, "CANCEL", 32, 551, 315, 48, () => guide.Cancel(), Panel, 17);
-        Button(p, "適用", 365, 551, 325, 48, () => guide.Apply(), Pink, 18);
+        Button main = Button(p, "CANCEL", 32, 551, 315, 48, controls.Cancel, Panel, 17);
+        Button(p, "適用", 365, 551, 325, 48, controls.ApplyAndClose, Pink, 18);
         // Closing the modal from the focus trap goes through Cancel, the same as the CANCEL
         // button.
-        popup.gameObject.AddComponent<ModalFocusTrap>().close = () => guide.Cancel();
+        popup.gameObject.AddComponent<ModalFocusTrap>().close = controls.Cancel;
         // Preview starts in the requested state, matching the transport label chosen when the
         // button was built.
         guide.SetPreview(preview);

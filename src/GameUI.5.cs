@@ -112,14 +112,14 @@ namespace HopSlash
             ring.raycastTarget = false;
             return ring;
         }
-        Text Label(Transform p, string text, float x, float y, float w, float h, int size, Color c, TextAnchor align = TextAnchor.MiddleLeft)
+        Text Label(Transform p, string text, float x, float y, float w, float h, int size, Color? c = null, TextAnchor align = TextAnchor.MiddleLeft)
         {
             // The object name is cut to 25 characters. A null text gives the bare name "Text ".
             var t = Rect("Text " + text?[..Math.Min(text.Length, 25)], p, x, y, w, h).gameObject.AddComponent<Text>();
             // Any character above 127 switches to bodyFont, for example for Japanese labels, since
             // displayFont is used for ASCII only.
             t.font = (text != null && text.Any(ch => ch > 127)) ? bodyFont : displayFont;
-            t.text = text; t.fontSize = size; t.color = c; t.alignment = align; t.raycastTarget = false; t.supportRichText = false;
+            t.text = text; t.fontSize = size; t.color = c ?? White; t.alignment = align; t.raycastTarget = false; t.supportRichText = false;
             t.horizontalOverflow = HorizontalWrapMode.Wrap; t.verticalOverflow = VerticalWrapMode.Truncate;
             // Single-line text shrinks to fit, down to two thirds of its size with a floor of 8.
             // For example, size 18 can shrink to 12. Multi-line text keeps its size and is
@@ -355,8 +355,8 @@ namespace HopSlash
                 button.targetGraphic = surface;
                 button.transition = Selectable.Transition.None;
                 row.gameObject.AddComponent<ButtonPressMotion>();
-                // Each loop pass declares its own record, so every row's click opens its own run.
-                button.onClick.AddListener(() => app.OpenRecord(record));
+                // Each loop pass declares its own index, so every row's click centres its own run.
+                int index = i; button.onClick.AddListener(() => { app.Click(); carousel.Select(index); });
                 float innerWidth = row.rect.width;
                 // The row layout is scaled from a 1658-wide design and capped at 0.4. For example,
                 // an 829-wide row gives a unit of 0.5, which is capped to 0.4, so the rank font is

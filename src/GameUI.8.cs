@@ -33,9 +33,8 @@ public partial class GameUI:MonoBehaviour{
         leave.GetComponent<NeonSurface>().accent=new Color(1f,.075f,.16f).linear;
         // Non-hosts open straight to the confirm step. A host first sees a "continue" button that
         // only shows the consequences, and only a later dialog built with confirmNow set calls
-        // Back.
-        leave.onClick.AddListener(()=>{if(!capturedConfirmNow){ActivateLeaveConsequences(cancel.gameObject);return;}
-            Drop(popup);popup=null;lobbyExitPrevious=null;app.Multi.Back();after?.Invoke();});
+        // Leave.
+        leave.onClick.AddListener(new LobbyExitScope{owner=this,previous=previous,confirmNow=capturedConfirmNow,after=after,leave=leave,cancel=cancel}.Leave);
         panel.gameObject.AddComponent<ModalFocusTrap>().close=()=>LobbyExitDialog(false,null);FocusFirst(cancel);
     }
 
@@ -75,13 +74,13 @@ public partial class GameUI:MonoBehaviour{
         string[] starts={"ホストのみ","レディチェック","オールチェック"};Button[] starters=new Button[3];
         Text startDescription=Label(panel,"",32f,257f,660f,39f,13,Muted,TextAnchor.MiddleLeft);
         for(int i=0;i<3;i++){int index=i;starters[i]=Button(panel,starts[i],32+i*224,211f,212f,39f,()=>{
-            draft.startMode=(LobbyStartMode)index;for(int j=0;j<3;j++)SetLobbyButton(starters[j],starts[j],j==index);
-            startDescription.text=draft.startMode==LobbyStartMode.HostOnly?"ホストが開始すると全員を待たずに曲を始めます":
-                draft.startMode==LobbyStartMode.ReadyCheck?"ホストを除く全員が「準備完了」になると開始できます":
+            draft.startMode=(RoomStartMode)index;for(int j=0;j<3;j++)SetLobbyButton(starters[j],starts[j],j==index);
+            startDescription.text=draft.startMode==RoomStartMode.HostOnly?"ホストが開始すると全員を待たずに曲を始めます":
+                draft.startMode==RoomStartMode.ReadyCheck?"ホストを除く全員が「準備完了」になると開始できます":
                 "ホストと全員が「準備完了」になると開始できます";
         },Panel,14);starters[i].name="Lobby settings mode "+i;SetLobbyButton(starters[i],starts[i],i==(int)draft.startMode);}
-        startDescription.text=draft.startMode==LobbyStartMode.HostOnly?"ホストが開始すると全員を待たずに曲を始めます":
-            draft.startMode==LobbyStartMode.ReadyCheck?"ホストを除く全員が「準備完了」になると開始できます":"ホストと全員が「準備完了」になると開始できます";
+        startDescription.text=draft.startMode==RoomStartMode.HostOnly?"ホストが開始すると全員を待たずに曲を始めます":
+            draft.startMode==RoomStartMode.ReadyCheck?"ホストを除く全員が「準備完了」になると開始できます":"ホストと全員が「準備完了」になると開始できます";
         Label(panel,"プレイヤー数（ホストを含む / 空欄で無制限）",32,308,660,26,14,Muted,TextAnchor.MiddleLeft);
         InputField limit=Input(panel,"Lobby player limit",32,341,250,41);limit.contentType=InputField.ContentType.IntegerNumber;limit.characterLimit=2;
         // A limit of 0 means unlimited and is shown as an empty field.
@@ -113,8 +112,8 @@ public partial class GameUI:MonoBehaviour{
             // Only lowercase ASCII letters and digits are allowed, 1 to 64 characters, matching
             // the field's character limit.
             if(passwordText.Length>0&&!Regex.IsMatch(passwordText,"^[a-z0-9]{1,64}$")){error.text="パスワードは小文字の英字と数字だけにしてください";error.color=Pink;return;}
-            PlayMenuPressSound.Play();app.Multi.UpdateLobbySettings(new LobbySettingsUpdate{name=name.text.Trim(),playerLimit=players,
-                removePassword=!passwordEnabled,setPassword=passwordEnabled&&passwordText.Length>0,password=passwordText,startMode=draft.startMode});
+            app.Click(true);app.Multi.UpdateHostSettings(new LobbySettingsUpdate{name=name.text.Trim(),playerLimit=players,
+                changePassword=!passwordEnabled||passwordText.Length>0,password=passwordText,startMode=draft.startMode});
         });
         popup.gameObject.AddComponent<ModalFocusTrap>().close=()=>{Drop(popup);if(app.Multi.Lobby!=null&&!app.Multi.Lobby.closed&&app.Multi.Lobby.roomId==capturedRoom)RestoreFocus(previous);};
         ConfigureTrainingFocus(panel);FocusFirst(name);
@@ -192,7 +191,7 @@ public partial class GameUI:MonoBehaviour{
         app.ChooseSong(selected);
     }
 
-    void ModBadges(Transform parent,PlayMods mods,float x,float y,float width,float height,bool showMultiplier,bool scoreColors=false){
+    void ModBadges(Transform parent,PlayMods mods,float x,float y,float width,float height,bool showMultiplier=false,bool scoreColors=false){
         PlayMods[] active=ModRules.All.Where(m=>ModRules.Has(mods,m)).ToArray();
         // The icon side is the free width shared among the active mods. The free width leaves 72
         // for the total multiplier label and removes the gaps between icons. The side has a floor

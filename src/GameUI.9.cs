@@ -16,7 +16,7 @@ namespace HopSlash
                 mapH = Mathf.Max(380, H - top - 204);
             Label(root, "HOST", m, 88, innerW, 58, 37);
             Label(root, "ロビーの名前", m, top, left, 27, 16, Muted);
-            InputField name = Input(root, "ロビーの名前", m, top + 35, left, 48); name.characterLimit = 128; name.text = app.Multi.Host.name; name.onValueChanged.AddListener(v => app.Multi.Host.Rename(v));
+            InputField name = Input(root, "ロビーの名前", m, top + 35, left, 48); name.characterLimit = 128; name.text = app.Multi.Host.name; name.onValueChanged.AddListener(v => app.Multi.Host.name = v);
             Label(root, "開始方法", m, modeY, left, 28, 16, Muted);
             string[] modes = {"ホストのみ", "レディチェック", "オールチェック"};
             Button[] modeButtons = new Button[3];
@@ -27,7 +27,7 @@ namespace HopSlash
                 // The closure copies the loop index so each button keeps its own mode; the cast
                 // assumes button order matches the PartyStartMode values.
                 Button b = Button(root, modes[i], m + i * (left + 12) / 3, modeY + 39, (left - 24) / 3, 45,
-                    () => { modeButtons[mode].GetComponent<ButtonPressMotion>().selected = true; app.Multi.Host.startMode = (PartyStartMode)mode; desc.text = ModeText(); FocusFirst(modeButtons[mode]); }, Panel, 15);
+                    () => { modeButtons[mode].GetComponent<ButtonPressMotion>().selected = true; app.Multi.Host.startMode = (RoomStartMode)mode; desc.text = ModeText(); FocusFirst(modeButtons[mode]); }, Panel, 15);
                 b.GetComponent<ButtonPressMotion>().selected = (int)app.Multi.Host.startMode == i;
                 modeButtons[i] = b;
             }
@@ -234,7 +234,7 @@ namespace HopSlash
             // "members/limit" form.
             float count = room.limit == 0 ? 39 : 64;
             Label(host, room.hostName + " がホスト中", 47, 0, Mathf.Max(55, boxW - 58 - visible - count), 45, 13);
-            Label(host, room.CountLabel, boxW - visible - count - 7, 0, count, 45, 13, alignment: TextAnchor.MiddleCenter);
+            Label(host, room.CountLabel, boxW - visible - count - 7, 0, count, 45, 13, align: TextAnchor.MiddleCenter);
             for (int i = 0; i < avatars; i++) Avatar(host, room.avatarPaths[i], boxW - visible + i * 29 - 5, 9, 27);
             if (room.locked) Symbol(b.transform, UiSymbol.Lock, width - 29, 7, 19).color = White;
             // The outline is moved to the top after all content so the selection ring draws over
@@ -320,6 +320,7 @@ namespace HopSlash
         void Avatar(Transform parent, string path, float x, float y, float size)
         {
             RectTransform r = Rect("Rounded player avatar", parent, x, y, size, size);
+            r.gameObject.AddComponent<RuntimeAvatar>().path = path;
             Texture2D image = CoverArt.Get(path);
             // A missing or not yet loaded image falls back to a drawn sword icon, sized relative
             // to the avatar.

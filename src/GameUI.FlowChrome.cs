@@ -191,21 +191,6 @@ namespace HopSlash
             if (index + 1 < songs.Count) return songs[index + 1];
             return index > 0 ? songs[index - 1] : null;
         }
-        class LibraryRow
-        {
-            public SongEntry song;
-            public RectTransform card, difficulties;
-            public NeonSurface outline;
-            public CanvasGroup group;
-            public GlassSurface surface;
-            public ButtonPressMotion motion;
-            public CoverImage cover;
-            public List<Button> levels = new List<Button>();
-            public List<int> levelDifficulties = new List<int>();
-            public List<DifficultySurface> levelSurfaces = new List<DifficultySurface>();
-            public List<ButtonPressMotion> levelMotions = new List<ButtonPressMotion>();
-            public float top, height, x;
-        }
         private void BuildSongs(float left, float width)
         {
             // Save the scroll offset before the old list is dropped, so the new list opens at the

@@ -283,7 +283,7 @@ public partial class GameUI : MonoBehaviour
             Toast(error.Message);
         }
     }
-    internal Coroutine LoadPlayerAvatar(string path) { return StartCoroutine(PreparePlayerAvatar(path)); }
+    internal Coroutine LoadPlayerAvatar(string path) { return StartCoroutine(ReadAvatar(path)); }
     public AvatarCropView EditPlayerAvatar(string path) { return EditPlayerAvatar(AvatarImage.Load(path)); }
     AvatarCropView EditPlayerAvatar(Texture2D source)
     {

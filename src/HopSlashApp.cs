@@ -298,8 +298,8 @@ namespace HopSlash
         private void BeginMultiplayerWindowFocus()
         {
             // Window focusing is skipped in the editor and during verification, unless
-            // verification explicitly enables it.
-            if (Application.isEditor || (VerificationRunner.Active && !WindowsGameFocus.VerificationEnabled)) return;
+            // verification explicitly enables it. WindowsGameFocus calls user32, so other systems skip it too.
+            if (Application.isEditor || !OperatingSystem.IsWindows() || (VerificationRunner.Active && !WindowsGameFocus.VerificationEnabled)) return;
             MultiplayerFocusRequests++;
             // Focus is requested again every 0.12 s for up to 1.2 s. After that the code falls
             // back to a start notification.

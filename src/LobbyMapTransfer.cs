@@ -151,6 +151,21 @@ public static partial class LobbyMapTransfer {
             map.duration > 1200.05f || !YouTubeSource.ValidOptional(map.youtubeUrl)))
             throw new InvalidOperationException("マップの識別情報が正しくありません");
     }
+    /// <summary>
+    /// A manifest must be able to become a playable song: version 2, one of the three packed audio
+    /// names, a mask of the 8 difficulties, the texts within CaptureManifest's limits, an analysis of
+    /// 2 s to 20 minutes and 8 charts of finite notes. The audio hash is checked by the callers.
+    /// </summary>
+    public static void ValidateManifest(Manifest manifest) {
+        if (manifest == null || manifest.version != 2 || !new[] { "audio.wav", "audio.mp3", "audio.ogg" }.Contains(manifest.audioName) ||
+            manifest.difficultyMask < 1 || manifest.difficultyMask > 255 || !Finite(manifest.bpmOverride) || manifest.bpmOverride < 0 ||
+            manifest.title?.Length > 128 || manifest.artist?.Length > 128 || manifest.mapper?.Length > 64 ||
+            manifest.analysis == null || !Finite(manifest.analysis.duration) || manifest.analysis.duration < 2f || manifest.analysis.duration > 1200.05f ||
+            manifest.charts?.Length != 8 || manifest.charts.Any(chart => chart?.notes == null ||
+                chart.notes.Any(note => note == null || !Finite(note.time) || !Finite(note.x) || !Finite(note.y))) ||
+            !YouTubeSource.ValidOptional(manifest.youtubeUrl))
+            throw new InvalidDataException("マップの譜面データが正しくありません");
+    }
     public static string MetadataPath(string packageHash) {
         if (!IsHash(packageHash)) throw new InvalidOperationException("マップの識別情報が正しくありません");
         return Path.Combine(Path.GetDirectoryName(PackagePath(packageHash)), packageHash + ".metadata.zip");

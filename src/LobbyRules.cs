@@ -72,7 +72,7 @@ namespace HopSlash
             && members.Any(m => !m.spectating)
             && startMode switch
             {
-                RoomStartMode.LaunchForAll => true,
+                RoomStartMode.HostOnly => true,
                 RoomStartMode.ReadyCheck => members.Where(m => !m.spectating && m.id != ownerId).All(m => m.ready),
                 _ => false
             };

@@ -138,10 +138,10 @@ namespace HopSlash
 				LobbySnapshot l = Model();
 				// The fixture already holds one map, so this loop brings the queue to exactly
 				// MaxQueue before the extra add is rejected.
-				for (int i = 1; i < LobbyRules.MaxQueue; i++)
+				for (int i = 1; i < LobbyRules.MaxMaps; i++)
 					LobbyRules.Apply(l, "host", new LobbyAction { kind = "add", map = Map() });
 				Reject(() => { LobbyRules.Apply(l, "host", new LobbyAction { kind = "add", map = Map() }); });
-				Require(l.queue.Count == LobbyRules.MaxQueue, "queue limit broken");
+				Require(l.queue.Count == LobbyRules.MaxMaps, "queue limit broken");
 			});
 			Case("adding a map normalizes wire flags on the host while preserving combined AUTO modifiers", delegate
 			{
@@ -392,7 +392,7 @@ namespace HopSlash
 				for (int i = 0; i < 5; i++) {
 					RoomMap m = Map();
 					if (i == 0) m.packageHash = "../bad"; else if (i == 1)
-						m.packageBytes = LobbyRules.MaxPackageBytes + 1;
+						m.packageBytes = LobbyMapTransfer.MaxPackageBytes + 1;
 					else if (i == 2) m.difficultyMask = 0; else if (i == 3) m.title = "";
 					else m.difficulty = 6;
 					Reject(() => LobbyRules.ValidateMap(m));
@@ -565,13 +565,13 @@ namespace HopSlash
 				LobbySnapshot l = Model();
 				// A multi-byte character repeated MaxChat times checks that the limit counts
 				// characters, and the name stored is the verified member name.
-				LobbyRules.Apply(l, "member", new LobbyAction { kind = "chat", text = new string('語', LobbyRules.MaxChat) });
-				Require(l.chat.Single().name == "あお" && l.chat.Single().memberId == "member" && l.chat.Single().text.Length == LobbyRules.MaxChat, "chat sender or limit broken");
+				LobbyRules.Apply(l, "member", new LobbyAction { kind = "chat", text = new string('語', LobbyRules.MaxChatLength) });
+				Require(l.chat.Single().name == "あお" && l.chat.Single().memberId == "member" && l.chat.Single().text.Length == LobbyRules.MaxChatLength, "chat sender or limit broken");
 			});
 			Case("blank, excessive and control-character chats are rejected", delegate
 			{
 				// A single space is blank, and a newline or a NUL is a control character.
-				string[] values = { " ", new string('x', LobbyRules.MaxChat + 1), "hello\nworld", "\0" };
+				string[] values = { " ", new string('x', LobbyRules.MaxChatLength + 1), "hello\nworld", "\0" };
 				for (int i = 0; i < values.Length; i++) {
 					string text = values[i];
 					Reject(() => LobbyRules.Apply(Model(), "host", new LobbyAction { kind = "chat", text = text }));
@@ -580,11 +580,11 @@ namespace HopSlash
 			Case("chat history is bounded to the most recent 100 messages", delegate
 			{
 				LobbySnapshot l = Model();
-				for (int i = 0; i < LobbyRules.MaxChatHistory + 8; i++)
+				for (int i = 0; i < LobbyRules.MaxChat + 8; i++)
 					LobbyRules.Apply(l, "host", new LobbyAction { kind = "chat", text = "message " + i });
 				// Chat 108 messages, 100 kept: entries zero to seven are dropped, so the history
 				// runs from "message 8" to "message 107".
-				Require(l.chat.Count == LobbyRules.MaxChatHistory && l.chat[0].text == "message 8" && l.chat.Last().text == "message 107", "chat history is not bounded");
+				Require(l.chat.Count == LobbyRules.MaxChat && l.chat[0].text == "message 8" && l.chat.Last().text == "message 107", "chat history is not bounded");
 			});
 			Case("rich-text-looking chat remains ordinary text in the model", delegate
 			{

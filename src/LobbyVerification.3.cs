@@ -9,8 +9,6 @@ namespace HopSlash
 {
   public sealed partial class LobbyVerification : MonoBehaviour
   {
-    string directory,report; bool failed; HopSlashApp app;
-    readonly List<string> checks = new List<string>();
     IEnumerator Start()
     {
       directory=GameStorage.Root;Directory.CreateDirectory(directory);report=Path.Combine(directory,"lobby-checks.txt");Application.logMessageReceived+=Log;Rules();

@@ -14,8 +14,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Rendering;
 using LogLevel = Epic.OnlineServices.Logging.LogLevel;
-using UiSymbol = UI.Symbol;
-using SymbolGraphic = UI.SymbolGraphic;
 
 namespace HopSlash
 {
@@ -31,10 +29,10 @@ namespace HopSlash
             Check(participants && System.Linq.Enumerable.SequenceEqual(System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<Transform>(participants), t => t.name), System.Linq.Enumerable.Select(lobby.SortedMembers, m => "Lobby participant " + m.id)), name + " visible participant rows keep host first and Japanese member order");
             var crowns = participants ? participants.GetComponentsInChildren<LobbyCrownGraphic>() : Array.Empty<LobbyCrownGraphic>();
             Check(crowns.Length == 1 && crowns[0].transform.parent.name == "Lobby participant " + lobby.ownerId, name + " only the host row has a crown");
-            var map = Rect("Lobby map queue content");
+            var queueContent = Rect("Lobby map queue content");
             // Thumbnails share the "Lobby map " prefix and are excluded, so only banner rows are
             // counted against the queue length.
-            var rows = map is null ? Array.Empty<RectTransform>() : System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(System.Linq.Enumerable.Cast<Transform>(map), t => t.name.StartsWith("Lobby map ") && !t.name.StartsWith("Lobby map thumbnail ")), t => (RectTransform)t));
+            var rows = queueContent is null ? Array.Empty<RectTransform>() : System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(System.Linq.Enumerable.Cast<Transform>(queueContent), t => t.name.StartsWith("Lobby map ") && !t.name.StartsWith("Lobby map thumbnail ")), t => (RectTransform)t));
             Check(rows.Length == lobby.queue.Count && System.Linq.Enumerable.All(rows, r => r.rect.height >= 54f && r.rect.height <= 58f), name + " map banners use the compact 54–58 unit row height");
             Check(System.Linq.Enumerable.All(rows, r => { var t = System.Linq.Enumerable.FirstOrDefault(r.GetComponentsInChildren<LobbyRoundedGraphic>(), x => x.name.StartsWith("Lobby map thumbnail ")); return t && t.leftOnly && t.radius >= 5f && Mathf.Abs(t.rectTransform.rect.width / t.rectTransform.rect.height - 4f / 3f) < 0.015f; }), name + " thumbnails round the outer left corners and retain 4:3 artwork frames");
             // The pitch is measured between adjacent rows. With fewer than two rows there is no

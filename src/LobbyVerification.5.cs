@@ -210,7 +210,7 @@ namespace HopSlash
                 "a failed late-join READY request does not register an observer for the active round");
             Check(!LobbyRequestIsCurrent(hub.state, new LobbyAction { kind = "ready", ready = true }, LocalUserId(), false), "late READY replay cannot address ready actions to the new host session");
             Check((bool)Control("Lobby start"), "late guest can explicitly retry START from the lobby after the host finishes preparing the new round");
-            anc("host");
+            RightClickParticipant("host");
             yield return Click("Lobby rematch");
             LobbyMember returned = EosRoomService.MemberForRoster(hub.state, "member");
             // Clearing readyAfterRoundId and broadcasting by hand mirrors what the rematch should
@@ -438,23 +438,23 @@ namespace HopSlash
             yield return null;
             Check(EventSystem.current && EventSystem.current.currentSelectedGameObject == participant.gameObject,
                 "KICK dismissal restores keyboard focus to the participant");
-            anc("host");
+            RightClickParticipant("host");
             yield return null;
             Check(!Control("Lobby KICK"), "host cannot open KICK context menu on self");
-            anc("member");
+            RightClickParticipant("member");
             yield return null;
             Check(Control("Lobby KICK") && Rect("Lobby kick panel"), "host right-click on a guest opens a focused KICK context menu");
             yield return Shot("lobby-kick-context-1600x900");
             app.UI.ClosePopup(); yield return null;
             Check(!Control("Lobby KICK") && hub.state.members.Count == 3, "Escape dismisses KICK without removing anyone");
-            anc("member"); yield return null;
+            RightClickParticipant("member"); yield return null;
             yield return Click("Lobby kick outside");
             Check(!Control("Lobby KICK") && hub.state.members.Count == 3, "clicking outside dismisses KICK without removing anyone");
 
             // Reopen as a non-host client and verify the host-only KICK permission.
             app.Multi.UseVerificationService(new FixtureService(hub, "other"));
             app.Multi.Page = MultiPage.Lobby; app.GoMulti(); yield return null;
-            anc("member"); yield return null;
+            RightClickParticipant("member"); yield return null;
             Check(!Control("Lobby KICK"), "non-host right-click never exposes KICK");
             yield return Wait(app.Multi.KickLobbyMember("member"), "non-host KICK API returns a controlled permission error", true);
             Check(app.Multi.Error.Contains("ホストのみ") && hub.state.members.Count == 3, "direct non-host KICK request preserves all members");
@@ -469,7 +469,7 @@ namespace HopSlash
             yield return Wait(app.Multi.KickLobbyMember("missing"), "stale KICK API returns a controlled error", true);
             Check(app.Multi.Error.Contains("退出しています") && hub.state.members.Count == 3, "stale KICK does not remove another member");
 
-            anc("member"); yield return null;
+            RightClickParticipant("member"); yield return null;
             yield return Click("Lobby KICK");
             Check(!hub.state.closed && !hub.state.members.Any(m => m.id == "member")
                 && hub.state.members.Any(m => m.id == "host") && hub.state.members.Any(m => m.id == "other"),

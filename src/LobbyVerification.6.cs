@@ -13,8 +13,6 @@ namespace HopSlash
 {
     public sealed partial class LobbyVerification : MonoBehaviour
     {
-        HopSlashApp app;
-        readonly List<string> checks = new List<string>();
         readonly Dictionary<string, int> headerPreviewCounts = new Dictionary<string, int>();
 
         private IEnumerator VerifyQueueHover(FixtureHub hub)

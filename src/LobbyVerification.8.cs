@@ -171,7 +171,7 @@ namespace HopSlash
             float deadline = Time.realtimeSinceStartup + 90;
             while ((app.Multi.Busy || hub.state.queue.Count == queueIds.Length) && Time.realtimeSinceStartup < deadline) yield return null;
             yield return null;
-            RoomMap added = hub.state.queue.FirstOrDefault(m => m.name.Contains("新しいロビー曲"));
+            RoomMap added = hub.state.queue.FirstOrDefault(m => m.title.Contains("新しいロビー曲"));
             Check(added != null && hub.state.queue.Count == queueIds.Length + 1 &&
                 added.addedById == "host" && added.difficulty == 2 && added.difficultyMask == 4 &&
                 app.ScreenState == GameScreen.Multiplayer && app.Multi.Page == MultiPage.Lobby,

@@ -516,7 +516,7 @@ namespace HopSlash
                 lastY = position.y;
                 foreach (var row in falling)
                 {
-                    var next = RankPosition(row), old = previousFall[row.MemberId];
+                    var next = RankPosition(row); var old = previousFall[row.MemberId];
                     // Displaced rows must never overtake. Per frame they may not rise more than
                     // 0.1 or move further out sideways than 0.1.
                     verticalFall &= !row.IsOvertaking && next.y <= old.y + .1f &&

@@ -7,6 +7,10 @@ namespace HopSlash
     public static class ModRules
     {
         /// <summary>
+        /// HELL is the eighth difficulty, added after the original seven without renumbering them.
+        /// </summary>
+        public const int HellDifficulty = ChartGenerator.MaxDifficulty;
+        /// <summary>
         /// All, Names, Descriptions and Icons are parallel arrays indexed together; they must keep
         /// the same length and order.
         /// </summary>

@@ -516,9 +516,9 @@ public sealed class SkyRuinsStage : MonoBehaviour {
         Shader.SetGlobalVector("_SkyRuinsSkyCloudOffset",SkyCloudOffset);
         var nightZenith=new Color(.006f,.014f,.075f); var dayZenith=new Color(.025f,.15f,.39f);
         var nightHorizon=new Color(.032f,.12f,.39f); var dayHorizon=new Color(.63f,.73f,.82f);
-        var peach=new Color(1f,.49f,.235f), rose=new Color(.73f,.30f,.44f);
-        var dawnPeach=new Color(1f,.62f,.39f), dawnRose=new Color(.86f,.44f,.53f);
-        var dusk=Color.Lerp(peach,dawnPeach,sunCycle), twilightRose=Color.Lerp(rose,dawnRose,sunCycle);
+        var peach=new Color(1f,.49f,.235f); var rose=new Color(.73f,.30f,.44f);
+        var dawnPeach=new Color(1f,.62f,.39f); var dawnRose=new Color(.86f,.44f,.53f);
+        var dusk=Color.Lerp(peach,dawnPeach,sunCycle); var twilightRose=Color.Lerp(rose,dawnRose,sunCycle);
         var horizon=Color.Lerp(Color.Lerp(nightHorizon,dayHorizon,day),dusk,twilight*.34f); var zenith=Color.Lerp(Color.Lerp(nightZenith,dayZenith,day),new Color(.19f,.09f,.32f),twilight*.18f);
         Shader.SetGlobalColor("_SkyRuinsZenithColor",LinearLightColor(zenith)); Shader.SetGlobalColor("_SkyRuinsHorizonColor",LinearLightColor(horizon));
         Shader.SetGlobalColor("_SkyRuinsTwilightColor",LinearLightColor(dusk)); Shader.SetGlobalColor("_SkyRuinsTwilightRose",LinearLightColor(twilightRose));

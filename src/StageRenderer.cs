@@ -145,7 +145,7 @@ public class StageRenderer:MonoBehaviour {
  /// Height is scaled around the camera's eye height, and x around zero. Depth is the hit plane plus
  /// remaining time times travel speed.
  /// </summary>
- public Vector3 NotePosition(SlashNote note,float delta)=>new Vector3(note.x*LayoutScale,Camera.transform.position.y+(note.y-Camera.transform.position.y)*LayoutScale,HitPlane+delta*TravelSpeed);
+ public Vector3 NotePosition(SlashNote note,float delta=0)=>new Vector3(note.x*LayoutScale,Camera.transform.position.y+(note.y-Camera.transform.position.y)*LayoutScale,HitPlane+delta*TravelSpeed);
  Material stone,gold,mint,violet,floor,glass,white,darkMetal,iconHalo,directionMark,noteMaterial,perfectCut;float hitFlash;int flashGroup;
  Mesh crystalMesh,halfMesh;Bloom bloom;Transform saber,hilt,tip,portal;LineRenderer blade,bladeCore;TrailRenderer trail;Light saberBounce;
  List<Transform> pillars=new List<Transform>(),shards=new List<Transform>();List<Light> lights=new List<Light>();
@@ -258,7 +258,7 @@ public class StageRenderer:MonoBehaviour {
   // changed copy must be written back. Scale shrinks only over the last 0.25 s.
   for(int i=debris.Count-1;i>=0;i--){FlyingPiece p=debris[i];p.remaining-=dt;if(p.remaining<=0){Destroy(p.obj);if(p.ownedMesh)Destroy(p.ownedMesh);debris.RemoveAt(i);}else{p.velocity+=Vector3.down*dt*3.5f;p.obj.transform.position+=p.velocity*dt;p.obj.transform.Rotate(p.spin*dt);p.obj.transform.localScale=p.scale*Mathf.Min(1,p.remaining*4);debris[i]=p;}}
  }
- public GameObject SpawnNote(SlashNote data,bool any){
+ public GameObject SpawnNote(SlashNote data,bool any=false){
   GameObject n;Transform body;
   // Pooled notes already have their crystal, outline and direction children, so only fresh ones
   // are built.

@@ -551,7 +551,7 @@ namespace HopSlash
                             // The first height sample is kept so it can be compared with a later
                             // one. Without it the "animated" part of the check below has nothing
                             // to compare against.
-                            firstHeights = apm(ocean.Spectrum.Displacement);
+                            firstHeights = ReadPixels(ocean.Spectrum.Displacement);
                             // Real-time wait, so the surface gets 0.4 s to move even if
                             // Time.timeScale is zero or slowed during the self-test.
                             current = new WaitForSecondsRealtime(0.4f);
@@ -564,8 +564,8 @@ namespace HopSlash
                             // State is set to -1 before the checks run. A further MoveNext after
                             // this step therefore falls to the default case and returns false.
                             state = -1;
-                            Color[] array = apm(ocean.Spectrum.Displacement);
-                            Color[] array2 = apm(ocean.Spectrum.DetailNormals);
+                            Color[] array = ReadPixels(ocean.Spectrum.Displacement);
+                            Color[] array2 = ReadPixels(ocean.Spectrum.DetailNormals);
                             // Summing the four channels means one NaN or infinity in any channel
                             // makes the sum non-finite. So a single test covers the whole colour,
                             // across both height samples and the normals.
@@ -628,6 +628,9 @@ namespace HopSlash
             void IDisposable.Dispose() { }
         }
 
+        // Kept out of the build: half of a coroutine state machine (no MoveNext/Current/Reset, and
+        // its step type is missing) that nothing creates.
+#if false
         private sealed partial class TextRoutine : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
@@ -647,5 +650,6 @@ namespace HopSlash
             [DebuggerHidden]
             void IDisposable.Dispose() { }
         }
+#endif
     }
 }

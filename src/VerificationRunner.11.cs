@@ -3,7 +3,7 @@ namespace HopSlash
 {
     public partial class VerificationRunner : MonoBehaviour
     {
-        IEnumerator Start()
+        IEnumerator RevisionV11Checks()
         {
             // Fixed-reach centre/corner classification, independent of the neutral-precision
             // results display and including off-centre cuts of the large PERFECT circle.
@@ -57,7 +57,7 @@ namespace HopSlash
             }
             Check(actualGeometry && fourCorners,"Actual blade collisions classify centre/corner correctly at all eight rotations and three note sizes");
             // Offsets of ±.1 lie inside the fixed reach, so timing must not change the score.
-            var early=CutCase(Vector2.zero,-.1f,0,1,false), onTime=CutCase(Vector2.zero,0,0,1,false), late=CutCase(Vector2.zero,.1f,0,1,false);
+            var early=CutCase(Vector2.zero,-.1f,0,1,false); var onTime=CutCase(Vector2.zero,0,0,1,false); var late=CutCase(Vector2.zero,.1f,0,1,false);
             Check(early.pts==1 && onTime.pts==1 && late.pts==1 && early.ms==late.ms, "Early, on-time and late centre cuts within the fixed physical reach have identical PERFECT scores");
             // An offset of .2 lies beyond that reach and must yield no hit.
             var outsideReach=CutCase(Vector2.zero,.2f,0,1,false);

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Linq;
 using System.Reflection;
-using HopSlashApp;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -15,7 +14,7 @@ namespace HopSlash
         /// Coroutine self-test: every check runs against the live app state, and the last steps put
         /// the player's settings and history back to what they were on entry.
         /// </summary>
-        private IEnumerator VerifyV16()
+        private IEnumerator RevisionV16Checks()
         {
             // The snapshot has to happen before anything below changes settings. JSON is used so
             // the restore at the end builds a separate object rather than sharing the one the test
@@ -54,7 +53,7 @@ namespace HopSlash
                 // for leaving MODS untouched.
                 GameSettings config = new GameSettings { master = 0.91f, sensitivity = 3f, palette = 2, stage = 1, fps = 60, mirror = true };
                 config.ResetCategory(category);
-                Check(fields.All(field => IsDefaultSetting(config, defaults, field)) && config.mirror, "Category " + category + " restores its own defaults and preserves MODS");
+                Check(fields.All(field => new SettingsScope { config = config, scope = new CheckScope { defaults = defaults } }.MatchesDefault(field)) && config.mirror, "Category " + category + " restores its own defaults and preserves MODS");
             }
 
             // A single "now" is passed into RelativePlayTime, so the expected labels cannot slip
@@ -163,6 +162,7 @@ namespace HopSlash
             // Text positions are recorded before the press, so any sideways shift during the press
             // animation can be measured against them.
             Vector2[] positions = texts.Select(t => t.rectTransform.anchoredPosition).ToArray();
+            CheckScope scope = new CheckScope { defaults = defaults, positions = positions, row = row, runner = this };
             PointerEventData pointer = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
             ButtonPressMotion motion = row.GetComponent<ButtonPressMotion>();
             motion.OnPointerDown(pointer);
@@ -171,7 +171,7 @@ namespace HopSlash
 
             // The 0.15 s wait lands partway through the press motion, which is where a sideways
             // offset would show.
-            Check(texts.Select((t, i) => TextShift(t, positions[i])).All(d => d < 0.01f) && Mathf.Abs(((RectTransform)row.transform).anchoredPosition.x) < 0.01f, "History rows and their text do not shift sideways while pressed");
+            Check(texts.Select((t, i) => scope.DistanceToPosition(t, i)).All(d => d < 0.01f) && Mathf.Abs(((RectTransform)row.transform).anchoredPosition.x) < 0.01f, "History rows and their text do not shift sideways while pressed");
             motion.OnPointerUp(pointer);
             motion.OnPointerExit(pointer);
             yield return new WaitForSecondsRealtime(0.3f);
@@ -181,9 +181,9 @@ namespace HopSlash
             Text score = texts.First(t => t.text == "1,553,548");
             Text combo = texts.First(t => t.text == "657x");
             Text accuracy = texts.First(t => t.text == "89.53%");
-            Bounds rankBounds = VisibleBounds(row, texts.First(t => t.text == "A"));
-            Bounds scoreBounds = VisibleBounds(row, score);
-            Bounds timeBounds = VisibleBounds(row, texts.First(t => t.text == "now"));
+            Bounds rankBounds = scope.RowBounds(texts.First(t => t.text == "A"));
+            Bounds scoreBounds = scope.RowBounds(score);
+            Bounds timeBounds = scope.RowBounds(texts.First(t => t.text == "now"));
             // Visible glyph bounds are centred on y = -35, which is the middle of the 70 px card.
             // Glyph extents are compared instead of rect positions because fonts add uneven
             // padding.
@@ -191,28 +191,28 @@ namespace HopSlash
             // An 8 px gap is required between the end of the score and the start of the time text,
             // even with a seven-digit score.
             Check(timeBounds.min.x - scoreBounds.max.x >= 8f, "A seven-digit score retains clear space before elapsed time");
-            Bounds comboBounds = VisibleBounds(row, combo);
-            comboBounds.Encapsulate(VisibleBounds(row, texts.First(t => t.text == "最大コンボ")));
-            Bounds accuracyBounds = VisibleBounds(row, accuracy);
-            accuracyBounds.Encapsulate(VisibleBounds(row, texts.First(t => t.text == "精度")));
+            Bounds comboBounds = scope.RowBounds(combo);
+            comboBounds.Encapsulate(scope.RowBounds(texts.First(t => t.text == "最大コンボ")));
+            Bounds accuracyBounds = scope.RowBounds(accuracy);
+            accuracyBounds.Encapsulate(scope.RowBounds(texts.First(t => t.text == "精度")));
             Check(Mathf.Abs(comboBounds.center.y + 35f) < 1.5f && Mathf.Abs(accuracyBounds.center.y + 35f) < 1.5f, "Each right-hand heading and value pair is vertically centred together");
             Check(combo.rectTransform.anchoredPosition.x > score.rectTransform.anchoredPosition.x + score.rectTransform.rect.width && accuracy.rectTransform.anchoredPosition.x > combo.rectTransform.anchoredPosition.x && ((RectTransform)row.transform).rect.height == 70f, "Score, MODS and right-hand stats share one 70-pixel-high card");
             Button rankB = app.UI.GetComponentsInChildren<Button>().First(b => b.name == "Play record visual-v16-rank-b");
             Check(row.GetComponent<HistorySurface>().color == new Color(1f, 0.3f, 0.64f) && rankB.GetComponent<HistorySurface>().color == new Color(0.22f, 0.79f, 1f), "History rank backgrounds distinguish pink A and cyan B on the same map difficulty");
-            Button insetButton = app.UI.GetComponentsInChildren<Button>().First(b => IsDifficultyInset(b, row));
+            Button insetButton = app.UI.GetComponentsInChildren<Button>().First(b => scope.IsCurrentDifficultyButton(b));
             RectTransform inset = (RectTransform)insetButton.transform;
             // The capture has to wait for end of frame, because the screen is only fully rendered
             // at that point.
             yield return new WaitForEndOfFrame();
 
-            Texture2D pixels = ScreenCapture.CaptureScreenshotAsTexture();
+            Texture2D pixels = scope.pixels = ScreenCapture.CaptureScreenshotAsTexture();
             // The left sample is taken inside the difficulty inset at x 220 and 85% of its height
             // down. The right sample is 24 px from the screen edge at the same screen row.
             Vector2 left = RectTransformUtility.WorldToScreenPoint(null, inset.TransformPoint(new Vector2(220f, -inset.rect.height * 0.85f)));
             Vector2 right = new Vector2(Screen.width - 24, left.y);
             // The right side must be at least 10% brighter than the left for the gradient to count
             // as visible.
-            Check(Brightness(pixels, right) > Brightness(pixels, left) * 1.1f, "Difficulty inset visibly becomes brighter toward the right");
+            Check(scope.LuminanceAt(right) > scope.LuminanceAt(left) * 1.1f, "Difficulty inset visibly becomes brighter toward the right");
             // CaptureScreenshotAsTexture allocates a new Texture2D, and it is destroyed here so it
             // does not leak.
             Destroy(pixels);

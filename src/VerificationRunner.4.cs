@@ -102,7 +102,7 @@ namespace HopSlash
                 yield return new WaitForSecondsRealtime(.7f);
                 yield return Capture("visual-blue-stage-" + stage + ".png");
             }
-            yield return OceanSurfaceChecks();
+            yield return new OceanSpectrumCheck(0) { runner = this };
             app.Settings.bloom = 0f; app.Settings.environment = 0f; app.Settings.approach = 1f; app.Settings.hitDistance = 2.8f; app.Settings.fov = 60f; app.Settings.noteSize = 1.15f; app.Settings.quality = 0; app.ApplySettings(false);
             yield return new WaitForSecondsRealtime(1.2f); yield return Capture("visual-minimum.png");
             Check(HorizontalSaber(), "Close saber remains visible at minimum distance and FOV");

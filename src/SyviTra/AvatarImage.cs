@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 
-namespace SyviTra
+namespace HopSlash
 {
     /// <summary>
     /// Loads a user-picked picture into a bounded, upright texture and saves a square crop of it as

@@ -1,5 +1,5 @@
 using System; using System.Globalization; using System.Text.RegularExpressions; using UnityEngine; using UnityEngine.EventSystems; using UnityEngine.UI;
-namespace SyviTra
+namespace HopSlash
 {
 public partial class GameUI : MonoBehaviour
 {
@@ -196,8 +196,8 @@ internal void AddStat(string heading,string value,float x,float w)
 {
 Text head=FittedLabel(heading,x,0f,w,70f,Mathf.Max(8,Mathf.RoundToInt(25f*unit)),statFont,new Color(.68f,.68f,.7f),TextAnchor.MiddleCenter);
 Text val=FittedLabel(value,x,0f,w,70f,Mathf.RoundToInt(67f*unit),history.owner.numberFont,White,TextAnchor.MiddleCenter);
-float headHeight=LabelHeight(head);
-float valueHeight=LabelHeight(val);
+float headHeight=MeasureCapitalHeight(head);
+float valueHeight=MeasureCapitalHeight(val);
 float gap=Mathf.Max(3f,10f*unit);
 // The heading, gap and value are centred as one block on the middle of a 70-high card, at y = 35.
 float top=35f-(headHeight+gap+valueHeight)*.5f;

@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 
-namespace SyviTra
+namespace HopSlash
 {
     /// <summary>
     /// Authored triangle submask. The asset records the exact source

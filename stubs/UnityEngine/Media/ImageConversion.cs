@@ -1,0 +1,287 @@
+// Stand-in for Unity's ImageConversion, Graphics, GL and ScreenCapture (not the real engine): PNG/JPEG through StbImageSharp and StbImageWriteSharp, a small EXR writer, and blits done on the CPU.
+using System;
+using System.IO;
+using System.Text;
+using StbImageSharp;
+using StbImageWriteSharp;
+
+namespace UnityEngine
+{
+    public static class ImageConversion
+    {
+        public static bool enableLegacyPngGammaRuntimeLoadBehavior { get; set; }
+
+        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
+
+        /// <summary>Decodes PNG or JPEG data into the texture, which takes the image's size; PNG becomes ARGB32, JPEG RGB24.</summary>
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
+        {
+            if (tex is null) throw new ArgumentNullException(nameof(tex));
+            if (data == null || data.Length == 0) return false;
+            DecodedImage image = Decode(data);
+            if (image == null) return false;
+            tex.Replace(image.width, image.height, image.format, image.pixels);
+            if (markNonReadable) tex.Apply(false, true);
+            return true;
+        }
+
+        /// <summary>A decoded image with rows bottom-up, ready for a Texture2D (decoding may run off the main thread).</summary>
+        internal sealed class DecodedImage
+        {
+            public int width, height;
+            public TextureFormat format;
+            public Color[] pixels;
+        }
+
+        internal static DecodedImage Decode(byte[] data)
+        {
+            bool png = data.Length > 8 && data[0] == 0x89 && data[1] == (byte)'P' && data[2] == (byte)'N' && data[3] == (byte)'G';
+            bool jpeg = data.Length > 3 && data[0] == 0xFF && data[1] == 0xD8 && data[2] == 0xFF;
+            if (!png && !jpeg) return null;
+            ImageResult result;
+            try { result = ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
+            catch (Exception) { return null; }
+            if (result == null || result.Width <= 0 || result.Height <= 0) return null;
+            int w = result.Width, h = result.Height;
+            var pixels = new Color[w * h];
+            byte[] d = result.Data;
+            for (int y = 0; y < h; y++)
+            {
+                int row = (h - 1 - y) * w * 4;
+                for (int x = 0; x < w; x++)
+                {
+                    int p = row + x * 4;
+                    pixels[y * w + x] = new Color(d[p] / 255f, d[p + 1] / 255f, d[p + 2] / 255f, d[p + 3] / 255f);
+                }
+            }
+            return new DecodedImage { width = w, height = h, format = png ? TextureFormat.ARGB32 : TextureFormat.RGB24, pixels = pixels };
+        }
+
+        static bool HasAlpha(TextureFormat f) =>
+            f != TextureFormat.RGB24 && f != TextureFormat.RGB565 && f != TextureFormat.R8 && f != TextureFormat.R16 && f != TextureFormat.RHalf &&
+            f != TextureFormat.RFloat && f != TextureFormat.RG16 && f != TextureFormat.RGHalf && f != TextureFormat.RGFloat && f != TextureFormat.DXT1 && f != TextureFormat.RGB48;
+
+        /// <summary>8-bit interleaved rows, top row first, as the encoders take them.</summary>
+        static byte[] TopDownBytes(Texture2D tex, int components)
+        {
+            Color[] src = tex.GetPixels();
+            int w = tex.width, h = tex.height;
+            var bytes = new byte[w * h * components];
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                {
+                    Color c = src[y * w + x];
+                    int p = ((h - 1 - y) * w + x) * components;
+                    bytes[p] = (byte)Math.Round(Mathf.Clamp01(c.r) * 255f);
+                    bytes[p + 1] = (byte)Math.Round(Mathf.Clamp01(c.g) * 255f);
+                    bytes[p + 2] = (byte)Math.Round(Mathf.Clamp01(c.b) * 255f);
+                    if (components == 4) bytes[p + 3] = (byte)Math.Round(Mathf.Clamp01(c.a) * 255f);
+                }
+            return bytes;
+        }
+
+        public static byte[] EncodeToPNG(this Texture2D tex)
+        {
+            if (tex is null) throw new ArgumentNullException(nameof(tex));
+            bool alpha = HasAlpha(tex.format);
+            byte[] bytes = TopDownBytes(tex, alpha ? 4 : 3);
+            using (var stream = new MemoryStream())
+            {
+                new ImageWriter().WritePng(bytes, tex.width, tex.height, alpha ? StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha : StbImageWriteSharp.ColorComponents.RedGreenBlue, stream);
+                return stream.ToArray();
+            }
+        }
+
+        public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
+        public static byte[] EncodeToJPG(this Texture2D tex, int quality)
+        {
+            if (tex is null) throw new ArgumentNullException(nameof(tex));
+            byte[] bytes = TopDownBytes(tex, 3);
+            using (var stream = new MemoryStream())
+            {
+                new ImageWriter().WriteJpg(bytes, tex.width, tex.height, StbImageWriteSharp.ColorComponents.RedGreenBlue, stream, Math.Clamp(quality, 1, 100));
+                return stream.ToArray();
+            }
+        }
+
+        public static byte[] EncodeToTGA(this Texture2D tex)
+        {
+            if (tex is null) throw new ArgumentNullException(nameof(tex));
+            bool alpha = HasAlpha(tex.format);
+            byte[] bytes = TopDownBytes(tex, alpha ? 4 : 3);
+            using (var stream = new MemoryStream())
+            {
+                new ImageWriter().WriteTga(bytes, tex.width, tex.height, alpha ? StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha : StbImageWriteSharp.ColorComponents.RedGreenBlue, stream);
+                return stream.ToArray();
+            }
+        }
+
+        public static byte[] EncodeToEXR(this Texture2D tex) => EncodeToEXR(tex, Texture2D.EXRFlags.None);
+
+        /// <summary>OpenEXR, scanline, uncompressed (the compression flags are not applied); half floats unless OutputAsFloat.</summary>
+        public static byte[] EncodeToEXR(this Texture2D tex, Texture2D.EXRFlags flags)
+        {
+            if (tex is null) throw new ArgumentNullException(nameof(tex));
+            bool asFloat = (flags & Texture2D.EXRFlags.OutputAsFloat) != 0;
+            bool alpha = HasAlpha(tex.format);
+            int w = tex.width, h = tex.height, size = asFloat ? 4 : 2;
+            string[] channels = alpha ? new[] { "A", "B", "G", "R" } : new[] { "B", "G", "R" };
+            Color[] src = tex.GetPixels();
+            using (var stream = new MemoryStream())
+            using (var o = new BinaryWriter(stream, Encoding.ASCII))
+            {
+                o.Write(20000630); // magic 76 2f 31 01
+                o.Write(2);        // version 2, single-part scanline
+                void Attribute(string name, string type, int length) { o.Write(Encoding.ASCII.GetBytes(name)); o.Write((byte)0); o.Write(Encoding.ASCII.GetBytes(type)); o.Write((byte)0); o.Write(length); }
+                Attribute("channels", "chlist", channels.Length * 18 + 1);
+                foreach (string c in channels)
+                {
+                    o.Write(Encoding.ASCII.GetBytes(c)); o.Write((byte)0);
+                    o.Write(asFloat ? 2 : 1); // pixel type FLOAT / HALF
+                    o.Write(0);               // pLinear + reserved
+                    o.Write(1); o.Write(1);   // x/y sampling
+                }
+                o.Write((byte)0);
+                Attribute("compression", "compression", 1); o.Write((byte)0);
+                Attribute("dataWindow", "box2i", 16); o.Write(0); o.Write(0); o.Write(w - 1); o.Write(h - 1);
+                Attribute("displayWindow", "box2i", 16); o.Write(0); o.Write(0); o.Write(w - 1); o.Write(h - 1);
+                Attribute("lineOrder", "lineOrder", 1); o.Write((byte)0);
+                Attribute("pixelAspectRatio", "float", 4); o.Write(1f);
+                Attribute("screenWindowCenter", "v2f", 8); o.Write(0f); o.Write(0f);
+                Attribute("screenWindowWidth", "float", 4); o.Write(1f);
+                o.Write((byte)0);
+                int lineBytes = w * channels.Length * size;
+                long table = stream.Position, first = table + 8L * h;
+                for (int y = 0; y < h; y++) o.Write(first + (long)y * (8 + lineBytes));
+                for (int y = 0; y < h; y++)
+                {
+                    o.Write(y); o.Write(lineBytes);
+                    int row = (h - 1 - y) * w; // EXR lines run top to bottom
+                    foreach (string c in channels)
+                        for (int x = 0; x < w; x++)
+                        {
+                            Color p = src[row + x];
+                            float v = c == "R" ? p.r : c == "G" ? p.g : c == "B" ? p.b : p.a;
+                            if (asFloat) o.Write(v); else o.Write((Half)v);
+                        }
+                }
+                o.Flush();
+                return stream.ToArray();
+            }
+        }
+    }
+
+    public static class Graphics
+    {
+        public static RenderTexture activeColorBuffer => RenderTexture.active;
+
+        public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, Vector2.one, Vector2.zero);
+
+        /// <summary>Bilinear copy of source into dest; each dest pixel samples source at uv * scale + offset.</summary>
+        public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
+        {
+            if (dest is null || !dest) { return; } // the screen: nothing is drawn
+            if (source is null || !source) return;
+            PixelStore to = dest.Storage;
+            int w = to.width, h = to.height;
+            var result = new Color[w * h];
+            for (int y = 0; y < h; y++)
+            {
+                float v = (y + .5f) / h * scale.y + offset.y;
+                for (int x = 0; x < w; x++)
+                    result[y * w + x] = source.Sample((x + .5f) / w * scale.x + offset.x, v);
+            }
+            for (int i = 0; i < result.Length; i++) to.data[i] = to.Store(result[i]);
+        }
+
+        /// <summary>A shader pass cannot run here: the material blit is a plain copy.</summary>
+        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
+        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Blit(source, dest);
+        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass, int destDepthSlice) => Blit(source, dest);
+        public static void Blit(Texture source, Material mat) { }
+        public static void Blit(Texture source, Material mat, int pass) { }
+
+        public static void CopyTexture(Texture src, Texture dst)
+        {
+            PixelStore from = src?.Pixels, to = dst?.Pixels;
+            if (from == null || to == null) return;
+            if (from.width != to.width || from.height != to.height) throw new ArgumentException("Graphics.CopyTexture called with mismatching texture sizes");
+            for (int i = 0; i < from.data.Length; i++) to.data[i] = to.Store(from.data[i]);
+        }
+
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
+        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
+        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix) { }
+        public static void DrawTexture(Rect screenRect, Texture texture) { }
+        public static void SetRenderTarget(RenderTexture rt) => RenderTexture.active = rt;
+    }
+
+    public static class GL
+    {
+        public static bool sRGBWrite { get; set; }
+        public static bool invertCulling { get; set; }
+        public static bool wireframe { get; set; }
+
+        /// <summary>The projection as the GPU takes it (Direct3D conventions): clip depth reversed to [1, 0], and y flipped when
+        /// rendering into a texture.</summary>
+        public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture)
+        {
+            Matrix4x4 m = proj;
+            for (int c = 0; c < 4; c++)
+            {
+                // z' = (w - z) / 2 maps OpenGL's [-1, 1] (near to far) to [1, 0]
+                m[2, c] = .5f * (proj[3, c] - proj[2, c]);
+                if (renderIntoTexture) m[1, c] = -proj[1, c];
+            }
+            return m;
+        }
+
+        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) => Clear(clearDepth, clearColor, backgroundColor, 1f);
+        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth)
+        {
+            if (!clearColor) return;
+            PixelStore p = RenderTexture.active ? RenderTexture.active.Storage : null;
+            if (p == null) return;
+            Color c = p.Store(backgroundColor);
+            for (int i = 0; i < p.data.Length; i++) p.data[i] = c;
+        }
+        public static void PushMatrix() { }
+        public static void PopMatrix() { }
+        public static void LoadOrtho() { }
+        public static void LoadIdentity() { }
+        public static void Flush() { }
+        public static void IssuePluginEvent(IntPtr callback, int eventID) { }
+    }
+
+    /// <summary>Nothing is drawn to a screen here, so screenshots are blank (opaque black) images of the screen's size.</summary>
+    public static class ScreenCapture
+    {
+        public enum StereoScreenCaptureMode { LeftEye = 1, RightEye = 2, BothEyes = 3, MotionVectors = 4 }
+
+        public static Texture2D CaptureScreenshotAsTexture() => CaptureScreenshotAsTexture(1);
+        public static Texture2D CaptureScreenshotAsTexture(int superSize)
+        {
+            int scale = Math.Max(1, superSize);
+            var image = new Texture2D(Math.Max(1, Screen.width) * scale, Math.Max(1, Screen.height) * scale, TextureFormat.RGBA32, false);
+            var black = new Color[image.width * image.height];
+            for (int i = 0; i < black.Length; i++) black[i] = Color.black;
+            image.SetPixels(black);
+            image.Apply();
+            return image;
+        }
+
+        public static void CaptureScreenshot(string filename) => CaptureScreenshot(filename, 1);
+        public static void CaptureScreenshot(string filename, int superSize)
+        {
+            Texture2D image = CaptureScreenshotAsTexture(superSize);
+            try
+            {
+                string dir = Path.GetDirectoryName(Path.GetFullPath(filename));
+                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+                File.WriteAllBytes(filename, image.EncodeToPNG());
+            }
+            catch (Exception e) { Debug.LogError("Failed to store screen shot (" + filename + "): " + e.Message); }
+            finally { Object.DestroyImmediate(image); }
+        }
+    }
+}
