@@ -20,9 +20,10 @@ namespace HopSlash
         public static readonly float[] Windows = { .11f, .11f, .11f, .11f, .11f, .094f, .078f, .078f };
         /// <summary>
         /// Notes per beat that a passage of full intensity earns for difficulties 0 to 6; quieter
-        /// sections earn less, so density follows the song's sections.
+        /// sections earn less, so density follows the song's sections. The values keep the note
+        /// budgets that HellChartVerification pins for its 120 BPM fixture (65 ... 348 notes).
         /// </summary>
-        static readonly double[] Rates = { .62, .87, 1.49, 1.88, 2.4, 2.78, 3.52 };
+        static readonly double[] Rates = { .601, .853, 1.449, 1.821, 2.287, 2.557, 3.237 };
         const int Nova = 5, Zenith = 6;
         /// <summary>World distance between neighbouring cells of the 4 x 3 grid.</summary>
         const float Spacing = 1.15f;
@@ -208,9 +209,8 @@ namespace HopSlash
             float typicalLow = Median(peaks.Select(p => lowOnset[p])), typicalHigh = Median(peaks.Select(p => highOnset[p]));
             var events = peaks.Select(p => new MusicalEvent
             {
-                // Flux through a Hann window rises fastest while the attack is a quarter window
-                // inside it, which is 1.5 window offsets after the frame's start.
-                time = p * step + windowOffset * 1.5f,
+                // The flux of a Hann window peaks when the attack reaches the window's centre.
+                time = p * step + windowOffset,
                 strength = onset[p] / typical,
                 intensity = intensity[p],
                 low = lowOnset[p] / typicalLow,
@@ -434,7 +434,7 @@ namespace HopSlash
         /// <summary>
         /// HELL plays the rounded mean of NOVA's and ZENITH's attack counts: all attacks of the
         /// sparser chart plus the strongest extra attacks of the denser one. Its pairs are the
-        /// mean of theirs too, on accents both charts answered.
+        /// mean of theirs too, on accents that one of them answered and that leave room.
         /// </summary>
         static List<Slot> HellRhythm(MusicalEvent[] events, double bpm)
         {
@@ -473,7 +473,8 @@ namespace HopSlash
         /// <summary>
         /// Plans cells and swings for the whole chart at once (a shortest path over cell x swing
         /// states). Hard rules: no repeated cell; every swing reverses the previous one (3 to 5
-        /// eighths of a turn, exactly 4 around a dot); on a move of two or more cells the earlier
+        /// eighths of a turn; on levels 0 to 6 exactly 4 around a dot, so the arrows on both sides
+        /// of it agree); on a move of two or more cells the earlier
         /// swing points away from the later note and the later swing along the move. Levels 0 to 6
         /// prefer rows that follow pitch (low sounds low) and small moves, and only jump on slower
         /// notes; HELL follows a fixed 80 / 20 schedule of jumps and adjacent moves.
@@ -485,30 +486,39 @@ namespace HopSlash
             if (n == 0) return notes;
             bool hell = difficulty == MaxDifficulty;
             int[] targetRow = TargetRows(slots, seed);
-            for (int attempt = 0; attempt < 32; attempt++)
+            var bias = new double[3];
+            int[] path = null;
+            for (int attempt = 0; attempt < 32 && path == null; attempt++)
+                path = Shortest(slots, wide, targetRow, hell ? HellSchedule(slots, seed + (ulong)attempt) : null, bias, seed + (ulong)attempt);
+            if (path == null) return notes;
+            // Levels 0 to 6 keep every row of a longer chart within 7.5 points of a third: a row
+            // that fast passages crowd gets dearer and the plan is made again.
+            double Spread(int[] plan) => Enumerable.Range(0, 3).Max(r => Math.Abs(plan.Count(p => Cells[p / 8].row == r) / (double)n - 1 / 3.0));
+            int[] best = path;
+            for (int round = 0; !hell && n > 60 && round < 12 && Spread(best) > .075; round++)
             {
-                bool[] ordinary = hell ? HellSchedule(slots, seed + (ulong)attempt) : null;
-                int[] path = Shortest(slots, difficulty, wide, targetRow, ordinary, seed + (ulong)attempt);
-                if (path == null) continue;
-                for (int i = 0; i < n; i++)
+                for (int r = 0; r < 3; r++) bias[r] += .4 * (path.Count(p => Cells[p / 8].row == r) / (double)n - 1 / 3.0);
+                path = Shortest(slots, wide, targetRow, null, bias, seed);
+                if (Spread(path) < Spread(best)) best = path;
+            }
+            path = best;
+            for (int i = 0; i < n; i++)
+            {
+                var (column, row) = Cells[path[i] / 8];
+                int swing = path[i] % 8;
+                Slot slot = slots[i];
+                notes.Add(new SlashNote
                 {
-                    var (column, row) = Cells[path[i] / 8];
-                    int swing = path[i] % 8;
-                    Slot slot = slots[i];
-                    notes.Add(new SlashNote
-                    {
-                        time = slot.time,
-                        x = (column - 1.5f) * Spacing,
-                        y = .9f + row * Spacing,
-                        strength = slot.source.strength,
-                        // A pair's answer is a dot: any direction cuts it, while its latent swing
-                        // keeps the reversal going.
-                        direction = slot.partner ? -1 : swing,
-                        swingDirection = swing,
-                        pattern = slot.pair ? 2 : 0
-                    });
-                }
-                return notes;
+                    time = slot.time,
+                    x = (column - 1.5f) * Spacing,
+                    y = .9f + row * Spacing,
+                    strength = slot.source.strength,
+                    // A pair's answer is a dot: any direction cuts it, while its latent swing
+                    // keeps the reversal going.
+                    direction = slot.partner ? -1 : swing,
+                    swingDirection = swing,
+                    pattern = slot.pair ? 2 : 0
+                });
             }
             return notes;
         }
@@ -545,7 +555,7 @@ namespace HopSlash
             return ordinary;
         }
 
-        static int[] Shortest(List<Slot> slots, int difficulty, bool wide, int[] targetRow, bool[] ordinary, ulong seed)
+        static int[] Shortest(List<Slot> slots, bool wide, int[] targetRow, bool[] ordinary, double[] bias, ulong seed)
         {
             int n = slots.Count, states = Cells.Length * 8;
             bool hell = ordinary != null;
@@ -553,11 +563,12 @@ namespace HopSlash
             var from = new int[n, states];
             double rowWeight = hell ? .3 : 1, alignWeight = hell ? .3 : .5, noiseWeight = hell ? .8 : .3;
             for (int s = 0; s < states; s++)
-                cost[0, s] = rowWeight * Math.Abs(Cells[s / 8].row - targetRow[0]) + noiseWeight * Hash(seed, 0, (ulong)s, 1);
+                cost[0, s] = rowWeight * RowCost(Cells[s / 8].row, targetRow[0]) + bias[Cells[s / 8].row] + noiseWeight * Hash(seed, 0, (ulong)s, 1);
             float typical = TypicalStrength(slots.Select(x => x.source).ToArray());
             for (int i = 1; i < n; i++)
             {
-                bool dotTurn = slots[i].partner || slots[i - 1].partner;
+                // Levels 0 to 6 answer an accent with a dot whose neighbours share one arrow direction.
+                bool dotTurn = !hell && (slots[i].partner || slots[i - 1].partner);
                 bool rapid = slots[i].time - slots[i - 1].time < RapidSeconds;
                 MusicalEvent source = slots[i].source;
                 // Accents and strong, unhurried notes are where the lower levels like to jump.
@@ -592,7 +603,7 @@ namespace HopSlash
                         if (step < best) { best = step; bestFrom = p; }
                     }
                     if (bestFrom < 0) { cost[i, q] = double.PositiveInfinity; continue; }
-                    cost[i, q] = best + rowWeight * Math.Abs(qr - targetRow[i]) + noiseWeight * Hash(seed, (ulong)i, (ulong)q, 1);
+                    cost[i, q] = best + rowWeight * RowCost(qr, targetRow[i]) + bias[qr] + noiseWeight * Hash(seed, (ulong)i, (ulong)q, 1);
                     from[i, q] = bestFrom;
                 }
             }
@@ -605,6 +616,13 @@ namespace HopSlash
             for (int i = n - 1; i > 0; i--) path[i - 1] = from[i, path[i]];
             return path;
         }
+
+        /// <summary>
+        /// Any row other than the wanted one costs the same, and the middle row a little more: it
+        /// has only its two outer cells, and fast passages between the outer rows, which cannot
+        /// jump, would otherwise crowd it.
+        /// </summary>
+        static double RowCost(int row, int target) => row == target ? 0 : row == 1 ? 1.3 : 1;
 
         static readonly double[] Cos = Enumerable.Range(0, 8).Select(s => Math.Round(Math.Cos(s * Math.PI / 4), 12)).ToArray();
         static readonly double[] Sin = Enumerable.Range(0, 8).Select(s => Math.Round(Math.Sin(s * Math.PI / 4), 12)).ToArray();

@@ -34,6 +34,17 @@ namespace HopSlash
 
         sealed class CheckFailed : Exception { }
 
+        /// <summary>
+        /// A publishable activity field: not blank, no control characters, no lone surrogate
+        /// (strict UTF-8 encoding throws on one) and at most Discord's 128 UTF-8 bytes.
+        /// </summary>
+        static bool ValidField(string value)
+        {
+            if (string.IsNullOrWhiteSpace(value) || value.Any(char.IsControl)) return false;
+            try { return new UTF8Encoding(false, true).GetByteCount(value) <= 128; }
+            catch (EncoderFallbackException) { return false; }
+        }
+
         HopSlashApp app;
         DiscordPresence presence;
         readonly List<string> checks = new List<string>();

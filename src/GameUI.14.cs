@@ -296,4 +296,12 @@ namespace HopSlash
             return hostPlay ? app.Multi.CanPlay : !app.Multi.Spectating;
         }
     }
+
+    static class UiTransforms
+    {
+        /// <summary>
+        /// A UI object's transform as the RectTransform it is.
+        /// </summary>
+        public static RectTransform RT(this Transform transform) { return (RectTransform)transform; }
+    }
 }

@@ -19,10 +19,12 @@ namespace HopSlash
     /// </summary>
     public sealed class GameUpdater : MonoBehaviour
     {
-        public const string ManifestUrl = "https://downloads.example/release.json";
+        // HOPSLASH_UPDATE_ORIGIN points the updater at another release server (e.g. the local stand-in
+        // in stubs/ReleaseServer); without it the fixed host is used.
+        static readonly string Origin = (Environment.GetEnvironmentVariable("HOPSLASH_UPDATE_ORIGIN") ?? "https://downloads.example").TrimEnd('/');
+        public static readonly string ManifestUrl = Origin + "/release.json";
         public const int ManifestLimit = 64 * 1024;
         public const long InstallerLimit = 2147483648L;
-        const string Origin = "https://downloads.example";
         const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{17B2BFF8-A815-4FF5-AFA0-32BDF89225E5}_is1";
         static readonly Regex VersionPattern = new Regex(@"\A(?:0|[1-9][0-9]{0,8})\.(?:0|[1-9][0-9]{0,8})\.(?:0|[1-9][0-9]{0,8})\z");
         static readonly Regex HashPattern = new Regex(@"\A[0-9a-fA-F]{64}\z");
@@ -199,8 +201,8 @@ namespace HopSlash
             // the URI is rebuilt from constants and the version, so manifest text never chooses
             // the host.
             if (declared != path && declared != Origin + path) return false;
-            return Uri.TryCreate(Origin + path, UriKind.Absolute, out uri) && uri.Scheme == "https" &&
-                   uri.Host == "downloads.example" && uri.IsDefaultPort && uri.UserInfo.Length == 0 &&
+            return Uri.TryCreate(Origin + path, UriKind.Absolute, out uri) && uri.GetLeftPart(UriPartial.Authority) == Origin &&
+                   uri.UserInfo.Length == 0 &&
                    uri.Query.Length == 0 && uri.Fragment.Length == 0;
         }
 

@@ -85,7 +85,7 @@ namespace HopSlash
             imeFrame = Time.frameCount;
         }
 
-        bool OwnsTextFocus => field && EventSystem.current && EventSystem.current.currentSelectedGameObject == field.gameObject;
+        bool OwnsTextFocus => this.field && EventSystem.current && EventSystem.current.currentSelectedGameObject == this.field.gameObject;
 
         public void OnUpdateSelected(BaseEventData data)
         {

@@ -26,6 +26,68 @@ namespace HopSlash
     /// failed, otherwise 0.
     /// </summary>
     void Finish(){Application.logMessageReceived-=Log;Check(!failed,"isolated lobby regression complete; EOS network is tested separately");if(!Application.isEditor)Application.Quit(failed?1:0);Destroy(this);}
+    /// <summary>
+    /// The visible LOCAL lobby pass. The selected song is packaged as the shared map and a
+    /// fixture hub hosts it: host, member and long-name layouts, START hovers, queue hover,
+    /// chat, artwork, the native picker and CREATE run on that hub, then the held two-stage
+    /// start in both host-led modes. The self-contained scenarios that build their own hubs
+    /// follow.
+    /// </summary>
+    IEnumerator ExerciseUI()
+    {
+      string cover=Cover();
+      var preparation=LobbyMapTransfer.Prepare(app.Selected,2,PlayMods.Mirror);
+      yield return Wait(preparation,"selected song packages as a shareable lobby map");
+      if(!preparation.IsCompletedSuccessfully)yield break;
+      RoomMap playable=preparation.Result;playable.id="fixture-map";playable.addedById="host";playable.addedByName="ほすと";playable.artworkPath=cover;
+      // UP NEXT carries MODS; the second map, also the host's, is the one chat edits by id.
+      RoomMap next=Clone(playable);next.id="next-map";next.mods=PlayMods.None;next.artworkPath=cover;
+      var hub=new FixtureHub{state=Model(RoomStartMode.HostOnly)};
+      hub.state.queue=new List<RoomMap>{playable,next};
+      foreach(var member in hub.state.members)member.avatarPath=cover;
+      var host=new FixtureService(hub,"host");
+      app.Multi.UseVerificationService(host);app.Multi.Page=MultiPage.Lobby;app.GoMulti();
+      Screen.SetResolution(1600,900,FullScreenMode.Windowed);yield return null;yield return null;
+      yield return Shot("lobby-host-1600x900");
+      hub.state.startMode=RoomStartMode.ReadyCheck;hub.Broadcast();yield return null;
+      VerifyStartHover("参加者が全員準備完了になると開始可能","host READY CHECK start hover explains the missing guest readiness");
+      hub.state.startMode=RoomStartMode.HostOnly;hub.Broadcast();yield return null;
+      yield return VerifyQueueHover(hub);
+      yield return VerifyChatInput(hub);
+      yield return VerifyChatSpacing(hub);
+      yield return VerifyLobbyArtwork(hub);
+      yield return VerifyDifficultyDoubleClick(hub);
+      yield return LobbyCreate(hub,host);
+      // Long room and member names must keep the header readable.
+      string room=hub.state.name,hostName=hub.state.members[0].name;
+      hub.state.name="とても長いロビー名が表示領域を超えても読みやすく収まることを確かめるための部屋";hub.state.members[0].name="ホストの名前がとても長い場合でも崩れない";hub.Broadcast();yield return null;yield return null;
+      yield return Shot("lobby-host-long-names");
+      hub.state.name=room;hub.state.members[0].name=hostName;hub.Broadcast();yield return null;
+      var guest=new FixtureService(hub,"member");
+      app.Multi.UseVerificationService(guest);app.Multi.Page=MultiPage.Lobby;app.GoMulti();yield return null;yield return null;
+      yield return Shot("lobby-member-1600x900");
+      VerifyStartHover("クリックして準備完了にすると、ホストが開始できます","guest start hover explains that READY lets the host start");
+      guest.Dispose();
+      foreach(var mode in new[]{RoomStartMode.HostOnly,RoomStartMode.ReadyCheck})
+      {
+        app.Multi.UseVerificationService(host);app.Multi.Page=MultiPage.Lobby;app.GoMulti();
+        hub.state.startMode=mode;foreach(var member in hub.state.members)member.ready=true;hub.Broadcast();yield return null;
+        host.HoldStartCommit();
+        yield return Wait(app.Multi.StartLobby(),mode+" host START is accepted");
+        yield return VerifyHeldLobbyStart(hub,host,mode.ToString());
+        if(hub.state.match!=null)yield return Wait(host.Act(new LobbyAction{kind="return",mapId=hub.state.match.mapId}),mode+" host returns the held round to the lobby");
+        if(app.ScreenState==GameScreen.Results||app.IsMultiplayerRun)app.Multi.ReturnToLobby();
+        if(app.ScreenState!=GameScreen.Multiplayer)app.GoMulti();
+        yield return null;yield return null;
+      }
+      yield return Wait(app.Multi.Leave(),"main lobby fixture closes its room");
+      host.Dispose();
+      yield return EmptyHostQueueHover();
+      yield return Exit(playable,cover);
+      yield return VerifyGuestLobbyClosure(playable,cover);
+      yield return ExerciseKick(cover,playable);
+      yield return ExerciseLateJoinObserverReset(cover,playable);
+    }
     Button Control(string name)=>app.UI.GetComponentsInChildren<Button>().FirstOrDefault(b=>b.gameObject.activeInHierarchy&&b.name==name);
     InputField Field(string name)=>app.UI.GetComponentsInChildren<InputField>().FirstOrDefault(b=>b.gameObject.activeInHierarchy&&b.name==name);
     RectTransform Rect(string name)=>app.UI.GetComponentsInChildren<RectTransform>().FirstOrDefault(r=>r.gameObject.activeInHierarchy&&r.name==name);
@@ -42,7 +104,7 @@ namespace HopSlash
       // Samples just inside the bottom-right corner of the host information panel (8 px left, 4 px
       // up) and requires white text to reach 5:1 against it, using
       // (Lum(text)+0.05)/(Lum(bg)+0.05).
-      if(name.Contains("long-names")){var rect=Rect("Lobby host information");var c=new Vector3[4];rect.GetWorldCorners(c);var color=tex.GetPixel(Mathf.Clamp(Mathf.RoundToInt(c[3].x)-8,0,tex.width-1),Mathf.Clamp(Mathf.RoundToInt(c[3].y)+4,0,tex.height-1));Check((Lum(GameUI.White)+.05f)/(Lum(color)+.05f)>=5,"rendered host information retains at least 5:1 text contrast on white cover art");}
+      if(name.Contains("long-names")){var rect=Rect("Lobby host information");var c=new Vector3[4];rect.GetWorldCorners(c);var color=tex.GetPixel(Mathf.Clamp(Mathf.RoundToInt(c[3].x)-8,0,tex.width-1),Mathf.Clamp(Mathf.RoundToInt(c[3].y)+4,0,tex.height-1));Check((RelativeLuminance(GameUI.White)+.05f)/(RelativeLuminance(color)+.05f)>=5,"rendered host information retains at least 5:1 text contrast on white cover art");}
       // Checks every 601st pixel for any channel above 24, so a capture that is black or nearly
       // black fails.
       bool full=tex.width==1920&&tex.height==1080;Check(tex.GetPixels32().Where((p,i)=>i%601==0).Any(p=>p.r>24||p.g>24||p.b>24),name+" renders visible game UI");Object.Destroy(tex);

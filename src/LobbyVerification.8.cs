@@ -38,7 +38,7 @@ namespace HopSlash
                 app.GoMulti();
                 yield return null;
                 string label = home ? "HOME" : "PLAY";
-                Navigate(home);
+                ExitLobby(home);
                 yield return null;
                 Check(Rect("Lobby exit panel") && Control("Lobby exit confirm")?.GetComponentInChildren<Text>().text == "退出する" && service.leaveCalls == 0,
                     "guest " + label + " navigation opens the single final confirmation without leaving");
@@ -50,7 +50,7 @@ namespace HopSlash
                     "guest " + label + " cancellation keeps the same lobby and queue");
                 // Navigates again after the cancel to show the confirmation can reopen, and that
                 // one confirm is enough to reach the destination.
-                Navigate(home);
+                ExitLobby(home);
                 yield return null;
                 yield return Click("Lobby exit confirm");
                 yield return null;

@@ -453,7 +453,7 @@ namespace HopSlash
             {
                 var position = RankPosition(row);
                 var tint = row.GetComponent<LeaderboardGlassGraphic>().color;
-                rankMotionFrames.Add(FormattableString.Invariant(
+                rankMotionFrames.Add(string.Create(CultureInfo.InvariantCulture,
                     $"{scenario},{Time.realtimeSinceStartup:F6},{Time.frameCount},{row.MemberId},{row.Rank}," +
                     $"{position.x:F5},{position.y:F5},{row.TargetPosition.x:F5},{row.TargetPosition.y:F5}," +
                     $"{row.transform.localScale.x:F5},{row.IsMoving},{row.IsOvertaking}," +

@@ -28,9 +28,9 @@ namespace HopSlash
 
         void Update()
         {
-            age += Time.deltaTime;
+            age += Time.unscaledDeltaTime;
             // Notes approach the camera, which looks down +z.
-            transform.position += Vector3.back * speed * Time.deltaTime;
+            transform.position += Vector3.back * speed * Time.unscaledDeltaTime;
             float left = 1 - Mathf.Clamp01(age / Duration);
             glow.intensity = Peak * left * left;
             if (age >= Duration) gameObject.SetActive(false);

@@ -27,7 +27,7 @@ public sealed class ResultsMultiVerification:MonoBehaviour {
   File.WriteAllBytes(Path.Combine(root,name+".png"),image.EncodeToPNG());Destroy(image);Vector3[] corners=new Vector3[4];
   // Buttons inside a ScrollRect are skipped because they may scroll out of view on purpose. Every
   // other interactable button must lie on screen within one pixel.
-  foreach(Button b in app.UI.GetComponentsInChildren<Button>())if(b.interactable&&!b.GetComponentInParent<ScrollRect>()){b.transform.GetWorldCorners(corners);Check(corners.All(p=>p.x>=-1&&p.y>=-1&&p.x<=Screen.width+1&&p.y<=Screen.height+1),name+" control bounds "+b.name);}
+  foreach(Button b in app.UI.GetComponentsInChildren<Button>())if(b.interactable&&!b.GetComponentInParent<ScrollRect>()){((RectTransform)b.transform).GetWorldCorners(corners);Check(corners.All(p=>p.x>=-1&&p.y>=-1&&p.x<=Screen.width+1&&p.y<=Screen.height+1),name+" control bounds "+b.name);}
  }
  IEnumerator Start(){
   VerificationRunner.Active=true;root=GameStorage.Root;report=Path.Combine(root,"runtime-checks.txt");Application.logMessageReceived+=Log;

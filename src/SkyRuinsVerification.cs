@@ -1976,6 +1976,73 @@ namespace HopSlash
             finally { Invoke("SetDayPhaseForVerification", originalPhase); }
         }
         /// <summary>
+        /// The SKY RUINS pass: waits for the demo song, selects stage 2, audits the authored
+        /// source modules and the sixteen pooled chunks, flies the simulated seconds so every
+        /// chunk is recycled and audits again, then runs the cloud A/B renders, the day cycle and
+        /// captures, and finally requires the library files to be untouched. Without the authored
+        /// models there is no geometry to audit, so the pass stops after reporting that.
+        /// </summary>
+        IEnumerator Run()
+        {
+            double deadline = Time.realtimeSinceStartupAsDouble + 180;
+            while ((app = HopSlashApp.Instance) == null || app.Busy || app.SelectionLoading || !app.Selected?.clip || app.Selected.analysis == null)
+            {
+                if (Time.realtimeSinceStartupAsDouble > deadline) throw new TimeoutException("Bundled demo startup exceeded 180 seconds.");
+                yield return null;
+            }
+            SnapshotFiles();
+            originalSettings = JsonUtility.ToJson(app.Settings);
+            metrics.version = Application.version;
+            app.Settings.master = 0; app.Settings.muteWhenUnfocused = false; app.Settings.reducedMotion = false;
+            yield return SetStage(2);
+            SkyRuinsStage stage = app.Stage.GetComponentInChildren<SkyRuinsStage>(true);
+            ruins = stage;
+            // The stage retries its model modules every three seconds of stage time.
+            deadline = Time.realtimeSinceStartupAsDouble + 10;
+            while (stage && !stage.ModelsReady && Time.realtimeSinceStartupAsDouble < deadline) yield return null;
+            Check(stage && stage.ModelsReady && stage.ChunkCount == 16, "SKY RUINS builds its sixteen pooled chunks from the authored model modules");
+            if (!stage || !stage.ModelsReady) { CheckFiles(); yield break; }
+            string[] towers = { "RuinTowerA", "RuinTowerB", "RuinTowerC" };
+            for (int style = 0; style < towers.Length; style++) CheckGothicResource(Resources.Load<GameObject>("SkyRuins/" + towers[style]), style);
+            CheckBridgeResource(Resources.Load<GameObject>("SkyRuins/BridgeSpan"));
+            CheckLandingResource(Resources.Load<GameObject>("SkyRuins/BridgeLanding"));
+            Transform[] all = ruins.GetComponentsInChildren<Transform>(true);
+            Transform[] bridges = all.Where(t => t.name.StartsWith("Side bridge ", StringComparison.Ordinal)).ToArray();
+            Transform[] landings = all.Where(t => t.name.StartsWith("Bridge landing ", StringComparison.Ordinal)).ToArray();
+            metrics.chunks = stage.ChunkCount;
+            metrics.transforms = all.Length;
+            metrics.renderers = ruins.GetComponentsInChildren<Renderer>(true).Length;
+            metrics.landingSlots = landings.Length;
+            foreach (bool initial in new[] { true, false })
+            {
+                string label = initial ? "initial" : "recycled";
+                if (!initial)
+                {
+                    // Sixty-second steps, the stage's own clamp, carry every chunk past the pool
+                    // length several times.
+                    metrics.travelBefore = stage.Travel;
+                    for (float flown = 0; flown < metrics.simulatedSeconds; flown += 60f) stage.Tick(60f, 0f, 0f, false);
+                    metrics.travelAfter = stage.Travel;
+                    yield return null;
+                }
+                CheckBridgeBays(label, bridges, initial);
+                CheckBridgeContacts(label, bridges, initial);
+                CheckBridgePlacement(label, bridges, initial);
+                CheckBridgeDirections(label, bridges, initial);
+                CheckFarHaze(label, initial);
+                CheckStructuralLandings(label, bridges, landings, initial);
+                ClearCorridor(label);
+                yield return Capture("sky-ruins-" + label);
+            }
+            CheckSupportedBridgeLengths(bridges);
+            Renderer cloud = ruins.GetComponentsInChildren<Renderer>(true).FirstOrDefault(r => r.name == "Cloud sea beneath ruins");
+            CheckCloudNoteDepth(cloud);
+            CheckCloudSurfaceMist(cloud);
+            CheckTwilightCycle();
+            yield return Capture("sky-ruins-with-ui", true);
+            CheckFiles();
+        }
+        /// <summary>
         /// Two frames are allowed for settings to apply before checking that clamping did not
         /// change the stage index.
         /// </summary>

@@ -93,5 +93,17 @@ namespace HopSlash
             yield return Capture("v11-results.png"); app.GoLibrary();
 
         }
+
+        /// <summary>
+        /// One probe cut through the real collision path (ProcessProbe): hit is the number of
+        /// notes cut, pts the PERFECT count, dir the GOOD count and ms the single-note score.
+        /// </summary>
+        (int hit, int pts, int dir, long ms) CutCase(Vector2 local, float offset, int direction, float size, bool reverse)
+        {
+            var flags=BindingFlags.Instance|BindingFlags.NonPublic;
+            var live=(List<HopSlashApp.LiveNote>)typeof(HopSlashApp).GetField("active",flags).GetValue(app);
+            var probe=ProcessProbe(flags,live,local,offset,direction,size,reverse);
+            return (probe.reward,probe.perfects,probe.good,probe.score);
+        }
     }
 }

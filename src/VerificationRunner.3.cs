@@ -35,7 +35,7 @@ public partial class VerificationRunner : MonoBehaviour
     // including when it is null because no file existed.
     string originalSettings = JsonUtility.ToJson(app.Settings);
     var originalSongs = new List<SongEntry>(app.Songs);
-    string manifest = Path.Combine(Application.persistentDataPath, "library.json");
+    string manifest = Path.Combine(GameStorage.Root, "library.json");
     string priorManifest = File.Exists(manifest) ? File.ReadAllText(manifest) : null;
     string previousFolder = PlayerPrefs.GetString("HopSlash.LastAudioFolder", "");
     savedImageFolder = PlayerPrefs.GetString("HopSlash.LastImageFolder", "");

@@ -289,7 +289,7 @@ namespace HopSlash
             {
                 var restored = JsonUtility.FromJson<GameSettings>(savedSettings); restored.Save();
                 if (app) { app.Settings = restored; app.Songs = savedSongs; }
-                var manifest = Path.Combine(Application.persistentDataPath, "library.json");
+                var manifest = Path.Combine(GameStorage.Root, "library.json");
                 // If no library manifest existed before, an empty song list is written.
                 File.WriteAllText(manifest, savedManifest ?? "{\"songs\":[]}");
                 PlayerPrefs.SetString("HopSlash.LastAudioFolder", savedFolder);

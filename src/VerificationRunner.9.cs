@@ -46,7 +46,7 @@ namespace HopSlash
 			int charts = 0, reversals = 0, checkedPairs = 0, diagonalPassages = 0;
 			// Only cached analyses whose file names end in "-v5.json" are read; with no matching
 			// files the counters stay zero and the reversal, dot and separation checks fail.
-			foreach (string path in Directory.GetFiles(Path.Combine(Application.persistentDataPath, "Cache"), "*-v5.json")) {
+			foreach (string path in Directory.GetFiles(Path.Combine(GameStorage.Root, "Cache"), "*-v5.json")) {
 				SongAnalysis analysis = JsonUtility.FromJson<SongAnalysis>(File.ReadAllText(path));
 				if (analysis.events == null) continue;
 				// Difficulties 2 to 6 are generated for every cached analysis.

@@ -159,7 +159,7 @@ namespace HopSlash
             Check(Mathf.Abs(ocean.Travel - travel - .675f) < .001f, "OCEAN travels at GLACIER's 2.7 metres per second");
             Check(RenderSettings.skybox.GetTexture("_MoonTex") != null, "Stationary moon uses the NASA lunar albedo map");
             app.Settings.stage = 0; app.ApplySettings(false);
-            var cacheFolder = Path.Combine(Application.persistentDataPath, "Cache"); var allCachedChartsCompliant = true; var cachedChartCount = 0;
+            var cacheFolder = Path.Combine(GameStorage.Root, "Cache"); var allCachedChartsCompliant = true; var cachedChartCount = 0;
             foreach (var file in Directory.GetFiles(cacheFolder, "*-v5.json"))
             {
                 // Files without events are skipped and do not count toward the two-song minimum.

@@ -39,13 +39,12 @@ namespace UnityEngine
         public static bool isInitialized => s_Context != null;
         public static int mainThreadId { get; private set; }
 
-        /// <summary>Installs the main-thread SynchronizationContext (await continuations resume in the frame loop) and starts the clock.</summary>
+        /// <summary>Installs the main-thread SynchronizationContext on the calling thread: await continuations resume in the frame loop.</summary>
         public static void Initialize()
         {
             if (s_Context == null) s_Context = new MainThreadContext();
             mainThreadId = Environment.CurrentManagedThreadId;
             SynchronizationContext.SetSynchronizationContext(s_Context);
-            Time.Start();
         }
 
         public static void RunFrame()

@@ -26,12 +26,10 @@ namespace UnityEngine
 
         internal static double timeAsDoubleInternal => s_Time;
 
-        internal static void Start() { }
-
         internal static void BeginFrame()
         {
             double now = s_Clock.Elapsed.TotalSeconds;
-            s_UnscaledDelta = s_FrameCount == 0 ? 0.0 : now - s_FrameStart;
+            s_UnscaledDelta = s_FrameCount == 0 ? 0.02 : now - s_FrameStart; // Unity's first frame also reports 0.02 s
             s_FrameStart = now;
             s_Time += System.Math.Min(s_UnscaledDelta, MaximumDeltaTime) * s_TimeScale;
             s_FrameCount++;

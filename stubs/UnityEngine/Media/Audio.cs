@@ -10,9 +10,6 @@ namespace UnityEngine
         UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24
     }
 
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
-    public enum AudioClipLoadType { DecompressOnLoad = 0, CompressedInMemory = 1, Streaming = 2 }
-    public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6, Prologic = 7 }
 
     /// <summary>The output device: a DSP clock that runs with real time from the first use, at 48 kHz.</summary>
     public static class AudioSettings
@@ -22,10 +19,6 @@ namespace UnityEngine
         /// <summary>Seconds of audio the output has played so far.</summary>
         public static double dspTime => s_Clock.Elapsed.TotalSeconds;
         public static int outputSampleRate => 48000;
-        public static AudioSpeakerMode speakerMode => AudioSpeakerMode.Stereo;
-        public static AudioSpeakerMode driverCapabilities => AudioSpeakerMode.Stereo;
-
-        public static void GetDSPBufferSize(out int bufferLength, out int numBuffers) { bufferLength = 1024; numBuffers = 4; }
     }
 
     /// <summary>Audio data: interleaved float PCM held in memory, or read on demand from a decoder (streamed clips).</summary>
@@ -34,12 +27,11 @@ namespace UnityEngine
         int m_Samples, m_Channels, m_Frequency;
         float[] m_Data;             // interleaved, m_Samples * m_Channels, when held in memory
         internal ClipReader m_Reader; // streamed clips read through their decoder
-        readonly bool m_Stream;
 
-        internal AudioClip(string name, int samples, int channels, int frequency, bool stream, float[] data, ClipReader reader)
+        internal AudioClip(string name, int samples, int channels, int frequency, float[] data, ClipReader reader)
         {
             m_Name = name ?? "";
-            m_Samples = samples; m_Channels = channels; m_Frequency = frequency; m_Stream = stream;
+            m_Samples = samples; m_Channels = channels; m_Frequency = frequency;
             m_Data = data; m_Reader = reader;
             if (m_Data == null && m_Reader == null) m_Data = new float[(long)samples * channels];
         }
@@ -49,20 +41,13 @@ namespace UnityEngine
             if (lengthSamples <= 0) throw new ArgumentException("Length of created clip must be larger than 0");
             if (channels <= 0) throw new ArgumentException("Number of channels in created clip must be greater than 0");
             if (frequency <= 0) throw new ArgumentException("Frequency in created clip must be greater than 0");
-            return new AudioClip(name, lengthSamples, channels, frequency, stream, null, null);
+            return new AudioClip(name, lengthSamples, channels, frequency, null, null);
         }
 
         public int samples => m_Samples;
         public int channels => m_Channels;
         public int frequency => m_Frequency;
         public float length => m_Frequency > 0 ? (float)m_Samples / m_Frequency : 0f;
-        public AudioClipLoadType loadType => m_Reader != null ? AudioClipLoadType.Streaming : AudioClipLoadType.DecompressOnLoad;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool preloadAudioData => true;
-        public bool loadInBackground => false;
-        public bool ambisonic => false;
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
 
         /// <summary>Writes interleaved samples starting at offsetSamples; data past the end wraps to the start.</summary>
         public bool SetData(float[] data, int offsetSamples)
@@ -120,15 +105,12 @@ namespace UnityEngine
 
         internal override Object CloneObject()
         {
-            return new AudioClip(m_Name, m_Samples, m_Channels, m_Frequency, m_Stream, m_Data == null ? null : (float[])m_Data.Clone(), m_Reader?.Reopen());
+            return new AudioClip(m_Name, m_Samples, m_Channels, m_Frequency, m_Data == null ? null : (float[])m_Data.Clone(), m_Reader?.Reopen());
         }
     }
 
-    public class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
-    }
+    /// <summary>Marks the camera that hears the scene; the stand-in mixes each source on its own.</summary>
+    public class AudioListener : Behaviour { }
 
     /// <summary>Plays a clip on the DSP clock. Its position is worked out from the dspTime at which it (re)started,
     /// so it advances with real time without an audio thread.</summary>
@@ -178,13 +160,6 @@ namespace UnityEngine
         public bool playOnAwake { get; set; } = true;
         public int priority { get; set; } = 128;
         public float spatialBlend { get; set; }
-        public float panStereo { get; set; }
-        public bool bypassEffects { get; set; }
-        public bool ignoreListenerPause { get; set; }
-        public bool ignoreListenerVolume { get; set; }
-        public float dopplerLevel { get; set; } = 1f;
-        public float minDistance { get; set; } = 1f;
-        public float maxDistance { get; set; } = 500f;
 
         static double Now => AudioSettings.dspTime;
 
@@ -194,7 +169,7 @@ namespace UnityEngine
             get
             {
                 double now = Now;
-                Update(now);
+                Advance(now);
                 return (m_Active && !m_Paused) || OneShotsActive(now);
             }
         }
@@ -212,8 +187,6 @@ namespace UnityEngine
         }
 
         public void Play() => PlayScheduled(Now);
-        public void Play(ulong delay) => PlayScheduled(Now + delay / 44100.0);
-        public void PlayDelayed(float delay) => PlayScheduled(Now + delay);
 
         /// <summary>Starts the clip when the DSP clock reaches <paramref name="time"/>. A running clip restarts from the start;
         /// a paused or stopped one plays on from its position.</summary>
@@ -221,19 +194,13 @@ namespace UnityEngine
         {
             if (!m_Clip) return;
             double now = Now;
-            Update(now);
+            Advance(now);
             double from = m_Active && !m_Paused ? 0 : m_Position;
             if (from >= m_Clip.samples) from = 0;
             m_Active = true; m_Paused = false;
             m_StartDsp = Math.Max(time, now); // a time in the past starts now
             m_StartFrame = from;
             m_EndDsp = double.PositiveInfinity;
-        }
-
-        public void SetScheduledStartTime(double time)
-        {
-            if (!m_Active || m_Paused) return;
-            m_StartDsp = time;
         }
 
         public void SetScheduledEndTime(double time)
@@ -249,12 +216,10 @@ namespace UnityEngine
             m_OneShots.Clear();
         }
 
-        public void Stop(bool stopOneShots) { if (stopOneShots) Stop(); else { m_Active = false; m_Paused = false; m_Position = 0; } }
-
         public void Pause()
         {
             double now = Now;
-            Update(now);
+            Advance(now);
             if (!m_Active || m_Paused) return;
             m_Position = CurrentFrame(now);
             m_Paused = true;
@@ -283,11 +248,11 @@ namespace UnityEngine
         {
             if (samples == null) throw new ArgumentNullException(nameof(samples));
             double now = Now;
-            Update(now);
+            Advance(now);
             OneShotsActive(now);
             double rate = AudioSettings.outputSampleRate;
             int n = samples.Length;
-            float gain = mute ? 0f : m_Volume * AudioListener.volume;
+            float gain = mute ? 0f : m_Volume;
             for (int i = 0; i < n; i++)
             {
                 double t = now - (n - i) / rate;
@@ -308,31 +273,12 @@ namespace UnityEngine
             }
         }
 
-        public void GetSpectrumData(float[] samples, int channel, FFTWindow window)
-        {
-            if (samples == null) throw new ArgumentNullException(nameof(samples));
-            int n = samples.Length;
-            var input = new float[n * 2];
-            GetOutputData(input, channel);
-            // A plain DFT of the last 2n samples; magnitudes per band, as a spectrum analyser shows.
-            for (int k = 0; k < n; k++)
-            {
-                double re = 0, im = 0;
-                for (int j = 0; j < input.Length; j++)
-                {
-                    double a = -2 * Math.PI * k * j / input.Length;
-                    re += input[j] * Math.Cos(a); im += input[j] * Math.Sin(a);
-                }
-                samples[k] = (float)(Math.Sqrt(re * re + im * im) / input.Length);
-            }
-        }
-
         // ---- clock ----
 
         /// <summary>Clip frame at dsp time <paramref name="now"/>.</summary>
         double CurrentFrame(double now)
         {
-            Update(now);
+            Advance(now);
             if (!m_Active || m_Paused || now < m_StartDsp) return m_Active && !m_Paused ? m_StartFrame : m_Position;
             double frame = m_StartFrame + (now - m_StartDsp) * m_Clip.frequency * m_Pitch;
             if (m_Loop && m_Clip.samples > 0) frame %= m_Clip.samples;
@@ -340,7 +286,7 @@ namespace UnityEngine
         }
 
         /// <summary>Stops the source once its clip has played out (without loop) or its scheduled end has passed.</summary>
-        void Update(double now)
+        void Advance(double now)
         {
             if (!m_Active || m_Paused) return;
             if (!m_Clip) { m_Active = false; m_Position = 0; return; }
@@ -361,7 +307,7 @@ namespace UnityEngine
         {
             if (frame < 0 || frame >= m_Clip.samples) { Debug.LogWarning("Seek position is outside the clip"); frame = Math.Max(0, Math.Min(frame, m_Clip.samples - 1)); }
             double now = Now;
-            Update(now);
+            Advance(now);
             if (m_Active && !m_Paused)
             {
                 m_StartFrame = frame;
@@ -382,6 +328,4 @@ namespace UnityEngine
             base.OnEngineDestroy();
         }
     }
-
-    public enum FFTWindow { Rectangular = 0, Triangle = 1, Hamming = 2, Hanning = 3, Blackman = 4, BlackmanHarris = 5 }
 }

@@ -7,17 +7,14 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        float m_Fov = 60f, m_Near = .3f, m_Far = 1000f, m_OrthoSize = 5f;
+        float m_Fov = 60f, m_Near = .3f, m_Far = 1000f;
         float m_Aspect = -1f;           // < 0: follows the pixel rect
-        bool m_Orthographic;
         Matrix4x4? m_Projection, m_WorldToCamera;
         Rect m_Rect = new Rect(0f, 0f, 1f, 1f);
 
         public float fieldOfView { get => m_Fov; set => m_Fov = value; }
         public float nearClipPlane { get => m_Near; set => m_Near = value; }
         public float farClipPlane { get => m_Far; set => m_Far = value; }
-        public bool orthographic { get => m_Orthographic; set => m_Orthographic = value; }
-        public float orthographicSize { get => m_OrthoSize; set => m_OrthoSize = value; }
         public float depth { get; set; } = -1f;
         public int cullingMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
@@ -40,34 +37,27 @@ namespace UnityEngine
 
         int TargetWidth => targetTexture ? targetTexture.width : Screen.width;
         int TargetHeight => targetTexture ? targetTexture.height : Screen.height;
-        public Rect pixelRect => new Rect(m_Rect.x * TargetWidth, m_Rect.y * TargetHeight, m_Rect.width * TargetWidth, m_Rect.height * TargetHeight);
-        public int pixelWidth => Math.Max(1, (int)Math.Round(m_Rect.width * TargetWidth));
-        public int pixelHeight => Math.Max(1, (int)Math.Round(m_Rect.height * TargetHeight));
+        Rect PixelRect => new Rect(m_Rect.x * TargetWidth, m_Rect.y * TargetHeight, m_Rect.width * TargetWidth, m_Rect.height * TargetHeight);
 
         /// <summary>Width over height; follows the viewport's pixel size until set.</summary>
         public float aspect
         {
-            get => m_Aspect > 0f ? m_Aspect : (float)pixelWidth / pixelHeight;
+            get
+            {
+                if (m_Aspect > 0f) return m_Aspect;
+                Rect p = PixelRect;
+                return p.height > 0f ? p.width / p.height : 1f;
+            }
             set => m_Aspect = value;
         }
         public void ResetAspect() => m_Aspect = -1f;
 
-        /// <summary>OpenGL-style projection (clip z in [-1, 1]) from the fov or size, aspect and clip planes, unless one was set.</summary>
+        /// <summary>OpenGL-style perspective (clip z in [-1, 1]) from the fov, aspect and clip planes, unless one was set.</summary>
         public Matrix4x4 projectionMatrix
         {
-            get
-            {
-                if (m_Projection.HasValue) return m_Projection.Value;
-                if (m_Orthographic)
-                {
-                    float h = m_OrthoSize, w = h * aspect;
-                    return Matrix4x4.Ortho(-w, w, -h, h, m_Near, m_Far);
-                }
-                return Matrix4x4.Perspective(m_Fov, aspect, m_Near, m_Far);
-            }
+            get => m_Projection ?? Matrix4x4.Perspective(m_Fov, aspect, m_Near, m_Far);
             set => m_Projection = value;
         }
-        public void ResetProjectionMatrix() => m_Projection = null;
 
         /// <summary>World to camera space: the camera looks down its -z axis (the transform's forward is flipped), scale ignored.</summary>
         public Matrix4x4 worldToCameraMatrix
@@ -80,8 +70,7 @@ namespace UnityEngine
             }
             set => m_WorldToCamera = value;
         }
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-        public void ResetWorldToCameraMatrix() => m_WorldToCamera = null;
+        Matrix4x4 CameraToWorld => worldToCameraMatrix.inverse;
 
         // ---- point conversions ----
         public Vector3 WorldToViewportPoint(Vector3 position)
@@ -95,18 +84,13 @@ namespace UnityEngine
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
             Vector3 v = WorldToViewportPoint(position);
-            return ViewportToScreenPoint(v);
+            Rect p = PixelRect;
+            return new Vector3(p.x + v.x * p.width, p.y + v.y * p.height, v.z);
         }
 
-        public Vector3 ViewportToScreenPoint(Vector3 position)
+        Vector3 ScreenToViewportPoint(Vector3 position)
         {
-            Rect p = pixelRect;
-            return new Vector3(p.x + position.x * p.width, p.y + position.y * p.height, position.z);
-        }
-
-        public Vector3 ScreenToViewportPoint(Vector3 position)
-        {
-            Rect p = pixelRect;
+            Rect p = PixelRect;
             return new Vector3((position.x - p.x) / p.width, (position.y - p.y) / p.height, position.z);
         }
 
@@ -114,7 +98,7 @@ namespace UnityEngine
         public Vector3 ViewportToWorldPoint(Vector3 position)
         {
             Vector3 view = ViewPointAtDepth(position.x, position.y, position.z);
-            return cameraToWorldMatrix.MultiplyPoint3x4(view);
+            return CameraToWorld.MultiplyPoint3x4(view);
         }
 
         public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
@@ -122,11 +106,10 @@ namespace UnityEngine
         public Ray ViewportPointToRay(Vector3 pos)
         {
             Vector3 near = ViewPointAtDepth(pos.x, pos.y, m_Near), far = ViewPointAtDepth(pos.x, pos.y, m_Far);
-            Matrix4x4 toWorld = cameraToWorldMatrix;
+            Matrix4x4 toWorld = CameraToWorld;
             Vector3 origin = toWorld.MultiplyPoint3x4(near);
             return new Ray(origin, toWorld.MultiplyPoint3x4(far) - origin);
         }
-        public Ray ScreenPointToRay(Vector3 pos) => ViewportPointToRay(ScreenToViewportPoint(pos));
 
         /// <summary>Camera-space point on the line through the near and far clip-plane points of a viewport position, where its
         /// depth (-z) is <paramref name="depth"/>; works for perspective, orthographic and oblique projections.</summary>
@@ -159,16 +142,13 @@ namespace UnityEngine
         public void CopyFrom(Camera other)
         {
             if (other is null) throw new ArgumentNullException(nameof(other));
-            m_Fov = other.m_Fov; m_Near = other.m_Near; m_Far = other.m_Far; m_OrthoSize = other.m_OrthoSize;
-            m_Aspect = other.m_Aspect; m_Orthographic = other.m_Orthographic; m_Projection = other.m_Projection;
+            m_Fov = other.m_Fov; m_Near = other.m_Near; m_Far = other.m_Far;
+            m_Aspect = other.m_Aspect; m_Projection = other.m_Projection;
             m_WorldToCamera = other.m_WorldToCamera; m_Rect = other.m_Rect;
             depth = other.depth; cullingMask = other.cullingMask; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor;
             targetTexture = other.targetTexture; allowHDR = other.allowHDR; allowMSAA = other.allowMSAA; useOcclusionCulling = other.useOcclusionCulling;
             transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
             transform.localScale = other.transform.localScale;
         }
-
-        /// <summary>Rendering is not done here: nothing is drawn.</summary>
-        public void Render() { }
     }
 }

@@ -9,8 +9,6 @@ namespace UnityEngine
 {
     public static class ImageConversion
     {
-        public static bool enableLegacyPngGammaRuntimeLoadBehavior { get; set; }
-
         public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
 
         /// <summary>Decodes PNG or JPEG data into the texture, which takes the image's size; PNG becomes ARGB32, JPEG RGB24.</summary>
@@ -57,9 +55,7 @@ namespace UnityEngine
             return new DecodedImage { width = w, height = h, format = png ? TextureFormat.ARGB32 : TextureFormat.RGB24, pixels = pixels };
         }
 
-        static bool HasAlpha(TextureFormat f) =>
-            f != TextureFormat.RGB24 && f != TextureFormat.RGB565 && f != TextureFormat.R8 && f != TextureFormat.R16 && f != TextureFormat.RHalf &&
-            f != TextureFormat.RFloat && f != TextureFormat.RG16 && f != TextureFormat.RGHalf && f != TextureFormat.RGFloat && f != TextureFormat.DXT1 && f != TextureFormat.RGB48;
+        static bool HasAlpha(TextureFormat f) => f != TextureFormat.RGB24;
 
         /// <summary>8-bit interleaved rows, top row first, as the encoders take them.</summary>
         static byte[] TopDownBytes(Texture2D tex, int components)
@@ -100,18 +96,6 @@ namespace UnityEngine
             using (var stream = new MemoryStream())
             {
                 new ImageWriter().WriteJpg(bytes, tex.width, tex.height, StbImageWriteSharp.ColorComponents.RedGreenBlue, stream, Math.Clamp(quality, 1, 100));
-                return stream.ToArray();
-            }
-        }
-
-        public static byte[] EncodeToTGA(this Texture2D tex)
-        {
-            if (tex is null) throw new ArgumentNullException(nameof(tex));
-            bool alpha = HasAlpha(tex.format);
-            byte[] bytes = TopDownBytes(tex, alpha ? 4 : 3);
-            using (var stream = new MemoryStream())
-            {
-                new ImageWriter().WriteTga(bytes, tex.width, tex.height, alpha ? StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha : StbImageWriteSharp.ColorComponents.RedGreenBlue, stream);
                 return stream.ToArray();
             }
         }
@@ -173,8 +157,6 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        public static RenderTexture activeColorBuffer => RenderTexture.active;
-
         public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, Vector2.one, Vector2.zero);
 
         /// <summary>Bilinear copy of source into dest; each dest pixel samples source at uv * scale + offset.</summary>
@@ -196,31 +178,12 @@ namespace UnityEngine
 
         /// <summary>A shader pass cannot run here: the material blit is a plain copy.</summary>
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Blit(source, dest);
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass, int destDepthSlice) => Blit(source, dest);
-        public static void Blit(Texture source, Material mat) { }
-        public static void Blit(Texture source, Material mat, int pass) { }
-
-        public static void CopyTexture(Texture src, Texture dst)
-        {
-            PixelStore from = src?.Pixels, to = dst?.Pixels;
-            if (from == null || to == null) return;
-            if (from.width != to.width || from.height != to.height) throw new ArgumentException("Graphics.CopyTexture called with mismatching texture sizes");
-            for (int i = 0; i < from.data.Length; i++) to.data[i] = to.Store(from.data[i]);
-        }
-
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
-        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix) { }
-        public static void DrawTexture(Rect screenRect, Texture texture) { }
-        public static void SetRenderTarget(RenderTexture rt) => RenderTexture.active = rt;
     }
 
     public static class GL
     {
         public static bool sRGBWrite { get; set; }
         public static bool invertCulling { get; set; }
-        public static bool wireframe { get; set; }
 
         /// <summary>The projection as the GPU takes it (Direct3D conventions): clip depth reversed to [1, 0], and y flipped when
         /// rendering into a texture.</summary>
@@ -235,51 +198,26 @@ namespace UnityEngine
             }
             return m;
         }
-
-        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) => Clear(clearDepth, clearColor, backgroundColor, 1f);
-        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth)
-        {
-            if (!clearColor) return;
-            PixelStore p = RenderTexture.active ? RenderTexture.active.Storage : null;
-            if (p == null) return;
-            Color c = p.Store(backgroundColor);
-            for (int i = 0; i < p.data.Length; i++) p.data[i] = c;
-        }
-        public static void PushMatrix() { }
-        public static void PopMatrix() { }
-        public static void LoadOrtho() { }
-        public static void LoadIdentity() { }
-        public static void Flush() { }
-        public static void IssuePluginEvent(IntPtr callback, int eventID) { }
     }
 
     /// <summary>Nothing is drawn to a screen here, so screenshots are blank (opaque black) images of the screen's size.</summary>
     public static class ScreenCapture
     {
-        public enum StereoScreenCaptureMode { LeftEye = 1, RightEye = 2, BothEyes = 3, MotionVectors = 4 }
-
-        public static Texture2D CaptureScreenshotAsTexture() => CaptureScreenshotAsTexture(1);
-        public static Texture2D CaptureScreenshotAsTexture(int superSize)
+        public static Texture2D CaptureScreenshotAsTexture()
         {
-            int scale = Math.Max(1, superSize);
-            var image = new Texture2D(Math.Max(1, Screen.width) * scale, Math.Max(1, Screen.height) * scale, TextureFormat.RGBA32, false);
+            var image = new Texture2D(Screen.width, Screen.height, TextureFormat.RGBA32, false);
             var black = new Color[image.width * image.height];
-            for (int i = 0; i < black.Length; i++) black[i] = Color.black;
+            Array.Fill(black, Color.black);
             image.SetPixels(black);
             image.Apply();
             return image;
         }
 
-        public static void CaptureScreenshot(string filename) => CaptureScreenshot(filename, 1);
-        public static void CaptureScreenshot(string filename, int superSize)
+        /// <summary>Writes the blank screenshot as a PNG file.</summary>
+        public static void CaptureScreenshot(string filename)
         {
-            Texture2D image = CaptureScreenshotAsTexture(superSize);
-            try
-            {
-                string dir = Path.GetDirectoryName(Path.GetFullPath(filename));
-                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                File.WriteAllBytes(filename, image.EncodeToPNG());
-            }
+            Texture2D image = CaptureScreenshotAsTexture();
+            try { File.WriteAllBytes(filename, image.EncodeToPNG()); }
             catch (Exception e) { Debug.LogError("Failed to store screen shot (" + filename + "): " + e.Message); }
             finally { Object.DestroyImmediate(image); }
         }

@@ -26,7 +26,7 @@ namespace UnityEngine
                 try
                 {
                     using (ClipReader reader = ClipReader.Open(() => File.OpenRead(file), audioType))
-                        result = new AudioClip(name, (int)reader.Frames, reader.Channels, reader.Frequency, false, reader.ReadAll(), null);
+                        result = new AudioClip(name, (int)reader.Frames, reader.Channels, reader.Frequency, reader.ReadAll(), null);
                 }
                 catch (Exception e) { Debug.LogWarning("Could not load audio clip " + file + ": " + e.Message); }
             }

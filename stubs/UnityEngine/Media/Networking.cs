@@ -12,103 +12,45 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; internal set; }
-        public override float progress => isDone ? 1f : webRequest == null ? 0f : webRequest.downloadProgress * .5f;
-    }
+    public class UnityWebRequestAsyncOperation : AsyncOperation { }
 
+    /// <summary>A request body; the game sends none (its requests are GETs).</summary>
     public class UploadHandler : IDisposable
     {
-        internal byte[] m_Data;
-        public byte[] data => m_Data;
-        public string contentType { get; set; }
-        public float progress { get; internal set; }
         public virtual void Dispose() { }
-    }
-
-    public sealed class UploadHandlerRaw : UploadHandler
-    {
-        public UploadHandlerRaw(byte[] data) { m_Data = data; }
     }
 
     public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, ProtocolError = 3, DataProcessingError = 4 }
 
-        public const string kHttpVerbGET = "GET", kHttpVerbHEAD = "HEAD", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT",
-            kHttpVerbCREATE = "CREATE", kHttpVerbDELETE = "DELETE";
+        public const string kHttpVerbGET = "GET";
 
         string m_Url;
-        readonly Dictionary<string, string> m_RequestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        Dictionary<string, string> m_ResponseHeaders;
         UnityWebRequestAsyncOperation m_Operation;
         CancellationTokenSource m_Cancel;
         readonly ConcurrentQueue<Action> m_Inbox = new ConcurrentQueue<Action>();
         bool m_Sent, m_Done, m_Disposed;
-        ulong m_Expected;
 
-        public UnityWebRequest() { method = kHttpVerbGET; }
-        public UnityWebRequest(string url) : this() { this.url = url; }
-        public UnityWebRequest(Uri uri) : this() { this.uri = uri; }
-        public UnityWebRequest(string url, string method) : this(url) { this.method = method; }
-        public UnityWebRequest(Uri uri, string method) : this(uri) { this.method = method; }
-        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler) : this(url, method)
-        { this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
-        public UnityWebRequest(Uri uri, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler) : this(uri, method)
-        { this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
-
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-        public static UnityWebRequest Get(Uri uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-        public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
-        public static string EscapeURL(string s) => Uri.EscapeDataString(s ?? "");
-        public static string UnEscapeURL(string s) => Uri.UnescapeDataString(s ?? "");
-
-        public string url
+        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
         {
-            get => m_Url;
-            set { CheckNotSent(); m_Url = value; }
+            m_Url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler;
         }
-        public Uri uri
-        {
-            get => new Uri(m_Url, UriKind.RelativeOrAbsolute);
-            set { CheckNotSent(); m_Url = value.IsAbsoluteUri ? value.AbsoluteUri : value.OriginalString; }
-        }
-        public string method { get; set; }
-        public DownloadHandler downloadHandler { get; set; }
-        public UploadHandler uploadHandler { get; set; }
+        public UnityWebRequest(Uri uri, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
+            : this(uri.IsAbsoluteUri ? uri.AbsoluteUri : uri.OriginalString, method, downloadHandler, uploadHandler) { }
+
+        public string method { get; }
+        public DownloadHandler downloadHandler { get; }
+        public UploadHandler uploadHandler { get; }
         public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
-        public bool disposeCertificateHandlerOnDispose { get; set; } = true;
         public int redirectLimit { get; set; } = 32;
         /// <summary>Seconds before the request fails; 0 = no limit.</summary>
         public int timeout { get; set; }
-        public bool useHttpContinue { get; set; } = true;
-        public bool chunkedTransfer { get; set; }
 
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public long responseCode { get; private set; }
         public bool isDone => m_Done;
-        public ulong downloadedBytes { get; private set; }
-        public ulong uploadedBytes { get; private set; }
-        public float downloadProgress => m_Done ? 1f : !m_Sent ? -1f : m_Expected > 0 ? (float)downloadedBytes / m_Expected : 0f;
-        public float uploadProgress => m_Done || m_Sent ? 1f : -1f;
-        public bool isModifiable => !m_Sent;
-
-        void CheckNotSent()
-        {
-            if (m_Sent) throw new InvalidOperationException("UnityWebRequest has already been sent and its URL cannot be altered");
-        }
-
-        public void SetRequestHeader(string name, string value)
-        {
-            CheckNotSent();
-            m_RequestHeaders[name] = value;
-        }
-        public string GetRequestHeader(string name) => m_RequestHeaders.TryGetValue(name, out string v) ? v : null;
-        public string GetResponseHeader(string name) => m_ResponseHeaders != null && m_ResponseHeaders.TryGetValue(name, out string v) ? v : null;
-        public Dictionary<string, string> GetResponseHeaders() => m_ResponseHeaders == null ? null : new Dictionary<string, string>(m_ResponseHeaders);
 
         /// <summary>Starts the transfer on a worker. Handlers are called and the operation completes on the main thread,
         /// in the frame loop (or at once when no frame loop runs).</summary>
@@ -117,7 +59,7 @@ namespace UnityEngine.Networking
             if (m_Disposed) throw new ObjectDisposedException(nameof(UnityWebRequest));
             if (m_Sent) throw new InvalidOperationException("UnityWebRequest has already been sent; a request can be sent only once");
             m_Sent = true;
-            m_Operation = new UnityWebRequestAsyncOperation { webRequest = this };
+            m_Operation = new UnityWebRequestAsyncOperation();
             m_Cancel = new CancellationTokenSource();
             if (timeout > 0) m_Cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
             bool loop = PlayerLoop.isInitialized;
@@ -141,7 +83,7 @@ namespace UnityEngine.Networking
             if (m_Sent && !m_Done) Abort();
             WebRequestPump.Remove(this);
             if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
-            if (disposeUploadHandlerOnDispose) uploadHandler?.Dispose();
+            uploadHandler?.Dispose();
         }
 
         // ---- worker side: only queues actions for the main thread ----
@@ -178,7 +120,7 @@ namespace UnityEngine.Networking
             DownloadHandler handler = downloadHandler;
             if (!File.Exists(path)) { Post(() => Finish(Result.ConnectionError, "Cannot connect to destination host", 0)); return; }
             long length = new FileInfo(path).Length;
-            Post(() => Headers(200, new Dictionary<string, string> { ["Content-Length"] = length.ToString() }, (ulong)length));
+            Post(() => Headers(200, (ulong)length));
             if (handler == null) { Post(() => Complete(200, null)); return; }
             if (handler is DownloadHandlerScript)
             {
@@ -188,7 +130,7 @@ namespace UnityEngine.Networking
                 return;
             }
             // Engine handlers take the whole content on the worker (decoding included), then finish on the main thread.
-            Exception failure = handler.PrepareFromFile(path, token);
+            Exception failure = handler.PrepareFromFile(path);
             Post(() => Complete(200, failure));
         }
 
@@ -200,29 +142,18 @@ namespace UnityEngine.Networking
             using (var client = new HttpClient(settings) { Timeout = System.Threading.Timeout.InfiniteTimeSpan })
             using (var message = new HttpRequestMessage(new HttpMethod(method ?? kHttpVerbGET), target))
             {
-                if (uploadHandler?.data != null)
-                {
-                    message.Content = new ByteArrayContent(uploadHandler.data);
-                    if (uploadHandler.contentType != null) message.Content.Headers.TryAddWithoutValidation("Content-Type", uploadHandler.contentType);
-                }
-                foreach (var pair in m_RequestHeaders)
-                    if (!message.Headers.TryAddWithoutValidation(pair.Key, pair.Value))
-                        message.Content?.Headers.TryAddWithoutValidation(pair.Key, pair.Value);
                 using (HttpResponseMessage response = await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, token))
                 {
                     int code = (int)response.StatusCode;
-                    var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var h in response.Headers) headers[h.Key] = string.Join(", ", h.Value);
-                    foreach (var h in response.Content.Headers) headers[h.Key] = string.Join(", ", h.Value);
                     ulong expected = response.Content.Headers.ContentLength is long n && n >= 0 ? (ulong)n : 0;
-                    Post(() => Headers(code, headers, expected));
+                    Post(() => Headers(code, expected));
                     if (code >= 300 && code < 400 && redirectLimit <= 0)
                     {
                         Post(() => Finish(Result.ConnectionError, "Redirect limit exceeded", code));
                         return;
                     }
                     Exception failure = null;
-                    if (handler != null && method != kHttpVerbHEAD)
+                    if (handler != null)
                     {
                         using (Stream body = await response.Content.ReadAsStreamAsync(token))
                         {
@@ -235,10 +166,8 @@ namespace UnityEngine.Networking
                                 while ((read = await body.ReadAsync(chunk, 0, chunk.Length, token)) > 0)
                                 {
                                     all.Write(chunk, 0, read);
-                                    ulong total = (ulong)all.Length;
-                                    Post(() => downloadedBytes = total);
                                 }
-                                failure = handler.PrepareFromBytes(all.ToArray(), target, token);
+                                failure = handler.PrepareFromBytes(all.ToArray());
                             }
                         }
                     }
@@ -254,7 +183,7 @@ namespace UnityEngine.Networking
             while (true)
             {
                 token.ThrowIfCancellationRequested();
-                if (handler.Refused) return;
+                if (handler.m_Refused) return;
                 var chunk = new byte[size];
                 int read = body.Read(chunk, 0, size);
                 if (read <= 0) return;
@@ -271,19 +200,16 @@ namespace UnityEngine.Networking
             if (m_Done) WebRequestPump.Remove(this);
         }
 
-        void Headers(int code, Dictionary<string, string> headers, ulong expected)
+        void Headers(int code, ulong expected)
         {
             if (m_Done) return;
             responseCode = code;
-            m_ResponseHeaders = headers;
-            m_Expected = expected;
             if (expected > 0) downloadHandler?.InvokeContentLength(expected);
         }
 
         void Data(byte[] chunk, int length)
         {
             if (m_Done) return;
-            downloadedBytes += (ulong)length;
             if (downloadHandler != null && !downloadHandler.InvokeReceiveData(chunk, length))
             {
                 m_Cancel?.Cancel();
@@ -325,7 +251,6 @@ namespace UnityEngine.Networking
             result = outcome;
             error = message;
             responseCode = code;
-            downloadHandler?.MarkDone(outcome == Result.Success);
             WebRequestPump.Remove(this);
             m_Operation?.SetDone();
         }
@@ -357,32 +282,14 @@ namespace UnityEngine.Networking
 
     public class DownloadHandler : IDisposable
     {
-        internal byte[] m_Bytes;
-        bool m_Done, m_Disposed;
-        internal volatile bool m_Refused;
-
-        public bool isDone => m_Done;
-        public byte[] data => GetData();
-        public string text => GetText();
-
-        protected virtual byte[] GetData() => m_Bytes;
-        protected virtual string GetText()
-        {
-            byte[] bytes = GetData();
-            return bytes == null ? null : Encoding.UTF8.GetString(bytes);
-        }
-        protected virtual float GetProgress() => m_Done ? 1f : 0f;
         protected virtual bool ReceiveData(byte[] data, int dataLength) => true;
         protected virtual void ReceiveContentLengthHeader(ulong contentLength) { }
         protected virtual void CompleteContent() { }
-
-        public virtual void Dispose() { m_Disposed = true; m_Bytes = null; }
+        public virtual void Dispose() { }
 
         // ---- engine side ----
         internal virtual int ChunkSize => 65536;
-        /// <summary>The array that ReceiveData gets for a chunk (a script handler's preallocated buffer, when it has one).</summary>
-        internal virtual byte[] Stage(byte[] chunk, int length) => chunk;
-        internal bool Refused => m_Refused;
+        internal volatile bool m_Refused;
 
         internal void InvokeContentLength(ulong length) => ReceiveContentLengthHeader(length);
         internal bool InvokeReceiveData(byte[] chunk, int length)
@@ -391,18 +298,19 @@ namespace UnityEngine.Networking
             if (!ok) m_Refused = true;
             return ok;
         }
+        /// <summary>The array that ReceiveData gets for a chunk (a script handler's preallocated buffer, when it has one).</summary>
+        internal virtual byte[] Stage(byte[] chunk, int length) => chunk;
 
         /// <summary>Worker: takes a whole local file. Returns the failure, if any.</summary>
-        internal virtual Exception PrepareFromFile(string path, CancellationToken token)
+        internal virtual Exception PrepareFromFile(string path)
         {
-            try { return PrepareFromBytes(File.ReadAllBytes(path), new Uri(path), token); }
+            try { return PrepareFromBytes(File.ReadAllBytes(path)); }
             catch (Exception e) { return e; }
         }
         /// <summary>Worker: takes the whole body. Returns the failure, if any.</summary>
-        internal virtual Exception PrepareFromBytes(byte[] bytes, Uri source, CancellationToken token) { m_Bytes = bytes; return null; }
+        internal virtual Exception PrepareFromBytes(byte[] bytes) => null;
         /// <summary>Main thread: builds engine objects from what the worker prepared, then CompleteContent.</summary>
         internal virtual void FinishOnMainThread() => CompleteContent();
-        internal void MarkDone(bool success) { m_Done = true; }
 
         protected static T GetCheckedDownloader<T>(UnityWebRequest www) where T : DownloadHandler
         {
@@ -411,12 +319,6 @@ namespace UnityEngine.Networking
             if (!www.isDone) throw new InvalidOperationException("Cannot get content from an unfinished UnityWebRequest object");
             return handler;
         }
-    }
-
-    public sealed class DownloadHandlerBuffer : DownloadHandler
-    {
-        public DownloadHandlerBuffer() { }
-        public static string GetContent(UnityWebRequest www) => GetCheckedDownloader<DownloadHandlerBuffer>(www).text;
     }
 
     /// <summary>Hands the body to script code chunk by chunk, on the main thread.</summary>
@@ -432,8 +334,6 @@ namespace UnityEngine.Networking
         }
 
         internal override int ChunkSize => m_Buffer?.Length ?? 65536;
-
-        protected override byte[] GetData() => null;
         internal override byte[] Stage(byte[] chunk, int length)
         {
             if (m_Buffer == null) return chunk;
@@ -445,42 +345,31 @@ namespace UnityEngine.Networking
     public sealed class DownloadHandlerAudioClip : DownloadHandler
     {
         readonly AudioType m_Type;
+        readonly string m_Name;
         ClipReader m_Reader;    // kept open for a streamed clip
         float[] m_Samples;      // the whole clip otherwise
         int m_Frames, m_Channels, m_Frequency;
         AudioClip m_Clip;
-        string m_Name;
 
-        public DownloadHandlerAudioClip(string url, AudioType audioType) { m_Type = audioType; m_Name = NameOf(url); }
-        public DownloadHandlerAudioClip(Uri uri, AudioType audioType) : this(uri?.AbsoluteUri, audioType) { }
+        public DownloadHandlerAudioClip(string url, AudioType audioType)
+        {
+            m_Type = audioType;
+            try { m_Name = Path.GetFileNameWithoutExtension(Uri.UnescapeDataString(new Uri(url).AbsolutePath)); }
+            catch (Exception) { m_Name = ""; }
+        }
 
         /// <summary>A streamed clip decodes as it plays; otherwise the whole file is decoded when the request completes.</summary>
         public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
-        public AudioClip audioClip => m_Clip;
 
-        static string NameOf(string url)
+        public static AudioClip GetContent(UnityWebRequest www) => GetCheckedDownloader<DownloadHandlerAudioClip>(www).m_Clip;
+
+        internal override Exception PrepareFromFile(string path)
         {
-            if (string.IsNullOrEmpty(url)) return "";
-            try { return Path.GetFileNameWithoutExtension(Uri.UnescapeDataString(new Uri(url, UriKind.RelativeOrAbsolute).IsAbsoluteUri ? new Uri(url).AbsolutePath : url)); }
-            catch (Exception) { return ""; }
-        }
-
-        public static AudioClip GetContent(UnityWebRequest www) => GetCheckedDownloader<DownloadHandlerAudioClip>(www).audioClip;
-
-        protected override byte[] GetData() => m_Bytes;
-
-        internal override Exception PrepareFromFile(string path, CancellationToken token)
-        {
-            if (!streamAudio) return base.PrepareFromFile(path, token);
+            if (!streamAudio) return base.PrepareFromFile(path);
             return Open(() => new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), false);
         }
 
-        internal override Exception PrepareFromBytes(byte[] bytes, Uri source, CancellationToken token)
-        {
-            m_Bytes = bytes;
-            return Open(() => new MemoryStream(bytes, false), !streamAudio);
-        }
+        internal override Exception PrepareFromBytes(byte[] bytes) => Open(() => new MemoryStream(bytes, false), !streamAudio);
 
         Exception Open(Func<Stream> open, bool decodeAll)
         {
@@ -502,7 +391,7 @@ namespace UnityEngine.Networking
         {
             if (m_Reader != null || m_Samples != null)
             {
-                m_Clip = new AudioClip(m_Name, m_Frames, m_Channels, m_Frequency, m_Reader != null, m_Samples, m_Reader);
+                m_Clip = new AudioClip(m_Name, m_Frames, m_Channels, m_Frequency, m_Samples, m_Reader);
                 m_Samples = null;
             }
             base.FinishOnMainThread();
@@ -513,7 +402,6 @@ namespace UnityEngine.Networking
             // The clip outlives the handler; only an unclaimed decoder is closed here.
             if (m_Clip is null) m_Reader?.Dispose();
             m_Reader = null;
-            base.Dispose();
         }
     }
 
@@ -523,15 +411,12 @@ namespace UnityEngine.Networking
         ImageConversion.DecodedImage m_Image;
         Texture2D m_Texture;
 
-        public DownloadHandlerTexture() : this(true) { }
         public DownloadHandlerTexture(bool readable) { m_Readable = readable; }
 
-        public Texture2D texture => m_Texture;
-        public static Texture2D GetContent(UnityWebRequest www) => GetCheckedDownloader<DownloadHandlerTexture>(www).texture;
+        public static Texture2D GetContent(UnityWebRequest www) => GetCheckedDownloader<DownloadHandlerTexture>(www).m_Texture;
 
-        internal override Exception PrepareFromBytes(byte[] bytes, Uri source, CancellationToken token)
+        internal override Exception PrepareFromBytes(byte[] bytes)
         {
-            m_Bytes = bytes;
             m_Image = ImageConversion.Decode(bytes);
             return m_Image == null ? new InvalidDataException("Failed to decode the downloaded image") : null;
         }
@@ -553,17 +438,11 @@ namespace UnityEngine.Networking
     {
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) =>
             new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null);
-        public static UnityWebRequest GetAudioClip(Uri uri, AudioType audioType) =>
-            new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null);
     }
 
     public static class UnityWebRequestTexture
     {
-        public static UnityWebRequest GetTexture(string uri) => GetTexture(uri, false);
         public static UnityWebRequest GetTexture(string uri, bool nonReadable) =>
-            new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(!nonReadable), null);
-        public static UnityWebRequest GetTexture(Uri uri) => GetTexture(uri, false);
-        public static UnityWebRequest GetTexture(Uri uri, bool nonReadable) =>
             new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(!nonReadable), null);
     }
 }

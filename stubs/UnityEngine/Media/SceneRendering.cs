@@ -12,12 +12,10 @@ namespace UnityEngine
         MaterialPropertyBlock m_Block;
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => false;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public int sortingOrder { get; set; }
 
         public Material sharedMaterial
         {
@@ -54,13 +52,6 @@ namespace UnityEngine
             m_Block = new MaterialPropertyBlock();
             m_Block.m_Properties.CopyFrom(properties.m_Properties);
         }
-        public void GetPropertyBlock(MaterialPropertyBlock dest)
-        {
-            if (dest == null) throw new ArgumentNullException(nameof(dest));
-            if (m_Block == null) dest.Clear();
-            else dest.m_Properties.CopyFrom(m_Block.m_Properties);
-        }
-        public bool HasPropertyBlock() => m_Block != null;
     }
 
     public sealed class LineRenderer : Renderer
@@ -77,7 +68,6 @@ namespace UnityEngine
             if (index < 0 || index >= m_Positions.Length) throw new ArgumentOutOfRangeException(nameof(index), "LineRenderer.SetPosition index out of bounds!");
             m_Positions[index] = position;
         }
-        public Vector3 GetPosition(int index) => m_Positions[index];
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public bool loop { get; set; }
@@ -101,14 +91,11 @@ namespace UnityEngine
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float minVertexDistance { get; set; } = .1f;
-        public bool emitting { get; set; } = true;
         public void Clear() { }
     }
 
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Edge = 12, Rectangle = 18 }
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
 
     /// <summary>Particles are not simulated here: the system keeps its settings and its play state and time.</summary>
     [RequireComponent(typeof(ParticleSystemRenderer))]
@@ -116,23 +103,15 @@ namespace UnityEngine
     {
         public struct MinMaxCurve
         {
-            public ParticleSystemCurveMode mode { get; set; }
             public float constant { get; set; }
-            public float constantMin { get; set; }
-            public float constantMax { get; set; }
-            public MinMaxCurve(float constant) : this() { this.constant = constant; constantMax = constant; }
-            public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
+            public MinMaxCurve(float constant) : this() { this.constant = constant; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
         public struct MinMaxGradient
         {
-            public ParticleSystemGradientMode mode { get; set; }
             public Color color { get; set; }
-            public Color colorMin { get; set; }
-            public Color colorMax { get; set; }
-            public MinMaxGradient(Color color) : this() { this.color = color; colorMax = color; }
-            public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
+            public MinMaxGradient(Color color) : this() { this.color = color; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         }
 
@@ -177,25 +156,16 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public float time { get; private set; }
 
-        public void Play() => Play(true);
-        public void Play(bool withChildren) { isPlaying = true; }
-        public void Stop() { isPlaying = false; }
-        public void Simulate(float t) => Simulate(t, true, true);
-        public void Simulate(float t, bool withChildren) => Simulate(t, withChildren, true);
-        /// <summary>Advances the system's time by t (from 0 when restart); it is left paused, as in Unity.</summary>
-        public void Simulate(float t, bool withChildren, bool restart)
+        public void Play() { isPlaying = true; }
+        /// <summary>Fast-forwards the system to time t from its start; it is left paused, as in Unity.</summary>
+        public void Simulate(float t)
         {
-            time = restart ? t : time + t;
+            time = t;
             isPlaying = false;
         }
     }
 
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
-
-    public sealed class ParticleSystemRenderer : Renderer
-    {
-        public ParticleSystemRenderMode renderMode { get; set; }
-    }
+    public sealed class ParticleSystemRenderer : Renderer { }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Rectangle = 3, Disc = 4 }
     public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
@@ -218,10 +188,7 @@ namespace UnityEngine
     }
 
     /// <summary>No physics runs here; the game only removes the colliders of primitives.</summary>
-    public class Collider : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
+    public class Collider : Component { }
 
     public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
 
@@ -258,8 +225,6 @@ namespace UnityEngine
     {
         static readonly List<FrameTiming> s_Captured = new List<FrameTiming>();
         static int s_LastFrame = -1;
-
-        public static bool IsFeatureEnabled() => true;
 
         /// <summary>Records the frame before the current one (the latest that has finished).</summary>
         public static void CaptureFrameTimings()

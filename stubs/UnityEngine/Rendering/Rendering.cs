@@ -9,18 +9,12 @@ namespace UnityEngine.Experimental.Rendering
 {
     public enum GraphicsFormat
     {
-        None = 0,
-        R8_SRGB = 1, R8G8_SRGB = 2, R8G8B8_SRGB = 3, R8G8B8A8_SRGB = 4,
-        R8_UNorm = 5, R8G8_UNorm = 6, R8G8B8_UNorm = 7, R8G8B8A8_UNorm = 8,
-        R16_SFloat = 45, R16G16_SFloat = 46, R16G16B16_SFloat = 47, R16G16B16A16_SFloat = 48,
-        R32_SFloat = 49, R32G32_SFloat = 50, R32G32B32_SFloat = 51, R32G32B32A32_SFloat = 52,
-        B8G8R8A8_SRGB = 59, B8G8R8A8_UNorm = 63,
-        B10G11R11_UFloatPack32 = 74,
-        D16_UNorm = 90, D24_UNorm = 91, D24_UNorm_S8_UInt = 92, D32_SFloat = 93, D32_SFloat_S8_UInt = 94
+        None = 0, R8G8B8A8_SRGB = 4, R8G8B8A8_UNorm = 8, R16G16B16A16_SFloat = 48, R32G32B32A32_SFloat = 52,
+        D16_UNorm = 90, D24_UNorm_S8_UInt = 92, D32_SFloat_S8_UInt = 94
     }
 
     [Flags]
-    public enum GraphicsFormatUsage { None = 0, Sample = 1, Linear = 2, Sparse = 4, Render = 16, Blend = 32, GetPixels = 64, SetPixels = 128, LoadStore = 8192 }
+    public enum GraphicsFormatUsage { None = 0, Sample = 1, Render = 16 }
 }
 
 namespace UnityEngine.Rendering
@@ -32,7 +26,7 @@ namespace UnityEngine.Rendering
     public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
     public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
     public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4 }
 
     /// <summary>The per-camera render context; nothing is submitted here.</summary>
     public struct ScriptableRenderContext { }
@@ -75,7 +69,7 @@ namespace UnityEngine.Rendering
     }
 
     /// <summary>Per-frame data that render passes share, one item per type.</summary>
-    public class ContextContainer : IDisposable
+    public class ContextContainer
     {
         readonly Dictionary<Type, ContextItem> m_Items = new Dictionary<Type, ContextItem>();
 
@@ -86,21 +80,10 @@ namespace UnityEngine.Rendering
             return (T)item;
         }
 
-        public T Create<T>() where T : ContextItem, new()
+        public T GetOrCreate<T>() where T : ContextItem, new()
         {
-            if (m_Items.ContainsKey(typeof(T))) throw new InvalidOperationException("Type " + typeof(T).FullName + " has already been created.");
-            var item = new T();
-            m_Items[typeof(T)] = item;
-            return item;
-        }
-
-        public T GetOrCreate<T>() where T : ContextItem, new() => m_Items.TryGetValue(typeof(T), out ContextItem item) ? (T)item : Create<T>();
-        public bool Contains<T>() where T : ContextItem, new() => m_Items.ContainsKey(typeof(T));
-
-        /// <summary>Ends the frame: every item is reset for reuse.</summary>
-        public void Dispose()
-        {
-            foreach (ContextItem item in m_Items.Values) item.Reset();
+            if (!m_Items.TryGetValue(typeof(T), out ContextItem item)) m_Items[typeof(T)] = item = new T();
+            return (T)item;
         }
     }
 
@@ -115,26 +98,12 @@ namespace UnityEngine.Rendering
         public string name { get; }
     }
 
-    public enum BuiltinRenderTextureType { None = 0, CameraTarget = -2, CurrentActive = -1 }
-
-    /// <summary>Names a render target: a texture, or a global texture property.</summary>
+    /// <summary>Names a render target (here: a texture).</summary>
     public struct RenderTargetIdentifier
     {
-        internal readonly Texture m_Texture;
-        internal readonly int m_NameID;
-        internal readonly BuiltinRenderTextureType m_Type;
-
-        public RenderTargetIdentifier(Texture tex) { m_Texture = tex; m_NameID = -1; m_Type = BuiltinRenderTextureType.None; }
-        public RenderTargetIdentifier(int nameID) { m_Texture = null; m_NameID = nameID; m_Type = BuiltinRenderTextureType.None; }
-        public RenderTargetIdentifier(BuiltinRenderTextureType type) { m_Texture = null; m_NameID = -1; m_Type = type; }
-
+        internal readonly Texture texture;
+        public RenderTargetIdentifier(Texture tex) { texture = tex; }
         public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
-        public static implicit operator RenderTargetIdentifier(RenderTexture tex) => new RenderTargetIdentifier(tex);
-        public static implicit operator RenderTargetIdentifier(int nameID) => new RenderTargetIdentifier(nameID);
-        public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
-
-        /// <summary>The texture it names, if any (a property name is looked up among the globals).</summary>
-        internal Texture texture => m_Texture ? m_Texture : m_NameID > 0 ? Shader.GetGlobalTexture(m_NameID) : null;
     }
 
     /// <summary>A render texture handle, as URP allocates them.</summary>
@@ -145,7 +114,6 @@ namespace UnityEngine.Rendering
 
         public RenderTexture rt => m_RT;
         public string name { get; internal set; }
-        public Vector2Int referenceSize => m_RT ? new Vector2Int(m_RT.width, m_RT.height) : new Vector2Int(0, 0);
 
         public void Release()
         {
@@ -154,7 +122,6 @@ namespace UnityEngine.Rendering
         }
 
         public static implicit operator Texture(RTHandle handle) => handle?.m_RT;
-        public static implicit operator RenderTexture(RTHandle handle) => handle?.m_RT;
         public static implicit operator RenderTargetIdentifier(RTHandle handle) => new RenderTargetIdentifier(handle?.m_RT);
     }
 
@@ -165,11 +132,7 @@ namespace UnityEngine.Rendering
     {
         public bool isGlobal { get; set; } = true;
         public float priority { get; set; }
-        public float weight { get; set; } = 1f;
-        public float blendDistance { get; set; }
-        public VolumeProfile sharedProfile { get; set; }
-        public VolumeProfile profile { get => sharedProfile; set => sharedProfile = value; }
-        public bool HasInstantiatedProfile() => false;
+        public VolumeProfile profile { get; set; }
     }
 
     public class VolumeProfile : ScriptableObject
@@ -187,22 +150,12 @@ namespace UnityEngine.Rendering
         }
 
         public bool Has<T>() where T : VolumeComponent => components.Exists(c => c is T);
-
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            component = (T)components.Find(c => c is T);
-            return component != null;
-        }
-
-        public void Remove<T>() where T : VolumeComponent => components.RemoveAll(c => c is T);
     }
 
     public class VolumeComponent : ScriptableObject
     {
-        public bool active { get; set; } = true;
-
         /// <summary>The component's parameter fields, in declaration order.</summary>
-        public IEnumerable<VolumeParameter> parameters
+        IEnumerable<VolumeParameter> parameters
         {
             get
             {
@@ -238,8 +191,6 @@ namespace UnityEngine.Rendering
             value = x;
         }
 
-        public static implicit operator T(VolumeParameter<T> prop) => prop.m_Value;
-        public override string ToString() => value?.ToString() ?? "null";
     }
 
     public class FloatParameter : VolumeParameter<float>
@@ -259,10 +210,5 @@ namespace UnityEngine.Rendering
         public float min, max;
         public ClampedFloatParameter(float value, float min, float max, bool overrideState = false) : base(value, overrideState) { this.min = min; this.max = max; }
         public override float value { get => m_Value; set => m_Value = Mathf.Clamp(value, min, max); }
-    }
-
-    public class ColorParameter : VolumeParameter<Color>
-    {
-        public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState) { }
     }
 }

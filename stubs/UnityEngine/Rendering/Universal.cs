@@ -6,8 +6,8 @@ using UnityEngine.Rendering.RenderGraphModule;
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum AntialiasingMode { None = 0, FastApproximateAntialiasing = 1, SubpixelMorphologicalAntiAliasing = 2, TemporalAntiAliasing = 3 }
-    public enum TonemappingMode { None = 0, Neutral = 1, ACES = 2, Custom = 3 }
+    public enum AntialiasingMode { None = 0, FastApproximateAntialiasing = 1, SubpixelMorphologicalAntiAliasing = 2 }
+    public enum TonemappingMode { None = 0, Neutral = 1, ACES = 2 }
 
     public class UniversalRenderPipeline : RenderPipeline
     {
@@ -15,14 +15,10 @@ namespace UnityEngine.Rendering.Universal
         public class SingleCameraRequest
         {
             public RenderTexture destination { get; set; }
-            public int mipLevel { get; set; }
-            public CubemapFace face { get; set; } = CubemapFace.Unknown;
-            public int slice { get; set; }
         }
     }
 
     public class ScriptableRendererData : ScriptableObject { }
-    public class UniversalRendererData : ScriptableRendererData { }
 
     public class UniversalRenderPipelineAsset : RenderPipelineAsset
     {
@@ -31,15 +27,10 @@ namespace UnityEngine.Rendering.Universal
 
     public enum RenderPassEvent
     {
-        BeforeRendering = 0, BeforeRenderingShadows = 50, AfterRenderingShadows = 100, BeforeRenderingPrePasses = 150, AfterRenderingPrePasses = 200,
-        BeforeRenderingGbuffer = 210, AfterRenderingGbuffer = 220, BeforeRenderingDeferredLights = 230, AfterRenderingDeferredLights = 240,
-        BeforeRenderingOpaques = 250, AfterRenderingOpaques = 300, BeforeRenderingSkybox = 350, AfterRenderingSkybox = 400,
+        BeforeRendering = 0, BeforeRenderingOpaques = 250, AfterRenderingOpaques = 300, BeforeRenderingSkybox = 350, AfterRenderingSkybox = 400,
         BeforeRenderingTransparents = 450, AfterRenderingTransparents = 500, BeforeRenderingPostProcessing = 550, AfterRenderingPostProcessing = 600,
         AfterRendering = 1000
     }
-
-    [Flags]
-    public enum ScriptableRenderPassInput { None = 0, Depth = 1, Normal = 2, Color = 4, Motion = 8 }
 
     /// <summary>What a renderer feature sees of the frame.</summary>
     public struct RenderingData { }
@@ -64,32 +55,16 @@ namespace UnityEngine.Rendering.Universal
     public abstract class ScriptableRenderPass
     {
         public RenderPassEvent renderPassEvent { get; set; } = RenderPassEvent.AfterRenderingOpaques;
-        public bool requiresIntermediateTexture { get; set; }
-        protected internal ProfilingSampler profilingSampler { get; set; }
-        internal ScriptableRenderPassInput m_Input;
-
-        public void ConfigureInput(ScriptableRenderPassInput passInput) => m_Input = passInput;
 
         /// <summary>Declares the pass's work on the frame's render graph.</summary>
         public virtual void RecordRenderGraph(RenderGraph renderGraph, ContextContainer frameData) { }
     }
 
-    public abstract class ScriptableRendererFeature : ScriptableObject, IDisposable
+    /// <summary>Adds passes to a renderer; no renderer runs in the stand-in, so features are never asked.</summary>
+    public abstract class ScriptableRendererFeature : ScriptableObject
     {
-        bool m_Active = true;
-        public bool isActive => m_Active;
-        public void SetActive(bool active) => m_Active = active;
-
         public abstract void Create();
         public abstract void AddRenderPasses(ScriptableRenderer renderer, ref RenderingData renderingData);
-        public virtual void SetupRenderPasses(ScriptableRenderer renderer, in RenderingData renderingData) { }
-
-        public void Dispose()
-        {
-            Dispose(true);
-            GC.SuppressFinalize(this);
-        }
-        protected virtual void Dispose(bool disposing) { }
     }
 
     [DisallowMultipleComponent]
@@ -168,12 +143,12 @@ namespace UnityEngine.Rendering.Universal
                 RenderTextureDescriptor have = rt.descriptor;
                 if (have.width == d.width && have.height == d.height && have.graphicsFormat == d.graphicsFormat &&
                     have.depthStencilFormat == d.depthStencilFormat && have.msaaSamples == d.msaaSamples && have.useMipMap == d.useMipMap &&
-                    have.dimension == d.dimension && have.volumeDepth == Math.Max(1, d.volumeDepth) && have.enableRandomWrite == d.enableRandomWrite &&
-                    rt.filterMode == filterMode && rt.wrapMode == wrapMode && rt.anisoLevel == anisoLevel && rt.mipMapBias == mipMapBias && handle.name == name)
+                    have.dimension == d.dimension && have.enableRandomWrite == d.enableRandomWrite &&
+                    rt.filterMode == filterMode && rt.wrapMode == wrapMode && rt.anisoLevel == anisoLevel && handle.name == name)
                     return false;
             }
             handle?.Release();
-            var texture = new RenderTexture(d) { name = name, filterMode = filterMode, wrapMode = wrapMode, anisoLevel = anisoLevel, mipMapBias = mipMapBias };
+            var texture = new RenderTexture(d) { name = name, filterMode = filterMode, wrapMode = wrapMode, anisoLevel = anisoLevel };
             texture.Create();
             handle = new RTHandle(texture) { name = name };
             return true;
@@ -188,12 +163,10 @@ namespace UnityEngine.Rendering.Universal
         public MinFloatParameter intensity = new MinFloatParameter(0f, 0f);
         public ClampedFloatParameter scatter = new ClampedFloatParameter(.7f, 0f, 1f);
         public MinFloatParameter clamp = new MinFloatParameter(65472f, 0f);
-        public ColorParameter tint = new ColorParameter(Color.white);
     }
 
     public sealed class Vignette : VolumeComponent
     {
-        public ColorParameter color = new ColorParameter(Color.black);
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
         public ClampedFloatParameter smoothness = new ClampedFloatParameter(.2f, .01f, 1f);
     }
