@@ -5,10 +5,7 @@ using System.Diagnostics;
 
 namespace UnityEngine
 {
-    public enum AudioType
-    {
-        UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24
-    }
+    public enum AudioType { UNKNOWN = 0, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
 
 
     /// <summary>The output device: a DSP clock that runs with real time from the first use, at 48 kHz.</summary>

@@ -68,7 +68,7 @@ namespace UnityEngine
         /// <summary>Opens a decoder for the given type; UNKNOWN looks at the first bytes.</summary>
         public static ClipReader Open(Func<Stream> open, AudioType type)
         {
-            if (type == AudioType.UNKNOWN || type == AudioType.ACC)
+            if (type == AudioType.UNKNOWN)
             {
                 var head = new byte[4];
                 using (Stream s = open()) { int n = s.Read(head, 0, 4); if (n < 4) throw new InvalidDataException("Audio data is too short"); }

@@ -21,11 +21,9 @@ namespace UnityEngine
             }
             else if (type == typeof(AudioClip))
             {
-                string extension = Path.GetExtension(file).ToLowerInvariant();
-                AudioType audioType = extension == ".wav" ? AudioType.WAV : extension == ".ogg" ? AudioType.OGGVORBIS : extension == ".mp3" ? AudioType.MPEG : AudioType.UNKNOWN;
                 try
                 {
-                    using (ClipReader reader = ClipReader.Open(() => File.OpenRead(file), audioType))
+                    using (ClipReader reader = ClipReader.Open(() => File.OpenRead(file), AudioType.UNKNOWN))
                         result = new AudioClip(name, (int)reader.Frames, reader.Channels, reader.Frequency, reader.ReadAll(), null);
                 }
                 catch (Exception e) { Debug.LogWarning("Could not load audio clip " + file + ": " + e.Message); }

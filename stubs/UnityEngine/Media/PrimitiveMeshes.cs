@@ -1,5 +1,5 @@
 // Stand-in for Unity's built-in primitive meshes (not the real engine): built in code with Unity's sizes (unit cube, unit-diameter sphere,
-// cylinder of height 2, unit quad, 10x10 plane) for GameObject.CreatePrimitive.
+// cylinder of height 2, unit quad) for GameObject.CreatePrimitive.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -36,10 +36,6 @@ namespace UnityEngine
                 case PrimitiveType.Quad:
                     Quad(new Vector3(-.5f, -.5f, 0), Vector3.right, Vector3.up);
                     break;
-                case PrimitiveType.Plane:
-                    for (int z = 0; z < 10; z++) for (int x = 0; x < 10; x++)
-                        Quad(new Vector3(x - 5, 0, z - 5), Vector3.right, Vector3.forward);
-                    break;
                 case PrimitiveType.Cube:
                     Quad(new Vector3(-.5f, -.5f, -.5f), Vector3.right, Vector3.up);        // -z
                     Quad(new Vector3(.5f, -.5f, .5f), Vector3.left, Vector3.up);           // +z
@@ -49,10 +45,8 @@ namespace UnityEngine
                     Quad(new Vector3(-.5f, -.5f, .5f), Vector3.right, Vector3.back);       // -y
                     break;
                 case PrimitiveType.Sphere:
-                case PrimitiveType.Capsule:
                 {
                     const int rings = 16, segments = 24;
-                    float half = type == PrimitiveType.Capsule ? .5f : 0f;
                     for (int r = 0; r <= rings; r++)
                     {
                         float phi = Mathf.PI * r / rings;
@@ -60,7 +54,7 @@ namespace UnityEngine
                         {
                             float theta = 2 * Mathf.PI * s / segments;
                             var dir = new Vector3(Mathf.Sin(phi) * Mathf.Cos(theta), Mathf.Cos(phi), Mathf.Sin(phi) * Mathf.Sin(theta));
-                            v.Add(dir * .5f + Vector3.up * (r < rings / 2 ? half : r > rings / 2 ? -half : 0f)); n.Add(dir);
+                            v.Add(dir * .5f); n.Add(dir);
                             uv.Add(new Vector2((float)s / segments, 1f - (float)r / rings));
                         }
                     }

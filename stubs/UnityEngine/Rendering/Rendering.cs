@@ -47,10 +47,7 @@ namespace UnityEngine.Rendering
             camera && data is Universal.UniversalRenderPipeline.SingleCameraRequest;
 
         /// <summary>The camera draws nothing here, so the request leaves its destination as it was.</summary>
-        public static void SubmitRenderRequest<RequestData>(Camera camera, RequestData data)
-        {
-            if (!SupportsRenderRequest(camera, data)) throw new ArgumentException("The render request is not supported by the active render pipeline");
-        }
+        public static void SubmitRenderRequest<RequestData>(Camera camera, RequestData data) { }
     }
 
     public static class GraphicsSettings
@@ -179,7 +176,6 @@ namespace UnityEngine.Rendering
     {
         protected T m_Value;
 
-        public VolumeParameter() { }
         protected VolumeParameter(T value, bool overrideState) { m_Value = value; this.overrideState = overrideState; }
 
         public virtual T value { get => m_Value; set => m_Value = value; }
@@ -190,7 +186,6 @@ namespace UnityEngine.Rendering
             overrideState = true;
             value = x;
         }
-
     }
 
     public class FloatParameter : VolumeParameter<float>

@@ -25,23 +25,7 @@ namespace UnityEngine.Rendering.Universal
         public ScriptableRendererData[] rendererDataList { get; } = Array.Empty<ScriptableRendererData>();
     }
 
-    public enum RenderPassEvent
-    {
-        BeforeRendering = 0, BeforeRenderingOpaques = 250, AfterRenderingOpaques = 300, BeforeRenderingSkybox = 350, AfterRenderingSkybox = 400,
-        BeforeRenderingTransparents = 450, AfterRenderingTransparents = 500, BeforeRenderingPostProcessing = 550, AfterRenderingPostProcessing = 600,
-        AfterRendering = 1000
-    }
-
-    /// <summary>What a renderer feature sees of the frame.</summary>
-    public struct RenderingData { }
-
-    /// <summary>A renderer that passes are queued on; the stand-in's never records or executes them.</summary>
-    public abstract class ScriptableRenderer
-    {
-        public void EnqueuePass(ScriptableRenderPass pass) { }
-    }
-
-    public class UniversalRenderer : ScriptableRenderer
+    public class UniversalRenderer
     {
         /// <summary>A transient graph texture of the descriptor's size and format.</summary>
         public static TextureHandle CreateRenderGraphTexture(RenderGraph renderGraph, RenderTextureDescriptor desc, string name, bool clear,
@@ -50,21 +34,6 @@ namespace UnityEngine.Rendering.Universal
             var rt = new RenderTexture(desc) { name = name, filterMode = filterMode, wrapMode = wrapMode };
             return renderGraph.ImportTexture(new RTHandle(rt));
         }
-    }
-
-    public abstract class ScriptableRenderPass
-    {
-        public RenderPassEvent renderPassEvent { get; set; } = RenderPassEvent.AfterRenderingOpaques;
-
-        /// <summary>Declares the pass's work on the frame's render graph.</summary>
-        public virtual void RecordRenderGraph(RenderGraph renderGraph, ContextContainer frameData) { }
-    }
-
-    /// <summary>Adds passes to a renderer; no renderer runs in the stand-in, so features are never asked.</summary>
-    public abstract class ScriptableRendererFeature : ScriptableObject
-    {
-        public abstract void Create();
-        public abstract void AddRenderPasses(ScriptableRenderer renderer, ref RenderingData renderingData);
     }
 
     [DisallowMultipleComponent]

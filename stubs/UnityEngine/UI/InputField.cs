@@ -25,7 +25,7 @@ namespace UnityEngine.UI
         int m_CharacterLimit;
         string m_Text = "";
         string m_OriginalText = "";
-        bool m_AllowInput, m_ShouldActivateNextUpdate, m_WasCanceled;
+        bool m_AllowInput, m_ShouldActivateNextUpdate, m_WasCanceled, m_SelectAll;
         int m_CaretPosition;
         readonly List<char> m_PendingText = new List<char>();
 
@@ -165,6 +165,7 @@ namespace UnityEngine.UI
             m_OriginalText = m_Text;
             m_WasCanceled = false;
             m_CaretPosition = m_Text.Length;
+            m_SelectAll = true; // focus selects all (onFocusSelectAll): typing replaces the text
             m_PendingText.Clear();
             StopListening();
             Keyboard.anyTextInput += OnTypedCharacter;
@@ -246,6 +247,7 @@ namespace UnityEngine.UI
             }
             foreach (Keyboard keyboard in KeyboardsWithInput())
             {
+                if (keyboard[Key.LeftArrow].wasPressedThisFrame || keyboard[Key.RightArrow].wasPressedThisFrame || keyboard[Key.Home].wasPressedThisFrame || keyboard[Key.End].wasPressedThisFrame) m_SelectAll = false;
                 if (keyboard[Key.LeftArrow].wasPressedThisFrame) m_CaretPosition = Math.Max(0, m_CaretPosition - 1);
                 if (keyboard[Key.RightArrow].wasPressedThisFrame) m_CaretPosition = Math.Min(m_Text.Length, m_CaretPosition + 1);
                 if (keyboard[Key.Home].wasPressedThisFrame) m_CaretPosition = 0;
@@ -265,6 +267,8 @@ namespace UnityEngine.UI
         // False when the character finishes the edit (submit or cancel).
         bool Typed(char c)
         {
+            if (m_SelectAll && !readOnly && (c == '\b' || c == '\u007f' || !char.IsControl(c))) { text = ""; m_CaretPosition = 0; if (c == '\b' || c == '\u007f') c = '\0'; }
+            m_SelectAll = false;
             switch (c)
             {
                 case '\u001b':
