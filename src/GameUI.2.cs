@@ -270,8 +270,11 @@ public partial class GameUI : MonoBehaviour {
                 }
             }
         };
-        panel.gameObject.AddComponent<MultiplayerResultsBinding>().Initialize(app.Multi,refresh);
-        refresh();
+        // The rows come from the controller's captured results, which outlast the round the
+        // host returns the lobby from; the live ranking above empties with the match.
+        var board=new ResultsBoard{body=(RectTransform)body,ui=this,empty=empty,viewport=viewport,rw=rw,rows=new Dictionary<string,(RectTransform,Text,Text,Text,Text,Text,Text)>()};
+        panel.gameObject.AddComponent<MultiplayerResultsBinding>().Initialize(app.Multi,board.Refresh);
+        board.Refresh();
     }
 
     void DrawSpectatorHud(RectTransform hud){

@@ -44,7 +44,7 @@ namespace HopSlash
             InputField pass = Input(root, "数字と小文字の英字", m, top + 457, left, 48); pass.characterLimit = 64; pass.contentType = InputField.ContentType.Standard; pass.text = app.Multi.Host.password; pass.onValueChanged.AddListener(v => app.Multi.Host.password = v);
             RectTransform map = Box(root, right, top, rightW, mapH, Panel).rectTransform; map.name = "Host map queue";
             Label(map, "マップキュー", 22, 17, rightW - 44, 38, 22);
-            NeonSurface add = Button(map, "＋  マップを選択", 20, 71, rightW - 40, 59, () => app.GoMulti(), Pink, 19).GetComponent<NeonSurface>();
+            NeonSurface add = Button(map, "＋  マップを選択", 20, 71, rightW - 40, 59, OpenMapPicker, Pink, 19).GetComponent<NeonSurface>();
             add.navigationAction = true; add.accent = new Color(.14f, .86f, 1).linear; add.hover = .5f;
             // Content height is at least the visible height, giving 73 units per queued map, so a
             // short queue does not scroll.

@@ -140,6 +140,7 @@ namespace HopSlashPlayer
                 case "wait":
                     if (TryNumber(rest, out float wait)) return Wait(wait);
                     break;
+                case "pick": return Once(() => NativeDialogs.OpenFileDialog.Answer = rest);
                 case "quit": return Once(() => Application.Quit(0));
                 default:
                     return Once(() => output.WriteLine("unknown command: " + name));

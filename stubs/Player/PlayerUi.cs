@@ -74,13 +74,13 @@ namespace HopSlashPlayer
                         string hint = field.placeholder is Text p ? p.text : "";
                         return mark + "[field] " + Quote(field.text) + (hint.Length > 0 ? " hint " + Quote(hint) : "") + (field.isFocused ? " (typing)" : "") + off + where;
                     case Slider slider:
-                        return mark + "[slider] " + go.name + " = " + Number(slider.value) + " (" + Number(slider.minValue) + ".." + Number(slider.maxValue) + ")" + off + where;
+                        return mark + "[slider] " + go.name + " = " + Number(slider.value) + " (" + Number(slider.minValue) + ".." + Number(slider.maxValue) + ")" + off + where + Size(t);
                     case Scrollbar bar:
                         return mark + "[scrollbar] " + go.name + " = " + Number(bar.value) + off + where;
                 }
                 string label = Label(t);
                 string kind = go.GetComponent<Button>() ? "[button] " : "[control] ";
-                return mark + kind + (label.Length > 0 ? Quote(label) : go.name) + off + where;
+                return mark + kind + (label.Length > 0 ? Quote(label) : go.name) + off + where + (kind == "[control] " ? Size(t) : "");
             }
             Text text = go.GetComponent<Text>();
             if (text && ShownText(text)) return Quote(text.text);
@@ -144,6 +144,14 @@ namespace HopSlashPlayer
             return RectTransformUtility.WorldToScreenPoint(null, rt.TransformPoint(rt.rect.center));
         }
 
+        // Width x height in screen pixels, for controls that take a position (click there after `mouse DX DY`).
+        static string Size(Transform t)
+        {
+            var corners = new Vector3[4];
+            ((RectTransform)t).GetWorldCorners(corners);
+            return " " + Mathf.RoundToInt(corners.Max(c => c.x) - corners.Min(c => c.x)) + "x" + Mathf.RoundToInt(corners.Max(c => c.y) - corners.Min(c => c.y));
+        }
+
         static string Point(Vector2 p) => "@" + Mathf.RoundToInt(p.x) + "," + Mathf.RoundToInt(p.y);
         static string Number(float v) => v.ToString("0.###", CultureInfo.InvariantCulture);
         static string Quote(string s) => "\"" + (s ?? "").Replace("\r", "").Replace("\n", " / ") + "\"";
@@ -202,7 +210,7 @@ namespace HopSlashPlayer
 
         static ushort Buttons(Mouse mouse)
         {
-            var buttons = new[] { mouse.leftButton, mouse.rightButton, mouse.middleButton, mouse.forwardButton, mouse.backButton };
+            var buttons = new[] { mouse.leftButton, mouse.rightButton, mouse.middleButton };
             int bits = 0;
             for (int i = 0; i < buttons.Length; i++) if (buttons[i].isPressed) bits |= 1 << i;
             return (ushort)bits;
@@ -282,9 +290,21 @@ namespace HopSlashPlayer
             yield return null;
         }
 
-        /// <summary>`hold KEY SECONDS`: keep a key (or chord) down for that long.</summary>
+        /// <summary>`hold KEY SECONDS`: keep a key (or chord) down for that long; `hold Mouse SECONDS` keeps the left
+        /// mouse button down where the pointer is (e.g. after `click DELETE`, for a hold-to-confirm button).</summary>
         public static IEnumerator Hold(string key, float seconds, TextWriter output)
         {
+            if (string.Equals(key, "Mouse", StringComparison.OrdinalIgnoreCase) && CurrentMouse() is Mouse mouse)
+            {
+                Vector2 at = mouse.position.ReadValue();
+                Queue(mouse, at, Vector2.zero, (ushort)(Buttons(mouse) | 1));
+                double until = Time.realtimeSinceStartupAsDouble + seconds;
+                do yield return null;
+                while (Time.realtimeSinceStartupAsDouble < until);
+                Queue(mouse, at, Vector2.zero, (ushort)(Buttons(mouse) & ~1));
+                yield return null;
+                yield break;
+            }
             if (!TryParseKeys(key, out Key[] keys)) { output.WriteLine("unknown key: " + key); yield break; }
             Keyboard keyboard = CurrentKeyboard();
             if (keyboard == null) { output.WriteLine("no keyboard"); yield break; }

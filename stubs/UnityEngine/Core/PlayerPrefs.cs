@@ -25,14 +25,9 @@ namespace UnityEngine
         public static void SetFloat(string key, float value) => Set(key, value);
         public static void SetString(string key, string value) => Set(key, value ?? "");
         public static int GetInt(string key, int defaultValue) => Get(key, out object v) && v is int i ? i : defaultValue;
-        public static int GetInt(string key) => GetInt(key, 0);
         public static float GetFloat(string key, float defaultValue) => Get(key, out object v) && v is float f ? f : defaultValue;
-        public static float GetFloat(string key) => GetFloat(key, 0f);
         public static string GetString(string key, string defaultValue) => Get(key, out object v) && v is string s ? s : defaultValue;
-        public static string GetString(string key) => GetString(key, "");
-        public static bool HasKey(string key) => Get(key, out _);
         public static void DeleteKey(string key) { lock (s_Lock) Values().Remove(key); }
-        public static void DeleteAll() { lock (s_Lock) Values().Clear(); }
 
         public static void Save()
         {

@@ -13,8 +13,6 @@ namespace UnityEngine.InputSystem
     {
         public string name { get; internal set; }
         public InputDevice device { get; internal set; }
-        public string path => device == null || ReferenceEquals(device, this) ? "/" + name : device.path + "/" + name;
-        public override string ToString() => path;
     }
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct
@@ -31,10 +29,6 @@ namespace UnityEngine.InputSystem
         public int deviceId { get; }
         public bool added { get; internal set; }
         public bool enabled { get; internal set; } = true;
-        public string displayName => name;
-        public double lastUpdateTime { get; internal set; }
-        public bool wasUpdatedThisFrame => m_UpdatedIn == InputSystem.s_UpdateCount;
-        internal int m_UpdatedIn = -1;
 
         public virtual void MakeCurrent() { }
 
@@ -51,13 +45,11 @@ namespace UnityEngine.InputSystem
 
         public Vector2Control position { get; }
         public Vector2Control delta { get; }
-        public ButtonControl press { get; protected set; }
 
         public Pointer()
         {
             position = new Vector2Control(this, "position");
             delta = new Vector2Control(this, "delta");
-            press = new ButtonControl(this, "press");
         }
 
         public override void MakeCurrent() => s_Current = this;
@@ -75,34 +67,28 @@ namespace UnityEngine.InputSystem
         public ButtonControl leftButton { get; }
         public ButtonControl rightButton { get; }
         public ButtonControl middleButton { get; }
-        public ButtonControl forwardButton { get; }
-        public ButtonControl backButton { get; }
         public Vector2Control scroll { get; }
 
         public Mouse()
         {
-            leftButton = press;
+            leftButton = new ButtonControl(this, "leftButton");
             rightButton = new ButtonControl(this, "rightButton");
             middleButton = new ButtonControl(this, "middleButton");
-            forwardButton = new ButtonControl(this, "forwardButton");
-            backButton = new ButtonControl(this, "backButton");
             scroll = new Vector2Control(this, "scroll");
         }
+
+        ButtonControl[] buttons => new[] { leftButton, rightButton, middleButton };
 
         public override void MakeCurrent() { base.MakeCurrent(); s_Current = this; }
 
         internal override void OnRemoved() { base.OnRemoved(); if (s_Current == this) s_Current = null; }
 
         // The OS moves the pointer there; the position changes with the next update.
-        public void WarpCursorPosition(Vector2 position) =>
-            InputSystem.QueueStateEvent(this, new MouseState { position = position, buttons = CurrentButtons() });
-
-        internal ushort CurrentButtons()
+        public void WarpCursorPosition(Vector2 position)
         {
             int bits = 0;
-            ButtonControl[] buttons = { leftButton, rightButton, middleButton, forwardButton, backButton };
             for (int i = 0; i < buttons.Length; i++) if (buttons[i].isPressed) bits |= 1 << i;
-            return (ushort)bits;
+            InputSystem.QueueStateEvent(this, new MouseState { position = position, buttons = (ushort)bits });
         }
 
         // Delta and scroll are per update: they start at zero and add up the events of the update.
@@ -118,7 +104,6 @@ namespace UnityEngine.InputSystem
             position.Set(s.position);
             delta.Set(delta.ReadValue() + s.delta);
             scroll.Set(scroll.ReadValue() + s.scroll);
-            ButtonControl[] buttons = { leftButton, rightButton, middleButton, forwardButton, backButton };
             for (int i = 0; i < buttons.Length; i++) buttons[i].Set((s.buttons & (1 << i)) != 0);
         }
 
@@ -126,7 +111,7 @@ namespace UnityEngine.InputSystem
         {
             delta.Set(Vector2.zero);
             scroll.Set(Vector2.zero);
-            foreach (ButtonControl b in new[] { leftButton, rightButton, middleButton, forwardButton, backButton }) b.Reset();
+            foreach (ButtonControl b in buttons) b.Reset();
         }
     }
 
@@ -148,15 +133,12 @@ namespace UnityEngine.InputSystem
             for (int i = 1; i < m_Keys.Length; i++) m_Keys[i] = new KeyControl(this, (Key)i);
             ctrlKey = new ModifierControl(this, "ctrl", Key.LeftCtrl, Key.RightCtrl);
             shiftKey = new ModifierControl(this, "shift", Key.LeftShift, Key.RightShift);
-            altKey = new ModifierControl(this, "alt", Key.LeftAlt, Key.RightAlt);
         }
 
         public KeyControl this[Key key] => m_Keys[(int)key];
         public ButtonControl ctrlKey { get; }
         public ButtonControl shiftKey { get; }
-        public ButtonControl altKey { get; }
         public KeyControl spaceKey => this[Key.Space];
-        public KeyControl enterKey => this[Key.Enter];
         public KeyControl tabKey => this[Key.Tab];
         public KeyControl escapeKey => this[Key.Escape];
         public KeyControl contextMenuKey => this[Key.ContextMenu];
@@ -177,9 +159,6 @@ namespace UnityEngine.InputSystem
         }
 
         public void OnIMECompositionChanged(IMECompositionString compositionString) => onIMECompositionChange?.Invoke(compositionString);
-
-        public void SetIMEEnabled(bool enabled) { }
-        public void SetIMECursorPosition(Vector2 position) { }
 
         internal override void ApplyState(object state)
         {
@@ -217,7 +196,6 @@ namespace UnityEngine.InputSystem
         static InputSettings s_Settings;
         internal static int s_UpdateCount;
 
-        public static event Action onBeforeUpdate;
         public static event Action onAfterUpdate;
 
         // The desktop's own pointer and keyboard.
@@ -286,14 +264,11 @@ namespace UnityEngine.InputSystem
             s_Queue.Add((device, character));
         }
 
-        public static int updateCount => s_UpdateCount;
-
         // One input update (start of each frame): deltas restart, queued events become device state (an event also makes
         // its device current), then onAfterUpdate runs. Without focus, events are dropped unless IgnoreFocus is set.
         public static void Update()
         {
             s_UpdateCount++;
-            onBeforeUpdate?.Invoke();
             foreach (InputDevice device in s_Devices.ToArray()) device.BeginUpdate();
             List<(InputDevice device, object state)> queue = s_Queue;
             s_Queue = new List<(InputDevice, object)>();
@@ -303,8 +278,6 @@ namespace UnityEngine.InputSystem
                 if (!accept || !device.added || !device.enabled) continue;
                 if (state is char c && device is Keyboard keyboard) keyboard.OnTextInput(c);
                 else device.ApplyState(state);
-                device.m_UpdatedIn = s_UpdateCount;
-                device.lastUpdateTime = Time.realtimeSinceStartupAsDouble;
                 device.MakeCurrent();
             }
             onAfterUpdate?.Invoke();
@@ -398,10 +371,8 @@ namespace UnityEngine.InputSystem.LowLevel
         public Vector2 position;
         public Vector2 delta;
         public Vector2 scroll;
-        // Bit 0 left, 1 right, 2 middle, 3 forward, 4 back.
+        // Bit 0 left, 1 right, 2 middle.
         public ushort buttons;
-        public ushort displayIndex;
-        public ushort clickCount;
     }
 
     public struct KeyboardState : IInputStateTypeInfo
@@ -422,8 +393,6 @@ namespace UnityEngine.InputSystem.LowLevel
             else m_High = pressed ? m_High | (1UL << (bit - 64)) : m_High & ~(1UL << (bit - 64));
         }
 
-        public void Press(Key key) => Set(key, true);
-        public void Release(Key key) => Set(key, false);
         public bool Get(Key key) => (int)key < 64 ? (m_Low & (1UL << (int)key)) != 0 : (m_High & (1UL << ((int)key - 64))) != 0;
     }
 }

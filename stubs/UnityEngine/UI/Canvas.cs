@@ -31,7 +31,6 @@ namespace UnityEngine
         public bool overrideSorting { get; set; }
         public bool pixelPerfect { get; set; }
         public Camera worldCamera { get; set; }
-        public float referencePixelsPerUnit { get; set; } = 100f;
         public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
 
         public float scaleFactor
@@ -89,8 +88,6 @@ namespace UnityEngine
             RectMask2D.PerformClipping();
             Graphic.RebuildDirty();
         }
-
-        public static Material GetDefaultCanvasMaterial() => Graphic.defaultGraphicMaterial;
     }
 
     [DisallowMultipleComponent]
@@ -102,24 +99,6 @@ namespace UnityEngine
         public bool ignoreParentGroups { get; set; }
 
         public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => blocksRaycasts;
-
-        // Alpha of this object's groups multiplied together, stopping at one that ignores its parents.
-        internal static float InheritedAlpha(Transform from)
-        {
-            float alpha = 1f;
-            for (Transform t = from; t != null; t = t.parent)
-            {
-                bool stop = false;
-                foreach (CanvasGroup group in t.GetComponents<CanvasGroup>())
-                {
-                    if (!group.isActiveAndEnabled) continue;
-                    alpha *= group.alpha;
-                    stop |= group.ignoreParentGroups;
-                }
-                if (stop) break;
-            }
-            return alpha;
-        }
 
         // False when an enabled group above (up to one that ignores its parents) is not interactable.
         internal static bool AllowsInteraction(Transform from)
@@ -152,8 +131,6 @@ namespace UnityEngine
         public bool cull { get; set; }
         public bool hasRectClipping { get; private set; }
         public Rect clipRect { get; private set; }
-        public bool cullTransparentMesh { get; set; }
-        public int materialCount { get; set; }
         public int absoluteDepth { get; internal set; } = -1;
 
         public void SetMesh(Mesh mesh)
@@ -173,15 +150,8 @@ namespace UnityEngine
 
         public void SetColor(Color color) => m_Color = color;
         public Color GetColor() => m_Color;
-        public void SetAlpha(float alpha) => m_Color.a = alpha;
-        public float GetAlpha() => m_Color.a;
-        public float GetInheritedAlpha() => m_Color.a * CanvasGroup.InheritedAlpha(transform);
 
-        public void SetMaterial(Material material, int index) { m_Material = material; materialCount = Math.Max(materialCount, index + 1); }
-        public void SetMaterial(Material material, Texture texture) { m_Material = material; m_Texture = texture; materialCount = Math.Max(materialCount, 1); }
-        public Material GetMaterial() => m_Material;
-        public Material GetMaterial(int index) => m_Material;
-        public void SetTexture(Texture texture) => m_Texture = texture;
+        public void SetMaterial(Material material, Texture texture) { m_Material = material; m_Texture = texture; }
 
         public void EnableRectClipping(Rect rect) { hasRectClipping = true; clipRect = rect; }
         public void DisableRectClipping() { hasRectClipping = false; clipRect = default; }

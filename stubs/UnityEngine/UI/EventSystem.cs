@@ -46,7 +46,6 @@ namespace UnityEngine.EventSystems
     {
         readonly EventSystem m_EventSystem;
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-        public BaseInputModule currentInputModule => m_EventSystem ? m_EventSystem.currentInputModule : null;
         public GameObject selectedObject
         {
             get => m_EventSystem ? m_EventSystem.currentSelectedGameObject : null;
@@ -129,13 +128,7 @@ namespace UnityEngine.EventSystems
         public int depth;
         public int sortingLayer;
         public int sortingOrder;
-        public Vector3 worldPosition;
-        public Vector3 worldNormal;
         public Vector2 screenPosition;
-        public int displayIndex;
-        public bool isValid => module != null && gameObject != null;
-        public void Clear() => this = default;
-        public override string ToString() => isValid ? "Name: " + gameObject.name + " depth: " + depth : "";
     }
 
     // A raycaster finds the objects under a screen point for one canvas (or camera); the event system asks all
@@ -162,11 +155,6 @@ namespace UnityEngine.EventSystems
         protected EventSystem eventSystem => m_EventSystem ? m_EventSystem : m_EventSystem = GetComponent<EventSystem>();
 
         public abstract void Process();
-        public virtual bool IsModuleSupported() => true;
-        public virtual bool ShouldActivateModule() => enabled && gameObject.activeInHierarchy;
-        public virtual void ActivateModule() { }
-        public virtual void DeactivateModule() { }
-        public virtual void UpdateModule() { }
         public virtual bool IsPointerOverGameObject(int pointerId) => false;
 
         protected virtual BaseEventData GetBaseEventData()
@@ -251,19 +239,10 @@ namespace UnityEngine.EventSystems
         bool m_SelectionGuard;
         BaseEventData m_DummyData;
 
-        public static EventSystem current
-        {
-            get => s_EventSystems.Count > 0 ? s_EventSystems[0] : null;
-            set
-            {
-                int index = s_EventSystems.IndexOf(value);
-                if (index > 0) { s_EventSystems.RemoveAt(index); s_EventSystems.Insert(0, value); }
-            }
-        }
+        public static EventSystem current => s_EventSystems.Count > 0 ? s_EventSystems[0] : null;
 
         public bool sendNavigationEvents { get; set; } = true;
         public int pixelDragThreshold { get; set; } = 10;
-        public GameObject firstSelectedGameObject { get; set; }
         public BaseInputModule currentInputModule => m_CurrentInputModule;
         public GameObject currentSelectedGameObject => m_CurrentSelected;
         public bool alreadySelecting => m_SelectionGuard;
@@ -272,11 +251,7 @@ namespace UnityEngine.EventSystems
 
         protected override void OnDisable()
         {
-            if (m_CurrentInputModule)
-            {
-                m_CurrentInputModule.DeactivateModule();
-                m_CurrentInputModule = null;
-            }
+            m_CurrentInputModule = null;
             s_EventSystems.Remove(this);
             base.OnDisable();
         }
@@ -325,39 +300,18 @@ namespace UnityEngine.EventSystems
             return lhs.index.CompareTo(rhs.index);
         }
 
-        public bool IsPointerOverGameObject() => IsPointerOverGameObject(-1);
         public bool IsPointerOverGameObject(int pointerId) => m_CurrentInputModule && m_CurrentInputModule.IsPointerOverGameObject(pointerId);
 
-        // Only the current event system runs: it picks the first active module that wants to run and lets it process.
+        // Only the current event system runs: its first active input module processes; a module that just took over
+        // starts with the next frame.
         protected virtual void Update()
         {
             if (current != this) return;
-            var modules = new List<BaseInputModule>();
+            BaseInputModule active = null;
             foreach (BaseInputModule module in GetComponents<BaseInputModule>())
-                if (module.IsActive() && module.IsModuleSupported()) modules.Add(module);
-            foreach (BaseInputModule module in modules) module.UpdateModule();
-
-            bool changedModule = false;
-            foreach (BaseInputModule module in modules)
-            {
-                if (!module.ShouldActivateModule()) continue;
-                if (m_CurrentInputModule != module) { ChangeEventModule(module); changedModule = true; }
-                break;
-            }
-            if (!m_CurrentInputModule || !modules.Contains(m_CurrentInputModule))
-            {
-                ChangeEventModule(modules.Count > 0 ? modules[0] : null);
-                changedModule = true;
-            }
-            if (!changedModule && m_CurrentInputModule) m_CurrentInputModule.Process();
-        }
-
-        void ChangeEventModule(BaseInputModule module)
-        {
-            if (m_CurrentInputModule == module) return;
-            if (m_CurrentInputModule) m_CurrentInputModule.DeactivateModule();
-            if (module) module.ActivateModule();
-            m_CurrentInputModule = module;
+                if (module.IsActive()) { active = module; break; }
+            if (active != m_CurrentInputModule) m_CurrentInputModule = active;
+            else if (active) active.Process();
         }
     }
 

@@ -263,22 +263,12 @@ namespace UnityEngine.UI
             return true;
         }
 
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) =>
-            CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha, true);
-
         // The tint is applied at once (the stand-in draws nothing to fade).
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha, bool useRGB)
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
         {
-            if (!canvasRenderer || (!useRGB && !useAlpha)) return;
-            Color current = canvasRenderer.GetColor();
-            if (!useRGB) targetColor = new Color(current.r, current.g, current.b, targetColor.a);
-            if (!useAlpha) targetColor.a = current.a;
+            if (!canvasRenderer) return;
+            if (!useAlpha) targetColor.a = canvasRenderer.GetColor().a;
             canvasRenderer.SetColor(targetColor);
-        }
-
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale)
-        {
-            if (canvasRenderer) canvasRenderer.SetAlpha(alpha);
         }
     }
 
@@ -386,9 +376,6 @@ namespace UnityEngine.UI
                 return m && m.mainTexture ? m.mainTexture : Texture2D.whiteTexture;
             }
         }
-
-        protected override void OnEnable() => base.OnEnable();
-        protected override void OnPopulateMesh(VertexHelper toFill) => base.OnPopulateMesh(toFill);
     }
 
     public class RawImage : MaskableGraphic
@@ -441,7 +428,6 @@ namespace UnityEngine.UI
     public class RectMask2D : UIBehaviour, ICanvasRaycastFilter
     {
         public Vector4 padding { get; set; }
-        public Vector2Int softness { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
 
         // The nearest active mask above (not on) the object, stopping at a canvas that sorts on its own.
@@ -581,8 +567,6 @@ namespace UnityEngine.UI
                     depth = graphic.depth,
                     sortingLayer = canvas.sortingLayerID,
                     sortingOrder = canvas.sortingOrder,
-                    worldPosition = t.position,
-                    worldNormal = -t.forward,
                 });
             }
         }
@@ -692,7 +676,7 @@ namespace UnityEngine.UI
         }
     }
 
-    // Sizes its RectTransform to keep aspectRatio (width / height), from its own width or height or from the parent.
+    // Sizes its RectTransform to keep aspectRatio (width / height) inside (FitInParent) or around (EnvelopeParent) its parent.
     [RequireComponent(typeof(RectTransform))]
     [DisallowMultipleComponent]
     public class AspectRatioFitter : UIBehaviour
@@ -722,30 +706,16 @@ namespace UnityEngine.UI
         {
             if (!IsActive() || !rectTransform) return;
             RectTransform rt = rectTransform;
-            Vector2 sizeDelta = rt.sizeDelta;
-            switch (m_AspectMode)
-            {
-                case AspectMode.WidthControlsHeight:
-                    sizeDelta.y = SizeDeltaFor(rt.rect.width / m_AspectRatio, 1);
-                    break;
-                case AspectMode.HeightControlsWidth:
-                    sizeDelta.x = SizeDeltaFor(rt.rect.height * m_AspectRatio, 0);
-                    break;
-                case AspectMode.FitInParent:
-                case AspectMode.EnvelopeParent:
-                    if (rt.anchorMin != Vector2.zero) rt.anchorMin = Vector2.zero;
-                    if (rt.anchorMax != Vector2.one) rt.anchorMax = Vector2.one;
-                    if (rt.anchoredPosition != Vector2.zero) rt.anchoredPosition = Vector2.zero;
-                    Vector2 parentSize = ParentSize();
-                    sizeDelta = Vector2.zero;
-                    if ((parentSize.y * m_AspectRatio < parentSize.x) ^ (m_AspectMode == AspectMode.FitInParent))
-                        sizeDelta.y = SizeDeltaFor(parentSize.x / m_AspectRatio, 1);
-                    else
-                        sizeDelta.x = SizeDeltaFor(parentSize.y * m_AspectRatio, 0);
-                    break;
-                default:
-                    return;
-            }
+            if (m_AspectMode != AspectMode.FitInParent && m_AspectMode != AspectMode.EnvelopeParent) return;
+            if (rt.anchorMin != Vector2.zero) rt.anchorMin = Vector2.zero;
+            if (rt.anchorMax != Vector2.one) rt.anchorMax = Vector2.one;
+            if (rt.anchoredPosition != Vector2.zero) rt.anchoredPosition = Vector2.zero;
+            Vector2 parentSize = ParentSize();
+            Vector2 sizeDelta = Vector2.zero;
+            if ((parentSize.y * m_AspectRatio < parentSize.x) ^ (m_AspectMode == AspectMode.FitInParent))
+                sizeDelta.y = SizeDeltaFor(parentSize.x / m_AspectRatio, 1);
+            else
+                sizeDelta.x = SizeDeltaFor(parentSize.y * m_AspectRatio, 0);
             if (rt.sizeDelta != sizeDelta) rt.sizeDelta = sizeDelta;
         }
     }
@@ -769,7 +739,6 @@ namespace UnityEngine.UI
         public VertexHelper() { }
 
         public int currentVertCount => m_Positions.Count;
-        public int currentIndexCount => m_Indices.Count;
 
         public void Clear()
         {
@@ -837,13 +806,6 @@ namespace UnityEngine.UI
             for (int i = 0; i < 4; i++) AddVert(verts[i]);
             AddTriangle(start, start + 1, start + 2);
             AddTriangle(start + 2, start + 3, start);
-        }
-
-        public void AddUIVertexStream(List<UIVertex> verts, List<int> indices)
-        {
-            int start = currentVertCount;
-            foreach (UIVertex v in verts) AddVert(v);
-            if (indices != null) foreach (int index in indices) m_Indices.Add(start + index);
         }
 
         // Three vertices per triangle.

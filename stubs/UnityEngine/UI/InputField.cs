@@ -33,13 +33,8 @@ namespace UnityEngine.UI
         public EndEditEvent onEndEdit { get; set; } = new EndEditEvent();
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public Color selectionColor { get; set; } = new Color(168f / 255f, 206f / 255f, 255f / 255f, 192f / 255f);
-        public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
-        public char asteriskChar { get; set; } = '*';
-        public bool shouldActivateOnSelect { get; set; } = true;
-        public bool readOnly { get; set; }
 
         public bool isFocused => m_AllowInput;
-        public int caretPosition { get => m_CaretPosition; set => m_CaretPosition = Mathf.Clamp(value, 0, m_Text.Length); }
         bool multiLine => m_LineType != LineType.SingleLine;
 
         public Text textComponent
@@ -124,7 +119,7 @@ namespace UnityEngine.UI
             if (m_Placeholder) m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
             if (!m_TextComponent) return;
             m_TextComponent.text = m_ContentType == ContentType.Password || m_ContentType == ContentType.Pin
-                ? new string(asteriskChar, m_Text.Length)
+                ? new string('*', m_Text.Length)
                 : m_Text;
         }
 
@@ -201,7 +196,7 @@ namespace UnityEngine.UI
         public override void OnSelect(BaseEventData eventData)
         {
             base.OnSelect(eventData);
-            if (shouldActivateOnSelect) ActivateInputField();
+            ActivateInputField();
         }
 
         public override void OnDeselect(BaseEventData eventData)
@@ -252,7 +247,7 @@ namespace UnityEngine.UI
                 if (keyboard[Key.RightArrow].wasPressedThisFrame) m_CaretPosition = Math.Min(m_Text.Length, m_CaretPosition + 1);
                 if (keyboard[Key.Home].wasPressedThisFrame) m_CaretPosition = 0;
                 if (keyboard[Key.End].wasPressedThisFrame) m_CaretPosition = m_Text.Length;
-                if (keyboard[Key.Delete].wasPressedThisFrame && m_CaretPosition < m_Text.Length && !readOnly)
+                if (keyboard[Key.Delete].wasPressedThisFrame && m_CaretPosition < m_Text.Length)
                     text = m_Text.Remove(m_CaretPosition, 1);
             }
             eventData.Use();
@@ -267,7 +262,7 @@ namespace UnityEngine.UI
         // False when the character finishes the edit (submit or cancel).
         bool Typed(char c)
         {
-            if (m_SelectAll && !readOnly && (c == '\b' || c == '\u007f' || !char.IsControl(c))) { text = ""; m_CaretPosition = 0; if (c == '\b' || c == '\u007f') c = '\0'; }
+            if (m_SelectAll && (c == '\b' || c == '\u007f' || !char.IsControl(c))) { text = ""; m_CaretPosition = 0; if (c == '\b' || c == '\u007f') c = '\0'; }
             m_SelectAll = false;
             switch (c)
             {
@@ -280,7 +275,7 @@ namespace UnityEngine.UI
                     Insert('\n');
                     return true;
                 case '\b':
-                    if (m_CaretPosition > 0 && !readOnly)
+                    if (m_CaretPosition > 0)
                     {
                         int at = m_CaretPosition - 1;
                         text = m_Text.Remove(at, 1);
@@ -288,7 +283,7 @@ namespace UnityEngine.UI
                     }
                     return true;
                 case '\u007f':
-                    if (m_CaretPosition < m_Text.Length && !readOnly) text = m_Text.Remove(m_CaretPosition, 1);
+                    if (m_CaretPosition < m_Text.Length) text = m_Text.Remove(m_CaretPosition, 1);
                     return true;
                 default:
                     if (!char.IsControl(c) || (c == '\t' && multiLine)) Insert(c);
@@ -298,7 +293,6 @@ namespace UnityEngine.UI
 
         void Insert(char c)
         {
-            if (readOnly) return;
             if (m_CharacterLimit > 0 && m_Text.Length >= m_CharacterLimit) return;
             if (Validates && (c = Validate(m_Text.Substring(0, m_CaretPosition), m_CaretPosition, c)) == 0) return;
             int at = m_CaretPosition;

@@ -8,7 +8,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public struct Navigation : IEquatable<Navigation>
+    public struct Navigation
     {
         [Flags]
         public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
@@ -21,13 +21,9 @@ namespace UnityEngine.UI
         public Selectable selectOnRight { get; set; }
 
         public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
-
-        public bool Equals(Navigation other) =>
-            mode == other.mode && selectOnUp == other.selectOnUp && selectOnDown == other.selectOnDown &&
-            selectOnLeft == other.selectOnLeft && selectOnRight == other.selectOnRight;
     }
 
-    public struct ColorBlock : IEquatable<ColorBlock>
+    public struct ColorBlock
     {
         public Color normalColor { get; set; }
         public Color highlightedColor { get; set; }
@@ -47,11 +43,6 @@ namespace UnityEngine.UI
             colorMultiplier = 1f,
             fadeDuration = 0.1f,
         };
-
-        public bool Equals(ColorBlock other) =>
-            normalColor == other.normalColor && highlightedColor == other.highlightedColor && pressedColor == other.pressedColor &&
-            selectedColor == other.selectedColor && disabledColor == other.disabledColor &&
-            colorMultiplier == other.colorMultiplier && fadeDuration == other.fadeDuration;
     }
 
     // A control the event system can select, hover and press; it tints its target graphic by state and moves the
@@ -73,13 +64,10 @@ namespace UnityEngine.UI
         protected bool isPointerDown { get; set; }
         protected bool hasSelection { get; set; }
 
-        public static Selectable[] allSelectablesArray => s_Selectables.ToArray();
-
         public Navigation navigation { get => m_Navigation; set { m_Navigation = value; OnSetProperty(); } }
         public Transition transition { get => m_Transition; set { m_Transition = value; OnSetProperty(); } }
         public ColorBlock colors { get => m_Colors; set { m_Colors = value; OnSetProperty(); } }
         public Graphic targetGraphic { get => m_TargetGraphic; set { m_TargetGraphic = value; OnSetProperty(); } }
-        public Image image { get => m_TargetGraphic as Image; set => targetGraphic = value; }
 
         public bool interactable
         {
@@ -434,7 +422,6 @@ namespace UnityEngine.UI
         RectTransform m_HandleRect, m_ContainerRect;
         Direction m_Direction = Direction.LeftToRight;
         float m_Value, m_Size = 0.2f;
-        int m_NumberOfSteps;
         Vector2 m_Offset;
         bool isPointerDownAndNotDragging;
 
@@ -443,22 +430,11 @@ namespace UnityEngine.UI
         public RectTransform handleRect { get => m_HandleRect; set { m_HandleRect = value; UpdateCachedReferences(); UpdateVisuals(); } }
         public Direction direction { get => m_Direction; set { m_Direction = value; UpdateVisuals(); } }
         public float size { get => m_Size; set { m_Size = Mathf.Clamp01(value); UpdateVisuals(); } }
-        public int numberOfSteps { get => m_NumberOfSteps; set { m_NumberOfSteps = value; Set(m_Value); UpdateVisuals(); } }
-
-        public float value
-        {
-            get
-            {
-                float v = m_Value;
-                if (m_NumberOfSteps > 1) v = Mathf.Round(v * (m_NumberOfSteps - 1)) / (m_NumberOfSteps - 1);
-                return v;
-            }
-            set => Set(value);
-        }
+        public float value { get => m_Value; set => Set(value); }
 
         int axis => m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft ? 0 : 1;
         bool reverseValue => m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom;
-        float stepSize => m_NumberOfSteps > 1 ? 1f / (m_NumberOfSteps - 1) : 0.1f;
+        const float stepSize = 0.1f;
 
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
@@ -486,11 +462,10 @@ namespace UnityEngine.UI
 
         void Set(float input, bool sendCallback = true)
         {
-            float current = value;
+            if (m_Value == input) return;
             m_Value = input;
-            if (current == value) return;
             UpdateVisuals();
-            if (sendCallback) onValueChanged.Invoke(value);
+            if (sendCallback) onValueChanged.Invoke(input);
         }
 
         void UpdateVisuals()

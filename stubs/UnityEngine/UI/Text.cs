@@ -15,15 +15,7 @@ namespace UnityEngine
 
     public struct CharacterInfo
     {
-        public int index;
-        public int size;
-        public FontStyle style;
         public int advance { get; set; }
-        public int glyphWidth => maxX - minX;
-        public int glyphHeight => maxY - minY;
-        public int bearing => minX;
-        public int minX { get; set; }
-        public int maxX { get; set; }
         public int minY { get; set; }
         public int maxY { get; set; }
     }
@@ -32,14 +24,6 @@ namespace UnityEngine
     {
         public Vector2 cursorPos;
         public float charWidth;
-    }
-
-    public struct UILineInfo
-    {
-        public int startCharIdx;
-        public int height;
-        public float topY;
-        public float leading;
     }
 
     // The metric shared by every font, in units of the font size.
@@ -92,21 +76,13 @@ namespace UnityEngine
     {
         readonly HashSet<(char, int, FontStyle)> m_Requested = new HashSet<(char, int, FontStyle)>();
 
-        public static event Action<Font> textureRebuilt;
-
         public Font() { }
         public Font(string name) { this.name = name; }
 
         public Material material { get; set; }
-        public string[] fontNames { get; set; } = new string[0];
-        public bool dynamic => true;
-        public int fontSize => 0;
-        public int ascent => Mathf.RoundToInt(FontMetric.Ascent * 16);
-        public int lineHeight => Mathf.RoundToInt(FontMetric.LineHeight * 16);
 
         public bool HasCharacter(char c) => !char.IsControl(c);
 
-        public void RequestCharactersInTexture(string characters) => RequestCharactersInTexture(characters, 0, FontStyle.Normal);
         public void RequestCharactersInTexture(string characters, int size) => RequestCharactersInTexture(characters, size, FontStyle.Normal);
         public void RequestCharactersInTexture(string characters, int size, FontStyle style)
         {
@@ -114,7 +90,6 @@ namespace UnityEngine
             foreach (char c in characters) m_Requested.Add((c, size, style));
         }
 
-        public bool GetCharacterInfo(char ch, out CharacterInfo info) => GetCharacterInfo(ch, out info, 0, FontStyle.Normal);
         public bool GetCharacterInfo(char ch, out CharacterInfo info, int size) => GetCharacterInfo(ch, out info, size, FontStyle.Normal);
 
         // Metrics in pixels at that size, once the character was requested at that size and style.
@@ -129,19 +104,12 @@ namespace UnityEngine
             bool visible = FontMetric.IsVisible(ch);
             info = new CharacterInfo
             {
-                index = ch,
-                size = size,
-                style = style,
                 advance = Mathf.RoundToInt(advance),
-                minX = visible ? Mathf.RoundToInt(advance * 0.06f) : 0,
-                maxX = visible ? Mathf.RoundToInt(advance * 0.94f) : 0,
                 minY = visible ? Mathf.RoundToInt(min * s) : 0,
                 maxY = visible ? Mathf.RoundToInt(max * s) : 0,
             };
             return true;
         }
-
-        internal static void NotifyTextureRebuilt(Font font) => textureRebuilt?.Invoke(font);
     }
 
     public struct TextGenerationSettings : IEquatable<TextGenerationSettings>
@@ -154,24 +122,20 @@ namespace UnityEngine
         public float scaleFactor;
         public FontStyle fontStyle;
         public TextAnchor textAnchor;
-        public bool alignByGeometry;
         public bool resizeTextForBestFit;
         public int resizeTextMinSize;
         public int resizeTextMaxSize;
-        public bool updateBounds;
         public VerticalWrapMode verticalOverflow;
         public HorizontalWrapMode horizontalOverflow;
         public Vector2 generationExtents;
         public Vector2 pivot;
-        public bool generateOutOfBounds;
 
         public bool Equals(TextGenerationSettings other) =>
             ReferenceEquals(font, other.font) && color == other.color && fontSize == other.fontSize && lineSpacing == other.lineSpacing &&
             richText == other.richText && scaleFactor == other.scaleFactor && fontStyle == other.fontStyle && textAnchor == other.textAnchor &&
-            alignByGeometry == other.alignByGeometry && resizeTextForBestFit == other.resizeTextForBestFit &&
-            resizeTextMinSize == other.resizeTextMinSize && resizeTextMaxSize == other.resizeTextMaxSize && updateBounds == other.updateBounds &&
-            verticalOverflow == other.verticalOverflow && horizontalOverflow == other.horizontalOverflow &&
-            generationExtents == other.generationExtents && pivot == other.pivot && generateOutOfBounds == other.generateOutOfBounds;
+            resizeTextForBestFit == other.resizeTextForBestFit && resizeTextMinSize == other.resizeTextMinSize &&
+            resizeTextMaxSize == other.resizeTextMaxSize && verticalOverflow == other.verticalOverflow &&
+            horizontalOverflow == other.horizontalOverflow && generationExtents == other.generationExtents && pivot == other.pivot;
 
         public override bool Equals(object obj) => obj is TextGenerationSettings other && Equals(other);
         public override int GetHashCode() => HashCode.Combine(fontSize, scaleFactor, generationExtents, textAnchor, horizontalOverflow, verticalOverflow);
@@ -183,29 +147,17 @@ namespace UnityEngine
     {
         readonly List<UIVertex> m_Verts = new List<UIVertex>();
         readonly List<UICharInfo> m_Characters = new List<UICharInfo>();
-        readonly List<UILineInfo> m_Lines = new List<UILineInfo>();
         string m_LastText;
         TextGenerationSettings m_LastSettings;
         bool m_HasGenerated;
 
-        public TextGenerator() { }
-        public TextGenerator(int initialCapacity) { }
-
         public IList<UIVertex> verts => m_Verts;
         public IList<UICharInfo> characters => m_Characters;
-        public IList<UILineInfo> lines => m_Lines;
         public int vertexCount => m_Verts.Count;
         public int characterCount => m_Characters.Count;
         public int characterCountVisible { get; private set; }
-        public int lineCount => m_Lines.Count;
-        public int fontSizeUsedForBestFit { get; private set; }
+        public int lineCount { get; private set; }
         public Rect rectExtents { get; private set; }
-
-        public UIVertex[] GetVerticesArray() => m_Verts.ToArray();
-        public UICharInfo[] GetCharactersArray() => m_Characters.ToArray();
-        public UILineInfo[] GetLinesArray() => m_Lines.ToArray();
-
-        public void Invalidate() => m_HasGenerated = false;
 
         public bool PopulateWithErrors(string str, TextGenerationSettings settings, GameObject context) => Populate(str, settings);
 
@@ -225,7 +177,6 @@ namespace UnityEngine
             settings.horizontalOverflow = HorizontalWrapMode.Overflow;
             settings.verticalOverflow = VerticalWrapMode.Overflow;
             settings.resizeTextForBestFit = false;
-            settings.updateBounds = true;
             Populate(str, settings);
             return rectExtents.width;
         }
@@ -234,7 +185,6 @@ namespace UnityEngine
         {
             settings.verticalOverflow = VerticalWrapMode.Overflow;
             settings.resizeTextForBestFit = false;
-            settings.updateBounds = true;
             Populate(str, settings);
             return rectExtents.height;
         }
@@ -400,8 +350,6 @@ namespace UnityEngine
         {
             m_Verts.Clear();
             m_Characters.Clear();
-            m_Lines.Clear();
-            characterCountVisible = 0;
             float scale = settings.scaleFactor > 0 ? settings.scaleFactor : 1f;
             Vector2 extents = settings.generationExtents * scale;
             bool wrap = settings.horizontalOverflow == HorizontalWrapMode.Wrap && extents.x > 0;
@@ -423,7 +371,6 @@ namespace UnityEngine
                 }
                 fontSize = size;
             }
-            fontSizeUsedForBestFit = fontSize;
             float px = fontSize * scale;
             glyphs = ScaleRich(glyphs, scale);
             List<Line> lines = BreakLines(glyphs, px, extents.x, wrap);
@@ -450,11 +397,7 @@ namespace UnityEngine
                 bool displayed = li < shown;
                 float x = column == 0 ? area.xMin : column == 1 ? area.center.x - line.width * 0.5f : area.xMax - line.width;
                 float baseline = lineTop - line.height * (FontMetric.Ascent / FontMetric.LineHeight);
-                if (displayed)
-                {
-                    m_Lines.Add(new UILineInfo { startCharIdx = line.start, height = Mathf.RoundToInt(line.height), topY = lineTop, leading = line.height * (spacing - 1f) });
-                    maxWidth = Mathf.Max(maxWidth, line.width);
-                }
+                if (displayed) maxWidth = Mathf.Max(maxWidth, line.width);
                 int next = li + 1 < lines.Count ? lines[li + 1].start : glyphs.Count;
                 for (int i = line.start; i < next; i++)
                 {
@@ -473,8 +416,9 @@ namespace UnityEngine
                 }
                 if (displayed) lineTop -= line.height * spacing;
             }
+            lineCount = shown;
             // The end-of-text cursor.
-            if (glyphs.Count > 0 || m_Lines.Count > 0)
+            if (glyphs.Count > 0)
                 m_Characters.Add(new UICharInfo { cursorPos = m_Characters.Count > 0 ? m_Characters[m_Characters.Count - 1].cursorPos + new Vector2(m_Characters[m_Characters.Count - 1].charWidth, 0) : new Vector2(area.xMin, top), charWidth = 0 });
             characterCountVisible = shown == lines.Count ? str.Length : visibleEnd;
             float left = column == 0 ? area.xMin : column == 1 ? area.center.x - maxWidth * 0.5f : area.xMax - maxWidth;
@@ -519,7 +463,6 @@ namespace UnityEngine.UI
         float m_LineSpacing = 1f;
         bool m_RichText = true;
         TextAnchor m_Alignment = TextAnchor.UpperLeft;
-        bool m_AlignByGeometry;
         HorizontalWrapMode m_HorizontalOverflow = HorizontalWrapMode.Wrap;
         VerticalWrapMode m_VerticalOverflow = VerticalWrapMode.Truncate;
         bool m_BestFit;
@@ -554,7 +497,6 @@ namespace UnityEngine.UI
         public float lineSpacing { get => m_LineSpacing; set => Set(ref m_LineSpacing, value); }
         public bool supportRichText { get => m_RichText; set => Set(ref m_RichText, value); }
         public TextAnchor alignment { get => m_Alignment; set => Set(ref m_Alignment, value); }
-        public bool alignByGeometry { get => m_AlignByGeometry; set => Set(ref m_AlignByGeometry, value); }
         public HorizontalWrapMode horizontalOverflow { get => m_HorizontalOverflow; set => Set(ref m_HorizontalOverflow, value); }
         public VerticalWrapMode verticalOverflow { get => m_VerticalOverflow; set => Set(ref m_VerticalOverflow, value); }
         public bool resizeTextForBestFit { get => m_BestFit; set => Set(ref m_BestFit, value); }
@@ -604,7 +546,6 @@ namespace UnityEngine.UI
             resizeTextMinSize = m_MinSize,
             resizeTextMaxSize = m_MaxSize,
             textAnchor = m_Alignment,
-            alignByGeometry = m_AlignByGeometry,
             scaleFactor = pixelsPerUnit,
             color = color,
             font = m_Font,
@@ -613,7 +554,6 @@ namespace UnityEngine.UI
             lineSpacing = m_LineSpacing,
             fontStyle = m_FontStyle,
             resizeTextForBestFit = m_BestFit,
-            updateBounds = false,
             horizontalOverflow = m_HorizontalOverflow,
             verticalOverflow = m_VerticalOverflow,
         };

@@ -1,0 +1,231 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using HopSlashPlayer;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace HopSlash.Tests
+{
+    /// <summary>
+    /// The game booted once, as the Player boots it, on its own thread: the engine's main thread.
+    /// Tests hand their steps to that thread and run frames there.
+    /// </summary>
+    public sealed class GameSession : IDisposable
+    {
+        readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+        public string DataDirectory { get; } = Path.Combine(Path.GetTempPath(), "hopslash-ui-" + Guid.NewGuid().ToString("N"));
+
+        public GameSession()
+        {
+            new Thread(() => { foreach (Action step in work.GetConsumingEnumerable()) step(); }) { IsBackground = true, Name = "Game main thread" }.Start();
+            Run(() => { PlayerHost.Boot(new[] { "--data-dir=" + DataDirectory }); Frames(30); });
+        }
+
+        public void Run(Action steps)
+        {
+            Exception error = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                work.Add(() => { try { steps(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+                done.Wait();
+            }
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
+        public static void Frames(int count) { for (int i = 0; i < count; i++) PlayerHost.Frame(); }
+
+        /// <summary>Runs frames until the condition holds, for at most the given real seconds.</summary>
+        public static bool Until(Func<bool> condition, double seconds)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition()) { if (DateTime.UtcNow > end) return false; PlayerHost.Frame(); }
+            return true;
+        }
+
+        public void Dispose()
+        {
+            Run(PlayerLoop.Shutdown);
+            work.CompleteAdding();
+        }
+    }
+
+    [CollectionDefinition("Game")]
+    public sealed class GameCollection : ICollectionFixture<GameSession> { }
+
+    // The UI rules the jobs rest on: settings rows, the practice dialog, the sync guide and the
+    // avatar pick, driven through the game's own screens.
+    [Collection("Game")]
+    public class UiRulesTests
+    {
+        readonly GameSession game;
+        public UiRulesTests(GameSession game) { this.game = game; }
+
+        static HopSlashApp App => HopSlashApp.Instance;
+        static T[] Controls<T>() => ((Component)App.UI).GetComponentsInChildren<T>();
+        static Button Control(string name) => Controls<Button>().FirstOrDefault(b => b.name == name && b.gameObject.activeInHierarchy);
+        static void Click(string name) { Button b = Control(name); Assert.True(b, "no control " + name); b.onClick.Invoke(); GameSession.Frames(2); }
+        static ToggleSwitch Switch(string label) => Controls<Text>().First(t => t.text == label).transform.parent.GetComponentInChildren<ToggleSwitch>();
+
+        [Fact]
+        public void SettingsSliderWritesAndSavesTheSettingItShows()
+        {
+            game.Run(() =>
+            {
+                App.GoHome(); App.UI.OpenSettings(); Click("Button AUDIO");
+                Controls<Slider>().First(s => s.name == "効果音 slider").value = .3f;
+                Assert.Equal(.3f, App.Settings.effects, 3);
+                Assert.Equal(.3f, GameSettings.Load().effects, 3);
+                App.UI.CloseSettings();
+            });
+        }
+
+        [Fact]
+        public void SettingsSwitchSavesItsValueAndADisabledRowStaysLocked()
+        {
+            game.Run(() =>
+            {
+                App.Settings.noteOutline = false; App.ApplySettings(true);
+                App.GoHome(); App.UI.OpenSettings(); Click("Button APPEARANCE");
+                Assert.False(Switch("RAINBOW").GetComponent<Button>().interactable);
+                Switch("ノーツの輪郭を光らせる").GetComponent<Button>().onClick.Invoke();
+                GameSession.Frames(2);
+                Assert.True(App.Settings.noteOutline);
+                Assert.True(GameSettings.Load().noteOutline);
+                Assert.True(Switch("RAINBOW").GetComponent<Button>().interactable);
+                App.UI.CloseSettings();
+            });
+        }
+
+        [Fact]
+        public void SettingsChoiceAppliesTheChosenOption()
+        {
+            game.Run(() =>
+            {
+                App.GoHome(); App.UI.OpenSettings(); Click("Button DISPLAY");
+                Click("Button UNLIMITED");
+                Assert.Equal(-1, App.Settings.fps);
+                Assert.Equal(-1, GameSettings.Load().fps);
+                Assert.True(Control("Button UNLIMITED").GetComponent<ButtonPressMotion>().selected);
+                Click("Button 60 FPS");
+                App.UI.CloseSettings();
+            });
+        }
+
+        [Fact]
+        public void SettingsSearchListsMatchingRowsFromEveryTab()
+        {
+            game.Run(() =>
+            {
+                App.GoHome(); App.UI.OpenSettings(); Click("Button APPEARANCE");
+                Controls<InputField>().First(f => f.name == "Input 設定を検索").text = "消音";
+                GameSession.Frames(2);
+                Assert.NotNull(Switch("別ウィンドウでは消音"));
+                Assert.DoesNotContain(Controls<Slider>(), s => s.name == "ソード RED slider");
+                App.UI.CloseSettings();
+            });
+        }
+
+        /// <summary>A 24 s silent song whose charts are ready, so practice needs no decoding.</summary>
+        static SongEntry PracticeSong()
+        {
+            SongEntry song = App.Songs.FirstOrDefault(s => s.id == "ui-rules-practice");
+            if (song != null) return song;
+            song = new SongEntry
+            {
+                id = "ui-rules-practice", title = "UI rules practice", artist = "Tests",
+                clip = AudioClip.Create("UI rules practice", 48000 * 24, 1, 48000, false),
+                analysis = new SongAnalysis { duration = 24f, bpm = 120f, energy = new float[240], intensity = new float[240], frameStep = .1f },
+                chartWideJumps = true, charts = new List<SlashNote>[8]
+            };
+            for (int d = 0; d < 8; d++) song.charts[d] = new List<SlashNote> { new SlashNote { time = 4, x = 1, y = 1, direction = 2 }, new SlashNote { time = 5, x = -1, y = 1, direction = 2 } };
+            App.Songs.Add(song);
+            return song;
+        }
+
+        [Fact]
+        public void PracticeDialogConfiguresTheRun()
+        {
+            game.Run(() =>
+            {
+                App.Selected = PracticeSong(); App.ResetPracticeRange(); App.PlaybackSpeed = 1;
+                App.GoLibrary(); GameSession.Frames(2);
+                App.UI.OpenPractice(); GameSession.Frames(1);
+                Controls<Slider>().First(s => s.name == "Practice start slider").value = 3;
+                Controls<Slider>().First(s => s.name == "Practice end slider").value = 6;
+                Controls<Slider>().First(s => s.name == "Practice speed slider").value = .8f;
+                Click("Practice loop toggle");
+                Assert.True(App.PracticeStart == 0 && !App.PracticeLoop && App.PlaybackSpeed == 1);
+                Click("Button 練習を開始");
+                Assert.True(App.Running && App.IsPractice && App.PracticeLoopActive);
+                Assert.Equal(3f, App.RunStart, 3);
+                Assert.Equal(6f, App.LoopEnd, 3);
+                Assert.Equal(.8f, App.PlaybackSpeed, 3);
+                App.GoLibrary();
+            });
+        }
+
+        [Fact]
+        public void PracticeApplyRefusesAnUnfinishedSelection()
+        {
+            game.Run(() =>
+            {
+                App.Selected = PracticeSong(); App.ConfigurePractice(2, 9, false);
+                App.GoLibrary(); GameSession.Frames(2);
+                App.UI.OpenPracticeSelection(0, 24, false, false); GameSession.Frames(1);
+                Click("Button 適用");
+                Assert.Equal(2f, App.PracticeStart, 3);
+                Assert.Equal(9f, App.PracticeEnd, 3);
+                Assert.True(Control("Button 練習を開始"), "the dialog stays open");
+                Click("Button CANCEL");
+                Assert.False(Control("Button 練習を開始"));
+            });
+        }
+
+        [Fact]
+        public void SyncGuideApplyCommitsTheOffsetAndCancelKeepsTheSavedOne()
+        {
+            game.Run(() =>
+            {
+                App.GoHome(); GameSession.Frames(1);
+                App.UI.OpenSyncGuide(); GameSession.Frames(1);
+                Controls<Slider>().First(s => s.name == "Sync guide offset slider").value = -73;
+                Assert.NotEqual(-73f, App.Settings.offsetMs);
+                Click("Button 適用");
+                Assert.Equal(-73f, App.Settings.offsetMs);
+                Assert.Equal(-73f, GameSettings.Load().offsetMs);
+                App.UI.OpenSyncGuide(); GameSession.Frames(1);
+                Click("Button +10");
+                Assert.Equal(-63f, App.UI.GetComponentInChildren<AudioSyncGuide>().OffsetMs);
+                Click("Button CANCEL");
+                Assert.False(App.UI.GetComponentInChildren<AudioSyncGuide>());
+                Assert.Equal(-73f, App.Settings.offsetMs);
+            });
+        }
+
+        [Fact]
+        public void PickedAvatarIsCroppedAndSavedToTheProfile()
+        {
+            game.Run(() =>
+            {
+                string picture = Path.Combine(game.DataDirectory, "face.png");
+                var face = new Texture2D(64, 48, TextureFormat.RGBA32, false);
+                for (int y = 0; y < 48; y++) for (int x = 0; x < 64; x++) face.SetPixel(x, y, new Color(x / 63f, y / 47f, .4f));
+                face.Apply();
+                File.WriteAllBytes(picture, face.EncodeToPNG());
+                App.Multi.Page = MultiPage.Profile; App.GoMulti(); GameSession.Frames(2);
+                NativeDialogs.OpenFileDialog.Answer = picture;
+                Click("Choose player avatar");
+                Assert.True(GameSession.Until(() => Control("Avatar crop save"), 10), "the crop dialog opens");
+                Click("Avatar crop save");
+                Assert.True(File.Exists(App.Multi.Profile.avatarPath));
+                Assert.False(Control("Avatar crop save"));
+            });
+        }
+    }
+}
