@@ -80,7 +80,7 @@ public sealed class ResultsMultiVerification:MonoBehaviour {
    Button("HOST").onClick.Invoke();yield return Shot("host-"+size.x+"x"+size.y);
    // Only runs while the queue is empty, so on the second window size the map is not added a
    // second time.
-   if(app.Multi.Host.queue.Count==0){Check(!Button("部屋を公開").interactable,"cannot publish without map");Button("＋  マップを選択").onClick.Invoke();yield return new WaitForSecondsRealtime(0.6f);Check(app.Multi.Page==MultiPage.MapPicker&&app.ScreenState==GameScreen.Library,"host opens existing map picker");Button("マップを追加").onClick.Invoke();yield return new WaitForSecondsRealtime(0.3f);Check(app.Multi.Host.queue.Count==1&&app.Multi.Page==MultiPage.Host,"map and per-song MODS added to queue");}
+   if(app.Multi.Host.queue.Count==0){Check(!Button("Host publish room").interactable,"cannot publish without map");Button("＋  マップを選択").onClick.Invoke();yield return new WaitForSecondsRealtime(0.6f);Check(app.Multi.Page==MultiPage.MapPicker&&app.ScreenState==GameScreen.Library,"host opens existing map picker");Button("マップを追加").onClick.Invoke();yield return new WaitForSecondsRealtime(0.3f);Check(app.Multi.Host.queue.Count==1&&app.Multi.Page==MultiPage.Host,"map and per-song MODS added to queue");}
    app.Multi.Page=MultiPage.Rooms;app.UI.Multiplayer();Task refresh=app.Multi.Refresh();while(!refresh.IsCompleted)yield return null;yield return Shot("rooms-"+size.x+"x"+size.y);
   }
   HostRoomSettings host=app.Multi.Host;host.startMode=RoomStartMode.ReadyCheck;Check(!host.CanStart(true,new[]{true,false})&&host.CanStart(true,new[]{true,true})&&!host.CanStart(false,new[]{true,true}),"ready check enforces all ready and host start");

@@ -48,7 +48,7 @@ namespace HopSlash
         {
             // The member may be a property or a field; the property is tried first, and a name
             // that is neither throws from the field lookup.
-            var prop = typeof(EosRoomService).GetProperty(name, Hidden);
+            var prop = typeof(EosRoomService).GetProperty(name, Hidden | BindingFlags.Public);
             if (prop != null) prop.SetValue(service, value);
             else typeof(EosRoomService).GetField(name, Hidden).SetValue(service, value);
         }

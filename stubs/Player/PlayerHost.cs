@@ -137,6 +137,9 @@ namespace HopSlashPlayer
                     if (parts.Length == 2 && TryNumber(parts[0], out float dx) && TryNumber(parts[1], out float dy)) return PlayerUi.Mouse(dx, dy, output);
                     break;
                 }
+                case "wheel":
+                    if (TryNumber(rest, out float notches)) return PlayerUi.Wheel(notches, output);
+                    break;
                 case "wait":
                     if (TryNumber(rest, out float wait)) return Wait(wait);
                     break;

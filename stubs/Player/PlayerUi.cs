@@ -208,6 +208,16 @@ namespace HopSlashPlayer
             yield return null;
         }
 
+        /// <summary>`wheel NOTCHES`: turns the mouse wheel where the pointer is, 120 scroll units a notch (positive = away
+        /// from the user, which scrolls a list up).</summary>
+        public static IEnumerator Wheel(float notches, TextWriter output)
+        {
+            Mouse mouse = CurrentMouse();
+            if (mouse == null) { output.WriteLine("no mouse"); yield break; }
+            InputSystem.QueueStateEvent(mouse, new MouseState { position = mouse.position.ReadValue(), scroll = new Vector2(0, notches * 120f), buttons = Buttons(mouse) });
+            yield return null;
+        }
+
         static ushort Buttons(Mouse mouse)
         {
             var buttons = new[] { mouse.leftButton, mouse.rightButton, mouse.middleButton };
