@@ -16,7 +16,7 @@ parser = argparse.ArgumentParser(description="Build a release folder for the rel
 parser.add_argument("version", help="e.g. 0.17.0 (three numbers, as GameUpdater accepts)")
 parser.add_argument("--dir", default=os.path.join(os.path.dirname(os.path.abspath(__file__)), "site"))
 parser.add_argument("--installer", help="file to publish as HopSlash_Setup.exe")
-parser.add_argument("--bytes", type=int, default=1048576, help="size of the placeholder installer")
+parser.add_argument("--bytes", type=int, default=4096, help="size of the placeholder installer")
 parser.add_argument("--date", default=datetime.date.today().isoformat())
 args = parser.parse_args()
 
