@@ -729,7 +729,7 @@ namespace HopSlash
             Busy = false; Status = "READY TO PLAY";
             ResetPracticeRange();
             if (showLoading && revision == lobbyDisconnectRevision) ScreenState = GameScreen.Library;
-            else if (ScreenState == GameScreen.Home && !librarySelection) UI.Home();
+            else if (ScreenState == GameScreen.Home && !librarySelection && !SettingsOpen) UI.Home();
             if (!librarySelection) Preview();
             Debug.Log(string.Format("HopSlash loaded {0}: {1:F2}s, {2:F2} BPM, charts: {3}",
                 entry.title, entry.analysis.duration, entry.analysis.bpm,

@@ -20,7 +20,7 @@ namespace HopSlash
         }
         static Report report; static DateTime start; static string destination;
         public static bool Active => report != null;
-        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterAssembliesLoaded)]
         static void Begin()
         {
             // Only active when launched with --startup-report=<path>; otherwise Active stays false

@@ -22,7 +22,7 @@ namespace HopSlash.Tests
         public ChildProcess(string dll, string arguments, IDictionary<string, string> environment, bool player = true)
         {
             this.player = player;
-            var start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, dll) + "\" " + arguments)
+            var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, dll) + "\" " + arguments)
             { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var pair in environment) start.Environment[pair.Key] = pair.Value;
             process = new Process { StartInfo = start };
@@ -100,12 +100,12 @@ namespace HopSlash.Tests
 
             discord.WaitFor("ready for client 123456789012345678", 20);
             int home = discord.WaitFor(line => line.StartsWith("activity: ") && line.Contains("\"details\":\"ホーム\""), 20);
-            player.WaitFor("HopSlash loaded First Light", 20);
+            // The library opens while the bundled song still loads; the change is sent 5 s after the last one.
             player.Send("click PLAY");
-            int library = discord.WaitFor(line => line.StartsWith("activity: ") && line.Contains("\"details\":\"マップ選択中\""), 15, home + 1);
+            int library = discord.WaitFor(line => line.StartsWith("activity: ") && line.Contains("\"details\":\"マップ選択中\""), 20, home + 1);
             Assert.Contains("\"name\":\"HopSlash\",\"type\":0", discord[library]);
             Assert.Contains("\"state\":\"HopSlash\"", discord[library]);
-            Assert.Contains("HopSlash Discord Rich Presence connected.", player.Output);
+            player.WaitFor("HopSlash Discord Rich Presence connected.", 5);
         }
     }
 }

@@ -161,7 +161,7 @@ namespace HopSlash.Tests
             Assert.Equal(File.ReadAllBytes(Path.Combine(host.DataDirectory, "Online", "MapPackages", hash + ".zip")), File.ReadAllBytes(package));
             Assert.Contains("lobby-package-v1:" + hash, File.ReadAllText(Path.Combine(member.DataDirectory, "library.json")));
 
-            // The host starts; both play, each sees the other's live row on the leaderboard move, then the results.
+            // The host starts; both play, the member sees the host's row on the live leaderboard move, then both get the results.
             host.Do("click START");
             host.Until("== Gameplay ==", 20);
             member.Until(s => s.Contains("== Gameplay ==") && Row(s, "Hana").Length == 3 && Row(s, "Hana")[2] != "0x", 30, "Hana's live combo");

@@ -1,63 +1,13 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.ExceptionServices;
-using System.Threading;
-using HopSlashPlayer;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
 namespace HopSlash.Tests
 {
-    /// <summary>
-    /// The game booted once, as the Player boots it, on its own thread: the engine's main thread.
-    /// Tests hand their steps to that thread and run frames there.
-    /// </summary>
-    public sealed class GameSession : IDisposable
-    {
-        readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
-        public string DataDirectory { get; } = Path.Combine(Path.GetTempPath(), "hopslash-ui-" + Guid.NewGuid().ToString("N"));
-
-        public GameSession()
-        {
-            new Thread(() => { foreach (Action step in work.GetConsumingEnumerable()) step(); }) { IsBackground = true, Name = "Game main thread" }.Start();
-            Run(() => { PlayerHost.Boot(new[] { "--data-dir=" + DataDirectory }); Frames(30); });
-        }
-
-        public void Run(Action steps)
-        {
-            Exception error = null;
-            using (var done = new ManualResetEventSlim())
-            {
-                work.Add(() => { try { steps(); } catch (Exception e) { error = e; } finally { done.Set(); } });
-                done.Wait();
-            }
-            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
-        }
-
-        public static void Frames(int count) { for (int i = 0; i < count; i++) PlayerHost.Frame(); }
-
-        /// <summary>Runs frames until the condition holds, for at most the given real seconds.</summary>
-        public static bool Until(Func<bool> condition, double seconds)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition()) { if (DateTime.UtcNow > end) return false; PlayerHost.Frame(); }
-            return true;
-        }
-
-        public void Dispose()
-        {
-            Run(PlayerLoop.Shutdown);
-            work.CompleteAdding();
-        }
-    }
-
-    [CollectionDefinition("Game")]
-    public sealed class GameCollection : ICollectionFixture<GameSession> { }
-
     // The UI rules the jobs rest on: settings rows, the practice dialog, the sync guide and the
     // avatar pick, driven through the game's own screens.
     [Collection("Game")]
@@ -77,7 +27,7 @@ namespace HopSlash.Tests
         {
             game.Run(() =>
             {
-                App.GoHome(); App.UI.OpenSettings(); Click("Button AUDIO");
+                GameSession.Home(); App.UI.OpenSettings(); Click("Button AUDIO");
                 Controls<Slider>().First(s => s.name == "効果音 slider").value = .3f;
                 Assert.Equal(.3f, App.Settings.effects, 3);
                 Assert.Equal(.3f, GameSettings.Load().effects, 3);
@@ -91,7 +41,7 @@ namespace HopSlash.Tests
             game.Run(() =>
             {
                 App.Settings.noteOutline = false; App.ApplySettings(true);
-                App.GoHome(); App.UI.OpenSettings(); Click("Button APPEARANCE");
+                GameSession.Home(); App.UI.OpenSettings(); Click("Button APPEARANCE");
                 Assert.False(Switch("RAINBOW").GetComponent<Button>().interactable);
                 Switch("ノーツの輪郭を光らせる").GetComponent<Button>().onClick.Invoke();
                 GameSession.Frames(2);
@@ -107,7 +57,7 @@ namespace HopSlash.Tests
         {
             game.Run(() =>
             {
-                App.GoHome(); App.UI.OpenSettings(); Click("Button DISPLAY");
+                GameSession.Home(); App.UI.OpenSettings(); Click("Button DISPLAY");
                 Click("Button UNLIMITED");
                 Assert.Equal(-1, App.Settings.fps);
                 Assert.Equal(-1, GameSettings.Load().fps);
@@ -122,7 +72,7 @@ namespace HopSlash.Tests
         {
             game.Run(() =>
             {
-                App.GoHome(); App.UI.OpenSettings(); Click("Button APPEARANCE");
+                GameSession.Home(); App.UI.OpenSettings(); Click("Button APPEARANCE");
                 Controls<InputField>().First(f => f.name == "Input 設定を検索").text = "消音";
                 GameSession.Frames(2);
                 Assert.NotNull(Switch("別ウィンドウでは消音"));
@@ -153,6 +103,7 @@ namespace HopSlash.Tests
         {
             game.Run(() =>
             {
+                GameSession.Home();
                 App.Selected = PracticeSong(); App.ResetPracticeRange(); App.PlaybackSpeed = 1;
                 App.GoLibrary(); GameSession.Frames(2);
                 App.UI.OpenPractice(); GameSession.Frames(1);
@@ -175,6 +126,7 @@ namespace HopSlash.Tests
         {
             game.Run(() =>
             {
+                GameSession.Home();
                 App.Selected = PracticeSong(); App.ConfigurePractice(2, 9, false);
                 App.GoLibrary(); GameSession.Frames(2);
                 App.UI.OpenPracticeSelection(0, 24, false, false); GameSession.Frames(1);
@@ -192,7 +144,7 @@ namespace HopSlash.Tests
         {
             game.Run(() =>
             {
-                App.GoHome(); GameSession.Frames(1);
+                GameSession.Home();
                 App.UI.OpenSyncGuide(); GameSession.Frames(1);
                 Controls<Slider>().First(s => s.name == "Sync guide offset slider").value = -73;
                 Assert.NotEqual(-73f, App.Settings.offsetMs);
@@ -218,6 +170,7 @@ namespace HopSlash.Tests
                 for (int y = 0; y < 48; y++) for (int x = 0; x < 64; x++) face.SetPixel(x, y, new Color(x / 63f, y / 47f, .4f));
                 face.Apply();
                 File.WriteAllBytes(picture, face.EncodeToPNG());
+                GameSession.Home();
                 App.Multi.Page = MultiPage.Profile; App.GoMulti(); GameSession.Frames(2);
                 NativeDialogs.OpenFileDialog.Answer = picture;
                 Click("Choose player avatar");

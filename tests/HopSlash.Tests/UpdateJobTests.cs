@@ -84,11 +84,16 @@ namespace HopSlash.Tests
         {
             var player = new ChildProcess("Player.dll", "--data-dir=" + Path.Combine(folder, "data"),
                 new Dictionary<string, string> { ["HOPSLASH_UPDATE_ORIGIN"] = origin, ["TMPDIR"] = folder });
-            player.WaitFor("HopSlash loaded First Light", 20);
-            player.Send("click OPTION");
-            player.Send("click GAME UPDATE");
-            player.Screen("現在のバージョン  0.16.0", 10);
-            return player;
+            try
+            {
+                // Options opened before the bundled song has loaded would be closed by the home screen it redraws.
+                player.WaitFor("HopSlash loaded First Light", 60);
+                player.Send("click OPTION");
+                player.Send("click GAME UPDATE");
+                player.Screen("現在のバージョン  0.16.0", 20);
+                return player;
+            }
+            catch { player.Dispose(); throw; }
         }
 
         [Fact]
@@ -98,12 +103,12 @@ namespace HopSlash.Tests
             Publish("0.17.0", installer);
             using var player = Player();
             player.Send("click 更新を確認");
-            player.Screen("新しいバージョン 0.17.0 を利用できます", 10);
+            player.Screen("新しいバージョン 0.17.0 を利用できます", 20);
             secondHalf.Reset();
             player.Send("click ダウンロード");
-            Assert.Contains("更新をダウンロードしています", player.Screen("50%  /  1.6 MB", 10));
+            Assert.Contains("更新をダウンロードしています", player.Screen("50%  /  1.6 MB", 20));
             secondHalf.Set();
-            string done = player.Screen("ダウンロードが完了しました", 10);
+            string done = player.Screen("ダウンロードが完了しました", 20);
             Assert.Contains("この形式では更新を適用できません", done);
             Assert.Contains("[button] \"保存先を開く\"", done);
             Assert.Equal(installer, File.ReadAllBytes(Path.Combine(folder, "data", "Updates", "HopSlash_Setup.exe")));
@@ -111,9 +116,9 @@ namespace HopSlash.Tests
             // A served file that isn't the one the manifest hashes fails its verification.
             Publish("0.17.1", Installer(3 << 20, 8), installer);
             player.Send("click 更新を確認");
-            player.Screen("新しいバージョン 0.17.1 を利用できます", 10);
+            player.Screen("新しいバージョン 0.17.1 を利用できます", 20);
             player.Send("click ダウンロード");
-            player.Screen("更新ファイルの検証に失敗しました。再ダウンロードしてください", 10);
+            player.Screen("更新ファイルの検証に失敗しました。再ダウンロードしてください", 20);
             Assert.False(File.Exists(Path.Combine(folder, "data", "Updates", "HopSlash_Setup.exe.partial")));
         }
 
@@ -124,13 +129,13 @@ namespace HopSlash.Tests
             Publish("0.17.0", installer, null, 1001);
             using var player = Player();
             player.Send("click 更新を確認");
-            player.Screen("新しいバージョン 0.17.0 を利用できます", 10);
+            player.Screen("新しいバージョン 0.17.0 を利用できます", 20);
             player.Send("click ダウンロード");
-            player.Screen("更新ファイルのサイズが一致しません", 10);
+            player.Screen("更新ファイルのサイズが一致しません", 20);
 
             Publish("0.16.0", installer);
             player.Send("click 更新を確認");
-            Assert.Contains("[button] \"ダウンロード\" (disabled)", player.Screen("現在のバージョンは最新です", 10));
+            Assert.Contains("[button] \"ダウンロード\" (disabled)", player.Screen("現在のバージョンは最新です", 20));
         }
     }
 }

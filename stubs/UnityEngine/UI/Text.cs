@@ -39,6 +39,7 @@ namespace UnityEngine
         internal static float Advance(char c, bool bold)
         {
             float a;
+            if (IsZeroWidth(c)) return 0f;
             if (c == ' ' || c == '\u00A0') a = 0.28f;
             else if (c == '\t') a = 1.12f;
             else if (IsWide(c)) a = 1f;
@@ -69,7 +70,14 @@ namespace UnityEngine
             return (0f, 0.72f);
         }
 
-        internal static bool IsVisible(char c) => !char.IsWhiteSpace(c) && !char.IsControl(c);
+        // Format characters (zero-width space and joiners, BOM) and combining marks take no room.
+        internal static bool IsZeroWidth(char c)
+        {
+            UnicodeCategory category = char.GetUnicodeCategory(c);
+            return category == UnicodeCategory.Format || category == UnicodeCategory.NonSpacingMark || (c >= '\uFE00' && c <= '\uFE0F');
+        }
+
+        internal static bool IsVisible(char c) => !char.IsWhiteSpace(c) && !char.IsControl(c) && !IsZeroWidth(c);
     }
 
     public sealed class Font : Object
@@ -316,7 +324,7 @@ namespace UnityEngine
                     }
                     height = Mathf.Max(height, s * FontMetric.LineHeight);
                     x += advance;
-                    if (g.c == ' ') breakAt = end + 1;
+                    if (g.c == ' ' || g.c == '\u200B') breakAt = end + 1;
                     else if (end + 1 < glyphs.Count && (FontMetric.IsWide(g.c) || FontMetric.IsWide(glyphs[end + 1].c))) breakAt = end + 1;
                 }
                 var line = new Line { start = start, end = end, height = height > 0 ? height : size * FontMetric.LineHeight };
