@@ -40,7 +40,7 @@ public partial class GameUI:MonoBehaviour {
    // The graph updates the drafts and the A/B text fields but not the sliders. startTime and
    // endTime are captured by the lambda and assigned further down; they are set before any user
    // drag can fire this callback.
-   graph=graphImage.gameObject.AddComponent<PracticeRangeSelector>();graph.Initialize(app.PlaybackEnd,practiceDraftStart,practiceDraftEnd,practiceGraphComplete,displayFont,practiceGraphHasSelection);graph.changed=(start,end,complete)=>{practiceDraftStart=start;practiceDraftEnd=end;startTime.text=PracticeTime(start);endTime.text=PracticeTime(end);};
+   graph=graphImage.gameObject.AddComponent<PracticeRangeSelector>();graph.Initialize(app.PlaybackEnd,practiceDraftStart,practiceDraftEnd,practiceGraphComplete,displayFont,practiceGraphHasSelection);graph.changed=(start,end,complete)=>{practiceDraftStart=start;practiceDraftEnd=end;practiceGraphComplete=complete;practiceGraphHasSelection=true;startTime.text=PracticeTime(start);endTime.text=PracticeTime(end);};
    Label(graphPanel.transform,"0:00",12,82,100,18,10,Muted,TextAnchor.MiddleLeft);Label(graphPanel.transform,PracticeTime(app.PlaybackEnd),548,82,100,18,10,Muted,TextAnchor.MiddleRight);
    Label(panel,"2点を選択 / 端をドラッグ   ·   ← →：1秒   Enter：A/B切替",32,216,660,22,12,Muted,TextAnchor.MiddleLeft);}
   float startY=practiceFromResults?274:173,endY=startY+46;

@@ -212,7 +212,7 @@ namespace HopSlash
                 Press("Button ‹  BACK"); yield return null; metrics.subpageSwitches++;
                 Check(app.Multi.Page==MultiPage.Profile&&Button("Button JOIN")!=null&&SameShell()&&IconStable(),"browser BACK "+(i+1)+" rebuilds profile body and keeps the top navigation");
                 Press("Button HOST"); yield return null; metrics.subpageSwitches++;
-                Check(app.Multi.Page==MultiPage.Host&&Button("Button ロビーを公開")!=null&&SameShell()&&IconStable(),"HOST "+(i+1)+" rebuilds host body without restarting the icon");
+                Check(app.Multi.Page==MultiPage.Host&&Button("Host publish room")!=null&&SameShell()&&IconStable(),"HOST "+(i+1)+" rebuilds host body without restarting the icon");
                 Press("Button ‹  BACK"); yield return null; metrics.subpageSwitches++;
                 Press("Button JOIN"); yield return WaitFor(()=>!app.Multi.Busy&&app.Multi.Page==MultiPage.Rooms,5f,"JOIN can be reopened after HOST/back iteration "+(i+1));
                 metrics.subpageSwitches++;

@@ -37,8 +37,8 @@ public partial class VerificationRunner : MonoBehaviour
     var originalSongs = new List<SongEntry>(app.Songs);
     string manifest = Path.Combine(GameStorage.Root, "library.json");
     string priorManifest = File.Exists(manifest) ? File.ReadAllText(manifest) : null;
-    string previousFolder = PlayerPrefs.GetString("HopSlash.LastAudioFolder", "");
-    savedImageFolder = PlayerPrefs.GetString("HopSlash.LastImageFolder", "");
+    string previousFolder = GamePrefs.GetString("HopSlash.LastAudioFolder", "");
+    savedImageFolder = GamePrefs.GetString("HopSlash.LastImageFolder", "");
     savedCollections = File.Exists(MapCollections.FilePath) ? File.ReadAllText(MapCollections.FilePath) : null;
     capturedCollections = true;
     savedHistory = File.Exists(PlayHistory.FilePath) ? File.ReadAllText(PlayHistory.FilePath) : null;
@@ -201,12 +201,12 @@ public partial class VerificationRunner : MonoBehaviour
       yield return Capture("stage-"+stageIndex+".png");
     }
     yield return Click("Button Ⅱ");
-    yield return Click("Button BACK TO PLAY");
+    yield return Click("Button BACK TO MENU");
     Check(app.ScreenState==GameScreen.Library,"Pause returns to song selection");
     // The generated pulse file is written to the output folder, and that folder is set as the last
     // audio folder so the browser opens on it.
     WriteFixture(Path.Combine(output,"Verification pulse.wav"));
-    PlayerPrefs.SetString("HopSlash.LastAudioFolder",output);
+    GamePrefs.SetString("HopSlash.LastAudioFolder",output);
     app.GoCreate(null);yield return Click("Button SELECT AUDIO");
     Check(app.UI.transform.Find("Audio browser")!=null,"SELECT AUDIO opens a working file browser");
     yield return Capture("14-audio-browser.png");
@@ -274,7 +274,7 @@ public partial class VerificationRunner : MonoBehaviour
     Check(!HitMath.DirectionMatches(Vector2.left,0)&&HitMath.DirectionMatches(Vector2.right,0),"Opposite-direction cut is rejected");
     float fraction; Check(HitMath.SegmentDistance(Vector2.zero,new Vector2(-10,0),new Vector2(10,0),out fraction)<.001f,"Fast swept segment catches a crossed note");
     app.GoLibrary();yield return Click("Map edamame");
-    while(app.Busy) yield return null;
+    while(app.Busy||app.SelectionLoading) yield return null;
     Check(app.Selected.id=="edamame" && app.Selected.clip && app.Selected.analysis!=null,"Second supplied MP3 edamame decodes and produces charts");
     Check(Enumerable.Range(0,7).All(d=>ChartGenerator.Generate(app.Selected.analysis,d,0f,true).Count>10),"edamame supports seven playable charts");
     Check(Enumerable.Range(0,7).All(d=>CenterRecovery(ChartGenerator.Generate(app.Selected.analysis,d,0f,true))),"edamame: all seven charts exclude the middle-row central pair");
@@ -288,7 +288,7 @@ public partial class VerificationRunner : MonoBehaviour
     app.Settings=JsonUtility.FromJson<GameSettings>(originalSettings); app.ApplySettings(true);
     app.Songs=originalSongs;
     if(priorManifest!=null)File.WriteAllText(manifest,priorManifest); else if(File.Exists(manifest))File.WriteAllText(manifest,"{\"songs\":[]}");
-    PlayerPrefs.SetString("HopSlash.LastAudioFolder",previousFolder);
+    GamePrefs.SetString("HopSlash.LastAudioFolder",previousFolder);
     app.PlaybackSpeed=1;app.PracticeStart=0;
     app.Difficulty=2;
     // Reselects the original song and waits for it to load, so the app is left where the player

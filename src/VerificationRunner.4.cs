@@ -292,9 +292,9 @@ namespace HopSlash
                 var manifest = Path.Combine(GameStorage.Root, "library.json");
                 // If no library manifest existed before, an empty song list is written.
                 File.WriteAllText(manifest, savedManifest ?? "{\"songs\":[]}");
-                PlayerPrefs.SetString("HopSlash.LastAudioFolder", savedFolder);
-                PlayerPrefs.SetString("HopSlash.LastImageFolder", savedImageFolder ?? "");
-                PlayerPrefs.Save();
+                GamePrefs.SetString("HopSlash.LastAudioFolder", savedFolder);
+                GamePrefs.SetString("HopSlash.LastImageFolder", savedImageFolder ?? "");
+                GamePrefs.Save();
             }
             if (capturedCollections)
             {

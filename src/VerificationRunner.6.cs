@@ -158,7 +158,7 @@ namespace HopSlash
             yield return null; yield return null;
             Check(app.Running && app.Health == 0 && app.UI.GetComponentInChildren<DamageVeil>().pulse == 0 && app.UI.GetComponentInChildren<DamageVeil>().level == 0, "NO FAIL continues playing with depleted HP and no damage effect");
             app.GoLibrary(); app.Settings = new GameSettings { noFail = false, nightcore = true, mirror = true }; app.StartRun(); CutV12();
-            string key = app.RunRecordKey; string previous = PlayerPrefs.GetString(key, "");
+            string key = app.RunRecordKey; string previous = GamePrefs.GetString(key, "");
             // Setting the anchor time to the playback end and the dsp anchor to now makes the run
             // look complete, so Finish(false) saves a record without waiting for the song.
             typeof(HopSlashApp).GetField("anchorTime", flags).SetValue(app, app.PlaybackEnd);
@@ -171,7 +171,7 @@ namespace HopSlash
             // The record key is shared with real play, so the stored value read before Finish is
             // written back. If there was none, the key is deleted rather than left empty, which
             // keeps the player's own best score unchanged.
-            if (previous.Length > 0) PlayerPrefs.SetString(key, previous); else PlayerPrefs.DeleteKey(key); PlayerPrefs.Save();
+            if (previous.Length > 0) GamePrefs.SetString(key, previous); else GamePrefs.DeleteKey(key); GamePrefs.Save();
             app.GoLibrary(); yield return new WaitForSecondsRealtime(.4f); Check(app.UI.GetComponentsInChildren<Button>().Where(b => b.name.StartsWith("Play record ")).Any(b => b.GetComponentsInChildren<SymbolGraphic>().Length == 2), "Score history renders applied MODS as icons");
             yield return Capture("v12-history.png");
             app.Settings = JsonUtility.FromJson<GameSettings>(settings); app.Difficulty = difficulty; app.ApplySettings(false); app.GoLibrary();

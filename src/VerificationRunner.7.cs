@@ -93,8 +93,9 @@ namespace HopSlash
             // persisted its new state and did not only apply it.
             Check(toggle.value != initial && GameSettings.Load().muteWhenUnfocused == toggle.value,
                 "Animated switch applies and saves its state immediately");
-            // The second click restores the original toggle state before the capture.
-            toggle.GetComponent<Button>().onClick.Invoke();
+            // The second click restores the original toggle state before the capture. The first
+            // click rebuilt the settings page, so the switch is looked up again.
+            ((Component)app.UI).GetComponentInChildren<ToggleSwitch>().GetComponent<Button>().onClick.Invoke();
             yield return Capture("v13-audio.png");
             app.UI.CloseSettings();
 

@@ -191,7 +191,7 @@ namespace HopSlash {
             // History count and stored record are captured right after the run starts, so a
             // completed auto run can be shown to write nothing.
             int history = app.History.records.Count;
-            string oldRecord = PlayerPrefs.GetString(app.RunRecordKey, "");
+            string oldRecord = GamePrefs.GetString(app.RunRecordKey, "");
             var flags = BindingFlags.Instance | BindingFlags.NonPublic;
             app.Chart = new System.Collections.Generic.List<SlashNote> {
                 new SlashNote { time=.2f, x=-1.725f, y=.9f, direction=0 },
@@ -213,7 +213,7 @@ namespace HopSlash {
             typeof(HopSlashApp).GetField("anchorTime", flags).SetValue(app, app.PlaybackEnd);
             typeof(HopSlashApp).GetField("dspAnchor", flags).SetValue(app, AudioSettings.dspTime);
             app.Finish(false); yield return null;
-            Check(app.History.records.Count == history && PlayerPrefs.GetString(app.RunRecordKey, "") == oldRecord && !app.NewBest, "Completed AUTO PLAY cannot save history or a personal best");
+            Check(app.History.records.Count == history && GamePrefs.GetString(app.RunRecordKey, "") == oldRecord && !app.NewBest, "Completed AUTO PLAY cannot save history or a personal best");
             // The result screen is expected to show this exact label for an unranked session.
             Check(app.UI.GetComponentsInChildren<Text>().Any(t => t.text == "記録対象外"), "AUTO PLAY result clearly marks the session as unranked");
 

@@ -144,6 +144,21 @@ namespace HopSlashPlayer
             return RectTransformUtility.WorldToScreenPoint(null, rt.TransformPoint(rt.rect.center));
         }
 
+        // Where a user presses a control: its centre, or the middle of the part its RectMask2D parents leave visible.
+        static Vector2 VisiblePoint(Transform t)
+        {
+            var corners = new Vector3[4];
+            ((RectTransform)t).GetWorldCorners(corners);
+            Rect visible = Rect.MinMaxRect(corners[0].x, corners[0].y, corners[2].x, corners[2].y);
+            foreach (RectMask2D mask in t.GetComponentsInParent<RectMask2D>(false))
+            {
+                if (!mask.isActiveAndEnabled) continue;
+                mask.rectTransform.GetWorldCorners(corners);
+                visible = Rect.MinMaxRect(Mathf.Max(visible.xMin, corners[0].x), Mathf.Max(visible.yMin, corners[0].y), Mathf.Min(visible.xMax, corners[2].x), Mathf.Min(visible.yMax, corners[2].y));
+            }
+            return visible.width > 0 && visible.height > 0 ? visible.center : Center(t);
+        }
+
         // Width x height in screen pixels, for controls that take a position (click there after `mouse DX DY`).
         static string Size(Transform t)
         {
@@ -176,7 +191,7 @@ namespace HopSlashPlayer
                     output.WriteLine("the cursor is locked: move the game's pointer with mouse DX DY, then click with no label");
                     yield break;
                 }
-                position = Center(target);
+                position = VisiblePoint(target);
                 string hit = TopHit(position);
                 output.WriteLine((button == 1 ? "right-" : "") + (clicks == 2 ? "double-" : "") + "clicking " + target.name + " " + Point(position) +
                                  (hit != null && hit != target.name ? " (on " + hit + ")" : ""));

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using HopSlashPlayer;
@@ -23,6 +25,17 @@ namespace HopSlash.Tests
         /// <summary>No load, selection, preload or import is running.</summary>
         static bool Settled => !App.Busy && !App.SelectionLoading && !App.LibraryArtworkPreloading && !App.LibraryPreloading && !App.YouTubeBusy;
 
+        /// <summary>
+        /// What the screens remember between visits: the library's search, collection, star range
+        /// and sort, the history sort, the options tab and search (and, beside them, the chosen
+        /// difficulty and the multiplayer page).
+        /// </summary>
+        static readonly FieldInfo[] ViewMemory = new[] { "search", "collectionId", "minimumStars", "maximumStars", "librarySort", "sortDescending",
+            "historySort", "historyAscending", "settingTab", "optionSearch" }.Select(name => typeof(GameUI).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)).ToArray();
+        static object[] freshViews;
+        static MultiPage freshMultiPage;
+        static int freshDifficulty;
+
         public GameSession()
         {
             new Thread(() => { foreach (Action step in work.GetConsumingEnumerable()) step(); }) { IsBackground = true, Name = "Game main thread" }.Start();
@@ -33,6 +46,9 @@ namespace HopSlash.Tests
                 // once that song is ready or has failed.
                 Assert.True(Until(() => Settled && (App.Selected == null || App.Selected.clip != null || App.ErrorMessage != ""), 120),
                     "the startup load did not finish: " + App.Status);
+                freshViews = ViewMemory.Select(field => field.GetValue(App.UI)).ToArray();
+                freshMultiPage = App.Multi.Page;
+                freshDifficulty = App.Difficulty;
             });
         }
 
@@ -59,7 +75,8 @@ namespace HopSlash.Tests
 
         /// <summary>
         /// The home screen with no dialog open, once whatever an earlier test started has settled,
-        /// so that each test starts from the same place whatever ran before it.
+        /// and the screens' remembered choices as at start, so that each test starts from the same
+        /// place whatever ran (or failed) before it.
         /// </summary>
         public static void Home()
         {
@@ -75,6 +92,9 @@ namespace HopSlash.Tests
                 }
                 return home && Settled;
             }, 60), "the game did not settle at home: " + App.ScreenState + ", " + App.Status);
+            for (int i = 0; i < ViewMemory.Length; i++) ViewMemory[i].SetValue(App.UI, freshViews[i]);
+            App.Multi.Page = freshMultiPage;
+            App.Difficulty = freshDifficulty;
             Frames(2);
         }
 

@@ -318,7 +318,8 @@ namespace UnityEngine
                     float advance = FontMetric.Advance(g.c, g.bold) * s;
                     if (wrap && x + advance > maxWidth + 0.001f && end > start && g.c != ' ')
                     {
-                        int cut = breakAt > start ? breakAt : end;
+                        // A word longer than a whole line is broken where it stands instead of starting a new line.
+                        int cut = breakAt > start && WordWidth(glyphs, breakAt, size) <= maxWidth ? breakAt : end;
                         end = cut;
                         break;
                     }
@@ -335,6 +336,21 @@ namespace UnityEngine
                 if (newline && start >= glyphs.Count) { lines.Add(new Line { start = start, end = start, height = size * FontMetric.LineHeight }); break; }
             }
             return lines;
+        }
+
+        // Width of the unbreakable run starting at from (up to a space, zero-width space, newline or wide character).
+        static float WordWidth(List<Glyph> glyphs, int from, float size)
+        {
+            float width = 0;
+            for (int i = from; i < glyphs.Count; i++)
+            {
+                Glyph g = glyphs[i];
+                if (g.tag) continue;
+                if (g.c == ' ' || g.c == '\u200B' || g.c == '\n' || (i > from && FontMetric.IsWide(g.c))) break;
+                width += FontMetric.Advance(g.c, g.bold) * (g.sizeScale > 0 ? g.sizeScale : size);
+                if (FontMetric.IsWide(g.c)) break;
+            }
+            return width;
         }
 
         static float Measure(List<Glyph> glyphs, int start, int end, float size)
