@@ -274,7 +274,7 @@ public partial class VerificationRunner : MonoBehaviour
     Check(!HitMath.DirectionMatches(Vector2.left,0)&&HitMath.DirectionMatches(Vector2.right,0),"Opposite-direction cut is rejected");
     float fraction; Check(HitMath.SegmentDistance(Vector2.zero,new Vector2(-10,0),new Vector2(10,0),out fraction)<.001f,"Fast swept segment catches a crossed note");
     app.GoLibrary();yield return Click("Map edamame");
-    while(app.Busy||app.SelectionLoading) yield return null;
+    while(app.Busy) yield return null;
     Check(app.Selected.id=="edamame" && app.Selected.clip && app.Selected.analysis!=null,"Second supplied MP3 edamame decodes and produces charts");
     Check(Enumerable.Range(0,7).All(d=>ChartGenerator.Generate(app.Selected.analysis,d,0f,true).Count>10),"edamame supports seven playable charts");
     Check(Enumerable.Range(0,7).All(d=>CenterRecovery(ChartGenerator.Generate(app.Selected.analysis,d,0f,true))),"edamame: all seven charts exclude the middle-row central pair");

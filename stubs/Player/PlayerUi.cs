@@ -38,6 +38,20 @@ namespace HopSlashPlayer
             }
             GameObject selected = EventSystem.current ? EventSystem.current.currentSelectedGameObject : null;
             if (selected) lines.Add("selected: " + selected.name);
+            // The notes are 3D objects that a window would draw: listed with the screen point each one is nearest to,
+            // its arrow (the cut direction, or "dot" for any) and distance, closest first.
+            Camera camera = UnityEngine.Object.FindObjectsByType<Camera>().Where(c => c.isActiveAndEnabled && !c.targetTexture)
+                .OrderByDescending(c => c.depth).FirstOrDefault();
+            if (camera)
+                foreach (GameObject note in UnityEngine.Object.FindObjectsByType<Transform>().Select(t => t.gameObject)
+                    .Where(g => g.name == "Slash node" && g.activeInHierarchy)
+                    .OrderBy(g => camera.WorldToScreenPoint(g.transform.position).z).Take(8))
+                {
+                    Vector3 at = camera.WorldToScreenPoint(note.transform.position);
+                    Transform arrow = note.transform.Find("Direction/Arrow");
+                    string mark = arrow && arrow.gameObject.activeSelf ? Number(Mathf.Repeat(note.transform.eulerAngles.z, 360)) + "°" : "dot";
+                    if (at.z > 0) lines.Add("note " + mark + " " + Point(at) + " depth " + Number(at.z));
+                }
             if (Cursor.lockState == CursorLockMode.Locked) lines.Add("cursor: locked (mouse DX DY moves the game's pointer)");
             else if (CurrentMouse() is Mouse mouse) lines.Add("pointer: " + Point(mouse.position.ReadValue()));
             foreach (string line in lines) output.WriteLine(line);

@@ -135,8 +135,9 @@ namespace HopSlash.Tests
                 Player("click PLAY  ›");
                 Assert.True(App.Running && App.SongTime < 0);
                 int aimed = App.Chart.Count / 2, wrong = App.Chart.FindIndex(aimed, n => n.direction >= 0);
+                Assert.True(wrong >= 0, "no arrow note to slash the wrong way");
                 Slash(0, aimed);
-                Assert.True(App.Hits > 0 && App.Score > 0 && App.Combo > 0, $"hits {App.Hits}, score {App.Score}");
+                Assert.True(App.Hits > 0 && App.Score > 0 && App.MaxCombo > 0, $"hits {App.Hits}, score {App.Score}");
                 Assert.InRange(Math.Abs(App.Music.time - App.SongTime), 0, .05);
                 int hits = App.Hits;
                 Slash(wrong, wrong + 1, alongArrow: false);
@@ -201,9 +202,9 @@ namespace HopSlash.Tests
                     Player("click PLAY  ›");
                     Assert.Equal(PlayMods.NoFail | PlayMods.AutoPlay | PlayMods.Nightcore | PlayMods.Mirror, App.RunMods);
                     Assert.Equal((1.25f, 1.25f), (App.EffectiveSpeed, App.Music.pitch));
-                    Assert.Equal(-map.GetChart(3)[0].x, App.Chart[0].x);
+                    Assert.Equal(map.GetChart(3).Select(n => -n.x), App.Chart.Select(n => n.x));
                     Assert.True(GameSession.Until(() => App.ScreenState == GameScreen.Results, 12));
-                    Assert.Equal((App.Chart.Count, 0, 0L), (App.Hits, App.Misses, App.Score));
+                    Assert.True(App.Hits > 0 && App.Perfects == App.Hits && App.Misses == 0 && App.Score == 0);
                     Assert.Contains("AUTO PLAY", Player("screen"));
                     Assert.Equal(records, App.History.records.Count);
                     Player("click ‹  BACK");

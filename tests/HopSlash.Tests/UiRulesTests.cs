@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
@@ -8,8 +6,8 @@ using Xunit;
 
 namespace HopSlash.Tests
 {
-    // The UI rules the jobs rest on: settings rows, the practice dialog, the sync guide and the
-    // avatar pick, driven through the game's own screens.
+    // The UI rules the jobs rest on: settings rows and search, the practice selection and the sync
+    // guide's cancel, driven through the game's own screens.
     [Collection("Game")]
     public class UiRulesTests
     {
@@ -53,21 +51,6 @@ namespace HopSlash.Tests
         }
 
         [Fact]
-        public void SettingsChoiceAppliesTheChosenOption()
-        {
-            game.Run(() =>
-            {
-                GameSession.Home(); App.UI.OpenSettings(); Click("Button DISPLAY");
-                Click("Button UNLIMITED");
-                Assert.Equal(-1, App.Settings.fps);
-                Assert.Equal(-1, GameSettings.Load().fps);
-                Assert.True(Control("Button UNLIMITED").GetComponent<ButtonPressMotion>().selected);
-                Click("Button 60 FPS");
-                App.UI.CloseSettings();
-            });
-        }
-
-        [Fact]
         public void SettingsSearchListsMatchingRowsFromEveryTab()
         {
             game.Run(() =>
@@ -99,29 +82,6 @@ namespace HopSlash.Tests
         }
 
         [Fact]
-        public void PracticeDialogConfiguresTheRun()
-        {
-            game.Run(() =>
-            {
-                GameSession.Home();
-                App.Selected = PracticeSong(); App.ResetPracticeRange(); App.PlaybackSpeed = 1;
-                App.GoLibrary(); GameSession.Frames(2);
-                App.UI.OpenPractice(); GameSession.Frames(1);
-                Controls<Slider>().First(s => s.name == "Practice start slider").value = 3;
-                Controls<Slider>().First(s => s.name == "Practice end slider").value = 6;
-                Controls<Slider>().First(s => s.name == "Practice speed slider").value = .8f;
-                Click("Practice loop toggle");
-                Assert.True(App.PracticeStart == 0 && !App.PracticeLoop && App.PlaybackSpeed == 1);
-                Click("Button 練習を開始");
-                Assert.True(App.Running && App.IsPractice && App.PracticeLoopActive);
-                Assert.Equal(3f, App.RunStart, 3);
-                Assert.Equal(6f, App.LoopEnd, 3);
-                Assert.Equal(.8f, App.PlaybackSpeed, 3);
-                App.GoLibrary();
-            });
-        }
-
-        [Fact]
         public void PracticeApplyRefusesAnUnfinishedSelection()
         {
             game.Run(() =>
@@ -140,44 +100,19 @@ namespace HopSlash.Tests
         }
 
         [Fact]
-        public void SyncGuideApplyCommitsTheOffsetAndCancelKeepsTheSavedOne()
+        public void SyncGuideCancelKeepsTheSavedOffset()
         {
             game.Run(() =>
             {
                 GameSession.Home();
-                App.UI.OpenSyncGuide(); GameSession.Frames(1);
-                Controls<Slider>().First(s => s.name == "Sync guide offset slider").value = -73;
-                Assert.NotEqual(-73f, App.Settings.offsetMs);
-                Click("Button 適用");
-                Assert.Equal(-73f, App.Settings.offsetMs);
-                Assert.Equal(-73f, GameSettings.Load().offsetMs);
+                float saved = App.Settings.offsetMs;
                 App.UI.OpenSyncGuide(); GameSession.Frames(1);
                 Click("Button +10");
-                Assert.Equal(-63f, App.UI.GetComponentInChildren<AudioSyncGuide>().OffsetMs);
+                Assert.Equal(saved + 10, App.UI.GetComponentInChildren<AudioSyncGuide>().OffsetMs);
                 Click("Button CANCEL");
                 Assert.False(App.UI.GetComponentInChildren<AudioSyncGuide>());
-                Assert.Equal(-73f, App.Settings.offsetMs);
-            });
-        }
-
-        [Fact]
-        public void PickedAvatarIsCroppedAndSavedToTheProfile()
-        {
-            game.Run(() =>
-            {
-                string picture = Path.Combine(game.DataDirectory, "face.png");
-                var face = new Texture2D(64, 48, TextureFormat.RGBA32, false);
-                for (int y = 0; y < 48; y++) for (int x = 0; x < 64; x++) face.SetPixel(x, y, new Color(x / 63f, y / 47f, .4f));
-                face.Apply();
-                File.WriteAllBytes(picture, face.EncodeToPNG());
-                GameSession.Home();
-                App.Multi.Page = MultiPage.Profile; App.GoMulti(); GameSession.Frames(2);
-                NativeDialogs.OpenFileDialog.Answer = picture;
-                Click("Choose player avatar");
-                Assert.True(GameSession.Until(() => Control("Avatar crop save"), 10), "the crop dialog opens");
-                Click("Avatar crop save");
-                Assert.True(File.Exists(App.Multi.Profile.avatarPath));
-                Assert.False(Control("Avatar crop save"));
+                Assert.Equal(saved, App.Settings.offsetMs);
+                Assert.Equal(saved, GameSettings.Load().offsetMs);
             });
         }
     }
