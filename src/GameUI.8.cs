@@ -54,7 +54,7 @@ public partial class GameUI:MonoBehaviour{
         return content;
     }
     static void SetLobbyButton(Button button,string caption,bool selected){
-        if(!button)return;button.GetComponentInChildren<Text>().text=caption;button.GetComponent<ButtonPressMotion>().selected=selected;
+        if(!button)return;button.GetComponentInChildren<Text>(true).text=caption;button.GetComponent<ButtonPressMotion>().selected=selected;
     }
 
     void OpenLobbySettings(){

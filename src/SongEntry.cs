@@ -24,7 +24,7 @@ namespace HopSlash
         /// <summary>0 is AUTO: the analysed tempo.</summary>
         public float bpmOverride;
         /// <summary>Bit d enables difficulty d; 255 is all eight levels.</summary>
-        public int difficultyMask;
+        public int difficultyMask = 255;
         /// <summary>
         /// 2 is the eight-level library. Saves of revision 1 only knew the original seven
         /// difficulties.
