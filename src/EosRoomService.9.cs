@@ -23,7 +23,7 @@ namespace HopSlash
             var config = File.Exists(path) ? JsonUtility.FromJson<Config>(File.ReadAllText(path)) : null;
             if (config == null || string.IsNullOrEmpty(config.productId) || string.IsNullOrEmpty(config.sandboxId) || string.IsNullOrEmpty(config.deploymentId)
                 || string.IsNullOrEmpty(config.clientId) || string.IsNullOrEmpty(config.clientSecret))
-                throw new InvalidOperationException("オンライン設定（EosConfig.json）が見つかりません。ゲーム一式を確認してください。");
+                throw new InvalidOperationException("オンラインの製品設定（EosConfig.json）が見つかりません。ゲーム一式を確認してください。");
             return config;
         }
 

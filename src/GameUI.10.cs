@@ -169,10 +169,10 @@ public partial class GameUI:MonoBehaviour {
    // when practice can open.
    bool canPractice=!app.IsMultiplayerRun&&app.Multi.Match==null;
    var graphHint=Label(result,canPractice?"グラフの2点を選択 / ドラッグで範囲指定":"CENTRE  ↓     ↑  CORNER",21,hitH-29,scoreW-42,22,9,Muted,TextAnchor.MiddleRight);
-   if(canPractice){Button(result,"ミス区間を練習",scoreW-185,6,165,31,PracticeNearMiss,Panel,12);
+   if(canPractice){var practiceButton=Button(result,"ミス区間を練習",scoreW-185,6,165,31,PracticeNearMiss,Panel,12);
     resultPracticeSelector=graph.gameObject.AddComponent<PracticeRangeSelector>();resultPracticeSelector.Initialize(app.PlaybackEnd,resultPracticeHasSelection?resultPracticeStart:0,resultPracticeHasSelection?resultPracticeEnd:app.PlaybackEnd,resultPracticeHasSelection?resultPracticeComplete:true,displayFont,resultPracticeHasSelection);
     // Replays the saved selection through the callback so the hint text matches it after a redraw.
-    resultPracticeSelector.changed=(start,end,complete)=>{graphHint.text=complete?PracticeTime(start)+" →  "+PracticeTime(end)+"   再選択できます":"ドラッグ中…";};if(resultPracticeHasSelection)resultPracticeSelector.changed(resultPracticeStart,resultPracticeEnd,resultPracticeComplete);}
+    resultPracticeSelector.changed=new ResultRangeHint{graphHint=graphHint,practiceButton=practiceButton,ui=this}.OnRangeChanged;if(resultPracticeHasSelection)resultPracticeSelector.changed(resultPracticeStart,resultPracticeEnd,resultPracticeComplete);}
   }
   ModBadges(root,app.RunMods,218,H-63,W-510,34);
   var retry=Button(root,app.IsMultiplayerRun?"LOBBY":"RETRY",W-247,H-68,225,50,()=>{if(app.IsMultiplayerRun)app.Multi.ReturnToLobby();else app.StartRun();},Pink,21);

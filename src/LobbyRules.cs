@@ -265,7 +265,7 @@ namespace HopSlash
                         throw new InvalidOperationException("ホストのみ操作できます");
                     // A return naming a different map than the current match is ignored without
                     // error or revision bump.
-                    if (!string.IsNullOrEmpty(action.mapId) && lobby.match?.mapId != action.mapId) break;
+                    if (!string.IsNullOrEmpty(action.mapId) && lobby.match?.mapId != action.mapId) return;
                     var completed = lobby.match;
                     lobby.completedFailure = MatchRules.AllFailed(completed)
                         ? MatchRules.CopySnapshot(completed) : null;

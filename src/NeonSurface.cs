@@ -28,9 +28,10 @@ namespace HopSlash
         public bool passive, capsule, noGlow, outlineOnly, rhythmHover, rhythmPulse, navigationAction;
         float haloClipPadding;
         /// <summary>
-        /// True when the contour pulses on the shared menu clock through the shared material.
+        /// True when the contour pulses on the shared menu clock, always or while hovered/focused,
+        /// through the shared material.
         /// </summary>
-        public bool SharedRhythmContour => rhythmPulse && !noGlow && material == NeonMaterial;
+        public bool SharedRhythmContour => (rhythmPulse || rhythmHover) && !noGlow && material == NeonMaterial;
 
         protected override void OnEnable()
         {

@@ -64,7 +64,7 @@ namespace HopSlashPlayer
         {
             if (!t.gameObject.activeInHierarchy) return;
             bool control = IsControl(t);
-            string line = control || !inControl ? Describe(t) : null;
+            string line = control || !inControl ? Describe(t) : Picture(t);
             if (line != null)
             {
                 lines.Add(new string(' ', indent) + line);
@@ -98,8 +98,13 @@ namespace HopSlashPlayer
             }
             Text text = go.GetComponent<Text>();
             if (text && ShownText(text)) return Quote(text.text);
-            return null;
+            return Picture(t);
         }
+
+        // A picture (cover art, thumbnails, avatars): a graphic showing a texture other than the plain white one.
+        static string Picture(Transform t) => t.GetComponent<Graphic>() is Graphic g && !(g is Text) && g.isActiveAndEnabled
+            && g.mainTexture is Texture2D texture && texture != Texture2D.whiteTexture && Shown(t) && Alpha(g) > 0.01f
+            ? "[image] " + t.name + " " + texture.width + "x" + texture.height : null;
 
         // Buttons, fields, sliders and anything else that takes a click or a press.
         static bool IsControl(Transform t)

@@ -31,7 +31,8 @@ else:
         out.write((line * (args.bytes // len(line) + 1))[:args.bytes])
 with open(target, "rb") as installer:
     data = installer.read()
-release = {"version": args.version, "date": args.date, "bytes": len(data),
+release = {"note": "Stand-in release of the HopSlash release server (not a real release).",
+           "version": args.version, "date": args.date, "bytes": len(data),
            "size": "%.1f MB" % (len(data) / 1000000.0), "sha256": hashlib.sha256(data).hexdigest(),
            "download": download}
 with open(os.path.join(args.dir, "release.json"), "w", encoding="utf-8") as out:

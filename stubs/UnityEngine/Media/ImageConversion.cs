@@ -81,6 +81,7 @@ namespace UnityEngine
             if (tex is null) throw new ArgumentNullException(nameof(tex));
             bool alpha = HasAlpha(tex.format);
             byte[] bytes = TopDownBytes(tex, alpha ? 4 : 3);
+            StbImageWrite.stbi_write_force_png_filter = 0; // rows unfiltered: the per-row filter search cost ~0.15 s a 1080p frame
             using (var stream = new MemoryStream())
             {
                 new ImageWriter().WritePng(bytes, tex.width, tex.height, alpha ? StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha : StbImageWriteSharp.ColorComponents.RedGreenBlue, stream);
@@ -206,10 +207,7 @@ namespace UnityEngine
         public static Texture2D CaptureScreenshotAsTexture()
         {
             var image = new Texture2D(Screen.width, Screen.height, TextureFormat.RGBA32, false);
-            var black = new Color[image.width * image.height];
-            Array.Fill(black, Color.black);
-            image.SetPixels(black);
-            image.Apply();
+            Array.Fill(image.Pixels.data, Color.black);
             return image;
         }
 
