@@ -35,6 +35,9 @@ namespace HopSlashPlayer
             Directory.CreateDirectory(DataDirectory);
             Directory.CreateDirectory(Application.temporaryCachePath);
             PlayerPrefs.filePath = Path.Combine(DataDirectory, "PlayerPrefs.txt");
+            // The updater's release server is the stand-in on this machine unless the user names another.
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("HOPSLASH_UPDATE_ORIGIN")))
+                Environment.SetEnvironmentVariable("HOPSLASH_UPDATE_ORIGIN", "http://127.0.0.1:8787");
             string resources = Path.Combine(data, "Resources");
             if (Directory.Exists(resources)) Resources.folder = resources;
         }

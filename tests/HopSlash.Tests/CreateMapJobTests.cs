@@ -22,7 +22,6 @@ namespace HopSlash.Tests
         static HopSlashApp App => HopSlashApp.Instance;
 
         /// <summary>The home screen, once the song the game loads at start (or a test before) is ready.</summary>
-        static void Home() { Assert.True(GameSession.Until(() => !App.Busy, 30)); App.GoHome(); }
 
         /// <summary>Player commands, run as the Player runs them: a frame, then each step of the command after a frame.</summary>
         static string Player(params string[] lines)
@@ -60,7 +59,7 @@ namespace HopSlash.Tests
             Song("import.wav", 330);
             game.Run(() =>
             {
-                Home();
+                GameSession.Home();
                 Player("click CREATE", "click SELECT AUDIO", "click フォルダー / 音声ファイルのパス", "type " + media, "click 開く", "click import.wav", "click この曲を読み込む");
                 Assert.True(GameSession.Until(() => !App.Busy && App.ScreenState == GameScreen.Create && App.PendingMap?.title == "import", 20), App.ErrorMessage);
                 Player("click BREEZE", "click HELL", "click 曲名", "type Imported Beats", "click ADD TO PLAY");
@@ -81,7 +80,7 @@ namespace HopSlash.Tests
             Environment.SetEnvironmentVariable("HOPSLASH_YOUTUBE_DIR", media);
             game.Run(() =>
             {
-                Home();
+                GameSession.Home();
                 Player("click CREATE", "click YouTube URL", "click https://youtu.be/…", "type https://youtu.be/" + id, "click 取り込む");
                 Assert.True(GameSession.Until(() => !App.Busy && App.ScreenState == GameScreen.Create && App.PendingMap?.youtubeUrl?.Contains(id) == true, 25), App.ErrorMessage);
                 SongEntry map = App.PendingMap;
@@ -100,7 +99,7 @@ namespace HopSlash.Tests
             string file = Song("delete-me.ogg", 410);
             game.Run(() =>
             {
-                Home();
+                GameSession.Home();
                 App.ImportPath(file);
                 Assert.True(GameSession.Until(() => !App.Busy && App.Songs.Any(s => s.title == "delete-me"), 20), App.ErrorMessage);
                 SongEntry map = App.Songs.Single(s => s.title == "delete-me");
@@ -119,7 +118,7 @@ namespace HopSlash.Tests
             string file = Ffmpeg("long.mp3", "-f lavfi -i sine=frequency=450:sample_rate=8000:duration=1201 -b:a 8k");
             game.Run(() =>
             {
-                Home();
+                GameSession.Home();
                 App.ImportPath(file);
                 Assert.True(GameSession.Until(() => !App.Busy && App.ErrorMessage != "", 20));
                 Assert.Equal("2秒から20分の音声を選んでください。", App.ErrorMessage);
@@ -132,7 +131,7 @@ namespace HopSlash.Tests
         {
             game.Run(() =>
             {
-                Home();
+                GameSession.Home();
                 Player("click CREATE", "click YouTube URL", "click https://youtu.be/…", "type https://example.com/watch?v=cReAtEtEsT1", "click 取り込む");
                 Assert.Contains("https:// から始まるYouTube動画URLを入力してください", Player("screen"));
                 Assert.False(App.YouTubeBusy);

@@ -96,6 +96,15 @@ namespace HopSlash.Tests
             GameSession.Home();
             Player(new[] { "click PLAY" }.Concat(Search(map.title)).Append("click Map " + map.id).ToArray());
             Assert.True(GameSession.Until(() => App.Selected == map && !App.SelectionLoading && !App.Busy, 20));
+            // The difficulty rows slide into place after a selection; a click lands only once they stand still.
+            Vector3 last = new Vector3(float.NaN, 0, 0);
+            Assert.True(GameSession.Until(() =>
+            {
+                Button row = App.UI.GetComponentsInChildren<Button>().FirstOrDefault(b => b.name == "Difficulty " + difficulty);
+                bool still = row && row.transform.position == last;
+                if (row) last = row.transform.position;
+                return still;
+            }, 5), "the difficulty rows kept moving");
             Player("click Difficulty " + difficulty, "click 検索 — 曲名 / Artist", Erase);
             if (App.PlaybackSpeed != 1 || App.PracticeLoop || App.PracticeStart > 0) Player("click PRACTICE", "click 全曲に戻す", "click 適用");
             Assert.Equal(difficulty, App.Difficulty);
