@@ -82,7 +82,8 @@ namespace HopSlash.Tests
     }
 
     // Discord rich presence as a user sees it: the Player with an application id and the DiscordIpc
-    // stand-in, both with their own temp folder, so the discord-ipc-0 pipe they share is theirs alone.
+    // stand-in, both with their own temp folder, so the discord-ipc-0 pipe they share is theirs alone;
+    // the activity follows home, the library, a run of an imported map and its results.
     public class DiscordPresenceJobTests : IDisposable
     {
         readonly string folder = Path.Combine(Path.GetTempPath(), "hs-ipc-" + Guid.NewGuid().ToString("N"));
@@ -90,8 +91,12 @@ namespace HopSlash.Tests
         public void Dispose() => Directory.Delete(folder, true);
 
         [Fact]
-        public void ActivityFollowsTheGameFromHomeToLibrary()
+        public void ActivityFollowsTheGameFromHomeToLibraryToPlayingToResults()
         {
+            // A 6 s beat to play through with AUTO PLAY.
+            string song = Path.Combine(folder, "beat.wav");
+            using (Process ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", $"-nostdin -v error -y -f lavfi -i \"aevalsrc='0.4*sin(2*PI*350*t)+0.8*sin(2*PI*60*t)*exp(-30*mod(t,0.5))':s=22050:d=6\" \"{song}\"") { UseShellExecute = false }))
+                ffmpeg.WaitForExit();
             var temp = new Dictionary<string, string> { ["TMPDIR"] = folder };
             using var discord = new ChildProcess("DiscordIpc.dll", "", temp, false);
             Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(folder, "CoreFxPipe_discord-ipc-0")), 10000), discord.Output);
@@ -106,6 +111,13 @@ namespace HopSlash.Tests
             Assert.Contains("\"name\":\"HopSlash\",\"type\":0", discord[library]);
             Assert.Contains("\"state\":\"HopSlash\"", discord[library]);
             player.WaitFor("HopSlash Discord Rich Presence connected.", 5);
+            player.WaitFor("HopSlash loaded First Light", 60);
+            foreach (string command in new[] { "click CREATE", "click SELECT AUDIO", "click フォルダー / 音声ファイルのパス", "type " + folder, "click 開く",
+                "click beat.wav", "click この曲を読み込む", "wait 8", "click BREEZE", "click ADD TO PLAY", "wait 1", "click MODS", "click AUTO PLAY", "click DONE", "click PLAY  ›" })
+                player.Send(command);
+            int playing = discord.WaitFor(line => line.StartsWith("activity: ") && line.Contains("beat") && line.Contains("ソロプレイ"), 40, library + 1);
+            int results = discord.WaitFor(line => line.StartsWith("activity: ") && line.Contains("リザルト"), 40, playing + 1);
+            Assert.Contains("beat", discord[results]);
         }
     }
 }
