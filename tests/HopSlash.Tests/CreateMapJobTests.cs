@@ -21,20 +21,7 @@ namespace HopSlash.Tests
 
         static HopSlashApp App => HopSlashApp.Instance;
 
-        /// <summary>The home screen, once the song the game loads at start (or a test before) is ready.</summary>
-
-        /// <summary>Player commands, run as the Player runs them: a frame, then each step of the command after a frame.</summary>
-        static string Player(params string[] lines)
-        {
-            var output = new StringWriter();
-            foreach (string line in lines)
-            {
-                PlayerHost.Frame();
-                for (IEnumerator steps = PlayerHost.Command(line, output); steps.MoveNext();) PlayerHost.Frame();
-            }
-            Assert.DoesNotContain("no control labelled", output.ToString());
-            return output.ToString();
-        }
+        static string Player(params string[] lines) => GameSession.Player(lines);
 
         /// <summary>A 6 s song with a beat every half second over a tone (its pitch makes the file unique).</summary>
         string Song(string name, int hertz, string extra = "") =>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
@@ -64,6 +65,27 @@ namespace HopSlash.Tests
         }
 
         public static void Frames(int count) { for (int i = 0; i < count; i++) PlayerHost.Frame(); }
+
+        /// <summary>
+        /// Player commands, run as the Player runs them: a frame, then each step of the command after a frame.
+        /// A label that names no control, or a click refused while the cursor is locked, fails the test with the screen.
+        /// </summary>
+        public static string Player(params string[] lines)
+        {
+            var output = new StringWriter();
+            foreach (string line in lines)
+            {
+                PlayerHost.Frame();
+                for (IEnumerator steps = PlayerHost.Command(line, output); steps.MoveNext();) PlayerHost.Frame();
+            }
+            string text = output.ToString();
+            if (text.Contains("no control labelled") || text.Contains("the cursor is locked"))
+            {
+                PlayerUi.PrintScreen(output);
+                Assert.Fail(output.ToString());
+            }
+            return text;
+        }
 
         /// <summary>Runs frames until the condition holds, for at most the given real seconds.</summary>
         public static bool Until(Func<bool> condition, double seconds)

@@ -22,23 +22,7 @@ namespace HopSlash.Tests
 
         static HopSlashApp App => HopSlashApp.Instance;
 
-        /// <summary>Player commands, run as the Player runs them: a frame, then each step of the command after a frame.</summary>
-        static string Player(params string[] lines)
-        {
-            var output = new StringWriter();
-            foreach (string line in lines)
-            {
-                PlayerHost.Frame();
-                for (IEnumerator steps = PlayerHost.Command(line, output); steps.MoveNext();) PlayerHost.Frame();
-            }
-            string text = output.ToString();
-            if (text.Contains("no control labelled") || text.Contains("the cursor is locked"))
-            {
-                PlayerUi.PrintScreen(output);
-                Assert.Fail(output.ToString());
-            }
-            return text;
-        }
+        static string Player(params string[] lines) => GameSession.Player(lines);
 
         /// <summary>Typed into a field just focused (which selects all of its text), a backspace empties it.</summary>
         const string Erase = "type \b";
