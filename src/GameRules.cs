@@ -177,6 +177,15 @@ namespace HopSlash
 		Premium
 	}
 	/// <summary>
+	/// 0 is a result that needs no status line, so an unset value reads as settled.
+	/// </summary>
+	public enum ResultStanding
+	{
+		Settled,
+		PendingConfirmation,
+		Reconnecting
+	}
+	/// <summary>
 	/// Byte-sized with values starting at 1, so 0 is not a valid kind.
 	/// </summary>
 	public enum SpectatorJudgementKind : byte

@@ -209,6 +209,67 @@ public partial class GameUI : MonoBehaviour {
         Transform body=ScrollArea(panel,14,43,width-28,viewport,viewport);
         body.name="Participant score rows";
         Text empty=Label(body,"参加者のスコアを待っています",12,3,width-62,28,14,Muted);
+        var rows=new Dictionary<string,(RectTransform rect,Text name,Text score,Text accuracy,Text combo,Text status,Text rank)>();
+        // This stops once the empty label is destroyed, meaning the panel is gone but the binding
+        // may still fire.
+        Action refresh=()=>{
+            // The empty label is used as a liveness check for the panel.
+            if(!empty)return;
+            MatchPlayerScore[] ordered=MatchRules.RankedPlayers(app.Multi.Lobby).ToArray();
+            bool any=ordered.Length>0;
+            empty.gameObject.SetActive(!any);
+            HashSet<string> ids=new HashSet<string>(ordered.Select(p=>p.memberId),StringComparer.Ordinal);
+            foreach(string removed in rows.Keys.Where(id=>!ids.Contains(id)).ToArray()){
+                Drop(rows[removed].rect);rows.Remove(removed);
+            }
+            for(int index=0;index<ordered.Length;index++){
+                MatchPlayerScore player=ordered[index];
+                string id=player.memberId;LobbyMember member=app.Multi.Lobby.members.FirstOrDefault(m=>m.id==id);
+                if(!rows.TryGetValue(id,out var row)){
+                    RectTransform rect=Rect("Participant row "+id,body,0,0,width-62,39);
+                    var image=rect.gameObject.AddComponent<Image>();image.color=new Color(.017f,.032f,.045f,.78f);image.raycastTarget=false;
+                    Outline(rect.gameObject,new Color(.13f,.25f,.31f));
+                    Text rankText=Label(rect,"",8,0,24,39,13,White,TextAnchor.MiddleCenter);
+                    Avatar(rect,null,38,5,29);
+                    RectTransform avatar=(RectTransform)rect.GetChild(rect.childCount-1);
+                    avatar.name="Participant avatar";
+                    Text nameText=Label(rect,"",74,1,Mathf.Max(200,width-468),21,13,White);
+                    nameText.font=bodyFont;
+                    Text statusText=Label(rect,"",74,21,Mathf.Max(200,width-468),16,11,Mint);
+                    statusText.font=bodyFont;
+                    Text scoreText=Label(rect,"",14+rw*.46f,0,rw*.2f,39,15,White,TextAnchor.MiddleRight);
+                    Text comboText=Label(rect,"",14+rw*.68f,0,rw*.12f,39,15,White,TextAnchor.MiddleRight);
+                    comboText.name="Participant maximum combo value";
+                    Text accuracyText=Label(rect,"",14+rw*.82f,0,rw*.18f-10,39,15,White,TextAnchor.MiddleRight);
+                    statusText.raycastTarget=nameText.raycastTarget=scoreText.raycastTarget=comboText.raycastTarget=accuracyText.raycastTarget=rankText.raycastTarget=avatar.gameObject.GetComponentInChildren<Graphic>().raycastTarget=false;
+                    row=(rect,nameText,scoreText,accuracyText,comboText,statusText,rankText);rows.Add(id,row);
+                }
+                // A pending confirmation shows the status line even for finished players.
+                // Reconnecting players show a waiting text in place of accuracy.
+                bool understanding=player.standing==ResultStanding.PendingConfirmation,reconnecting=player.standing==ResultStanding.Reconnecting;
+                row.rect.SetAsLastSibling();
+                row.rank.text="#"+(index+1);
+                LobbySingleLine(row.name,member?.name??id,"");
+                LobbySingleLine(row.score,player.score.ToString("N0",System.Globalization.CultureInfo.InvariantCulture),"");
+                LobbySingleLine(row.combo,player.maxCombo.ToString("N0",System.Globalization.CultureInfo.InvariantCulture)+"x","");
+                row.status.gameObject.SetActive(understanding||!player.finished);
+                LobbySingleLine(row.status,understanding?"理解済みを確認中":reconnecting?"再接続中":"プレイ中",understanding?"理解済みを確認中":reconnecting?"再接続中":"");
+                LobbySingleLine(row.accuracy,understanding?"確認中":reconnecting?"待機中":Mathf.Clamp(player.accuracy,0,100).ToString("F2",System.Globalization.CultureInfo.InvariantCulture)+"%",understanding?"確認中":reconnecting?"待機中":"");
+                string picture=member?.avatarPath;
+                // The avatar is found by name on each refresh. It is recreated when the
+                // RuntimeAvatar is missing or its path differs from the member's current picture.
+                if(!row.rect.Find("Participant avatar")?.GetComponent<RuntimeAvatar>()||row.rect.Find("Participant avatar").GetComponent<RuntimeAvatar>().path!=picture){
+                    Transform previous=row.rect.Find("Participant avatar");
+                    // Destroy is deferred to the end of the frame. GetChild(childCount-1) still
+                    // works because Avatar adds the new child last.
+                    if(previous)Destroy(previous.gameObject);
+                    Avatar(row.rect,picture,38,5,29);
+                    RectTransform rect=(RectTransform)row.rect.GetChild(row.rect.childCount-1);
+                    rect.name="Participant avatar";
+                    foreach(Graphic graphic in rect.GetComponentsInChildren<Graphic>())graphic.raycastTarget=false;
+                }
+            }
+        };
         // The rows come from the controller's captured results, which outlast the round the
         // host returns the lobby from; the live ranking above empties with the match.
         var board=new ResultsBoard{body=(RectTransform)body,ui=this,empty=empty,viewport=viewport,rw=rw,rows=new Dictionary<string,(RectTransform,Text,Text,Text,Text,Text,Text)>()};

@@ -16,6 +16,8 @@ namespace HopSlash
         public long sequence;
         public bool finished;
         public bool failed;
+        // Local display state of a results row; not part of the wire format.
+        [NonSerialized] public ResultStanding standing;
     }
 
     [Serializable]

@@ -374,9 +374,15 @@ namespace HopSlash.Tests
                 screen = Player("screen");
                 Assert.Contains("スコア ↑", screen);
                 Assert.True(Height(screen, Row(runs[1])) > Height(screen, Row(runs[0])), screen);
-                Player("click Play record " + runs[0].id);
-                Assert.Equal("Play record " + runs[0].id, EventSystem.current.currentSelectedGameObject.name);
+                // With more runs than the list shows, a row's click brings that run to the middle of the list.
+                for (int i = 0; i < 8; i++) App.History.records.Add(new RunRecord { id = "filler " + i, songId = map.id, date = runs[1].date, rank = runs[1].rank });
                 Player("click スコア ↑", "click 昇順 ↑");
+                RectTransform row = App.UI.GetComponentInChildren<HistoryCarousel>().rows[4], list = (RectTransform)row.parent.parent;
+                float Offset() => row.TransformPoint(row.rect.center).y - list.TransformPoint(list.rect.center).y;
+                Assert.True(Offset() < -100, "row 4 starts below the middle: " + Offset());
+                Player("click " + row.name, "wait 1");
+                Assert.Equal(row.name, EventSystem.current.currentSelectedGameObject.name);
+                Assert.True(Mathf.Abs(Offset()) < 10, "the clicked run is not in the middle: " + Offset());
             });
         }
 
