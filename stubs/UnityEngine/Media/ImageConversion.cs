@@ -1,6 +1,10 @@
-// Stand-in for Unity's ImageConversion, Graphics, GL and ScreenCapture (not the real engine): PNG/JPEG through StbImageSharp and StbImageWriteSharp, a small EXR writer, and blits done on the CPU.
+// Stand-in for Unity's ImageConversion, Graphics, GL and ScreenCapture (not the real engine): PNG/JPEG decoded through StbImageSharp, PNG written here with .NET's zlib, JPEG through StbImageWriteSharp, a small EXR writer, and blits done on the CPU.
 using System;
+using System.Buffers.Binary;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using StbImageSharp;
 using StbImageWriteSharp;
@@ -57,36 +61,73 @@ namespace UnityEngine
 
         static bool HasAlpha(TextureFormat f) => f != TextureFormat.RGB24;
 
-        /// <summary>8-bit interleaved rows, top row first, as the encoders take them.</summary>
+        /// <summary>8-bit interleaved rows, top row first, as the encoders take them. A row whose pixels repeat the row above
+        /// (every row of a blank screenshot) is copied rather than converted again.</summary>
         static byte[] TopDownBytes(Texture2D tex, int components)
         {
-            Color[] src = tex.GetPixels();
-            int w = tex.width, h = tex.height;
-            var bytes = new byte[w * h * components];
+            tex.GetPixel(0, 0); // throws, as Unity does, when the texture is not readable
+            Color[] src = tex.Pixels.data;
+            int w = tex.width, h = tex.height, stride = w * components;
+            var bytes = new byte[stride * h];
             for (int y = 0; y < h; y++)
-                for (int x = 0; x < w; x++)
-                {
-                    Color c = src[y * w + x];
-                    int p = ((h - 1 - y) * w + x) * components;
-                    bytes[p] = (byte)Math.Round(Mathf.Clamp01(c.r) * 255f);
-                    bytes[p + 1] = (byte)Math.Round(Mathf.Clamp01(c.g) * 255f);
-                    bytes[p + 2] = (byte)Math.Round(Mathf.Clamp01(c.b) * 255f);
-                    if (components == 4) bytes[p + 3] = (byte)Math.Round(Mathf.Clamp01(c.a) * 255f);
-                }
+            {
+                int row = (h - 1 - y) * w, p = y * stride;
+                if (y > 0 && MemoryMarshal.AsBytes(src.AsSpan(row, w)).SequenceEqual(MemoryMarshal.AsBytes(src.AsSpan(row + w, w))))
+                    Array.Copy(bytes, p - stride, bytes, p, stride);
+                else
+                    for (int i = row; i < row + w; i++, p += components)
+                    {
+                        Color32 c = src[i];
+                        bytes[p] = c.r; bytes[p + 1] = c.g; bytes[p + 2] = c.b;
+                        if (components == 4) bytes[p + 3] = c.a;
+                    }
+            }
             return bytes;
         }
 
+        /// <summary>PNG written as the spec lays it out: signature, IHDR, one IDAT of unfiltered rows through zlib, IEND.</summary>
         public static byte[] EncodeToPNG(this Texture2D tex)
         {
             if (tex is null) throw new ArgumentNullException(nameof(tex));
-            bool alpha = HasAlpha(tex.format);
-            byte[] bytes = TopDownBytes(tex, alpha ? 4 : 3);
-            StbImageWrite.stbi_write_force_png_filter = 0; // rows unfiltered: the per-row filter search cost ~0.15 s a 1080p frame
-            using (var stream = new MemoryStream())
+            int components = HasAlpha(tex.format) ? 4 : 3, stride = tex.width * components;
+            byte[] bytes = TopDownBytes(tex, components);
+            using (var png = new MemoryStream())
             {
-                new ImageWriter().WritePng(bytes, tex.width, tex.height, alpha ? StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha : StbImageWriteSharp.ColorComponents.RedGreenBlue, stream);
-                return stream.ToArray();
+                png.Write(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 });
+                var header = new byte[13];
+                BinaryPrimitives.WriteInt32BigEndian(header, tex.width);
+                BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), tex.height);
+                header[8] = 8; header[9] = (byte)(components == 4 ? 6 : 2); // 8 bits a channel, RGBA or RGB; deflate, no interlace
+                Chunk(png, "IHDR", header);
+                using (var data = new MemoryStream())
+                {
+                    using (var zlib = new ZLibStream(data, CompressionLevel.Fastest))
+                        for (int y = 0; y < tex.height; y++) { zlib.WriteByte(0); zlib.Write(bytes, y * stride, stride); } // filter 0 (none) before each row
+                    Chunk(png, "IDAT", data.ToArray());
+                }
+                Chunk(png, "IEND", Array.Empty<byte>());
+                return png.ToArray();
             }
+        }
+
+        static readonly uint[] s_Crc = Enumerable.Range(0, 256).Select(n =>
+        {
+            uint c = (uint)n;
+            for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
+            return c;
+        }).ToArray();
+
+        /// <summary>One PNG chunk: big-endian length, type, data, and the CRC-32 of type and data.</summary>
+        static void Chunk(Stream png, string type, byte[] data)
+        {
+            var chunk = new byte[data.Length + 12];
+            BinaryPrimitives.WriteInt32BigEndian(chunk, data.Length);
+            Encoding.ASCII.GetBytes(type, 0, 4, chunk, 4);
+            data.CopyTo(chunk, 8);
+            uint crc = uint.MaxValue;
+            for (int i = 4; i < chunk.Length - 4; i++) crc = s_Crc[(crc ^ chunk[i]) & 0xFF] ^ (crc >> 8);
+            BinaryPrimitives.WriteUInt32BigEndian(chunk.AsSpan(chunk.Length - 4), ~crc);
+            png.Write(chunk);
         }
 
         public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
