@@ -8,7 +8,6 @@ namespace UnityEngine
     public static class Application
     {
         static string s_Version;
-        static bool s_IsFocused = true;
         static readonly ConcurrentQueue<(string, string, LogType)> s_ThreadLogs = new ConcurrentQueue<(string, string, LogType)>();
 
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
@@ -42,17 +41,8 @@ namespace UnityEngine
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
 
-        /// <summary>Window focus; the host sets it, and a change sends OnApplicationFocus to every active MonoBehaviour.</summary>
-        public static bool isFocused
-        {
-            get => s_IsFocused;
-            set
-            {
-                if (s_IsFocused == value) return;
-                s_IsFocused = value;
-                PlayerLoop.Broadcast("OnApplicationFocus", value);
-            }
-        }
+        /// <summary>Window focus: the Player has no window to lose it.</summary>
+        public static bool isFocused => true;
 
         /// <summary>Set by Quit: the host ends its frame loop and exits with exitCode.</summary>
         public static bool isQuitRequested { get; private set; }

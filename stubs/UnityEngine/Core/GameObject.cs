@@ -31,7 +31,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
 
         public int layer
         {
@@ -72,8 +71,7 @@ namespace UnityEngine
                 return null;
             }
             foreach (RequireComponent req in (RequireComponent[])Attribute.GetCustomAttributes(componentType, typeof(RequireComponent), true))
-                foreach (Type needed in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (needed != null && GetComponent(needed) is null) AddComponent(needed);
+                if (GetComponent(req.m_Type0) is null) AddComponent(req.m_Type0);
             var component = (Component)ObjectCloner.CreateBlank(componentType);
             component.m_GameObject = this;
             m_Components.Add(component);
@@ -162,7 +160,6 @@ namespace UnityEngine
 
     public class MissingReferenceException : Exception
     {
-        public MissingReferenceException() { }
         public MissingReferenceException(string message) : base(message) { }
     }
 }

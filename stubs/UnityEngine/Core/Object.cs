@@ -28,8 +28,6 @@ namespace UnityEngine
         public override bool Equals(object obj) => obj is EntityId other && Equals(other);
         public override int GetHashCode() => m_Value;
         public override string ToString() => m_Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        public static bool operator ==(EntityId a, EntityId b) => a.m_Value == b.m_Value;
-        public static bool operator !=(EntityId a, EntityId b) => a.m_Value != b.m_Value;
     }
 
     public class Object

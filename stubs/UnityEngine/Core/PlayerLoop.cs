@@ -11,7 +11,7 @@ namespace UnityEngine
     /// <summary>Drives the engine stand-in. The host (stubs/Player, tests) calls <see cref="Initialize"/> once on its main thread,
     /// then <see cref="RunFrame"/> per frame, and <see cref="Shutdown"/> at the end. One frame: time, input update, Start,
     /// EarlyUpdate hooks, Update, coroutines, await continuations, Start of new behaviours, LateUpdate, canvas update,
-    /// PostLateUpdate hooks, WaitForEndOfFrame coroutines, EndOfFrame hooks, deferred Destroy.</summary>
+    /// WaitForEndOfFrame coroutines, deferred Destroy.</summary>
     public static partial class PlayerLoop
     {
         sealed class Entry
@@ -31,10 +31,6 @@ namespace UnityEngine
 
         /// <summary>Runs before the behaviours' Update (input devices, event system feeding).</summary>
         public static event Action EarlyUpdate;
-        /// <summary>Runs after LateUpdate (canvas rebuilds, rendering).</summary>
-        public static event Action PostLateUpdate;
-        /// <summary>Runs at the very end of the frame, after WaitForEndOfFrame coroutines and before deferred destroys.</summary>
-        public static event Action EndOfFrame;
 
         public static bool isInitialized => s_Context != null;
         public static int mainThreadId { get; private set; }
@@ -61,14 +57,9 @@ namespace UnityEngine
             RunStarts();
             RunPhase(true);
             Canvas.ForceUpdateCanvases();
-            PostLateUpdate?.Invoke();
             CoroutineRunner.ResumeEndOfFrame();
-            EndOfFrame?.Invoke();
             ProcessDestroys();
         }
-
-        /// <summary>Runs pending await continuations now (for hosts waiting outside a frame).</summary>
-        public static void PumpContinuations() => s_Context?.Pump();
 
         /// <summary>Application quit: OnApplicationQuit to every behaviour, then the whole scene is destroyed (OnDisable, OnDestroy).</summary>
         public static void Shutdown()
@@ -77,12 +68,6 @@ namespace UnityEngine
             foreach (GameObject go in ObjectRegistry.AllGameObjects())
                 if (!go.m_Destroyed && go.m_Transform.m_Parent is null) Lifecycle.Destroy(go);
             ProcessDestroys();
-        }
-
-        /// <summary>Sends a message (e.g. OnApplicationFocus, OnApplicationPause) to every active MonoBehaviour.</summary>
-        public static void Broadcast(string methodName, object value)
-        {
-            foreach (MonoBehaviour mb in ObjectRegistry.Enumerate<MonoBehaviour>(false)) Lifecycle.InvokeMessage(mb, methodName, value);
         }
 
         /// <summary>Unity's EarlyUpdate input step (the ui helper implements it: InputSystem.Update()).</summary>
@@ -222,7 +207,6 @@ namespace UnityEngine
                 c.m_YieldFrame = Time.frameCount;
                 switch (yielded)
                 {
-                    case WaitForSeconds w: c.m_WaitUntil = Time.timeAsDoubleInternal + w.m_Seconds; break;
                     case WaitForSecondsRealtime r: c.m_WaitUntil = Time.realtimeSinceStartupAsDouble + r.waitTime; break;
                     case Coroutine other when !other.m_Done: other.m_Waiters.Add(c); break;
                     case Coroutine _: yielded = null; break;
@@ -271,7 +255,6 @@ namespace UnityEngine
                 switch (c.m_Wait)
                 {
                     case WaitForEndOfFrame _: case Coroutine _: ready = false; break;
-                    case WaitForSeconds _: ready = Time.timeAsDoubleInternal >= c.m_WaitUntil; break;
                     case WaitForSecondsRealtime _: ready = Time.realtimeSinceStartupAsDouble >= c.m_WaitUntil; break;
                     case AsyncOperation op: ready = op.isDone; break;
                     default: ready = c.m_YieldFrame < frame; break;

@@ -8,7 +8,6 @@ namespace UnityEngine
         static readonly Stopwatch s_Clock = Stopwatch.StartNew();
         static double s_FrameStart, s_UnscaledDelta, s_Time, s_LevelLoadTime;
         static int s_FrameCount;
-        static float s_TimeScale = 1f;
         const double MaximumDeltaTime = 1.0 / 3.0;
 
         public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
@@ -18,20 +17,13 @@ namespace UnityEngine
         public static float unscaledDeltaTime => (float)s_UnscaledDelta;
         public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoadTime);
         public static int frameCount => s_FrameCount;
-        public static float timeScale
-        {
-            get => s_TimeScale;
-            set => s_TimeScale = value < 0f ? 0f : value;
-        }
-
-        internal static double timeAsDoubleInternal => s_Time;
 
         internal static void BeginFrame()
         {
             double now = s_Clock.Elapsed.TotalSeconds;
             s_UnscaledDelta = s_FrameCount == 0 ? 0.02 : now - s_FrameStart; // Unity's first frame also reports 0.02 s
             s_FrameStart = now;
-            s_Time += System.Math.Min(s_UnscaledDelta, MaximumDeltaTime) * s_TimeScale;
+            s_Time += System.Math.Min(s_UnscaledDelta, MaximumDeltaTime);
             s_FrameCount++;
         }
     }

@@ -40,9 +40,6 @@ namespace UnityEngine.InputSystem
 
     public class Pointer : InputDevice
     {
-        public static Pointer current { get { InputSystem.EnsureInitialized(); return s_Current; } internal set => s_Current = value; }
-        static Pointer s_Current;
-
         public Vector2Control position { get; }
         public Vector2Control delta { get; }
 
@@ -52,17 +49,13 @@ namespace UnityEngine.InputSystem
             delta = new Vector2Control(this, "delta");
         }
 
-        public override void MakeCurrent() => s_Current = this;
-
-        internal override void OnRemoved() { if (s_Current == this) s_Current = null; }
-
         internal override void BeginUpdate() => delta.Set(Vector2.zero);
     }
 
     public class Mouse : Pointer
     {
         static Mouse s_Current;
-        public static new Mouse current { get { InputSystem.EnsureInitialized(); return s_Current; } }
+        public static Mouse current { get { InputSystem.EnsureInitialized(); return s_Current; } }
 
         public ButtonControl leftButton { get; }
         public ButtonControl rightButton { get; }
@@ -299,7 +292,6 @@ namespace UnityEngine.InputSystem.Controls
     public class AxisControl : InputControl<float>
     {
         internal float m_Value;
-        public AxisControl() { }
         internal AxisControl(InputDevice device, string name) { this.device = device; this.name = name; }
         public override float ReadValue() => m_Value;
     }
@@ -309,7 +301,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         int m_PressedIn = -1, m_ReleasedIn = -1;
 
-        public ButtonControl() { }
         internal ButtonControl(InputDevice device, string name) : base(device, name) { }
 
         public bool isPressed => ReadValue() >= 0.5f;
@@ -329,8 +320,7 @@ namespace UnityEngine.InputSystem.Controls
 
     public class KeyControl : ButtonControl
     {
-        internal KeyControl(Keyboard keyboard, Key key) : base(keyboard, key.ToString()) { keyCode = key; }
-        public Key keyCode { get; }
+        internal KeyControl(Keyboard keyboard, Key key) : base(keyboard, key.ToString()) { }
     }
 
     public class Vector2Control : InputControl<Vector2>
@@ -360,7 +350,6 @@ namespace UnityEngine.InputSystem.LowLevel
         readonly string m_Text;
         public IMECompositionString(string characters) { m_Text = characters ?? ""; }
         public int Count => m_Text?.Length ?? 0;
-        public char this[int index] => m_Text[index];
         public override string ToString() => m_Text ?? "";
         public IEnumerator<char> GetEnumerator() => (m_Text ?? "").GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -1,6 +1,6 @@
 // Stand-in for the Input System's UI input module (not the real engine): turns the current mouse and the keyboards
 // into EventSystem events: pointer enter/exit, down/up/click (with click counts), drag, scroll, and
-// move/submit/cancel for the selected object.
+// move/submit for the selected object.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
@@ -61,8 +61,7 @@ namespace UnityEngine.InputSystem.UI
         MoveDirection m_LastMoveDir = MoveDirection.None;
         float m_NextMoveTime;
 
-        public float moveRepeatDelay { get; set; } = 0.5f;
-        public float moveRepeatRate { get; set; } = 0.1f;
+        const float moveRepeatDelay = 0.5f, moveRepeatRate = 0.1f;
 
         public override bool IsPointerOverGameObject(int pointerOrTouchId) => m_Pointer != null && m_Pointer.pointerEnter;
 
@@ -164,7 +163,7 @@ namespace UnityEngine.InputSystem.UI
         void ProcessDrag(PointerEventData e)
         {
             if (!e.IsPointerMoving() || Cursor.lockState == CursorLockMode.Locked || !e.pointerDrag) return;
-            if (!e.dragging && (!e.useDragThreshold || (e.pressPosition - e.position).sqrMagnitude >= (float)eventSystem.pixelDragThreshold * eventSystem.pixelDragThreshold))
+            if (!e.dragging && (!e.useDragThreshold || (e.pressPosition - e.position).sqrMagnitude >= (float)EventSystem.pixelDragThreshold * EventSystem.pixelDragThreshold))
             {
                 ExecuteEvents.Execute(e.pointerDrag, e, ExecuteEvents.beginDragHandler);
                 e.dragging = true;
@@ -181,7 +180,7 @@ namespace UnityEngine.InputSystem.UI
         }
 
         // The selected object gets its update first; unless it used it, arrows/WASD move (repeating while held),
-        // Enter submits and Escape cancels.
+        // Enter submits.
         void ProcessNavigation()
         {
             GameObject selected = eventSystem.currentSelectedGameObject;
@@ -192,9 +191,8 @@ namespace UnityEngine.InputSystem.UI
                 ExecuteEvents.Execute(selected, data, ExecuteEvents.updateSelectedHandler);
                 used = data.used;
             }
-            if (!eventSystem.sendNavigationEvents) return;
             Vector2 move = Vector2.zero;
-            bool submit = false, cancel = false;
+            bool submit = false;
             foreach (InputDevice device in InputSystem.devices)
             {
                 if (!(device is Keyboard k) || !k.enabled) continue;
@@ -203,7 +201,6 @@ namespace UnityEngine.InputSystem.UI
                 if (k[Key.UpArrow].isPressed || k[Key.W].isPressed) move.y += 1;
                 if (k[Key.DownArrow].isPressed || k[Key.S].isPressed) move.y -= 1;
                 submit |= k[Key.Enter].wasPressedThisFrame || k[Key.NumpadEnter].wasPressedThisFrame;
-                cancel |= k[Key.Escape].wasPressedThisFrame;
             }
             if (move.sqrMagnitude > 1f) move = move.normalized;
             MoveDirection dir = DetermineMoveDirection(move.x, move.y, MoveDeadZone);
@@ -220,7 +217,6 @@ namespace UnityEngine.InputSystem.UI
             }
             if (used || !eventSystem.currentSelectedGameObject) return;
             if (submit) ExecuteEvents.Execute(eventSystem.currentSelectedGameObject, GetBaseEventData(), ExecuteEvents.submitHandler);
-            if (cancel && eventSystem.currentSelectedGameObject) ExecuteEvents.Execute(eventSystem.currentSelectedGameObject, GetBaseEventData(), ExecuteEvents.cancelHandler);
         }
     }
 }

@@ -92,7 +92,7 @@ namespace UnityEngine
             Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
 
         public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime) =>
-            SmoothDamp(current, target, ref currentVelocity, smoothTime, Infinity, Time.unscaledDeltaTime * Time.timeScale);
+            SmoothDamp(current, target, ref currentVelocity, smoothTime, Infinity, Time.unscaledDeltaTime);
 
         // Critically damped spring towards target, with the change per call limited to maxSpeed*smoothTime
         // and no overshoot past the target.

@@ -42,7 +42,6 @@ namespace UnityEngine
         }
 
         public int samples => m_Samples;
-        public int channels => m_Channels;
         public int frequency => m_Frequency;
         public float length => m_Frequency > 0 ? (float)m_Samples / m_Frequency : 0f;
 
@@ -220,14 +219,6 @@ namespace UnityEngine
             if (!m_Active || m_Paused) return;
             m_Position = CurrentFrame(now);
             m_Paused = true;
-        }
-
-        public void UnPause()
-        {
-            double now = Now;
-            if (!m_Active || !m_Paused) return;
-            m_Paused = false;
-            m_StartDsp = now; m_StartFrame = m_Position;
         }
 
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);

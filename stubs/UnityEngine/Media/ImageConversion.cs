@@ -130,7 +130,6 @@ namespace UnityEngine
             png.Write(chunk);
         }
 
-        public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
         public static byte[] EncodeToJPG(this Texture2D tex, int quality)
         {
             if (tex is null) throw new ArgumentNullException(nameof(tex));
@@ -141,8 +140,6 @@ namespace UnityEngine
                 return stream.ToArray();
             }
         }
-
-        public static byte[] EncodeToEXR(this Texture2D tex) => EncodeToEXR(tex, Texture2D.EXRFlags.None);
 
         /// <summary>OpenEXR, scanline, uncompressed (the compression flags are not applied); half floats unless OutputAsFloat.</summary>
         public static byte[] EncodeToEXR(this Texture2D tex, Texture2D.EXRFlags flags)

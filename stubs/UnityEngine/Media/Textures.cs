@@ -115,7 +115,6 @@ namespace UnityEngine
         internal override PixelStore Pixels => m_Pixels;
         public TextureFormat format => m_Format;
         public override int mipmapCount => m_MipCount;
-        public bool isReadable => m_Readable;
 
         static Texture2D s_White, s_Black;
         static Texture2D Solid(ref Texture2D cache, string name, Color c)
@@ -174,16 +173,6 @@ namespace UnityEngine
             CheckReadable();
             if (makeNoLongerReadable) m_Readable = false;
         }
-
-        /// <summary>New size (and format), pixels cleared.</summary>
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, m_Format, m_MipCount > 1);
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            if (width <= 0 || height <= 0) return false;
-            Init(width, height, format, hasMipMap);
-            return true;
-        }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
 
         /// <summary>Copies a rectangle of the active RenderTexture (or of the blank screen when none) to (destX, destY).</summary>
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);

@@ -91,8 +91,7 @@ namespace UnityEngine.Rendering
 
     public class ProfilingSampler
     {
-        public ProfilingSampler(string name) { this.name = name; }
-        public string name { get; }
+        public ProfilingSampler(string name) { }
     }
 
     /// <summary>Names a render target (here: a texture).</summary>
@@ -100,7 +99,6 @@ namespace UnityEngine.Rendering
     {
         internal readonly Texture texture;
         public RenderTargetIdentifier(Texture tex) { texture = tex; }
-        public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
     }
 
     /// <summary>A render texture handle, as URP allocates them.</summary>

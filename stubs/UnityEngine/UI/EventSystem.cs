@@ -32,7 +32,6 @@ namespace UnityEngine.EventSystems
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
     public interface IMoveHandler : IEventSystemHandler { void OnMove(AxisEventData eventData); }
     public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-    public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
 
     public abstract class AbstractEventData
     {
@@ -126,7 +125,6 @@ namespace UnityEngine.EventSystems
         public float distance;
         public float index;
         public int depth;
-        public int sortingLayer;
         public int sortingOrder;
         public Vector2 screenPosition;
     }
@@ -241,8 +239,7 @@ namespace UnityEngine.EventSystems
 
         public static EventSystem current => s_EventSystems.Count > 0 ? s_EventSystems[0] : null;
 
-        public bool sendNavigationEvents { get; set; } = true;
-        public int pixelDragThreshold { get; set; } = 10;
+        internal const int pixelDragThreshold = 10;
         public BaseInputModule currentInputModule => m_CurrentInputModule;
         public GameObject currentSelectedGameObject => m_CurrentSelected;
         public bool alreadySelecting => m_SelectionGuard;
@@ -293,7 +290,6 @@ namespace UnityEngine.EventSystems
                 if (lhs.module.sortOrderPriority != rhs.module.sortOrderPriority) return rhs.module.sortOrderPriority.CompareTo(lhs.module.sortOrderPriority);
                 if (lhs.module.renderOrderPriority != rhs.module.renderOrderPriority) return rhs.module.renderOrderPriority.CompareTo(lhs.module.renderOrderPriority);
             }
-            if (lhs.sortingLayer != rhs.sortingLayer) return rhs.sortingLayer.CompareTo(lhs.sortingLayer);
             if (lhs.sortingOrder != rhs.sortingOrder) return rhs.sortingOrder.CompareTo(lhs.sortingOrder);
             if (lhs.depth != rhs.depth && lhs.module == rhs.module) return rhs.depth.CompareTo(lhs.depth);
             if (lhs.distance != rhs.distance) return lhs.distance.CompareTo(rhs.distance);
@@ -340,7 +336,6 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, d) => h.OnDeselect(d);
         public static EventFunction<IMoveHandler> moveHandler { get; } = (h, d) => h.OnMove(ValidateEventData<AxisEventData>(d));
         public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, d) => h.OnSubmit(d);
-        public static EventFunction<ICancelHandler> cancelHandler { get; } = (h, d) => h.OnCancel(d);
 
         // The target's enabled components that implement T, in component order.
         static List<T> GetEventList<T>(GameObject go) where T : IEventSystemHandler

@@ -33,9 +33,7 @@ namespace UnityEngine.UI
         CanvasRenderer m_CanvasRenderer;
         bool m_VertsDirty;
         bool m_MaterialDirty;
-        UnityAction m_OnDirtyLayoutCallback;
         UnityAction m_OnDirtyVertsCallback;
-        UnityAction m_OnDirtyMaterialCallback;
 
         public static Material defaultGraphicMaterial => s_DefaultUI ? s_DefaultUI : s_DefaultUI = new Material(Shader.Find("UI/Default")) { name = "Default UI Material" };
 
@@ -46,7 +44,6 @@ namespace UnityEngine.UI
         }
 
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
-        public Vector4 raycastPadding { get; set; }
 
         public virtual Material defaultMaterial => defaultGraphicMaterial;
 
@@ -94,15 +91,8 @@ namespace UnityEngine.UI
 
         public virtual void SetAllDirty()
         {
-            SetLayoutDirty();
             SetVerticesDirty();
             SetMaterialDirty();
-        }
-
-        public virtual void SetLayoutDirty()
-        {
-            if (!IsActive()) return;
-            m_OnDirtyLayoutCallback?.Invoke();
         }
 
         public virtual void SetVerticesDirty()
@@ -118,15 +108,10 @@ namespace UnityEngine.UI
             if (!IsActive()) return;
             m_MaterialDirty = true;
             QueueRebuild(this);
-            m_OnDirtyMaterialCallback?.Invoke();
         }
 
-        public void RegisterDirtyLayoutCallback(UnityAction action) => m_OnDirtyLayoutCallback += action;
-        public void UnregisterDirtyLayoutCallback(UnityAction action) => m_OnDirtyLayoutCallback -= action;
         public void RegisterDirtyVerticesCallback(UnityAction action) => m_OnDirtyVertsCallback += action;
         public void UnregisterDirtyVerticesCallback(UnityAction action) => m_OnDirtyVertsCallback -= action;
-        public void RegisterDirtyMaterialCallback(UnityAction action) => m_OnDirtyMaterialCallback += action;
-        public void UnregisterDirtyMaterialCallback(UnityAction action) => m_OnDirtyMaterialCallback -= action;
 
         static void QueueRebuild(Graphic graphic)
         {
@@ -200,13 +185,7 @@ namespace UnityEngine.UI
 
         public Rect GetPixelAdjustedRect() => rectTransform ? rectTransform.rect : default;
 
-        public Vector2 PixelAdjustPoint(Vector2 point)
-        {
-            Canvas c = canvas;
-            if (!c || !c.pixelPerfect) return point;
-            float scale = c.scaleFactor;
-            return new Vector2(Mathf.Round(point.x * scale) / scale, Mathf.Round(point.y * scale) / scale);
-        }
+        public Vector2 PixelAdjustPoint(Vector2 point) => point;
 
         protected override void OnEnable()
         {
@@ -225,7 +204,6 @@ namespace UnityEngine.UI
         {
             if (!gameObject.activeInHierarchy) return;
             SetVerticesDirty();
-            SetLayoutDirty();
         }
 
         internal void OnCullingChanged()
@@ -238,12 +216,10 @@ namespace UnityEngine.UI
         {
             if (!isActiveAndEnabled) return false;
             bool ignoreParentGroups = false;
-            for (Transform t = transform; t != null;)
+            for (Transform t = transform; t != null; t = t.parent)
             {
-                bool continueTraversal = true;
                 foreach (Component component in t.GetComponents<Component>())
                 {
-                    if (component is Canvas c && c.overrideSorting) continueTraversal = false;
                     if (!(component is ICanvasRaycastFilter filter)) continue;
                     bool valid = true;
                     if (component is CanvasGroup group)
@@ -258,7 +234,6 @@ namespace UnityEngine.UI
                     else valid = filter.IsRaycastLocationValid(sp, eventCamera);
                     if (!valid) return false;
                 }
-                t = continueTraversal ? t.parent : null;
             }
             return true;
         }
@@ -283,7 +258,6 @@ namespace UnityEngine.UI
         Rect m_LastClipRect;
         bool m_LastClipValid;
 
-        public bool maskable { get; set; } = true;
 
         protected override void OnEnable()
         {
@@ -344,7 +318,7 @@ namespace UnityEngine.UI
             foreach (MaskableGraphic graphic in s_Active.ToArray())
             {
                 if (!graphic || !graphic.IsActive()) continue;
-                RectMask2D mask = graphic.maskable ? RectMask2D.FindFor(graphic.transform) : null;
+                RectMask2D mask = RectMask2D.FindFor(graphic.transform);
                 if (graphic.m_ParentMask && graphic.m_ParentMask != mask)
                 {
                     graphic.SetClipRect(new Rect(), false);
@@ -440,8 +414,6 @@ namespace UnityEngine.UI
                     RectMask2D mask = t.GetComponent<RectMask2D>();
                     if (mask && mask.IsActive()) return mask;
                 }
-                Canvas c = t.GetComponent<Canvas>();
-                if (c && c.overrideSorting) break;
             }
             return null;
         }
@@ -481,8 +453,6 @@ namespace UnityEngine.UI
                     if (!any) { xMin = x0; yMin = y0; xMax = x1; yMax = y1; any = true; }
                     else { xMin = Mathf.Max(xMin, x0); yMin = Mathf.Max(yMin, y0); xMax = Mathf.Min(xMax, x1); yMax = Mathf.Min(yMax, y1); }
                 }
-                Canvas c = t.GetComponent<Canvas>();
-                if (c && c.overrideSorting) break;
             }
             if (!any || xMax - xMin <= 0 || yMax - yMin <= 0) return (new Rect(), false);
             return (new Rect(xMin, yMin, xMax - xMin, yMax - yMin), true);
@@ -506,12 +476,9 @@ namespace UnityEngine.UI
     {
         Canvas m_Canvas;
 
-        public bool ignoreReversedGraphics { get; set; } = true;
-
         Canvas canvas => m_Canvas ? m_Canvas : m_Canvas = GetComponent<Canvas>();
 
-        public override Camera eventCamera =>
-            canvas.renderMode == RenderMode.ScreenSpaceOverlay || (canvas.renderMode == RenderMode.ScreenSpaceCamera && !canvas.worldCamera) ? null : canvas.worldCamera;
+        public override Camera eventCamera => null;
 
         public override int sortOrderPriority => canvas.renderMode == RenderMode.ScreenSpaceOverlay ? canvas.sortingOrder : base.sortOrderPriority;
 
@@ -556,7 +523,7 @@ namespace UnityEngine.UI
             foreach (Graphic graphic in hits)
             {
                 Transform t = graphic.transform;
-                if (ignoreReversedGraphics && cam == null && Vector3.Dot(Vector3.forward, t.rotation * Vector3.forward) <= 0) continue;
+                if (cam == null && Vector3.Dot(Vector3.forward, t.rotation * Vector3.forward) <= 0) continue;
                 resultAppendList.Add(new RaycastResult
                 {
                     gameObject = graphic.gameObject,
@@ -565,7 +532,6 @@ namespace UnityEngine.UI
                     screenPosition = position,
                     index = resultAppendList.Count,
                     depth = graphic.depth,
-                    sortingLayer = canvas.sortingLayerID,
                     sortingOrder = canvas.sortingOrder,
                 });
             }
@@ -576,8 +542,7 @@ namespace UnityEngine.UI
             RectTransform rt = graphic.rectTransform;
             if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(rt, screenPoint, cam, out Vector2 local)) return false;
             Rect r = rt.rect;
-            Vector4 p = graphic.raycastPadding;
-            return local.x >= r.xMin + p.x && local.x <= r.xMax - p.z && local.y >= r.yMin + p.y && local.y <= r.yMax - p.w;
+            return local.x >= r.xMin && local.x <= r.xMax && local.y >= r.yMin && local.y <= r.yMax;
         }
     }
 
@@ -609,7 +574,6 @@ namespace UnityEngine.UI
     {
         Color m_EffectColor = new Color(0f, 0f, 0f, 0.5f);
         Vector2 m_EffectDistance = new Vector2(1f, -1f);
-        bool m_UseGraphicAlpha = true;
 
         public Color effectColor
         {
@@ -621,12 +585,6 @@ namespace UnityEngine.UI
         {
             get => m_EffectDistance;
             set { m_EffectDistance = value; if (graphic) graphic.SetVerticesDirty(); }
-        }
-
-        public bool useGraphicAlpha
-        {
-            get => m_UseGraphicAlpha;
-            set { m_UseGraphicAlpha = value; if (graphic) graphic.SetVerticesDirty(); }
         }
 
         public override void ModifyMesh(VertexHelper vh)
@@ -648,7 +606,7 @@ namespace UnityEngine.UI
                 verts.Add(v);
                 v.position = new Vector3(v.position.x + x, v.position.y + y, v.position.z);
                 Color32 shadow = color;
-                if (m_UseGraphicAlpha) shadow.a = (byte)(shadow.a * verts[i].color.a / 255);
+                shadow.a = (byte)(shadow.a * verts[i].color.a / 255);
                 v.color = shadow;
                 verts[i] = v;
             }

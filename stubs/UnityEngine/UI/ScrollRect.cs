@@ -13,7 +13,7 @@ namespace UnityEngine.UI
         public class ScrollRectEvent : UnityEvent<Vector2> { }
 
         RectTransform m_Content, m_Viewport;
-        Scrollbar m_HorizontalScrollbar, m_VerticalScrollbar;
+        Scrollbar m_VerticalScrollbar;
         bool m_Horizontal = true, m_Vertical = true;
         Vector2 m_Velocity;
         bool m_Dragging, m_Scrolling;
@@ -26,25 +26,12 @@ namespace UnityEngine.UI
         public bool vertical { get => m_Vertical; set => m_Vertical = value; }
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float elasticity { get; set; } = 0.1f;
-        public bool inertia { get; set; } = true;
         public float decelerationRate { get; set; } = 0.135f;
         public float scrollSensitivity { get; set; } = 1f;
         public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
         public Vector2 velocity { get => m_Velocity; set => m_Velocity = value; }
-
-        public Scrollbar horizontalScrollbar
-        {
-            get => m_HorizontalScrollbar;
-            set
-            {
-                if (m_HorizontalScrollbar) m_HorizontalScrollbar.onValueChanged.RemoveListener(SetHorizontalNormalizedPosition);
-                m_HorizontalScrollbar = value;
-                if (m_Horizontal && m_HorizontalScrollbar) m_HorizontalScrollbar.onValueChanged.AddListener(SetHorizontalNormalizedPosition);
-            }
-        }
 
         public Scrollbar verticalScrollbar
         {
@@ -62,13 +49,11 @@ namespace UnityEngine.UI
         protected override void OnEnable()
         {
             base.OnEnable();
-            if (m_Horizontal && m_HorizontalScrollbar) m_HorizontalScrollbar.onValueChanged.AddListener(SetHorizontalNormalizedPosition);
             if (m_Vertical && m_VerticalScrollbar) m_VerticalScrollbar.onValueChanged.AddListener(SetVerticalNormalizedPosition);
         }
 
         protected override void OnDisable()
         {
-            if (m_HorizontalScrollbar) m_HorizontalScrollbar.onValueChanged.RemoveListener(SetHorizontalNormalizedPosition);
             if (m_VerticalScrollbar) m_VerticalScrollbar.onValueChanged.RemoveListener(SetVerticalNormalizedPosition);
             m_Dragging = false;
             m_Scrolling = false;
@@ -174,13 +159,12 @@ namespace UnityEngine.UI
                             if (Mathf.Abs(speed) < 1) speed = 0;
                             velocity[axis] = speed;
                         }
-                        else if (inertia)
+                        else
                         {
                             velocity[axis] *= Mathf.Pow(decelerationRate, deltaTime);
                             if (Mathf.Abs(velocity[axis]) < 1) velocity[axis] = 0;
                             position[axis] += velocity[axis] * deltaTime;
                         }
-                        else velocity[axis] = 0;
                     }
                     m_Velocity = velocity;
                     Vector2 target = position;
@@ -191,7 +175,7 @@ namespace UnityEngine.UI
                     }
                     SetContentAnchoredPosition(target);
                 }
-                if (m_Dragging && inertia)
+                if (m_Dragging)
                 {
                     Vector2 newVelocity = (m_Content.anchoredPosition - m_PrevPosition) / deltaTime;
                     m_Velocity = Vector2.Lerp(m_Velocity, newVelocity, deltaTime * 10);
@@ -211,11 +195,6 @@ namespace UnityEngine.UI
 
         void UpdateScrollbars(Vector2 offset)
         {
-            if (m_HorizontalScrollbar)
-            {
-                m_HorizontalScrollbar.size = m_ContentBounds.size.x > 0 ? Mathf.Clamp01((m_ViewBounds.size.x - Mathf.Abs(offset.x)) / m_ContentBounds.size.x) : 1;
-                m_HorizontalScrollbar.value = horizontalNormalizedPosition;
-            }
             if (m_VerticalScrollbar)
             {
                 m_VerticalScrollbar.size = m_ContentBounds.size.y > 0 ? Mathf.Clamp01((m_ViewBounds.size.y - Mathf.Abs(offset.y)) / m_ContentBounds.size.y) : 1;
@@ -225,7 +204,6 @@ namespace UnityEngine.UI
 
         void UpdateScrollbarVisibility()
         {
-            UpdateOneScrollbarVisibility(m_ContentBounds.size.x > m_ViewBounds.size.x + 0.01f, m_Horizontal, horizontalScrollbarVisibility, m_HorizontalScrollbar);
             UpdateOneScrollbarVisibility(m_ContentBounds.size.y > m_ViewBounds.size.y + 0.01f, m_Vertical, verticalScrollbarVisibility, m_VerticalScrollbar);
         }
 
@@ -254,7 +232,6 @@ namespace UnityEngine.UI
             return (m_ViewBounds.min[axis] - m_ContentBounds.min[axis]) / (m_ContentBounds.size[axis] - m_ViewBounds.size[axis]);
         }
 
-        void SetHorizontalNormalizedPosition(float value) => SetNormalizedPosition(value, 0);
         void SetVerticalNormalizedPosition(float value) => SetNormalizedPosition(value, 1);
 
         protected virtual void SetNormalizedPosition(float value, int axis)

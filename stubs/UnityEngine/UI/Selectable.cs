@@ -14,7 +14,6 @@ namespace UnityEngine.UI
         public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
 
         public Mode mode { get; set; }
-        public bool wrapAround { get; set; }
         public Selectable selectOnUp { get; set; }
         public Selectable selectOnDown { get; set; }
         public Selectable selectOnLeft { get; set; }
@@ -142,9 +141,8 @@ namespace UnityEngine.UI
             dir = dir.normalized;
             Vector3 localDir = Quaternion.Inverse(transform.rotation) * dir;
             Vector3 from = transform.TransformPoint(PointOnRectEdge(transform as RectTransform, localDir));
-            bool wrap = m_Navigation.wrapAround && (m_Navigation.mode == Navigation.Mode.Vertical || m_Navigation.mode == Navigation.Mode.Horizontal);
-            float bestScore = float.NegativeInfinity, furthestScore = float.NegativeInfinity;
-            Selectable best = null, furthest = null;
+            float bestScore = float.NegativeInfinity;
+            Selectable best = null;
             foreach (Selectable candidate in s_Selectables)
             {
                 if (candidate == this || !candidate || !candidate.IsInteractable() || candidate.navigation.mode == Navigation.Mode.None) continue;
@@ -152,17 +150,11 @@ namespace UnityEngine.UI
                 Vector3 center = rect ? (Vector3)rect.rect.center : Vector3.zero;
                 Vector3 toCandidate = candidate.transform.TransformPoint(center) - from;
                 float ahead = Vector3.Dot(dir, toCandidate);
-                if (wrap && ahead < 0)
-                {
-                    float score = -ahead * toCandidate.sqrMagnitude;
-                    if (score > furthestScore) { furthestScore = score; furthest = candidate; }
-                    continue;
-                }
                 if (ahead <= 0) continue;
                 float s = ahead / toCandidate.sqrMagnitude;
                 if (s > bestScore) { bestScore = s; best = candidate; }
             }
-            return wrap && best == null ? furthest : best;
+            return best;
         }
 
         static Vector3 PointOnRectEdge(RectTransform rect, Vector2 dir)
@@ -435,8 +427,6 @@ namespace UnityEngine.UI
         int axis => m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft ? 0 : 1;
         bool reverseValue => m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom;
         const float stepSize = 0.1f;
-
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
         protected override void OnEnable()
         {

@@ -85,9 +85,7 @@ namespace UnityEngine
         readonly HashSet<(char, int, FontStyle)> m_Requested = new HashSet<(char, int, FontStyle)>();
 
         public Font() { }
-        public Font(string name) { this.name = name; }
 
-        public Material material { get; set; }
 
         public bool HasCharacter(char c) => !char.IsControl(c);
 
@@ -162,7 +160,6 @@ namespace UnityEngine
         public IList<UIVertex> verts => m_Verts;
         public IList<UICharInfo> characters => m_Characters;
         public int vertexCount => m_Verts.Count;
-        public int characterCount => m_Characters.Count;
         public int characterCountVisible { get; private set; }
         public int lineCount { get; private set; }
         public Rect rectExtents { get; private set; }
@@ -510,7 +507,6 @@ namespace UnityEngine.UI
                 {
                     m_Text = value;
                     SetVerticesDirty();
-                    SetLayoutDirty();
                 }
             }
         }
@@ -532,7 +528,6 @@ namespace UnityEngine.UI
             if (EqualityComparer<T>.Default.Equals(field, value)) return;
             field = value;
             SetVerticesDirty();
-            SetLayoutDirty();
         }
 
         public TextGenerator cachedTextGenerator => m_TextCache ??= new TextGenerator();
@@ -542,7 +537,6 @@ namespace UnityEngine.UI
         {
             get
             {
-                if (m_Font && m_Font.material && m_Font.material.mainTexture) return m_Font.material.mainTexture;
                 if (m_Material) return m_Material.mainTexture;
                 return base.mainTexture;
             }
