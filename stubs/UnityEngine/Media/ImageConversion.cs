@@ -65,7 +65,7 @@ namespace UnityEngine
         /// (every row of a blank screenshot) is copied rather than converted again.</summary>
         static byte[] TopDownBytes(Texture2D tex, int components)
         {
-            tex.GetPixel(0, 0); // throws, as Unity does, when the texture is not readable
+            tex.CheckReadable();
             Color[] src = tex.Pixels.data;
             int w = tex.width, h = tex.height, stride = w * components;
             var bytes = new byte[stride * h];

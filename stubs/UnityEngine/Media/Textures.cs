@@ -129,7 +129,7 @@ namespace UnityEngine
         public static Texture2D whiteTexture => Solid(ref s_White, "UnityWhite", Color.white);
         public static Texture2D blackTexture => Solid(ref s_Black, "UnityBlack", new Color(0f, 0f, 0f, 0f));
 
-        void CheckReadable()
+        internal void CheckReadable()
         {
             if (!m_Readable) throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts.");
         }

@@ -509,21 +509,21 @@ namespace UnityEngine.UI
         public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
         {
             if (!canvas) return;
-            Camera cam = eventCamera;
+            // Screen space only (eventCamera is null): points off the screen hit nothing, and reversed graphics are skipped.
             Vector2 position = eventData.position;
-            if (cam == null && (position.x < 0 || position.y < 0 || position.x > Screen.width || position.y > Screen.height)) return;
+            if (position.x < 0 || position.y < 0 || position.x > Screen.width || position.y > Screen.height) return;
             var hits = new List<Graphic>();
             foreach (Graphic graphic in DrawOrder())
             {
                 if (!graphic.raycastTarget || graphic.depth == -1) continue;
-                if (!ContainsPoint(graphic, position, cam)) continue;
-                if (graphic.Raycast(position, cam)) hits.Add(graphic);
+                if (!ContainsPoint(graphic, position)) continue;
+                if (graphic.Raycast(position, null)) hits.Add(graphic);
             }
             hits.Sort((a, b) => b.depth.CompareTo(a.depth));
             foreach (Graphic graphic in hits)
             {
                 Transform t = graphic.transform;
-                if (cam == null && Vector3.Dot(Vector3.forward, t.rotation * Vector3.forward) <= 0) continue;
+                if (Vector3.Dot(Vector3.forward, t.rotation * Vector3.forward) <= 0) continue;
                 resultAppendList.Add(new RaycastResult
                 {
                     gameObject = graphic.gameObject,
@@ -537,10 +537,10 @@ namespace UnityEngine.UI
             }
         }
 
-        static bool ContainsPoint(Graphic graphic, Vector2 screenPoint, Camera cam)
+        static bool ContainsPoint(Graphic graphic, Vector2 screenPoint)
         {
             RectTransform rt = graphic.rectTransform;
-            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(rt, screenPoint, cam, out Vector2 local)) return false;
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(rt, screenPoint, null, out Vector2 local)) return false;
             Rect r = rt.rect;
             return local.x >= r.xMin && local.x <= r.xMax && local.y >= r.yMin && local.y <= r.yMax;
         }
