@@ -23,19 +23,20 @@ public partial class GameUI:MonoBehaviour{
         float width=562f,height=270f;
         RectTransform panel=Box(popup,(W-width)/2f,(H-height)/2f,width,height,Panel).rectTransform;panel.name="Lobby exit panel";
         panel.GetComponent<Graphic>().raycastTarget=true;panel.gameObject.AddComponent<RoomDialogMotion>();
-        // Clicking the dimmed backdrop or Cancel rebuilds the non-final dialog instead of closing
-        // it.
-        shield.gameObject.AddComponent<Button>().onClick.AddListener(()=>LobbyExitDialog(false,null));
+        // Clicking the dimmed backdrop or Cancel closes the dialog and returns focus to the
+        // remembered control.
+        LobbyExitScope scope=new LobbyExitScope{owner=this,previous=previous,confirmNow=capturedConfirmNow,after=after};
+        shield.gameObject.AddComponent<Button>().onClick.AddListener(scope.Close);
         Label(panel,confirmNow?"ロビーから退出しますか？":"ロビーを退出",25,18,width-50f,50f,26,White,TextAnchor.MiddleCenter);
         Label(panel,host?"ホストがロビーから退出すると自動的にロビーが終了します":"退出すると準備状態が解除され、ロビーとの接続を終了します",27f,89f,width-54f,67f,17,Muted,TextAnchor.MiddleCenter);
-        Button cancel=Button(panel,"CANCEL",25f,height-76f,238f,49f,()=>LobbyExitDialog(false,null),Panel,17);cancel.name="Lobby exit cancel";
+        Button cancel=Button(panel,"CANCEL",25f,height-76f,238f,49f,scope.Close,Panel,17);cancel.name="Lobby exit cancel";
         Button leave=Button(panel,confirmNow?"退出する":"続ける",width-263f,height-76f,238f,49f,null,Panel,17);leave.name="Lobby exit confirm";
         leave.GetComponent<NeonSurface>().accent=new Color(1f,.075f,.16f).linear;
         // Non-hosts open straight to the confirm step. A host first sees a "continue" button that
         // only shows the consequences, and only a later dialog built with confirmNow set calls
         // Leave.
-        leave.onClick.AddListener(new LobbyExitScope{owner=this,previous=previous,confirmNow=capturedConfirmNow,after=after,leave=leave,cancel=cancel}.Leave);
-        panel.gameObject.AddComponent<ModalFocusTrap>().close=()=>LobbyExitDialog(false,null);FocusFirst(cancel);
+        scope.leave=leave;scope.cancel=cancel;leave.onClick.AddListener(scope.Leave);
+        panel.gameObject.AddComponent<ModalFocusTrap>().close=scope.Close;FocusFirst(cancel);
     }
 
     RectTransform LobbyScroll(Transform parent,float x,float y,float width,float height,string name){

@@ -173,7 +173,9 @@ namespace HopSlash.Tests
             member.Do("click LOBBY"); host.Do("click LOBBY");
             member.Until(s => s.Contains("PLAYERS") && !s.Contains("\"duel\""), 20, "the lobby after the round");
 
-            // The host closes the room; the member is told.
+            // CANCEL closes the leave dialog and keeps the room; then the host closes it, and the member is told.
+            string kept = host.Do("click ‹  BACK", "wait 0.3", "click CANCEL", "wait 0.3", "screen");
+            Assert.True(kept.Contains("PLAYERS") && !kept.Contains("ロビーを退出"), kept);
             host.Do("click ‹  BACK", "wait 0.3", "click 続ける", "wait 0.3", "click 退出する");
             member.Until("ロビーが終了しました", 20);
         }
