@@ -182,10 +182,11 @@ namespace HopSlash
             hub.state.queue = new List<RoomMap> { Clone(playable) };
             FixtureService host = new FixtureService(hub, "host", leaveBeforeBroadcast: true);
             FixtureService other = new FixtureService(hub, "other", leaveBeforeBroadcast: true);
+            FixtureService guest = new FixtureService(hub, "member", leaveBeforeBroadcast: true);
 
-            // Both services were built to leave before broadcasting. This exercises removal from
+            // Each service was built to leave before broadcasting. This exercises removal from
             // the host snapshot before any rebroadcast.
-            yield return Wait(host.Leave(), "guest leaves before host broadcast response", true);
+            yield return Wait(guest.Leave(), "guest leaves before host broadcast response", true);
             Check(hub.state.members.All(member => member.id != "member") && hub.state.members.Any(member => member.id == "other"), "guest leave is removed from host snapshot before rebroadcast");
             Check(host.DiscoveredRoomId == hub.state.roomId, "original host advertising identity survives guest session changes");
             Check(app.Multi.Lobby == null && app.Multi.Page == MultiPage.Rooms, "leaving guest cannot retain the old LobbyScreen");
