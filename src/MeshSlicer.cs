@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace HopSlash
 {
@@ -49,6 +50,8 @@ namespace HopSlash
                         // The small tolerance keeps vertices lying on the plane in both pieces, so
                         // neither piece opens a hairline gap along the cut.
                         if (da >= -0.00001f) polygon.Add(new SurfaceVertex(pa, na));
+                        // A vertex lying on the plane is itself a point of the cap outline.
+                        if (Mathf.Abs(da) <= 0.00001f && !ring.Exists(p => (p - pa).sqrMagnitude < 0.000001f)) ring.Add(pa);
                         // Strict signs mean an edge touching the plane at an endpoint adds no
                         // extra cut point; that endpoint was already kept above.
                         if ((da > 0f && db < 0f) || (da < 0f && db > 0f))
@@ -96,6 +99,7 @@ namespace HopSlash
                             new SurfaceVertex(ring[(i + 1) % ring.Count], outward));
                 }
                 pieces[side] = new Mesh { name = "Saber-plane slice" };
+                if (outVertices.Count > 65535) pieces[side].indexFormat = IndexFormat.UInt32;
                 pieces[side].SetVertices(outVertices);
                 pieces[side].SetNormals(outNormals);
                 // Two submeshes, so the cap can use its own material separately from the surface.
