@@ -327,7 +327,7 @@ namespace HopSlash
             // Downloads are deduplicated by package hash. A null hash is tracked as an empty
             // string.
             if (map == null || HasMap(map) || downloadJobs.Contains(map.packageHash ?? "")) return;
-            var room = Lobby?.roomId; var hash = map.packageHash;
+            var room = Lobby?.roomId; var hash = map.packageHash ?? "";
             downloadJobs.Add(hash); Downloads[map.id ?? hash] = 0; Error = ""; Notify();
             try
             {
@@ -423,10 +423,10 @@ namespace HopSlash
                 // fresh loop for the new room.
                 while (AutoDownload && Lobby != null && !Lobby.closed && Lobby.roomId == room)
                 {
-                    RoomMap[] queue = Lobby.queue.Where(m => !HasMap(m) && !autoFailed.Contains(m.packageHash)
-                        && !downloadJobs.Contains(m.packageHash)).ToArray();
+                    RoomMap[] queue = Lobby.queue.Where(m => !HasMap(m) && !autoFailed.Contains(m.packageHash ?? "")
+                        && !downloadJobs.Contains(m.packageHash ?? "")).ToArray();
                     if (queue.Length == 0) break;
-                    RoomMap next = queue.FirstOrDefault(m => !autoRetries.TryGetValue(m.packageHash, out AutoRetry retry) || DateTime.UtcNow >= retry.next);
+                    RoomMap next = queue.FirstOrDefault(m => !autoRetries.TryGetValue(m.packageHash ?? "", out AutoRetry retry) || DateTime.UtcNow >= retry.next);
                     // Every remaining map is waiting on a retry delay, so the loop polls every 250
                     // ms instead of spinning.
                     if (next == null) { await Task.Delay(250); continue; }
