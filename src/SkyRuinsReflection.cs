@@ -82,10 +82,10 @@ namespace HopSlash
             // Oblique projection moves the near plane onto the deck, so anything under it is
             // clipped instead of appearing above the floor in the mirror.
             mirror.projectionMatrix = mirror.CalculateObliqueMatrix(plane);
-            // Passing true gives the render-texture form of the projection, matching how the
-            // mirror draws into target, so surface shaders sample _SkyRuinsPlanar with the same
-            // orientation.
-            Matrix4x4 clip = GL.GetGPUProjectionMatrix(mirror.projectionMatrix, true);
+            // Passing false gives the projection without the render-texture Y flip, matching how
+            // target is laid out when sampled, so surface shaders read _SkyRuinsPlanar the right
+            // way up.
+            Matrix4x4 clip = GL.GetGPUProjectionMatrix(mirror.projectionMatrix, false);
             Shader.SetGlobalMatrix("_SkyRuinsReflectionVP", clip * mirror.worldToCameraMatrix);
         }
 
