@@ -26,7 +26,13 @@ public partial class VerificationRunner : MonoBehaviour
     float deadline = Time.realtimeSinceStartup + 75;
     while (!(app = HopSlashApp.Instance) || app.Busy || app.Selected?.analysis == null)
     {
-      if (Time.realtimeSinceStartup > deadline) { Check(false, "Boot within 75 seconds"); yield break; }
+      if (Time.realtimeSinceStartup > deadline)
+      {
+        Check(false, "Boot within 75 seconds"); Save(); Active=false;
+        var bootArgs=Environment.GetCommandLineArgs();
+        if(!Application.isEditor && bootArgs.Any(a=>a=="--verify-exit"||a=="--verify-youtube-only"||a=="--verify-v16"||a=="--verify-v12"||a=="--verify-visuals")) Application.Quit(1);
+        Destroy(this); yield break;
+      }
       yield return null;
     }
     // The player's settings, song list, library manifest, last folders, collections and play
