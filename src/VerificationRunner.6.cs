@@ -52,13 +52,13 @@ namespace HopSlash
             // non-selected card without BEST CLEAR must be exactly 40 high.
             Check(levels.Where(b => b != chosen).All(b => width - ((RectTransform)b.transform).rect.width > 80f) && levels.All(b =>
             {
-                if (b.GetComponent<DifficultySurface>())
+                if (b != chosen && b.GetComponent<DifficultySurface>())
                 {
                     if (!b.GetComponentsInChildren<Text>().Any(t => t.text == "BEST CLEAR"))
                         return ((RectTransform)b.transform).rect.height == 40f;
                 }
 
-                return false;
+                return true;
             }), "Selected difficulty extends prominently; slim levels omit score fields");
             Check(app.UI.GetComponentInChildren<StarRangeSlider>().material.shader.name == "HopSlash/RoundedTint" && app.UI.GetComponentsInChildren<Text>().Any(t => t.text == "難易度" && t.alignment == TextAnchor.MiddleCenter), "Difficulty range has rounded ends and a centred label without a star");
             yield return Click("Button MODS"); yield return new WaitForSecondsRealtime(.3f);
