@@ -15,7 +15,7 @@ namespace HopSlash.Tests
         public UiRulesTests(GameSession game) { this.game = game; }
 
         static HopSlashApp App => HopSlashApp.Instance;
-        static T[] Controls<T>() => ((Component)App.UI).GetComponentsInChildren<T>();
+        static T[] Controls<T>() => App.UI.GetComponentsInChildren<T>();
         static Button Control(string name) => Controls<Button>().FirstOrDefault(b => b.name == name && b.gameObject.activeInHierarchy);
         static void Click(string name) { Button b = Control(name); Assert.True(b, "no control " + name); b.onClick.Invoke(); GameSession.Frames(2); }
         static ToggleSwitch Switch(string label) => Controls<Text>().First(t => t.text == label).transform.parent.GetComponentInChildren<ToggleSwitch>();

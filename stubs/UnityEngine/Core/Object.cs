@@ -94,7 +94,7 @@ namespace UnityEngine
 
         // ---- Instantiate ----
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiate(original, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent, false);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate(original, parent, false);
 
         static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
         {

@@ -109,8 +109,8 @@ namespace UnityEngine
             from = from.normalized;
             to = to.normalized;
             float d = Vector3.Dot(from, to);
-            if (d >= 1f - 1e-6f) return identity;
-            if (d <= -1f + 1e-6f)
+            if (d >= 1f - kEpsilon) return identity;
+            if (d <= -1f + kEpsilon)
             {
                 // Opposite directions: half turn about any axis perpendicular to from.
                 Vector3 axis = Vector3.Cross(Vector3.right, from);

@@ -316,8 +316,7 @@ namespace UnityEngine
                     if (wrap && x + advance > maxWidth + 0.001f && end > start && g.c != ' ')
                     {
                         // A word longer than a whole line is broken where it stands instead of starting a new line.
-                        int cut = breakAt > start && WordWidth(glyphs, breakAt, size) <= maxWidth ? breakAt : end;
-                        end = cut;
+                        end = breakAt > start && WordWidth(glyphs, breakAt, size) <= maxWidth ? breakAt : end;
                         break;
                     }
                     height = Mathf.Max(height, s * FontMetric.LineHeight);
