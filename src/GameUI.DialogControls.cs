@@ -16,83 +16,83 @@ namespace HopSlash
         {
             internal void ToggleLoop()
             {
-                bpv.practiceDraftLoop = !bpv.practiceDraftLoop;
-                loop.GetComponentInChildren<Text>().text = bpv.practiceDraftLoop ? "ON" : "OFF";
-                loop.GetComponent<ButtonPressMotion>().selected = bpv.practiceDraftLoop;
+                ui.practiceDraftLoop = !ui.practiceDraftLoop;
+                loop.GetComponentInChildren<Text>().text = ui.practiceDraftLoop ? "ON" : "OFF";
+                loop.GetComponent<ButtonPressMotion>().selected = ui.practiceDraftLoop;
             }
 
             internal void SetSpeed(float v)
             {
                 // Snaps the speed to steps of 0.05, so 1.234 becomes 1.25; the label always shows
                 // the snapped value with two decimals.
-                bpv.practiceDraftSpeed = Mathf.Round(v * 20f) / 20f;
-                speed.text = bpv.practiceDraftSpeed.ToString("0.00") + "×";
+                ui.practiceDraftSpeed = Mathf.Round(v * 20f) / 20f;
+                speed.text = ui.practiceDraftSpeed.ToString("0.00") + "×";
             }
 
             internal void SetBpm(string v)
             {
                 // Stores the raw text; it is parsed and checked only in Confirm, so invalid input
                 // survives here until the player saves or plays.
-                bpv.practiceDraftBpm = v;
+                ui.practiceDraftBpm = v;
             }
 
             internal void ResetDraft()
             {
-                bpv.practiceDraftStart = 0f;
-                bpv.practiceDraftEnd = bpv.app.PlaybackEnd;
+                ui.practiceDraftStart = 0f;
+                ui.practiceDraftEnd = ui.app.PlaybackEnd;
                 // A full-length range counts as a finished A–B selection, so Confirm accepts it
                 // without the player touching the graph.
-                bpv.practiceGraphComplete = bpv.practiceGraphHasSelection = true;
-                bpv.practiceDraftSpeed = 1f;
-                bpv.practiceDraftLoop = false;
-                bpv.DrawPractice();
+                ui.practiceGraphComplete = ui.practiceGraphHasSelection = true;
+                ui.practiceDraftSpeed = 1f;
+                ui.practiceDraftLoop = false;
+                ui.DrawPractice();
             }
 
             internal void Cancel()
             {
-                bpv.Drop(bpv.popup);
+                ui.Drop(ui.popup);
             }
 
             internal void Confirm(bool play)
             {
                 // A selection with only point A set is incomplete; the toast asks for B alone when
                 // A exists, otherwise for both points.
-                if (!bpv.practiceGraphComplete)
+                if (!ui.practiceGraphComplete)
                 {
-                    bpv.Toast(bpv.practiceGraphHasSelection ? "グラフの終了点Bを選んでください" : "グラフで開始点Aと終了点Bを選んでください");
+                    ui.Toast(ui.practiceGraphHasSelection ? "グラフの終了点Bを選んでください" : "グラフで開始点Aと終了点Bを選んでください");
                     return;
                 }
                 // Parsing uses the invariant culture so "1.5" reads the same on every locale; NaN,
                 // infinity and negatives are refused, while zero is accepted.
-                if (!float.TryParse(bpv.practiceDraftBpm, NumberStyles.Float, CultureInfo.InvariantCulture, out float bpm) || float.IsNaN(bpm) || float.IsInfinity(bpm) || bpm < 0f)
+                if (!float.TryParse(ui.practiceDraftBpm, NumberStyles.Float, CultureInfo.InvariantCulture, out float bpm) || float.IsNaN(bpm) || float.IsInfinity(bpm) || bpm < 0f)
                 {
-                    bpv.Toast("BPMは0以上の数値を入力してください");
+                    ui.Toast("BPMは0以上の数値を入力してください");
                     return;
                 }
                 // When opened from the results screen, the results graph is updated to match the
                 // draft so both views show the same range.
-                if (bpv.practiceFromResults)
+                if (ui.practiceFromResults)
                 {
-                    bpv.resultPracticeStart = bpv.practiceDraftStart;
-                    bpv.resultPracticeEnd = bpv.practiceDraftEnd;
-                    bpv.resultPracticeComplete = bpv.resultPracticeHasSelection = true;
-                    if (bpv.resultPracticeSelector)
-                        bpv.resultPracticeSelector.SetRange(bpv.practiceDraftStart, bpv.practiceDraftEnd, true, true, true);
+                    ui.resultPracticeStart = ui.practiceDraftStart;
+                    ui.resultPracticeEnd = ui.practiceDraftEnd;
+                    ui.resultPracticeComplete = ui.resultPracticeHasSelection = true;
+                    if (ui.resultPracticeSelector)
+                        ui.resultPracticeSelector.SetRange(ui.practiceDraftStart, ui.practiceDraftEnd, true, true, true);
                 }
-                bpv.app.ConfigurePractice(bpv.practiceDraftStart, bpv.practiceDraftEnd, bpv.practiceDraftLoop);
-                bpv.app.PlaybackSpeed = bpv.practiceDraftSpeed;
+                ui.app.ConfigurePractice(ui.practiceDraftStart, ui.practiceDraftEnd, ui.practiceDraftLoop);
+                ui.app.PlaybackSpeed = ui.practiceDraftSpeed;
                 // The popup is dropped before the BPM override and run start, so the run begins
                 // with the popup already gone.
-                bpv.Drop(bpv.popup);
-                bpv.app.OverrideBpm(bpm);
+                ui.Drop(ui.popup);
+                ui.app.OverrideBpm(bpm);
                 if (play)
                 {
-                    bpv.app.StartRun();
+                    ui.app.StartRun();
                     return;
                 }
                 // Saving without playing returns to the library only when practice was opened
                 // outside the results screen; from results the player stays there.
-                if (!bpv.practiceFromResults) bpv.Library();
+                if (!ui.practiceFromResults) ui.Library();
             }
 
             internal void Save()

@@ -68,7 +68,7 @@ namespace HopSlash
             Button(root, "RANDOM", 346, H - 68, 125, 50, () => RandomMap(false), Panel, 14, false, false).gameObject.AddComponent<RightClickAction>().action = () => RandomMap(true);
             Button(root, app.PracticeLoop ? "PRACTICE / LOOP" : "PRACTICE", 483, H - 68, 142, 50, Practice, Panel, 14, false, false).GetComponent<ButtonPressMotion>().selected = app.PracticeLoop;
             ModBadges(root, ModRules.From(app.Settings), 643, H - 61, Mathf.Max(150, W - 899), 35, true, false);
-            libraryPlay = Button(root, app.Multi.Page == MultiPage.MapPicker ? "マップを追加" : "PLAY  ›", W - 238, H - 68, 216, 50, LibraryPrimaryAction, Pink, 22, false, false);
+            libraryPlay = Button(root, app.Multi.Page == MultiPage.MapPicker ? "マップを追加" : "PLAY  ›", W - 238, H - 68, 216, 50, LibraryPrimaryAction, Teal, 22, false, false);
             libraryPlay.GetComponent<NeonSurface>().rhythmPulse = app.Multi.Page != MultiPage.MapPicker;
             if (app.Multi.Page != MultiPage.MapPicker) libraryPlay.GetComponent<NeonSurface>().accent = Color.clear;
             libraryPlay.interactable = !app.Busy && app.Selected?.analysis != null && MatchesStars(app.Selected);
@@ -92,7 +92,7 @@ namespace HopSlash
             SongEntry entry = app.LibrarySong;
             RectTransform card = Box(libraryDetails, 0, 0, wide, 240, new Color(0.10f, 0.17f, 0.22f)).rectTransform;
             card.name = "Selected map information";
-            Label(card, "YOUR LIBRARY", 20, 15, wide - 40, 19, 11, Pink, TextAnchor.MiddleLeft);
+            Label(card, "YOUR LIBRARY", 20, 15, wide - 40, 19, 11, Teal, TextAnchor.MiddleLeft);
             Text title = Label(card, entry?.title ?? "曲を選択", 20, 42, wide - 40, 96, 26, White, TextAnchor.UpperLeft);
             title.resizeTextForBestFit = false;
             while (title.fontSize > 20 && title.preferredHeight > 76f) --title.fontSize;

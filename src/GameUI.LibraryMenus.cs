@@ -203,7 +203,7 @@ namespace HopSlash
                 Button(viewport, c.name + "   /   " + app.Songs.Count(s => c.songIds.Contains(s.id)), 0, row++ * 59, 642, 50, () => { collectionId = c.id; Drop(popup); Library(); }, Panel, 17)
                     .GetComponent<ButtonPressMotion>().selected = collectionId == c.id;
             }
-            Button(panel, "MANAGE", 32, 535, 218, 55, () => CollectionManager(), Pink, 17);
+            Button(panel, "MANAGE", 32, 535, 218, 55, () => CollectionManager(), Teal, 17);
             Button(panel, "CLOSE", 478, 535, 214, 55, () => Drop(popup), Panel, 17);
         }
 
@@ -219,7 +219,7 @@ namespace HopSlash
                 // so the new collection appears.
                 if (app.Collections.Create(name.text) == null) { Toast("重複しないコレクション名を入力してください"); return; }
                 CollectionManager(song);
-            }, Pink, 16);
+            }, Teal, 16);
             var viewport = ScrollArea(panel, 32, 201, 660, 306, Mathf.Max(306, app.Collections.items.Count * 69));
             int row = 0;
             foreach (var collection in app.Collections.items.OrderBy(c => c.name))
@@ -240,7 +240,7 @@ namespace HopSlash
             }
             if (row == 0) Label(viewport, "まだコレクションはありません", 8, 33, 620, 50, 17, Muted, TextAnchor.MiddleLeft);
             // The library is only refreshed if it is the current screen.
-            Button(panel, "DONE", 478, 542, 214, 49, () => { Drop(popup); if (root && root.name == "Library") Library(); }, Pink, 17);
+            Button(panel, "DONE", 478, 542, 214, 49, () => { Drop(popup); if (root && root.name == "Library") Library(); }, Teal, 17);
         }
 
         void EditCollection(MapCollection collection, SongEntry song)
@@ -254,7 +254,7 @@ namespace HopSlash
             {
                 if (!app.Collections.Rename(collection, name.text)) { Toast("重複しないコレクション名を入力してください"); return; }
                 CollectionManager(song);
-            }, Pink, 17);
+            }, Teal, 17);
         }
 
         void DeleteCollection(MapCollection collection, SongEntry song)

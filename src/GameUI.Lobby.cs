@@ -17,7 +17,7 @@ namespace HopSlash
 
         private sealed partial class PracticeSetup
         {
-            public GameUI bpv;
+            public GameUI ui;
             public Button loop;
             public Text speed;
         }
@@ -73,7 +73,7 @@ namespace HopSlash
             var group = new ChoiceScope { set = set, choices = new Button[options.Length], name = label, settings = new SettingsScope { owner = this, s = app.Settings } };
             for (int i = 0; i < options.Length; i++)
             {
-                var option = new ChoiceOptionScope { n = i, group = group };
+                var option = new ChoiceOptionScope { index = i, group = group };
                 Button b = Button(settingsContent, options[i], i % columns * (buttonWidth + gap), y + 40 + i / columns * 52, buttonWidth, 44, option.OnChosen, Panel, 14);
                 b.GetComponent<ButtonPressMotion>().selected = i == selected;
                 if (swatches != null && i < swatches.Length) b.GetComponent<NeonSurface>().accent = swatches[i].linear;
@@ -90,7 +90,7 @@ namespace HopSlash
         {
             var slider = new SliderScope { format = format ?? (v => Mathf.RoundToInt(v * 100) + "%"), set = set, settings = new SettingsScope { owner = this, s = app.Settings } };
             Label(settingsContent, label, 0, y, width - 150, 31, 18);
-            slider.number = Label(settingsContent, slider.format(value), width - 142, y, 142, 31, 17, Pink, TextAnchor.MiddleRight);
+            slider.number = Label(settingsContent, slider.format(value), width - 142, y, 142, 31, 17, Teal, TextAnchor.MiddleRight);
             if (terms.Length > 0) Label(settingsContent, terms, 0, y + 35, width, 26, 12, Muted);
             SliderControl(settingsContent, label, 0, y + 70, width, 23, min, max, value, slider.OnSliderChanged);
             y += 112;
@@ -153,7 +153,7 @@ namespace HopSlash
             edit.levels = new Button[8];
             for (int i = 0; i < 8; i++)
             {
-                var level = new LevelOptionScope { n = i, edit = edit };
+                var level = new LevelOptionScope { index = i, edit = edit };
                 Button b = Button(panel, ChartGenerator.Names[i], 32 + i % 4 * 167, 145 + i / 4 * 50, 158, 42, level.OnChosen, Panel, 13);
                 b.GetComponent<NeonSurface>().accent = DifficultyColors[i].linear;
                 b.GetComponent<ButtonPressMotion>().selected = i == edit.difficulty;
@@ -167,7 +167,7 @@ namespace HopSlash
             edit.choices = new Button[ModRules.All.Length];
             for (int i = 0; i < ModRules.All.Length; i++)
             {
-                var mod = new ModOptionScope { n = i, edit = edit };
+                var mod = new ModOptionScope { index = i, edit = edit };
                 Button b = Button(panel, "", 32 + i % 4 * 167, 285 + i / 4 * 58, 158, 50, mod.OnToggled, Panel, 13);
                 b.name = "Lobby edit mod " + ModRules.Names[i];
                 b.GetComponent<ButtonPressMotion>().selected = ModRules.Has(edit.mods, ModRules.All[i]);
@@ -177,7 +177,7 @@ namespace HopSlash
             }
             Button cancel = Button(panel, "CANCEL", 32, 552, 200, 46, edit.Close, Panel, 16); cancel.name = "Lobby edit cancel";
             edit.skip = Button(panel, "キューから外す", 262, 552, 200, 46, edit.Skip, Panel, 15); edit.skip.name = "Lobby edit skip";
-            edit.save = Button(panel, "SAVE", 492, 552, 200, 46, edit.Save, Pink, 16); edit.save.name = "Lobby edit save";
+            edit.save = Button(panel, "SAVE", 492, 552, 200, 46, edit.Save, Teal, 16); edit.save.name = "Lobby edit save";
             popup.gameObject.AddComponent<ModalFocusTrap>().close = edit.Close;
             ConfigureTrainingFocus(panel); FocusFirst(cancel);
         }
@@ -211,7 +211,7 @@ namespace HopSlash
             lobbyMembers = LobbyScroll(root, memberX, columnsTop + 44, memberWidth - 12, lobbyMembersHeight, "Lobby participants");
 
             float buttonWidth = (queueWidth - 18) / 4;
-            lobbyAdd = Button(root, "ADD MAP", queueX, columnsTop + 10, buttonWidth, 36, OpenMapPicker, Pink, 14); lobbyAdd.name = "Lobby ADD MAP";
+            lobbyAdd = Button(root, "ADD MAP", queueX, columnsTop + 10, buttonWidth, 36, OpenMapPicker, Teal, 14); lobbyAdd.name = "Lobby ADD MAP";
             lobbyCreate = Button(root, "CREATE", queueX + (buttonWidth + 6), columnsTop + 10, buttonWidth, 36, ChartEditor, Panel, 14); lobbyCreate.name = "Lobby CREATE";
             lobbySkip = Button(root, "SKIP", queueX + (buttonWidth + 6) * 2, columnsTop + 10, buttonWidth, 36, SkipLobbyMap, Panel, 14); lobbySkip.name = "Lobby SKIP";
             lobbySkip.gameObject.SetActive(app.Multi.IsHost);
@@ -228,11 +228,11 @@ namespace HopSlash
             lobbyChatInput.name = "Lobby chat input"; lobbyChatInput.characterLimit = LobbyRules.MaxChatLength;
             lobbyChatInput.text = lobbyChatDraft; lobbyChatInput.onValueChanged.AddListener(DraftChanged);
             var submit = lobbyChatInput.gameObject.AddComponent<LobbyChatSubmit>(); submit.submit = SendLobbyChat; submit.canSubmit = CanUseLobbyChat;
-            lobbySend = Button(root, "送信", chatX + chatWidthInner - 76, columnsTop + columnsHeight - 50, 76, 40, SendLobbyChat, Pink, 14); lobbySend.name = "Lobby send chat";
+            lobbySend = Button(root, "送信", chatX + chatWidthInner - 76, columnsTop + columnsHeight - 50, 76, 40, SendLobbyChat, Teal, 14); lobbySend.name = "Lobby send chat";
 
             lobbyStartNotice = Label(root, "", W / 2, H - 116, W / 2 - 36, 30, 12, Muted, TextAnchor.MiddleRight);
             lobbySpectate = Button(root, "観戦", W - 420, H - 68, 138, 50, ToggleSpectator, Panel, 17); lobbySpectate.name = "Lobby SPECTATE";
-            lobbyStart = Button(root, "待機中", W - 270, H - 68, 248, 50, ReadyOrStart, Pink, 20); lobbyStart.name = "Lobby start";
+            lobbyStart = Button(root, "待機中", W - 270, H - 68, 248, 50, ReadyOrStart, Teal, 20); lobbyStart.name = "Lobby start";
             lobbyStart.gameObject.AddComponent<ModTooltip>(); lobbyStart.gameObject.AddComponent<LobbyStartTooltipState>();
             RefreshLobby();
             FocusFirst(lobbyAdd);

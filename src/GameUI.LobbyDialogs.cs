@@ -98,21 +98,21 @@ public partial class GameUI:MonoBehaviour{
         error.name="Lobby settings validation";
         Button cancel=Button(panel,"CANCEL",32f,552f,220f,46f,()=>{Drop(popup);if(app.Multi.Lobby!=null&&!app.Multi.Lobby.closed&&app.Multi.Lobby.roomId==capturedRoom)RestoreFocus(previous);},Panel,16);
         cancel.name="Lobby settings cancel";
-        Button save=Button(panel,"SAVE",472f,552f,220f,46f,null,Pink,16);save.name="Lobby settings save";
+        Button save=Button(panel,"SAVE",472f,552f,220f,46f,null,Teal,16);save.name="Lobby settings save";
         save.onClick.AddListener(()=>{
             string limitText=limit.text.Trim();int players=0;
-            if(limitText.Length>0&&(!int.TryParse(limitText,out players)||players<1||players>256)){error.text="現在のメンバー数以上で255人までにしてください";error.color=Pink;return;}
+            if(limitText.Length>0&&(!int.TryParse(limitText,out players)||players<1||players>256)){error.text="現在のメンバー数以上で255人までにしてください";error.color=Teal;return;}
             // The limit may not drop below the number of members already present.
-            if(players>0&&players<lobby.members.Count){error.text="部屋の定員を下げられません";error.color=Pink;return;}
+            if(players>0&&players<lobby.members.Count){error.text="部屋の定員を下げられません";error.color=Teal;return;}
             // With the password turned off, the text is ignored and removePassword is sent
             // instead.
             string passwordText=passwordEnabled?password.text.Trim():"";
             // An empty password is accepted only when the lobby is already locked, which keeps the
             // existing password. setPassword is then false.
-            if(passwordEnabled&&passwordText.Length==0&&!lobby.locked){error.text="パスワードを入力してください";error.color=Pink;return;}
+            if(passwordEnabled&&passwordText.Length==0&&!lobby.locked){error.text="パスワードを入力してください";error.color=Teal;return;}
             // Only lowercase ASCII letters and digits are allowed, 1 to 64 characters, matching
             // the field's character limit.
-            if(passwordText.Length>0&&!Regex.IsMatch(passwordText,"^[a-z0-9]{1,64}$")){error.text="パスワードは小文字の英字と数字だけにしてください";error.color=Pink;return;}
+            if(passwordText.Length>0&&!Regex.IsMatch(passwordText,"^[a-z0-9]{1,64}$")){error.text="パスワードは小文字の英字と数字だけにしてください";error.color=Teal;return;}
             app.Click(true);app.Multi.UpdateHostSettings(new LobbySettingsUpdate{name=name.text.Trim(),playerLimit=players,
                 changePassword=!passwordEnabled||passwordText.Length>0,password=passwordText,startMode=draft.startMode});
         });
@@ -277,8 +277,8 @@ public partial class GameUI:MonoBehaviour{
         Action<MultiPage> open=page=>{string error=MultiplayerProfile.NameError(field.text);if(error.Length>0){validation.text=error;return;}
             app.Multi.SaveProfile(field.text);if(string.IsNullOrWhiteSpace(app.Multi.Host.name))app.Multi.Host.name=app.Multi.Profile.name+"'s room";
             app.Multi.Navigate(page);if(page==MultiPage.Rooms)app.Multi.Refresh();};
-        Button host=Button(root,"HOST",x,y+351f,(w-20f)/2,78,()=>open(MultiPage.Host),Pink,29);
-        Button join=Button(root,"JOIN",x+(w+20f)/2,y+351f,(w-20f)/2,78,()=>open(MultiPage.Rooms),Pink,29);
+        Button host=Button(root,"HOST",x,y+351f,(w-20f)/2,78,()=>open(MultiPage.Host),Teal,29);
+        Button join=Button(root,"JOIN",x+(w+20f)/2,y+351f,(w-20f)/2,78,()=>open(MultiPage.Rooms),Teal,29);
         host.interactable=join.interactable=MultiplayerProfile.NameError(field.text).Length==0;
         field.onValueChanged.AddListener(value=>{string error=MultiplayerProfile.NameError(value);validation.text=error;host.interactable=join.interactable=error.Length==0;});
         // A name is saved when editing ends only if it passes validation.

@@ -352,11 +352,11 @@ public partial class GameUI : MonoBehaviour {
         updateProgressText=Label(panel,"",32,354,660,26,13,Muted);updateProgressText.font=bodyFont;updateProgressText.name="Update progress";
         updateInstallNote=Label(panel,"",32,396,660,85,14,Muted);updateInstallNote.font=bodyFont;
         updateCheck=Button(panel,"更新を確認",32,500,200,48,()=>app.Updater.CheckNow(),Panel,17,false,false);updateCheck.name="Update check";
-        updateDownload=Button(panel,"ダウンロード",250,500,442,48,()=>app.Updater.StartDownload(),Pink,17,false,false);updateDownload.name="Update download";
+        updateDownload=Button(panel,"ダウンロード",250,500,442,48,()=>app.Updater.StartDownload(),Teal,17,false,false);updateDownload.name="Update download";
         // The download, install and open-folder buttons share one slot. RefreshUpdateUI is
         // expected to show only the one that fits the current state.
-        updateInstall=Button(panel,"ゲームを終了して更新",250,500,442,48,()=>app.Updater.LaunchInstaller(),Pink,17,false,false);updateInstall.name="Update install";
-        updateOpenFolder=Button(panel,"保存先を開く",250,500,442,48,()=>app.Updater.OpenDownloadFolder(),Pink,17,false,false);updateOpenFolder.name="Update open folder";
+        updateInstall=Button(panel,"ゲームを終了して更新",250,500,442,48,()=>app.Updater.LaunchInstaller(),Teal,17,false,false);updateInstall.name="Update install";
+        updateOpenFolder=Button(panel,"保存先を開く",250,500,442,48,()=>app.Updater.OpenDownloadFolder(),Teal,17,false,false);updateOpenFolder.name="Update open folder";
         updateCancel=Button(panel,"ダウンロードを中止",32,568,260,42,()=>app.Updater.CancelDownload(),Panel,15,false,false);updateCancel.name="Update cancel";
         Button close=Button(panel,"CLOSE",472,568,220,42,CloseUpdateDialog,Panel,16,false,false);close.name="Update close";
         popup.gameObject.AddComponent<ModalFocusTrap>().close=CloseUpdateDialog;ConfigureTrainingFocus(panel);

@@ -65,12 +65,12 @@ public partial class GameUI:MonoBehaviour {
   // selected state stay in step with the draft.
   var loop=Button(panel,practiceDraftLoop?"ON":"OFF",580,loopY-3,110,39,null,Panel,15);loop.name="Practice loop toggle";loop.GetComponent<ButtonPressMotion>().selected=practiceDraftLoop;loop.onClick.AddListener(()=>{practiceDraftLoop=!practiceDraftLoop;DrawPractice();});
   Label(panel,"ON：Bで曲を止め、カウントダウン後にAへ戻ります",32,practiceFromResults?401:317,660,25,13,Muted);
-  Label(panel,"再生速度",32,speedY,130,31,16,White,TextAnchor.MiddleLeft);var speedLabel=Label(panel,practiceDraftSpeed.ToString("0.00")+"×",588,speedY-2,101,32,18,Pink,TextAnchor.MiddleRight);
+  Label(panel,"再生速度",32,speedY,130,31,16,White,TextAnchor.MiddleLeft);var speedLabel=Label(panel,practiceDraftSpeed.ToString("0.00")+"×",588,speedY-2,101,32,18,Teal,TextAnchor.MiddleRight);
   SliderControl(panel,"Practice speed",175,speedY+2,391,27,.6f,1.2f,practiceDraftSpeed,v=>{practiceDraftSpeed=v;speedLabel.text=v.ToString("0.00")+"×";});
   Label(panel,"BPM  /  0 = AUTO",32,bpmY+7,213,29,12,Muted,TextAnchor.MiddleLeft);var bpm=Input(panel,"BPM",259,bpmY,153,42);bpm.contentType=InputField.ContentType.DecimalNumber;bpm.text=practiceDraftBpm;bpm.onValueChanged.AddListener(text=>practiceDraftBpm=text);
   // PracticeSetup carries the dialog's commands. Resetting also turns off the loop and returns to
   // normal speed, but the BPM draft is kept.
-  var setup=new PracticeSetup{bpv=this,loop=loop,speed=speedLabel};
+  var setup=new PracticeSetup{ui=this,loop=loop,speed=speedLabel};
   Button(panel,"全曲に戻す",467,bpmY,223,42,setup.ResetDraft,Panel,15);
   Label(panel,"ループ・途中開始・速度変更はスコア／履歴の記録対象外です",32,practiceFromResults?515:467,660,29,13,Muted);
   var cancel=Button(panel,"CANCEL",32,footerY,164,footerH,setup.Cancel,Panel,17);
@@ -78,7 +78,7 @@ public partial class GameUI:MonoBehaviour {
   // unfinished A–B selection or a bad BPM and keeps the dialog open for them; the run is started
   // only after the dialog closes.
   Button(panel,"適用",209,footerY,166,footerH,setup.Save,Panel,17);
-  Button(panel,"練習を開始",389,footerY,301,footerH,setup.Play,Pink,19);
+  Button(panel,"練習を開始",389,footerY,301,footerH,setup.Play,Teal,19);
   // Focus starts on CANCEL, so a stray confirm press cannot start practice.
   popup.gameObject.AddComponent<ModalFocusTrap>().close=setup.Cancel;ConfigureTrainingFocus(panel);EventSystem.current?.SetSelectedGameObject(cancel.gameObject);}
  /// <summary>
@@ -175,7 +175,7 @@ public partial class GameUI:MonoBehaviour {
     resultPracticeSelector.changed=new ResultRangeHint{graphHint=graphHint,practiceButton=practiceButton,ui=this}.OnRangeChanged;if(resultPracticeHasSelection)resultPracticeSelector.changed(resultPracticeStart,resultPracticeEnd,resultPracticeComplete);}
   }
   ModBadges(root,app.RunMods,218,H-63,W-510,34);
-  var retry=Button(root,app.IsMultiplayerRun?"LOBBY":"RETRY",W-247,H-68,225,50,()=>{if(app.IsMultiplayerRun)app.Multi.ReturnToLobby();else app.StartRun();},Pink,21);
+  var retry=Button(root,app.IsMultiplayerRun?"LOBBY":"RETRY",W-247,H-68,225,50,()=>{if(app.IsMultiplayerRun)app.Multi.ReturnToLobby();else app.StartRun();},Teal,21);
   ((RectTransform)retry.GetComponentInChildren<Text>().rectTransform).anchoredPosition+=Vector2.left*12;Symbol(retry.transform,app.IsMultiplayerRun?UiSymbol.Room:UiSymbol.Retry,157,14,22);resultsRetry=retry;}
  Image ResultBox(Transform parent,float x,float y,float width,float height,Color tint){var image=Box(parent,x,y,width,height,tint);if(image is NeonSurface surface)surface.overlayRim=true;return image;}
  void ResultMetric(float x,float y,float width,string title,string value,Color tint,UiSymbol icon){

@@ -44,7 +44,7 @@ namespace HopSlash
             InputField pass = Input(root, "数字と小文字の英字", m, top + 457, left, 48); pass.characterLimit = 64; pass.contentType = InputField.ContentType.Standard; pass.text = app.Multi.Host.password; pass.onValueChanged.AddListener(v => app.Multi.Host.password = v);
             RectTransform map = Box(root, right, top, rightW, mapH, Panel).rectTransform; map.name = "Host map queue";
             Label(map, "マップキュー", 22, 17, rightW - 44, 38, 22);
-            NeonSurface add = Button(map, "＋  マップを選択", 20, 71, rightW - 40, 59, OpenMapPicker, Pink, 19).GetComponent<NeonSurface>();
+            NeonSurface add = Button(map, "＋  マップを選択", 20, 71, rightW - 40, 59, OpenMapPicker, Teal, 19).GetComponent<NeonSurface>();
             add.navigationAction = true; add.accent = new Color(.14f, .86f, 1).linear; add.hover = .5f;
             // Content height is at least the visible height, giving 73 units per queued map, so a
             // short queue does not scroll.
@@ -53,7 +53,7 @@ namespace HopSlash
             // The index is copied for the remove button, so each button removes the entry it was
             // drawn beside at the time of drawing.
             for (int i = 0; i < app.Multi.Host.queue.Count; i++) { int queueIndex = i; var item = app.Multi.Host.queue[i]; float iw = rightW - 42; Label(queue, item.title, 5, i * 73, iw - 66, 31, 17); Label(queue, ChartGenerator.Names[item.difficulty] + "  /  " + item.mods, 5, i * 73 + 34, iw - 66, 23, 12, DifficultyColors[item.difficulty]); Button(queue, "×", iw - 50, i * 73 + 7, 39, 39, () => app.Multi.Host.queue.RemoveAt(queueIndex), Panel, 21); }
-            publishRoom = Button(root, "ロビーを公開", W - 270, H - 68, 248, 50, PublishRoom, Pink, 20); publishRoom.name = "Host publish room";
+            publishRoom = Button(root, "ロビーを公開", W - 270, H - 68, 248, 50, PublishRoom, Teal, 20); publishRoom.name = "Host publish room";
             publishRoom.gameObject.AddComponent<ModTooltip>(); publishRoom.gameObject.AddComponent<LobbyStartTooltipState>();
             UpdateHostValidation(); FocusFirst(name);
         }
@@ -300,7 +300,7 @@ namespace HopSlash
             if (room.locked) { pass = Input(panel, "パスワード", 25, 85, dialogW - 50, 48); pass.contentType = InputField.ContentType.Password; pass.characterLimit = 64; }
             Text error = Label(panel, "", 25, room.locked ? 143 : 77, dialogW - 50, 43, 14, new Color(1, .34f, .40f), TextAnchor.MiddleCenter); error.name = "Join connection status";
             ConnectionLoading.Attach(error, app.Multi);
-            Button join = Button(panel, "ロビーに参加", 25, dialogH - 130, dialogW - 50, 52, null, Pink, 21); join.name = "Join room confirm";
+            Button join = Button(panel, "ロビーに参加", 25, dialogH - 130, dialogW - 50, 52, null, Teal, 21); join.name = "Join room confirm";
             join.onClick.AddListener(async () => {
                 if (app.Multi.Busy) return; join.interactable = false; error.text = "接続しています";
                 await app.Multi.Enter(room, pass ? pass.text : "");

@@ -65,13 +65,13 @@ public SettingsScope settings;
 }
 private sealed class ChoiceOptionScope
 {
-public int n;
+public int index;
 public ChoiceScope group;
 internal void OnChosen()
 {
-group.set(n);
+group.set(index);
 group.settings.owner.app.ApplySettings(true);
-for(int i=0;i<group.choices.Length;i++) group.choices[i].GetComponent<ButtonPressMotion>().selected=i==n;
+for(int i=0;i<group.choices.Length;i++) group.choices[i].GetComponent<ButtonPressMotion>().selected=i==index;
 if(group.name=="ソードのプリセット"||group.name=="フレームレート上限") group.settings.owner.RebuildSettings();
 }
 }
@@ -250,24 +250,24 @@ else{owner.Toast(owner.app.Multi.Error);if(save) save.interactable=true;}
 }
 private sealed class LevelOptionScope
 {
-public int n;
+public int index;
 public LobbyMapEditScope edit;
 internal void OnChosen()
 {
-edit.difficulty=n;
-for(int i=0;i<edit.levels.Length;i++) edit.levels[i].GetComponent<ButtonPressMotion>().selected=i==n;
+edit.difficulty=index;
+for(int i=0;i<edit.levels.Length;i++) edit.levels[i].GetComponent<ButtonPressMotion>().selected=i==index;
 }
 }
 private sealed class ModOptionScope
 {
-public int n;
+public int index;
 public LobbyMapEditScope edit;
 internal void OnToggled()
 {
 // The mods are unpacked into a throwaway GameSettings so that ModRules.Toggle can apply its rules.
 // The flags are then packed back into mods.
 GameSettings settings=new GameSettings{noFail=ModRules.Has(edit.mods,PlayMods.NoFail),freeDirection=ModRules.Has(edit.mods,PlayMods.FreeCut),nightcore=ModRules.Has(edit.mods,PlayMods.Nightcore),halfTime=ModRules.Has(edit.mods,PlayMods.HalfTime),hardcore=ModRules.Has(edit.mods,PlayMods.Hardcore),mirror=ModRules.Has(edit.mods,PlayMods.Mirror),autoPlay=ModRules.Has(edit.mods,PlayMods.AutoPlay),hidden=ModRules.Has(edit.mods,PlayMods.Hidden)};
-ModRules.Toggle(settings,ModRules.All[n]);
+ModRules.Toggle(settings,ModRules.All[index]);
 edit.mods=ModRules.From(settings);
 // Every button is refreshed, not just the pressed one, because toggling one mod can change others.
 for(int i=0;i<edit.choices.Length;i++) edit.choices[i].GetComponent<ButtonPressMotion>().selected=ModRules.Has(edit.mods,ModRules.All[i]);

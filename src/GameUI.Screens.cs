@@ -149,7 +149,7 @@ namespace HopSlash
         Button(toolbar,"?",W-LevelStart,12,34,37,Tutorial,Panel,16);
         // The toast layer is raised above the newly built toolbar so toasts stay on top.
         Button(toolbar,"Quit",W-59,12,41,37,QuitDialog,Panel,10);toastRoot?.SetAsLastSibling();}
-        void Footer(Action back){Box(root,10,H-76,W-20,66,new Color(.06f,.10f,.135f,.97f));Button(root,"‹  BACK",22,H-68,171,50,back,Pink,18);}
+        void Footer(Action back){Box(root,10,H-76,W-20,66,new Color(.06f,.10f,.135f,.97f));Button(root,"‹  BACK",22,H-68,171,50,back,Teal,18);}
         public void Home()
         {
             Page("Home");
@@ -176,7 +176,7 @@ namespace HopSlash
         public void Loading()
         {
             Page("Loading");
-            Ring(root,W/2-34,H*.42f-34,68,Pink,.04f);
+            Ring(root,W/2-34,H*.42f-34,68,Teal,.04f);
             Label(root,"ANALYSING AUDIO",W/2-340,H*.42f+63,680,43,26,White,TextAnchor.MiddleCenter);
             loadingText=Label(root,app.Status,W/2-420,H*.42f+116,840,37,17,Muted,TextAnchor.MiddleCenter);
         }
@@ -215,17 +215,17 @@ namespace HopSlash
             float cover=W*.48f,controls=W-cover-52,buttonLeft=cover;
             Label(root,"CREATE",43,93,W-86,66,39,White);Label(root,createEntry?.title??"音楽からマップを作成",43,188,cover-91,89,29,White);
             Label(root,createEntry?.analysis==null?"MP3 / WAV / OGG":FormatTime(createEntry.analysis.duration)+$"   /   {createEntry.analysis.bpm:0.##} BPM",LevelPitch,289,cover-95,32,14,Muted);
-            Button(root,createEntry==null?"SELECT AUDIO":"CHANGE AUDIO",43,347,cover-95,53,app.ImportAudio,Pink,17);Button(root,"YouTube URL",43,410,cover-95,35,YouTubeDialog,Panel,14);
+            Button(root,createEntry==null?"SELECT AUDIO":"CHANGE AUDIO",43,347,cover-95,53,app.ImportAudio,Teal,17);Button(root,"YouTube URL",43,410,cover-95,35,YouTubeDialog,Panel,14);
 
             Label(root,"MAP ARTWORK / 任意",LevelPitch,451,cover-96,29,12,Muted);RectTransform coverFrame=Box(root,43,497,cover-95,151,new Color(0.07f,0.12f,0.16f)).rectTransform;
             if(CoverArt.Get(draftImage)!=null) AddCover(coverFrame,draftImage);else Label(coverFrame,"画像なしでも作成できます",18,0,cover-131,151,16,Muted,TextAnchor.MiddleCenter);
             Button(root,"SELECT IMAGE",43,667,(cover-107)*.65f,46,()=>AudioBrowser(null,true),Panel,14);Button(root,"REMOVE",55+(cover-107)*.65f,667,(cover-107)*.35f,46,()=>{draftImage=null;DrawCreate(titleField.text,artistField.text);},Panel,12);
 
-            Label(root,"MAP DETAILS",buttonLeft,191,controls,28,12,Pink);
+            Label(root,"MAP DETAILS",buttonLeft,191,controls,28,12,Teal);
             Label(root,"Title",buttonLeft,234,controls,28,15,White);titleField=Input(root,"曲名",buttonLeft,273,controls,51);titleField.text=title;
             Label(root,"Artist",buttonLeft,343,controls,28,15,White);artistField=Input(root,"Artist名",buttonLeft,382,controls,51);artistField.text=artist;
 
-            Label(root,"DIFFICULTIES",buttonLeft,477,controls,28,12,Pink);
+            Label(root,"DIFFICULTIES",buttonLeft,477,controls,28,12,Teal);
             Label(root,"生成する難易度を選択してください",buttonLeft,513,controls,29,14,Muted);
             // Narrow areas use three columns. With controls = 600 and gap = 9: tileW = (600 − 18)
             // / 3 = 194. Eight tiles then fill three rows of 54 units.
@@ -249,7 +249,7 @@ namespace HopSlash
                 int previousMask=createEntry.difficultyMask;string previousImage=createEntry.imagePath;
                 createEntry.difficultyMask=draftDifficulties;createEntry.imagePath=draftImage;
                 if(!app.SaveMap(createEntry,titleField.text,artistField.text)){createEntry.difficultyMask=previousMask;createEntry.imagePath=previousImage;}
-            },Pink,18);
+            },Teal,18);
         }
         CoverImage AddCover(RectTransform parent,string path)
         {

@@ -11,7 +11,7 @@ namespace HopSlash {
     public void Results() { DrawResults(); }
     public void Tutorial() { if(app.Running)app.Pause(); HelpContents(); }
     void Mods(){Modal("Mods",out var p);Label(p,"MODS",32,25,400,50,31);var m=ModRules.From(app.Settings);var multiplier=Label(p,"コンボ加点  "+ModRules.Multiplier(m).ToString("0.00")+"×",390,28,296,45,23,null,TextAnchor.MiddleRight);var buttons=new Button[ModRules.All.Length];for(int i=0;i<ModRules.All.Length;i++){int n=i;float x=32+i%2*337,y=111+i/2*91;var mod=ModRules.All[i];bool on=ModRules.Has(m,mod);var b=Button(p,"",x,y,323,76,()=>{ModRules.Toggle(app.Settings,ModRules.All[n]);var toggled=ModRules.Normalize(ModRules.From(app.Settings));app.ApplySettings(true);multiplier.text="コンボ加点  "+ModRules.Multiplier(toggled).ToString("0.00")+"×";for(int j=0;j<buttons.Length;j++)buttons[j].GetComponent<ButtonPressMotion>().selected=(ModRules.All[j]&toggled)!=0;},Panel,18,false,false);buttons[i]=b;b.name="Mod "+ModRules.Names[i];b.GetComponent<ButtonPressMotion>().selected=on;Symbol(b.transform,ModRules.Icons[i],19,22,31);Label(b.transform,ModRules.Names[i],64,21,172,34,17,null,TextAnchor.MiddleLeft);Label(b.transform,ModRules.Multiplier(mod).ToString("0.00")+"×",242,21,63,34,14,Muted,TextAnchor.MiddleRight);}
-Label(p,"AUTO PLAY は他のMODSと併用可能・スコアと記録は対象外",34,501,640,26,13,Muted);Button(p,"DONE",467,552,219,46,Play,Pink,18,false,false);}
+Label(p,"AUTO PLAY は他のMODSと併用可能・スコアと記録は対象外",34,501,640,26,13,Muted);Button(p,"DONE",467,552,219,46,Play,Teal,18,false,false);}
     void Practice(){OpenPractice();}
 
     void Update()
@@ -50,7 +50,7 @@ Label(p,"AUTO PLAY は他のMODSと併用可能・スコアと記録は対象外
         for(int i=0;i<5;i++){int tab=i;Button(settingsRoot,names[i].ToUpper(),32,263+i*58,283,48,()=>{settingTab=tab;optionSearch="";searchInput.SetTextWithoutNotify("");RebuildSettings();},Panel,17,false,false);}
         Button(settingsRoot,"GAME UPDATE",32,H-198,283,44,OpenUpdateDialog,Panel,14,false,false).name="Options update entry";
         Button(settingsRoot,"RESET DEFAULTS",32,H-140,283,48,ConfirmResetCategory,Panel,14,false,false);
-        Button(settingsRoot,"‹  CLOSE",32,H-73,283,49,CloseSettings,Pink,18,false,false);
+        Button(settingsRoot,"‹  CLOSE",32,H-73,283,49,CloseSettings,Teal,18,false,false);
         Label(settingsRoot,"変更は自動で保存されます",354,H-65,W-392,35,12,Muted);
         RebuildSettings(); Top();
     }
@@ -137,7 +137,7 @@ Label(p,"AUTO PLAY は他のMODSと併用可能・スコアと記録は対象外
     }
     void SettingSlider(Transform p,string name,string desc,float x,float y,float w,float min,float max,float value,System.Action<float> change,System.Func<float,string> format)
     {
-        Label(p,name,x,y,w-150,31,18);var number=Label(p,format(value),x+w-142,y,142,31,17,Pink,TextAnchor.MiddleRight);Label(p,desc,x,y+35,w,26,12,Muted);
+        Label(p,name,x,y,w-150,31,18);var number=Label(p,format(value),x+w-142,y,142,31,17,Teal,TextAnchor.MiddleRight);Label(p,desc,x,y+35,w,26,12,Muted);
         SliderControl(p,name,x,y+70,w,23,min,max,value,v=>{number.text=format(v);change(v);});
     }
     Slider SliderControl(Transform p,string name,float x,float y,float w,float h,float min,float max,float value,System.Action<float> change)
@@ -153,8 +153,8 @@ Label(p,"AUTO PLAY は他のMODSと併用可能・スコアと記録は対象外
     void SettingToggle(Transform p,string name,string desc,float x,float y,float w,bool current,System.Action<bool> change)
     {
         Label(p,name,x,y,w-112,34,18);Label(p,desc,x,y+42,w-115,31,12,Muted);bool on=current;
-        var b=Button(p,on?"ON":"OFF",x+w-91,y+7,91,45,null,on?Pink:new Color(.1f,.16f,.2f),15,false,false);var txt=b.GetComponentInChildren<Text>();
-        b.onClick.AddListener(()=>{on=!on;txt.text=on?"ON":"OFF";b.targetGraphic.color=on?Pink:new Color(.1f,.16f,.2f);change(on);});
+        var b=Button(p,on?"ON":"OFF",x+w-91,y+7,91,45,null,on?Teal:new Color(.1f,.16f,.2f),15,false,false);var txt=b.GetComponentInChildren<Text>();
+        b.onClick.AddListener(()=>{on=!on;txt.text=on?"ON":"OFF";b.targetGraphic.color=on?Teal:new Color(.1f,.16f,.2f);change(on);});
     }
 }
 }

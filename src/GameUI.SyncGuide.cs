@@ -10,7 +10,7 @@ public partial class GameUI : MonoBehaviour {
     readonly Dictionary<string, int> previousMatchRanks = new Dictionary<string, int>(StringComparer.Ordinal);
     public static readonly Color MatchLeaderTint = new Color(.46f, .87f, .59f, .8f), MatchSelfTint = new Color(.925f, .83f, .435f, .82f), MatchOtherTint = new Color(.09f, .19f, .25f, .75f);
     sealed class LeaderboardRow { public RectTransform rect, avatar; public LeaderboardGlassGraphic glass; public MatchLeaderboardRowState state; public Text rank, name, score, accuracy, combo; public string avatarPath, fullName; public bool featured; }
-    public static readonly Color Gold = new Color(1, 0.76f, 0.43f), Mint = new Color(0.49f, 0.94f, 0.84f), White = new Color(0.97f, 0.97f, 1), Muted = new Color(0.65f, 0.75f, 0.8f), Pink = new Color(.25f, .68f, .74f), Panel = new Color(0.082f, 0.102f, 0.145f);
+    public static readonly Color Gold = new Color(1, 0.76f, 0.43f), Mint = new Color(0.49f, 0.94f, 0.84f), White = new Color(0.97f, 0.97f, 1), Muted = new Color(0.65f, 0.75f, 0.8f), Teal = new Color(.25f, .68f, .74f), Panel = new Color(0.082f, 0.102f, 0.145f);
     public static readonly Color[] DifficultyColors = {
         new Color(0.37f, 1f, 0.59f),
         new Color(0.27f, 0.8f, 1f),
@@ -74,7 +74,7 @@ public partial class GameUI : MonoBehaviour {
         });
         Label(p, "光が音より早い → ＋    /    光が音より遅い → −", 32, 507, 660, 26, 13, Muted, TextAnchor.MiddleCenter);
         Button main = Button(p, "CANCEL", 32, 551, 315, 48, controls.Cancel, Panel, 17);
-        Button(p, "適用", 365, 551, 325, 48, controls.ApplyAndClose, Pink, 18);
+        Button(p, "適用", 365, 551, 325, 48, controls.ApplyAndClose, Teal, 18);
         // Closing the modal from the focus trap goes through Cancel, the same as the CANCEL
         // button.
         popup.gameObject.AddComponent<ModalFocusTrap>().close = controls.Cancel;
@@ -97,7 +97,7 @@ public partial class GameUI : MonoBehaviour {
         youtubeMessage = Label(p, "公開動画・20分以内", 34, 251, 654, 206, 15, Muted, TextAnchor.MiddleLeft);
         youtubeMessage.alignment = TextAnchor.UpperLeft;
         youtubeMessage.resizeTextForBestFit = false;
-        youtubeImport = Button(p, "取り込む", 382, 502, 310, 59, () => app.BeginYouTube(url.text), Pink, 19);
+        youtubeImport = Button(p, "取り込む", 382, 502, 310, 59, () => app.BeginYouTube(url.text), Teal, 19);
         Button(p, "キャンセル", 32, 502, 322, 59, () => {
             // While an import is running, the first press cancels the import and leaves the dialog
             // open; only an idle press closes it.

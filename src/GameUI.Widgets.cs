@@ -20,7 +20,7 @@ namespace HopSlash
             Label(p, "QUIT HOPSLASH?", 39, 91, 640, 84, 35, White, TextAnchor.MiddleLeft);
             // p is the panel, and its parent is the popup frame, so this closes the whole dialog.
             Button(p, "CANCEL", 36, 410, 300, 64, () => Drop(p.parent as RectTransform), Panel, 21);
-            Button(p, "QUIT", 374, 410, 312, 64, () => Application.Quit(), Pink, 21);
+            Button(p, "QUIT", 374, 410, 312, 64, () => Application.Quit(), Teal, 21);
         }
 
         void Modal(string name, out RectTransform panel)

@@ -136,7 +136,7 @@ public partial class GameUI : MonoBehaviour
         Drop(popup); popup=Frame(image?"Image browser":"Audio browser"); Box(popup,0,58,W,H-58,new Color(.06f,.05f,.08f));
         Label(popup,image?"画像を選択":"音楽を選択",34,89,W-68,54,29,White,TextAnchor.MiddleLeft);
         browserPath=Input(popup,image?"フォルダー / 画像ファイルのパス":"フォルダー / 音声ファイルのパス",34,164,W-230,46); browserPath.text=browserDirectory;
-        Button(popup,"開く",W-179,164,145,46,()=>BrowserOpenPath(browserPath.text),Pink,16);
+        Button(popup,"開く",W-179,164,145,46,()=>BrowserOpenPath(browserPath.text),Teal,16);
         var sources=new[]{Environment.GetFolderPath(Environment.SpecialFolder.Desktop),Environment.GetFolderPath(image?Environment.SpecialFolder.MyPictures:Environment.SpecialFolder.MyMusic),Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),"Downloads"),Path.Combine(Application.streamingAssetsPath,"Songs")};
         var labels=new[]{"デスクトップ",image?"ピクチャ":"ミュージック","ダウンロード","収録曲"};
         // The folder is copied into a local so each button's closure keeps its own path rather
@@ -155,7 +155,7 @@ public partial class GameUI : MonoBehaviour
         }
         else browserPreview=null;
         Button(popup,"キャンセル",34,H-78,193,51,()=>Drop(popup),Panel,16);
-        Button(popup,image?"この画像を設定":"この曲を読み込む",W-300,H-81,266,54,()=>{if(string.IsNullOrEmpty(browserSelection)){Toast("ファイルを選んでください");return;}OpenBrowserSelection();},Pink,18);
+        Button(popup,image?"この画像を設定":"この曲を読み込む",W-300,H-81,266,54,()=>{if(string.IsNullOrEmpty(browserSelection)){Toast("ファイルを選んでください");return;}OpenBrowserSelection();},Teal,18);
         PopulateBrowser();toolbar.SetAsLastSibling();
     }
     void BrowserOpenPath(string path)
@@ -244,7 +244,7 @@ public partial class GameUI : MonoBehaviour
             {
                 var option=Button(browserBody,"",0,y,listWidth-10,51,()=>SelectBrowserFile(file),file==browserSelection?new Color(.38f,.22f,.35f):Panel,18);
                 option.name="Audio file "+Path.GetFileName(file);
-                Label(option.transform,imageBrowser?"◇":"♫",15,0,28,51,19,Pink,TextAnchor.MiddleLeft);Label(option.transform,Path.GetFileName(file),51,0,listWidth-82,51,16,White,TextAnchor.MiddleLeft);
+                Label(option.transform,imageBrowser?"◇":"♫",15,0,28,51,19,Teal,TextAnchor.MiddleLeft);Label(option.transform,Path.GetFileName(file),51,0,listWidth-82,51,16,White,TextAnchor.MiddleLeft);
                 y+=57;
             }
         }
@@ -337,7 +337,7 @@ public partial class GameUI : MonoBehaviour
                     dismiss();
                 }
                 catch(Exception error){app.Multi.Profile.avatarPath=old;Toast(error.Message);}
-            },Pink,15).name="Avatar crop save";
+            },Teal,15).name="Avatar crop save";
             panel.gameObject.AddComponent<ModalFocusTrap>().close=dismiss;
             // Toasts are raised above the modal so save errors stay visible.
             toastRoot.SetAsLastSibling();

@@ -652,7 +652,7 @@ namespace HopSlash
 
                 ExecuteEvents.Execute(publicControl.gameObject, probe,
                     ExecuteEvents.pointerExitHandler);
-                Check(label.text == suffix.prefix + "公開" && !suffix.target
+                Check(label.text == suffix.prefix + "公開" && !suffix.hovered
                     && Mathf.Abs(((RectTransform)publicControl.transform).rect.width - hostSize.x) < 0.1f,
                     mode + " host pointer exit restores the same-width Public label");
             }

@@ -15,21 +15,21 @@ namespace HopSlash
 
     /// <summary>
     /// A publish button whose label is a fixed prefix and a suffix naming what a click does: "公開"
-    /// at rest and "ゲスト公開" while the pointer is over it (target). Only the text changes, so the
+    /// at rest and "ゲスト公開" while the pointer is over it (hovered). Only the text changes, so the
     /// button keeps its size.
     /// </summary>
     public sealed class RuntimeLabelSuffixButton : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
     {
         public string prefix = "";
-        public bool target;
+        public bool hovered;
 
-        public void OnPointerEnter(PointerEventData data) { target = true; Relabel(); }
-        public void OnPointerExit(PointerEventData data) { target = false; Relabel(); }
+        public void OnPointerEnter(PointerEventData data) { hovered = true; Relabel(); }
+        public void OnPointerExit(PointerEventData data) { hovered = false; Relabel(); }
 
         void Relabel()
         {
             Text label = GetComponentInChildren<Text>();
-            if (label) label.text = prefix + (target ? "ゲスト公開" : "公開");
+            if (label) label.text = prefix + (hovered ? "ゲスト公開" : "公開");
         }
     }
 }
