@@ -345,11 +345,11 @@ namespace HopSlash
                     { notes = d == 7 ? authoredNotes : Array.Empty<SlashNote>() }).ToArray()
                 };
                 LobbyMapTransfer.Apply(remote, manifest);
-                var dowloadedHell = remote.charts[7];
+                var downloadedHell = remote.charts[7];
                 // Authored level-7 notes are one adjacent move and would fail the mix quota. They
                 // must be returned unchanged instead of being regenerated, and they keep the
                 // ordinary record key.
-                Check(remote.GetChart(7) == dowloadedHell &&
+                Check(remote.GetChart(7) == downloadedHell &&
                       Same(remote.GetChart(7), authoredNotes) &&
                       !remote.RecordKey(7, settings, 1f).Contains(MixRecord),
                       "downloaded authored HELL charts and their personal-best key remain authoritative");

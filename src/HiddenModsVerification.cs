@@ -226,7 +226,7 @@ namespace HopSlash
             // Normalize must keep the HIDDEN bit, or a network room would drop the modifier.
             Check(JsonUtility.FromJson<RoomMap>(JsonUtility.ToJson(room)).mods == room.mods && ModRules.Normalize(room.mods) == room.mods, "queue snapshot JSON and network normalization preserve the new bit");
             bool decidedMatrix = true;
-            bool autoComposes = true;
+            bool hiddenDoubles = true;
             bool autoUnscored = true;
             // 1 << 10 covers every combination of the eight known flags plus two higher unknown
             // bits.
@@ -239,14 +239,14 @@ namespace HopSlash
                                  (!ModRules.Has(flags, PlayMods.Nightcore) || !ModRules.Has(flags, PlayMods.HalfTime)) &&
                                  (!ModRules.Has(flags, PlayMods.NoFail) || !ModRules.Has(flags, PlayMods.Hardcore));
                 if (!ModRules.Has(flags, PlayMods.AutoPlay))
-                    autoComposes &= Mathf.Abs(ModRules.Multiplier(flags | PlayMods.Hidden) - ModRules.Multiplier(flags & ~PlayMods.Hidden) * 2) < 0.00001f;
+                    hiddenDoubles &= Mathf.Abs(ModRules.Multiplier(flags | PlayMods.Hidden) - ModRules.Multiplier(flags & ~PlayMods.Hidden) * 2) < 0.00001f;
                 else autoUnscored &= ModRules.Multiplier(flags) == 0;
             }
             // With every bit set, Normalize keeps Nightcore over HalfTime and NoFail over
             // Hardcore, and strips all unknown bits.
             Check(decidedMatrix && ModRules.Normalize((PlayMods)(-1)) ==
                 (PlayMods.NoFail | PlayMods.FreeCut | PlayMods.Nightcore | PlayMods.Mirror | PlayMods.AutoPlay | PlayMods.Hidden), "all valid/unknown flag combinations preserve AUTO combinations, retain normal mutual exclusions and discard unknown network bits");
-            Check(autoComposes, "HIDDEN composes as exactly twice every supported competing MOD combination");
+            Check(hiddenDoubles, "HIDDEN composes as exactly twice every supported competing MOD combination");
             Check(autoUnscored, "every supported AUTO combination keeps a zero score multiplier");
             long legitimateMaximum = 0;
             // The expected per-hit score uses integer arithmetic with the multiplier as 276/100.

@@ -197,15 +197,15 @@ namespace HopSlash
             Check(app.Songs.Count == 0 && app.UI.GetComponentsInChildren<RectTransform>().Any(t =>
                 t.name == "No matching maps"), "empty library displays its no-results state without enabling PLAY");
 
-            int[] markerIndices = new[] { 0, 1 };
-            foreach (int markerIndex in markerIndices)
+            int[] sortIndices = new[] { 0, 1 };
+            foreach (int sortIndex in sortIndices)
             foreach (bool descending in new[] { false, true })
             {
-                Dictionary<string, SongEntry> marker = Four();
+                Dictionary<string, SongEntry> fixtures = Four();
                 // When every title and artist is equal, the order must come from a tie-breaker.
                 // The expected orders c,a,d,b and b,d,a,c mean ties follow registration order,
                 // reversed when descending.
-                foreach (SongEntry equal in marker.Values)
+                foreach (SongEntry equal in fixtures.Values)
                 {
                     equal.title = "Duplicate title";
                     equal.artist = "Duplicate artist";
@@ -213,13 +213,13 @@ namespace HopSlash
                 string[] ascending = descending
                     ? new[] { "b", "d", "a", "c" }
                     : new[] { "c", "a", "d", "b" };
-                Setup(new[] { marker["c"], marker["a"], marker["d"], marker["b"] }, markerIndex, descending);
+                Setup(new[] { fixtures["c"], fixtures["a"], fixtures["d"], fixtures["b"] }, sortIndex, descending);
                 yield return Stable("equal-name sort setup settles");
 
-                yield return Select(marker[ascending[1]]);
-                yield return Delete(marker[ascending[1]], marker[ascending[2]],
-                    ascending.Select(k => marker[k].id).ToArray(),
-                    "delete-equal-names-sort-" + markerIndex + "-"
+                yield return Select(fixtures[ascending[1]]);
+                yield return Delete(fixtures[ascending[1]], fixtures[ascending[2]],
+                    ascending.Select(k => fixtures[k].id).ToArray(),
+                    "delete-equal-names-sort-" + sortIndex + "-"
                     + (descending ? "descending" : "ascending"), false);
             }
 
@@ -574,11 +574,11 @@ namespace HopSlash
                     name + " viewport returns to the top with no scroll inertia");
             }
 
-            Dictionary<string, SongEntry> dir = Four();
-            dir["d"].difficultyMask = 0xff;
-            Setup(new[] { dir["c"], dir["a"], dir["d"], dir["b"] });
+            Dictionary<string, SongEntry> directionFixtures = Four();
+            directionFixtures["d"].difficultyMask = 0xff;
+            Setup(new[] { directionFixtures["c"], directionFixtures["a"], directionFixtures["d"], directionFixtures["b"] });
             yield return Stable("sort direction setup settles");
-            yield return Select(dir["d"]);
+            yield return Select(directionFixtures["d"]);
             // A high difficulty is selected so the check below can show that changing sort
             // direction keeps it without scrolling the list to centre it.
             app.Difficulty = 7;
@@ -587,7 +587,7 @@ namespace HopSlash
             ClickSort("ASCENDING ↑");
             yield return Stable("sort direction first map loads");
             yield return new WaitForSecondsRealtime(0.5f);
-            VerifySelection(dir["d"], "sort-direction");
+            VerifySelection(directionFixtures["d"], "sort-direction");
             Check(SortCaption() == "SORT  TITLE ↓" && app.Difficulty == 7
                   && Mathf.Abs(((RectTransform)Get("songList")).anchoredPosition.y) < 0.1f,
                 "direction change keeps the selected high difficulty and resets the viewport instead of centering that difficulty");

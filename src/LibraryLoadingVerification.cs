@@ -48,11 +48,11 @@ public sealed class LibraryLoadingVerification:MonoBehaviour
   float start=Time.realtimeSinceStartup+40f;while((!HopSlashApp.Instance||HopSlashApp.Instance.Busy||HopSlashApp.Instance.LibraryPreloading||!HopSlashApp.Instance.Selected?.clip)&&Time.realtimeSinceStartup<start)yield return null;
   app=HopSlashApp.Instance;
   if(!app||!app.Selected?.clip){Check(false,"demo prepared");Finish();yield break;}
-  var source=app.Selected;string song=Path.Combine(GameStorage.Root,"Songs");Directory.CreateDirectory(song);
+  var source=app.Selected;string songsFolder=Path.Combine(GameStorage.Root,"Songs");Directory.CreateDirectory(songsFolder);
   var timings=new List<string>();
   foreach(bool multiplayer in new[]{false,true})
     {
-    string path=Path.Combine(song,multiplayer?"multi-cold.wav":"solo-cold.wav");File.Copy(source.path,path,true);
+    string path=Path.Combine(songsFolder,multiplayer?"multi-cold.wav":"solo-cold.wav");File.Copy(source.path,path,true);
     string cache=Path.Combine(GameStorage.Root,"Cache",source.contentHash+"-v5.json");
     // Deleting the cache forces a cold load with no prepared charts.
     if(File.Exists(cache))File.Delete(cache);
@@ -121,7 +121,7 @@ public sealed class LibraryLoadingVerification:MonoBehaviour
   var rapid=new List<SongEntry>();
   for(int i=0;i<2;i++)
    {
-   string path=Path.Combine(song,"rapid-"+i+".wav");File.Copy(source.path,path,true);
+   string path=Path.Combine(songsFolder,"rapid-"+i+".wav");File.Copy(source.path,path,true);
    // Prebuilt analysis and charts let the rapid switch test selection order, not loading.
    rapid.Add(new SongEntry{id="rapid-"+i,title="Rapid "+i,artist="QA",path=path,difficultyMask=i==0?1:128,analysis=source.analysis,contentHash=source.contentHash,charts=source.charts,chartBpm=0,chartWideJumps=true});
    }

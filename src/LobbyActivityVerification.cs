@@ -332,12 +332,12 @@ public sealed class LobbyActivityVerification : MonoBehaviour
         var capture = ScreenCapture.CaptureScreenshotAsTexture();
         File.WriteAllBytes(Path.Combine(GameStorage.Root, "lobby-activity-chat-1920x1080.png"), capture.EncodeToPNG());
         Destroy(capture);
-        var leftToken = service.sent.Last();
+        var lastAction = service.sent.Last();
         // A new token and a reset sequence stand in for a rejoin. The next publish must carry the
         // new token and start again at sequence 1.
         service.Lobby.members[1].activityToken = new('c', 32); service.Lobby.members[1].activitySequence = 0;
         app.Multi.TickLobbyActivity(GameScreen.Multiplayer, true);
-        Check(service.sent.Last().activityToken != leftToken.activityToken && service.sent.Last().activitySequence == 1,
+        Check(service.sent.Last().activityToken != lastAction.activityToken && service.sent.Last().activitySequence == 1,
             "same-room rejoin uses a fresh membership token and sequence");
         // After the room closes, even a new screen transition must send nothing.
         service.Lobby.closed = true; app.Multi.TickLobbyActivity(GameScreen.Multiplayer, false);

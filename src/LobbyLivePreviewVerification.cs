@@ -176,11 +176,11 @@ namespace HopSlash
                 Transform lobbyHeader = Visible("Lobby header");
                 VerifyRoomDisplay(lobbyHeader, "actual EOS lobby header at 1600x900");
 
-                Text lobbyIndex = app.UI.GetComponentsInChildren<Text>().FirstOrDefault(t =>
+                Text roomName = app.UI.GetComponentsInChildren<Text>().FirstOrDefault(t =>
                     t.name == "Lobby room name");
                 // Unity's legacy Text generates four vertices per rendered glyph, so a count above
                 // 4 means more than one character survived layout instead of being clipped away.
-                Check(lobbyIndex && lobbyIndex.cachedTextGenerator.vertexCount > 4,
+                Check(roomName && roomName.cachedTextGenerator.vertexCount > 4,
                       "the actual Japanese room name renders without vertical truncation");
                 Check(app.UI.GetComponentsInChildren<LobbyRoundedGraphic>()
                       .Count(g => g.artwork) >= selected.Count,

@@ -77,8 +77,8 @@ namespace HopSlash
             Check(publish && !publish.interactable, "empty HOST queue disables publication");
             if (publish)
             {
-                var position = (RectTransform)publish.transform;
-                var data = new PointerEventData(EventSystem.current) { position = RectTransformUtility.WorldToScreenPoint(null, position.TransformPoint(position.rect.center)) };
+                var publishRect = (RectTransform)publish.transform;
+                var data = new PointerEventData(EventSystem.current) { position = RectTransformUtility.WorldToScreenPoint(null, publishRect.TransformPoint(publishRect.rect.center)) };
                 var raycast = new List<RaycastResult>(); EventSystem.current.RaycastAll(data, raycast);
                 // A disabled Selectable still has to be hit by the raycast, or the pointer-enter
                 // below would never happen in real play and the explanatory tooltip could not

@@ -71,20 +71,20 @@ namespace HopSlash
                 modIconsMatch &= System.Linq.Enumerable.SequenceEqual(System.Linq.Enumerable.Select(icons, i => i.symbol), expectedIcons) && System.Linq.Enumerable.All(icons, i => i.GetComponent<ModTooltip>());
                 if (modRow && banner)
                 {
-                    var bannerCorners = new Vector3[4]; modRow.GetWorldCorners(bannerCorners);
-                    var lowerLeft = banner.InverseTransformPoint(bannerCorners[0]); var upperRight = banner.InverseTransformPoint(bannerCorners[2]);
+                    var modCorners = new Vector3[4]; modRow.GetWorldCorners(modCorners);
+                    var lowerLeft = banner.InverseTransformPoint(modCorners[0]); var upperRight = banner.InverseTransformPoint(modCorners[2]);
                     // The editable rows reserve 40 units on the right for the edit button; other
                     // rows keep a 10 unit margin.
                     float actionRightMargin = map.addedById == app.Multi.LocalUserId ? 40f : 10f;
                     // When a duration label exists, the MODS row must end 8 units left of it.
                     // Otherwise it ends at the banner's action margin.
-                    var song = Rect("Lobby map duration " + map.id); float modRight = song ? song.anchoredPosition.x - 8f : banner.rect.xMax - actionRightMargin;
+                    var duration = Rect("Lobby map duration " + map.id); float modRight = duration ? duration.anchoredPosition.x - 8f : banner.rect.xMax - actionRightMargin;
                     // The MODS row must start past the thumbnail lane (x ≥ 113), stay 3 units
                     // inside the banner vertically, and be vertically centred within 0.2 units.
                     modsWithinLane &= lowerLeft.x >= 113f && upperRight.x <= banner.rect.xMax - actionRightMargin + .2f && Mathf.Abs(upperRight.x - modRight) < .2f && lowerLeft.y >= banner.rect.yMin + 3f && upperRight.y <= -3f && Mathf.Abs((lowerLeft.y + upperRight.y) * .5f - banner.rect.center.y) < .2f;
                     var adder = Rect("Lobby map adder " + map.id);
                     modsFitWithoutOverlap &= adder && adder.anchoredPosition.x + adder.rect.width <= lowerLeft.x - 5f;
-                    if (song) modsFitWithoutOverlap &= upperRight.x <= song.anchoredPosition.x - 5f;
+                    if (duration) modsFitWithoutOverlap &= upperRight.x <= duration.anchoredPosition.x - 5f;
                 }
                 var title = Rect("Lobby map title " + map.id);
                 var length = Rect("Lobby map duration " + map.id);

@@ -37,10 +37,10 @@ namespace HopSlash
             float deadline = Time.realtimeSinceStartup + 45f;
             while ((app.Selected != savedChart || app.Busy || app.SelectionLoading) && Time.realtimeSinceStartup < deadline) yield return null;
             yield return new WaitForSecondsRealtime(0.4f);
-            RectTransform selectedDifficulty =
+            RectTransform difficulties =
                 Rect("Difficulties " + savedChart.id);
             Button targetDifficulty =
-                selectedDifficulty?.GetComponentsInChildren<Button>()
+                difficulties?.GetComponentsInChildren<Button>()
                     .FirstOrDefault(button => button.name == "Difficulty 1" &&
                                               button.IsInteractable());
             Check(targetDifficulty &&

@@ -146,9 +146,9 @@ namespace HopSlash
                 var realRound = MatchRules.BeginRound(Model());
                 var activeWithRound = Model();
                 activeWithRound.match = realRound; activeWithRound.startRequested = true;
-                var roundRound = MatchRules.DecodeSnapshot(JsonUtility.ToJson(activeWithRound));
-                Require(roundRound.match != null && roundRound.match.roundId == realRound.roundId &&
-                    MatchRules.ValidSnapshot(roundRound),
+                var decodedRound = MatchRules.DecodeSnapshot(JsonUtility.ToJson(activeWithRound));
+                Require(decodedRound.match != null && decodedRound.match.roundId == realRound.roundId &&
+                    MatchRules.ValidSnapshot(decodedRound),
                     "real round changed in transit");
             });
             Case("round roster excludes spectators and preserves unique member identities", () =>
@@ -166,13 +166,13 @@ namespace HopSlash
             {
                 var lobby = Model(5);
                 var match = MatchRules.BeginRound(lobby);
-                var ids = lobby.members.Where(m => !m.spectating).ToArray();
-                foreach (var id in ids)
-                    Require(MatchRules.TryApplyScore(lobby, id.id, match.roundId,
-                        Score(id.id, 100, 10, 90, 1)), "valid score rejected");
+                var players = lobby.members.Where(m => !m.spectating).ToArray();
+                foreach (var player in players)
+                    Require(MatchRules.TryApplyScore(lobby, player.id, match.roundId,
+                        Score(player.id, 100, 10, 90, 1)), "valid score rejected");
                 var ordered = MatchRules.RankedPlayers(lobby).Select(p => p.memberId).ToArray();
                 // With equal score, accuracy and combo, order falls back to ordinal id comparison.
-                Require(ordered.SequenceEqual(ids.Select(m => m.id).OrderBy(m => m, StringComparer.Ordinal)),
+                Require(ordered.SequenceEqual(players.Select(m => m.id).OrderBy(m => m, StringComparer.Ordinal)),
                     "equal values reorder unpredictably");
                 var last = ordered.Last();
                 // Each later update uses the next sequence number for that player. Sequence 1 was
@@ -357,7 +357,7 @@ namespace HopSlash
         private Transform Visible(string name) =>
             app.UI.GetComponentsInChildren<Transform>().FirstOrDefault(t => t.gameObject.activeInHierarchy && t.name == name);
 
-        private string Cover()
+        private string Avatar()
         {
             // A 96×96 checkerboard of 12-pixel cells is written as a PNG, giving the avatars a
             // real file to load.
@@ -1012,7 +1012,7 @@ namespace HopSlash
             var thirdQueued = JsonUtility.FromJson<RoomMap>(JsonUtility.ToJson(model.queue[0]));
             thirdQueued.id = "match-third-map"; thirdQueued.title = "Third queued First Light";
             model.queue.Add(queuedNext); model.queue.Add(thirdQueued);
-            string cover = Cover();
+            string cover = Avatar();
             foreach (var member in model.members.Where((m, i) => i % 2 == 0 || m.id == Leader))
                 member.avatarPath = cover;
             var service = new FixtureService(model, Self);
@@ -1089,13 +1089,13 @@ namespace HopSlash
             VerifyHUD("match-self-first");
 
             var rankPositionsBeforeRemote = RankPositions();
-            var remoteRankRanksBefore = LogicalRanks();
+            var ranksBeforeRemote = LogicalRanks();
             RecordRankFrame("match-remote-rise-before");
             yield return CaptureFrame("match-remote-rise-before");
             var leader = model.match.players.First(p => p.memberId == Leader);
             service.PeerScore(Leader, Score(Leader, 7000, 45, 99, leader.sequence + 1), null);
             yield return VerifyRankSwap("match-remote-rise", Leader, rankPositionsBeforeRemote,
-                remoteRankRanksBefore, becomesRemoteLeader: true, requirePhysicalCrossing: true);
+                ranksBeforeRemote, becomesRemoteLeader: true, requirePhysicalCrossing: true);
             Check(MatchRules.RankedPlayers(model).First().memberId == Leader &&
                 Visible("Match leaderboard row " + Leader),
                 "remote synthetic score update reorders the actual HUD");

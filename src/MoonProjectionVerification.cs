@@ -296,9 +296,9 @@ namespace HopSlash
             camera.enabled = false; camera.clearFlags = CameraClearFlags.Skybox; camera.cullingMask = 0;
             camera.nearClipPlane = .1f; camera.farClipPlane = 50f; camera.allowHDR = false;
             camera.allowMSAA = false;
-            var uposture = camera.GetUniversalAdditionalCameraData();
-            uposture.renderPostProcessing = false;
-            uposture.antialiasing = AntialiasingMode.None;
+            var cameraData = camera.GetUniversalAdditionalCameraData();
+            cameraData.renderPostProcessing = false;
+            cameraData.antialiasing = AntialiasingMode.None;
             var sky = new Material(Resources.Load<Shader>("SkyRuinsSky"));
             camera.gameObject.AddComponent<Skybox>().material = sky;
             var blank = new Texture3D(2, 2, 2, TextureFormat.RGBA32, false)
