@@ -1293,17 +1293,17 @@ namespace HopSlash
             {
                 try { History.Add(this); }
                 catch (Exception exception) { UI.Toast("記録を保存できませんでした: " + exception.Message); }
-                PlayRecord previewRecord = null;
+                PlayRecord previousRecord = null;
                 try
                 {
-                    string previewJson = GamePrefs.GetString(RunRecordKey);
-                    if (previewJson.Length > 0) previewRecord = JsonUtility.FromJson<PlayRecord>(previewJson);
+                    string previousJson = GamePrefs.GetString(RunRecordKey);
+                    if (previousJson.Length > 0) previousRecord = JsonUtility.FromJson<PlayRecord>(previousJson);
                 }
                 catch { }
-                PreviousBest = previewRecord?.score;
+                PreviousBest = previousRecord?.score;
                 // The best is compared against the previously stored record for the same key,
                 // including difficulty, settings and speed.
-                NewBest = previewRecord == null || Score > previewRecord.score;
+                NewBest = previousRecord == null || Score > previousRecord.score;
                 if (NewBest)
                 {
                     var record = new PlayRecord { score = Score, accuracy = Accuracy, maxCombo = MaxCombo, rank = Rank, date = DateTime.Now.ToString("yyyy-MM-dd") };

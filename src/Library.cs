@@ -26,17 +26,17 @@ namespace HopSlash
             // as it is.
             for (int v = 0; v + 3 < vh.currentVertCount; v += 4)
             {
-                Vector3 guide = Vector3.zero;
+                Vector3 center = Vector3.zero;
                 for (int i = 0; i < 4; i++)
                 {
                     vh.PopulateUIVertex(ref vertex, v + i);
                     // The quad centre is computed in home space and serves as the pivot for
                     // rotation.
-                    guide += toHome.MultiplyPoint3x4(vertex.position) * .25f;
+                    center += toHome.MultiplyPoint3x4(vertex.position) * .25f;
                 }
                 // u is the quad's horizontal fraction across home. Max(1) avoids dividing by zero
                 // on a zero-width rect.
-                float u = (guide.x - home.rect.xMin) / Mathf.Max(1f, width);
+                float u = (center.x - home.rect.xMin) / Mathf.Max(1f, width);
                 // The slope is in normalised units, so it is scaled by height over width to get a
                 // real angle. It is negated because the curve is measured downward from the top.
                 float angle = Mathf.Atan2(-MenuRainbowWave.ScreenCurveSlope(u) * height, width);
@@ -47,10 +47,10 @@ namespace HopSlash
                 for (int i = 0; i < 4; i++)
                 {
                     vh.PopulateUIVertex(ref vertex, v + i);
-                    Vector3 p = toHome.MultiplyPoint3x4(vertex.position) - guide;
+                    Vector3 p = toHome.MultiplyPoint3x4(vertex.position) - center;
                     // Rotates each vertex about the quad centre by the slope angle and moves it
                     // onto the baseline. Depth is kept.
-                    Vector3 curved = new Vector3(guide.x + p.x * cos - p.y * sin, baseline + p.x * sin + p.y * cos, guide.z + p.z);
+                    Vector3 curved = new Vector3(center.x + p.x * cos - p.y * sin, baseline + p.x * sin + p.y * cos, center.z + p.z);
                     vertex.position = toText.MultiplyPoint3x4(curved);
                     vh.SetUIVertex(vertex, v + i);
                 }

@@ -262,13 +262,13 @@ public static partial class LobbyMapTransfer {
             string path = song.path; var file = new FileInfo(path); long size = file.Length, modified = file.LastWriteTimeUtc.Ticks;
             // Hashing runs off the main thread on a JSON snapshot, so later edits to the song
             // cannot alter what is hashed.
-            var fingerprint = await Task.Run(() => (HashFile(path), ChartIdentity(JsonUtility.FromJson<Manifest>(capturedJson))));
+            var hashes = await Task.Run(() => (HashFile(path), ChartIdentity(JsonUtility.FromJson<Manifest>(capturedJson))));
             var final = new FileInfo(path);
             // After the await, the song is rejected if its path, file size, write time or charts
-            // changed while hashing, because the fingerprint would then be stale.
-            if (song.path != path || final.Length != size || final.LastWriteTimeUtc.Ticks != modified || ChartIdentity(CaptureManifest(song)) != fingerprint.Item2) continue;
-            RememberIdentity(song, fingerprint.Item1, fingerprint.Item2);
-            if (fingerprint.Item1 == map.audioHash && fingerprint.Item2 == map.chartHash) return song;
+            // changed while hashing, because the hashes would then be stale.
+            if (song.path != path || final.Length != size || final.LastWriteTimeUtc.Ticks != modified || ChartIdentity(CaptureManifest(song)) != hashes.Item2) continue;
+            RememberIdentity(song, hashes.Item1, hashes.Item2);
+            if (hashes.Item1 == map.audioHash && hashes.Item2 == map.chartHash) return song;
         }
         return null;
     }

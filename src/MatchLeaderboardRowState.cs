@@ -96,10 +96,10 @@ namespace HopSlash
         {
             if (!initialized || !rect || !glass)
                 return;
-            var settings = HopSlashApp.Instance;
+            var app = HopSlashApp.Instance;
             // The app setting wins over the flag passed in; the flag is used only when no app
             // instance exists.
-            if (settings ? settings.Settings.reducedMotion : reducedMotion)
+            if (app ? app.Settings.reducedMotion : reducedMotion)
             {
                 Settle();
                 RefreshTintTarget();

@@ -187,21 +187,21 @@ namespace HopSlash
             if (lobby?.completedFailure != null &&
                 (!ValidCompletedFailure(lobby.completedFailure) || lobby.match != null))
                 return false;
-            var m = lobby?.match;
-            if (m == null) return lobby != null && !lobby.startRequested;
-            if (!lobby.startRequested || lobby.closed || !Guid.TryParseExact(m.roundId, "N", out _) ||
-                string.IsNullOrEmpty(m.mapId) || m.mapId.Length > MaximumPlayers ||
-                lobby.queue == null || lobby.queue.Count == 0 || m.mapId != lobby.queue[0]?.id ||
-                (m.preparing ? m.startUtcMs != 0 : m.startUtcMs < 1) ||
-                m.startUtcMs > 253402300799999L ||
-                m.players == null || m.players.Count > MaximumPlayers ||
+            var match = lobby?.match;
+            if (match == null) return lobby != null && !lobby.startRequested;
+            if (!lobby.startRequested || lobby.closed || !Guid.TryParseExact(match.roundId, "N", out _) ||
+                string.IsNullOrEmpty(match.mapId) || match.mapId.Length > MaximumPlayers ||
+                lobby.queue == null || lobby.queue.Count == 0 || match.mapId != lobby.queue[0]?.id ||
+                (match.preparing ? match.startUtcMs != 0 : match.startUtcMs < 1) ||
+                match.startUtcMs > 253402300799999L ||
+                match.players == null || match.players.Count > MaximumPlayers ||
                 lobby.members == null || lobby.members.Count > MaximumPlayers ||
                 lobby.members.Any(m => m == null)) return false;
             // Every player must still be a non-spectating member, with valid scores and unique ids
             // compared ordinally.
-            return m.players.All(p => ValidScore(p) && FailureAllowed(lobby, p) &&
+            return match.players.All(p => ValidScore(p) && FailureAllowed(lobby, p) &&
                                       lobby.members.Any(m => m.id == p.memberId && !m.spectating)) &&
-                   m.players.Select(p => p.memberId).Distinct(StringComparer.Ordinal).Count() == m.players.Count;
+                   match.players.Select(p => p.memberId).Distinct(StringComparer.Ordinal).Count() == match.players.Count;
         }
 
         public static bool ReconcilePlayers(LobbySnapshot lobby)

@@ -105,16 +105,16 @@ namespace HopSlash
     public class RingGraphic : MaskableGraphic
     {
         public float thickness = 0.015f;
-        private float value = 1;
+        private float fillAmount = 1;
         public float fill
         {
-            get => value;
+            get => fillAmount;
             set {
                 float clamped = Mathf.Clamp01(value);
                 // Tiny changes are ignored to avoid rebuilding the mesh.
-                if (Mathf.Abs(this.value - clamped) > 1e-05f)
+                if (Mathf.Abs(fillAmount - clamped) > 1e-05f)
                 {
-                    this.value = clamped;
+                    fillAmount = clamped;
                     SetVerticesDirty();
                 }
             }
@@ -127,13 +127,13 @@ namespace HopSlash
             float r = Mathf.Min(rect.width, rect.height) / 2;
             // Starts at 12 o'clock and runs clockwise (sin for x, cos for y); segments past the
             // fill stay at 15% alpha as a track.
-            const int squares = 160;
-            for (int i = 0; i < squares; i++)
+            const int segments = 160;
+            for (int i = 0; i < segments; i++)
             {
-                float a = i / (float)squares * Mathf.PI * 2;
-                float next = (i + 1) / (float)squares * Mathf.PI * 2;
+                float a = i / (float)segments * Mathf.PI * 2;
+                float next = (i + 1) / (float)segments * Mathf.PI * 2;
                 Color tint = color;
-                if (i / (float)squares >= value)
+                if (i / (float)segments >= fillAmount)
                     tint.a *= 0.15f;
                 int v = vh.currentVertCount;
                 vh.AddVert(center + new Vector2(Mathf.Sin(a), Mathf.Cos(a)) * r, tint, Vector2.zero);

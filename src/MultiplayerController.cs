@@ -336,18 +336,18 @@ namespace HopSlash
                 // leaving or switching rooms is dropped without installing anything.
                 if (Lobby?.roomId != room) throw new OperationCanceledException();
                 if (local != null) { autoFailed.Remove(hash); autoRetries.Remove(hash); return; }
-                SongEntry decoded = null;
+                SongEntry localAudio = null;
                 // On the EOS service, a map whose metadata hash is valid and whose audio resolves
                 // locally downloads only the metadata. Otherwise the full map is downloaded.
                 if (LobbyService is EosRoomService && LobbyMapTransfer.IsHash(map.metadataHash))
-                    decoded = await LobbyMapTransfer.ResolveAudio(map, HopSlashApp.Instance.Songs);
+                    localAudio = await LobbyMapTransfer.ResolveAudio(map, HopSlashApp.Instance.Songs);
                 if (Lobby?.roomId != room) throw new OperationCanceledException();
                 Action<float> progress = p => { Downloads[map.id ?? hash] = Mathf.Clamp01(p); Changed?.Invoke(); };
-                var path = decoded != null
+                var path = localAudio != null
                     ? await ((EosRoomService)LobbyService).DownloadMapMetadata(map, progress)
                     : await LobbyService.DownloadMap(map, progress);
                 if (Lobby?.roomId != room) throw new OperationCanceledException();
-                await HopSlashApp.Instance.InstallLobbyMap(map, path, decoded?.path); autoFailed.Remove(hash); autoRetries.Remove(hash);
+                await HopSlashApp.Instance.InstallLobbyMap(map, path, localAudio?.path); autoFailed.Remove(hash); autoRetries.Remove(hash);
             }
             catch (OperationCanceledException) { }
             catch (Exception exception)
