@@ -137,7 +137,7 @@ namespace HopSlash
 			{
 				LobbySnapshot l = Model();
 				// The fixture already holds one map, so this loop brings the queue to exactly
-				// MaxQueue before the extra add is rejected.
+				// MaxMaps before the extra add is rejected.
 				for (int i = 1; i < LobbyRules.MaxMaps; i++)
 					LobbyRules.Apply(l, "host", new LobbyAction { kind = "add", map = Map() });
 				Reject(() => { LobbyRules.Apply(l, "host", new LobbyAction { kind = "add", map = Map() }); });
@@ -563,7 +563,7 @@ namespace HopSlash
 			Case("chat stores verified sender name and accepts the 280-character boundary", delegate
 			{
 				LobbySnapshot l = Model();
-				// A multi-byte character repeated MaxChat times checks that the limit counts
+				// A multi-byte character repeated MaxChatLength times checks that the limit counts
 				// characters, and the name stored is the verified member name.
 				LobbyRules.Apply(l, "member", new LobbyAction { kind = "chat", text = new string('語', LobbyRules.MaxChatLength) });
 				Require(l.chat.Single().name == "あお" && l.chat.Single().memberId == "member" && l.chat.Single().text.Length == LobbyRules.MaxChatLength, "chat sender or limit broken");
