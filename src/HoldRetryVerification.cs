@@ -96,7 +96,7 @@ namespace HopSlash
             HoldRetryGauge gauge = Gauge;
             Check(gauge && !gauge.gameObject.activeSelf && gauge.Progress == 0f,
                   "solo HUD contains no visible gauge while R is idle");
-            Check((Color)gauge.color == Color.white && !gauge.raycastTarget,
+            Check(gauge.color == Color.white && !gauge.raycastTarget,
                 "retry gauge is white and never intercepts gameplay pointer input");
             RectTransform rect = gauge.rectTransform;
             Rect safe = Screen.safeArea;

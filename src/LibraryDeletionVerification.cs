@@ -476,7 +476,7 @@ namespace HopSlash
                 : selectedRim.Length == 1 && selectedRim[0].name == "Map " + expected.id,
                 name + " only the expected map has selected banner emphasis");
             Button[] selectedOutline = rows.Where(b =>
-                ((Transform)b.transform.Find("Selected map outline"))?.GetComponent<NeonSurface>()?.enabled == true)
+                b.transform.Find("Selected map outline")?.GetComponent<NeonSurface>()?.enabled == true)
                 .ToArray();
             Check(expected == null ? selectedOutline.Length == 0
                 : selectedOutline.Length == 1 && selectedOutline[0].name == "Map " + expected.id,
