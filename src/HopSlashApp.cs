@@ -2441,7 +2441,6 @@ namespace HopSlash
                 SlashNote data = Chart[nextNote++];
                 active.Add(new LiveNote { data = data, view = Stage.SpawnNote(data, ModRules.Has(RunMods, PlayMods.FreeCut)), appearedAt = judged });
             }
-            float travel = Stage.TravelSpeed;
             foreach (LiveNote live in active)
             {
                 float age = Mathf.Max(0, judged - live.appearedAt);

@@ -406,8 +406,7 @@ namespace HopSlash
             yield return new WaitForSecondsRealtime(1.6f);
             Check(app.MultiplayerRunStarted && app.GameplayAdvancing && app.MultiplayerFocusRequests == before + 1,
                 "no-grant start remains playable and issues one bounded request");
-            float deadline = (float)typeof(HopSlashApp).GetField("multiplayerFocusDeadline", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(app);
-            Check(deadline < 0f, "foreground retry deadline ends without attaching or blocking another UI thread");
+            Check(FocusDeadline < 0f, "foreground retry deadline ends without attaching or blocking another UI thread");
             // Whether Windows refuses a no-grant request is decided by the OS, so both outcomes
             // are accepted. Any third window in front is a failure.
             if (GetForegroundWindow() == helperWindow)
