@@ -103,7 +103,7 @@ namespace HopSlash
         {
             // Ramps linearly across difficulties 0 to 6, e.g. difficulty 3 gives 0.1325; 7 and
             // above jump to a flat 0.19.
-            float damage = difficulty >= 7 ? .190f : Mathf.Lerp(.085f, .180f, Mathf.Clamp01(difficulty / 6f));
+            float damage = difficulty >= HellDifficulty ? .190f : Mathf.Lerp(.085f, .180f, Mathf.Clamp01(difficulty / 6f));
             return damage * (Has(mods, PlayMods.Hardcore) ? 1.65f : 1);
         }
 
@@ -111,7 +111,7 @@ namespace HopSlash
         {
             // Recovery falls with difficulty, e.g. difficulty 3 gives 0.0265, and Hardcore cuts it
             // further to 0.65 times.
-            float recovery = difficulty >= 7 ? .015f : Mathf.Lerp(.035f, .018f, Mathf.Clamp01(difficulty / 6f));
+            float recovery = difficulty >= HellDifficulty ? .015f : Mathf.Lerp(.035f, .018f, Mathf.Clamp01(difficulty / 6f));
             return recovery * (Has(mods, PlayMods.Hardcore) ? .65f : 1);
         }
 
