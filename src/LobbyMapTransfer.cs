@@ -491,7 +491,7 @@ public static partial class LobbyMapTransfer {
             if (!names.Add(entry.FullName) || !new[] { "map.json", "audio.wav", "audio.mp3", "audio.ogg", "cover.png" }.Contains(entry.FullName) || entry.Length < 1 || entry.Length > MaxPackageBytes)
                 throw new InvalidDataException("許可されていないマップファイルです"); total += entry.Length; if (total > MaxExpandedBytes) throw new InvalidDataException("マップの展開サイズが上限を超えています");
         }
-        var json = zip.GetEntry("map.json"); if (json == null || json.Length > 16 * 1024 * 1024) throw new InvalidDataException("マップの譜面データが大きすぎます"); string text;
+        var json = zip.GetEntry("map.json"); if (json == null || json.Length > MaxManifestBytes) throw new InvalidDataException("マップの譜面データが大きすぎます"); string text;
         using (var stream = json.Open()) using (var output = new MemoryStream()) { CopyBounded(stream, output, json.Length); if (output.Length != json.Length) throw new InvalidDataException("譜面データが途中で切れています"); text = new UTF8Encoding(false, true).GetString(output.ToArray()); }
         Manifest manifest; try { manifest = JsonUtility.FromJson<Manifest>(text); } catch { throw new InvalidDataException("マップの譜面データを読み込めません"); }
         ValidateManifest(manifest);
@@ -501,7 +501,7 @@ public static partial class LobbyMapTransfer {
             zip.Entries.Count(e => e.FullName.StartsWith("audio.", StringComparison.Ordinal)) != 1 ||
             manifest.difficultyMask != expected.difficultyMask || manifest.title != expected.title || (manifest.artist ?? "") != (expected.artist ?? ""))
             throw new InvalidDataException("マップの音声・難易度情報が一致しません");
-        var cover = zip.GetEntry("cover.png"); if (cover != null && cover.Length > 8 * 1024 * 1024) throw new InvalidDataException("マップ画像が大きすぎます");
+        var cover = zip.GetEntry("cover.png"); if (cover != null && cover.Length > MaxCoverBytes) throw new InvalidDataException("マップ画像が大きすぎます");
         return manifest;
     }
     /// <summary>
@@ -555,7 +555,7 @@ public static partial class LobbyMapTransfer {
     public static bool TryRestore(SongEntry song) {
         string hash = InstalledHash(song); if (!IsHash(hash)) return false;
         string root = Path.Combine(GameStorage.Root, "Online", "InstalledMaps", hash), json = Path.Combine(root, "map.json");
-        if (!File.Exists(json) || new FileInfo(json).Length > 16 * 1024 * 1024) return false;
+        if (!File.Exists(json) || new FileInfo(json).Length > MaxManifestBytes) return false;
         try { var manifest = JsonUtility.FromJson<Manifest>(File.ReadAllText(json));
             // The audio is accepted either at the install folder path named by the manifest or at
             // another path whose contents hash to the manifest's audio hash.
