@@ -333,7 +333,7 @@ namespace HopSlash
                 var settings = new GameSettings();
                 var key = new SongEntry { id = "hell-key-fixture" };
                 Check(key.RecordKey(7, settings, 1f).EndsWith(MixRecord) &&
-                      !key.RecordKey(5, settings, 1f).Contains(MixRecord),
+                      !key.RecordKey(Nova, settings, 1f).Contains(MixRecord),
                       "new local HELL mix has a separate personal-best key while NOVA retains its existing key");
                 var remote = new SongEntry { generationProfile = "lobby-package-v1:" + new string('a', 64) };
                 var authoredNotes = new[] { new SlashNote { time = 3, x = -1.725f, y = .9f },
