@@ -200,7 +200,7 @@ namespace HopSlash
             // Every player must still be a non-spectating member, with valid scores and unique ids
             // compared ordinally.
             return match.players.All(p => ValidScore(p) && FailureAllowed(lobby, p) &&
-                                      lobby.members.Any(m => m.id == p.memberId && !m.spectating)) &&
+                                          lobby.members.Any(m => m.id == p.memberId && !m.spectating)) &&
                    match.players.Select(p => p.memberId).Distinct(StringComparer.Ordinal).Count() == match.players.Count;
         }
 
