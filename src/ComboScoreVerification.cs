@@ -49,7 +49,7 @@ public sealed class ComboScoreVerification : MonoBehaviour {
         int basePoints = perfect ? 500 : 100;
         // The multiplier is capped at 2.76, rounded to six decimals, then scaled to an integer per
         // million. For example, 0.65 becomes 650000, so the bonus maths stays in integers.
-        long constant = (long)Math.Round(Math.Round(Math.Min(multiplier, 2.76d), 6) *
+        long multiplierPerMillion = (long)Math.Round(Math.Round(Math.Min(multiplier, 2.76d), 6) *
                 1000000d);
         long total = 0;
         // The bonus uses max(0, n - 2), so hits 1 and 2 earn only the base. Integer division
@@ -57,7 +57,7 @@ public sealed class ComboScoreVerification : MonoBehaviour {
         // earns 500 + 500*1*8/25 = 660.
         for (int n = 1; n <= count; n++)
             total += basePoints + (long)basePoints * Math.Max(0, n - 2) * difficultyNumber *
-                constant / 25000000L;
+                multiplierPerMillion / 25000000L;
         return total;
     }
 

@@ -269,11 +269,11 @@ namespace HopSlash
             // Cancel runs after the maps are emptied so waiters it answers see null rather than
             // textures about to be destroyed.
             clearGeneration++;
-            var cached = new List<Pending>(pending.Values); pending.Clear();
+            var cancelled = new List<Pending>(pending.Values); pending.Clear();
             urgentRequests.Clear(); backgroundRequests.Clear();
             foreach (var texture in textures.Values) if (texture) UnityEngine.Object.Destroy(texture);
             textures.Clear();
-            foreach (var item in cached) Cancel(item);
+            foreach (var item in cancelled) Cancel(item);
             Pump();
         }
     }

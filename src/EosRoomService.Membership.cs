@@ -290,8 +290,8 @@ namespace HopSlash {
                 if(target==null)throw new InvalidOperationException("参加者はすでにロビーから退出しています");
             } finally { details.Release(); }
             var done=new TaskCompletionSource<Result>();
-            var voluntary=new Epic.OnlineServices.Lobby.KickMemberOptions{LobbyId=room,LocalUserId=user,TargetUserId=target};
-            lobby.KickMember(ref voluntary,null,new Epic.OnlineServices.Lobby.OnKickMemberCallback((ref Epic.OnlineServices.Lobby.KickMemberCallbackInfo info)=>done.TrySetResult(info.ResultCode)));
+            var kickOptions=new Epic.OnlineServices.Lobby.KickMemberOptions{LobbyId=room,LocalUserId=user,TargetUserId=target};
+            lobby.KickMember(ref kickOptions,null,new Epic.OnlineServices.Lobby.OnKickMemberCallback((ref Epic.OnlineServices.Lobby.KickMemberCallbackInfo info)=>done.TrySetResult(info.ResultCode)));
             Require(await Wait(done.Task,60000),"参加者のKICK");
             // If the room changed while the kick was in flight, the local state is left as it is.
             if(disposed||Lobby==null||Lobby.closed||actualId!=room||Lobby.roomId!=room)return;

@@ -320,11 +320,11 @@ namespace HopSlash
             {
                 var copy = new CopyLobbyDetailsHandleByInviteIdOptions { InviteId = id };
                 Require(lobby.CopyLobbyDetailsHandleByInviteId(ref copy, out details), "招待確認");
-                var info2 = new LobbyDetailsCopyInfoOptions();
-                Require(details.CopyInfo(ref info2, out var counted), "部屋確認");
+                var infoOptions = new LobbyDetailsCopyInfoOptions();
+                Require(details.CopyInfo(ref infoOptions, out var lobbyInfo), "部屋確認");
                 // The invited lobby must be the one that was asked for, otherwise the join is
                 // refused.
-                if (counted?.LobbyId.ToString() != request.listing.id) throw new InvalidOperationException("部屋の招待情報が一致しません。");
+                if (lobbyInfo?.LobbyId.ToString() != request.listing.id) throw new InvalidOperationException("部屋の招待情報が一致しません。");
                 var joined = new TaskCompletionSource<Result>();
                 var options = new JoinLobbyOptions { LocalUserId = user, LobbyDetailsHandle = details, PresenceEnabled = false };
                 lobby.JoinLobby(ref options, null, result =>
@@ -400,8 +400,8 @@ namespace HopSlash
             try
             {
                 var info = new LobbyDetailsCopyInfoOptions();
-                var infoResult = details.CopyInfo(ref info, out var counted);
-                if (infoResult != Result.Success || counted == null)
+                var infoResult = details.CopyInfo(ref info, out var lobbyInfo);
+                if (infoResult != Result.Success || lobbyInfo == null)
                 { ObserveMembershipResult(refreshId, infoResult, null, true); return; }
                 // The room may have changed while the details were copied. Stale results are
                 // dropped.
@@ -417,7 +417,7 @@ namespace HopSlash
                 }
                 // When this returns true, the membership outcome has already been handled, and
                 // media and members are not read.
-                if (ObserveMembershipResult(refreshId, Result.Success, counted.Value.LobbyOwnerUserId?.ToString(), confirmedMembership))
+                if (ObserveMembershipResult(refreshId, Result.Success, lobbyInfo.Value.LobbyOwnerUserId?.ToString(), confirmedMembership))
                     return;
                 ReadMemberMedia(details);
                 if (Current.ownerId == user.ToString()) ReadLobbyMembers(details);

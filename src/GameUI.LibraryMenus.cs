@@ -311,16 +311,16 @@ namespace HopSlash
         void FillLobbyHeader(LobbySnapshot lobby)
         {
             // Cleared first because only the host gets a settings button below.
-            lobbySettings = null; ClearChildren(lobbyHeader); float W = lobbyHeader.rect.width;
-            var header = Box(lobbyHeader, 0, 0, W, 98, Panel).rectTransform;
+            lobbySettings = null; ClearChildren(lobbyHeader); float width = lobbyHeader.rect.width;
+            var header = Box(lobbyHeader, 0, 0, width, 98, Panel).rectTransform;
             var listing = app.Multi.Service.Current;
             string art = LobbyArtworkPath(lobby.queue.FirstOrDefault()) ?? (listing != null ? listing.artworkPath : null);
             if (!string.IsNullOrEmpty(art)) { var cover = AddCover(header, art); if (cover) cover.name = "Lobby header artwork"; }
-            Rect("Lobby header shade", header, 0, 0, W, 98).gameObject.AddComponent<RoomBannerShade>().raycastTarget = false;
+            Rect("Lobby header shade", header, 0, 0, width, 98).gameObject.AddComponent<RoomBannerShade>().raycastTarget = false;
             bool locked = listing != null && listing.locked;
             var passwordBadge = Box(header, 13, 7, locked ? 185 : 105, 18, locked ? new Color(.97f, .76f, .1f) : new Color(.62f, .9f, .24f)).rectTransform;
             Label(passwordBadge, locked ? "参加可能（パスワード付き）" : "参加可能", 5, 0, passwordBadge.rect.width - 10, 20, 11, new Color(.02f, .06f, .07f), TextAnchor.MiddleCenter);
-            float textWidth = W * .54f;
+            float textWidth = width * .54f;
             var title = Label(header, lobby.name, 14, 32, textWidth - 26, 36, 21, White, TextAnchor.MiddleLeft);
             title.name = "Lobby room name";
             title.verticalOverflow = VerticalWrapMode.Overflow;
@@ -332,7 +332,7 @@ namespace HopSlash
             Label(header, "Avg ✪" + averageDifficulty.ToString("0.0"), textWidth - 119, 70, 105, 20, 11,
                 DifficultyColors[Mathf.Clamp(Mathf.RoundToInt(averageDifficulty) - 1, 0, 7)], TextAnchor.MiddleRight);
             var host = lobby.members.FirstOrDefault(m => m.id == lobby.ownerId);
-            float metaX = textWidth + 8, metaWidth = W - metaX - 14;
+            float metaX = textWidth + 8, metaWidth = width - metaX - 14;
             var hostPill = Rect("Lobby host information", header, metaX, 30, metaWidth, 38);
             var roundedHost = hostPill.gameObject.AddComponent<LobbyRoundedGraphic>(); roundedHost.radius = 10;
             roundedHost.color = new Color(.025f, .05f, .075f, .88f); roundedHost.raycastTarget = false;
@@ -367,10 +367,10 @@ namespace HopSlash
             var hostCount = Label(hostPill, listing != null && listing.limit > 0 ? lobby.members.Count + " / " + listing.limit : lobby.members.Count.ToString(), metaWidth - 58, 0, 54, 38, 12, White, TextAnchor.MiddleRight);
             hostCount.name = "Lobby header participant count";
             PositionLobbyCountIcon(hostCount, hostPeople, 16, 5);
-            if (locked) Symbol(header, UiSymbol.Lock, W - 25, 7, 17).color = White;
+            if (locked) Symbol(header, UiSymbol.Lock, width - 25, 7, 17).color = White;
             if (app.Multi.IsHost)
             {
-                lobbySettings = Button(header, "設定", W - 82, 70, 68, 22, OpenLobbySettings, Panel, 11);
+                lobbySettings = Button(header, "設定", width - 82, 70, 68, 22, OpenLobbySettings, Panel, 11);
                 lobbySettings.name = "Lobby settings";
                 // Settings are disabled while busy, after close, once a start was requested, or
                 // during a match.

@@ -198,7 +198,7 @@ namespace HopSlash {
             thumbImage.color = coverArt ? White : new Color(.075f, .13f, .18f);
             thumbImage.raycastTarget = false;
             if (!coverArt) Symbol(thumb, UiSymbol.Sword, 25, 16, 25).color = Muted;
-            bool workshop = map.addedById == app.Multi.LocalUserId;
+            bool addedByMe = map.addedById == app.Multi.LocalUserId;
             // Clamped so an out-of-range difficulty cannot index past the colour table; level 0
             // shows as "1".
             int level = Mathf.Clamp(map.difficulty, 0, 7);
@@ -206,7 +206,7 @@ namespace HopSlash {
             float difficultyWidth = 32f;
             float textX = difficultyX + difficultyWidth + 3f;
             // Reserves room for the edit button only on maps the local user added.
-            float actionSpace = workshop ? 40f : 10f;
+            float actionSpace = addedByMe ? 40f : 10f;
             float textWidth = Mathf.Max(30f, itemWidth - textX - actionSpace);
             var difficulty = Label(content, (level + 1).ToString(), difficultyX, 0f,
                 difficultyWidth, 56f, 29, DifficultyColors[level], TextAnchor.MiddleCenter);
@@ -247,7 +247,7 @@ namespace HopSlash {
             author.name = "Lobby map adder " + map.id;
             LobbySingleLine(author, "Added by " + map.addedByName);
             content.gameObject.AddComponent<ModTooltip>().text = map.title + " / Added by " + map.addedByName;
-            if (workshop) {
+            if (addedByMe) {
                 var edit = Button(content, "", itemWidth - 35, 12, 29, 32,
                     () => EditLobbyMapDialog(map), Panel, 12);
                 edit.name = "Lobby edit map " + map.id;
