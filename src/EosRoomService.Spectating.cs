@@ -458,7 +458,7 @@ namespace HopSlash
                 var result = p2p.ReceivePacket(ref options, out remote, out id, out channel, new ArraySegment<byte>(spectatorPacket), out length);
                 if (result != Result.Success) break;
                 // Packets on other sockets or without a sender are discarded.
-                if (id.SocketName == socket.SocketName && (Handle)remote != null)
+                if (id.SocketName == socket.SocketName && remote != null)
                     HandleSpectatorPacket(remote.ToString(), spectatorPacket, (int)length);
             }
             double now = SpectatorNow;

@@ -285,7 +285,7 @@ namespace HopSlash
                 };
                 SoftShadow(level.transform, 21, 9, LevelHeight, 26, 13, 0.11f, 5);
                 NeonSurface c = NeonPill(level.transform, "Star number", 21, 7, LevelHeight, 26, DifficultyColors[d], false);
-                c.GetComponent<NeonSurface>().noGlow = true;
+                c.noGlow = true;
                 StarMedallion medallion = Rect("Star medallion", c.transform, 6, 6, 14, 14).gameObject.AddComponent<StarMedallion>();
                 medallion.color = new Color(0.018f, 0.014f, 0.028f);
                 medallion.starColor = DifficultyColors[d];

@@ -176,7 +176,7 @@ public partial class GameUI:MonoBehaviour {
   }
   ModBadges(root,app.RunMods,218,H-63,W-510,34);
   var retry=Button(root,app.IsMultiplayerRun?"LOBBY":"RETRY",W-247,H-68,225,50,()=>{if(app.IsMultiplayerRun)app.Multi.ReturnToLobby();else app.StartRun();},Teal,21);
-  ((RectTransform)retry.GetComponentInChildren<Text>().rectTransform).anchoredPosition+=Vector2.left*12;Symbol(retry.transform,app.IsMultiplayerRun?UiSymbol.Room:UiSymbol.Retry,157,14,22);resultsRetry=retry;}
+  retry.GetComponentInChildren<Text>().rectTransform.anchoredPosition+=Vector2.left*12;Symbol(retry.transform,app.IsMultiplayerRun?UiSymbol.Room:UiSymbol.Retry,157,14,22);resultsRetry=retry;}
  Image ResultBox(Transform parent,float x,float y,float width,float height,Color tint){var image=Box(parent,x,y,width,height,tint);if(image is NeonSurface surface)surface.overlayRim=true;return image;}
  void ResultMetric(float x,float y,float width,string title,string value,Color tint,UiSymbol icon){
   var box=ResultBox(root,x,y,width,84,new Color(.075f,.14f,.185f)).rectTransform;
