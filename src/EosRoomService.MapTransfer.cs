@@ -99,8 +99,7 @@ namespace HopSlash
         }
         private bool TrySendTransfer(string peer, byte[] bytes, int length)
         {
-            var networkReady = p2p != null;
-            if (!Connected || !networkReady || !IsLobbyMember(peer))
+            if (!Connected || p2p == null || !IsLobbyMember(peer))
                 throw new InvalidOperationException("ロビーから切断されました");
             var options = new SendPacketOptions {
                 LocalUserId = user, RemoteUserId = ProductUserId.FromString(peer),

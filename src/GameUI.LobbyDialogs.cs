@@ -17,7 +17,7 @@ public partial class GameUI:MonoBehaviour{
         // The focused control is remembered only on the first, non-final open, so reopening the
         // dialog from its own buttons keeps the original control.
         if(!final)lobbyExitPrevious=EventSystem.current?EventSystem.current.currentSelectedGameObject:null;
-        bool host=app.Multi.IsHost,confirmNow=final||!host,capturedConfirmNow=confirmNow;GameObject previous=lobbyExitPrevious;
+        bool host=app.Multi.IsHost,confirmNow=final||!host;GameObject previous=lobbyExitPrevious;
         Drop(popup);popup=Frame("Leave lobby confirmation");
         Image shield=Box(popup,0,58,W,H-58,new Color(0,0,0,.6f));shield.raycastTarget=true;
         float width=562f,height=270f;
@@ -25,7 +25,7 @@ public partial class GameUI:MonoBehaviour{
         panel.GetComponent<Graphic>().raycastTarget=true;panel.gameObject.AddComponent<RoomDialogMotion>();
         // Clicking the dimmed backdrop or Cancel closes the dialog and returns focus to the
         // remembered control.
-        LobbyExitScope scope=new LobbyExitScope{owner=this,previous=previous,confirmNow=capturedConfirmNow,after=after};
+        LobbyExitScope scope=new LobbyExitScope{owner=this,previous=previous,confirmNow=confirmNow,after=after};
         shield.gameObject.AddComponent<Button>().onClick.AddListener(scope.Close);
         Label(panel,confirmNow?"ロビーから退出しますか？":"ロビーを退出",25,18,width-50f,50f,26,White,TextAnchor.MiddleCenter);
         Label(panel,host?"ホストがロビーから退出すると自動的にロビーが終了します":"退出すると準備状態が解除され、ロビーとの接続を終了します",27f,89f,width-54f,67f,17,Muted,TextAnchor.MiddleCenter);

@@ -97,7 +97,7 @@ Label(p,"AUTO PLAY は他のMODSと併用可能・スコアと記録は対象外
         FloatRow(2,"音声とノーツの同期","プラスでノーツの到達を遅らせます",-250,250,s.offsetMs,v=>{s.offsetMs=v;app.ApplySettings(false);},v=>v.ToString("+0;-0;0")+" ms");
         if(Show(2,"音ズレ調整ガイド","同期 音声 ノーツ")){Button(settingsContent,"音ズレ調整ガイド",0,y,rw,49,()=>OpenSyncGuide(),Panel,17,false,false);y+=68;}
         HeadingIf(1,"");
-        FloatRow(1,"マウス感度","相対移動量に倍率を適用",10,1000,s.sensitivity*100f,v=>{int raw=Mathf.RoundToInt(v);s.sensitivity=raw/100f;app.ApplySettings(false);},v=>(Mathf.Round(v)/100).ToString("0.00")+"×");
+        FloatRow(1,"マウス感度","相対移動量に倍率を適用",10,1000,s.sensitivity*100f,v=>{s.sensitivity=Mathf.RoundToInt(v)/100f;app.ApplySettings(false);},v=>(Mathf.Round(v)/100).ToString("0.00")+"×");
         if(Show(1,"マウス感度","")) {
  var sensitivitySlider=settingsContent.GetComponentsInChildren<Slider>().First(x=>x.name=="マウス感度 slider");sensitivitySlider.wholeNumbers=true;
  var exact=Input(settingsContent,"感度を数値入力",0,y,rw-126,LevelHeight);exact.text=s.sensitivity.ToString("0.00",CultureInfo.InvariantCulture);exact.contentType=InputField.ContentType.DecimalNumber;

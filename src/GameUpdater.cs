@@ -74,8 +74,7 @@ namespace HopSlash
 
         void Awake()
         {
-            bool detectedAllUsers;
-            installedBuild = DetectInstalledBuild(out _, out detectedAllUsers);
+            installedBuild = DetectInstalledBuild(out _, out _);
         }
 
         IEnumerator Start()
