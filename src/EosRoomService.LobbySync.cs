@@ -335,7 +335,7 @@ namespace HopSlash
         {
             if (!Connected || !IsLobbyMember(peer)) throw new InvalidOperationException("ロビーから切断されました");
             byte[] bytes = Encoding.UTF8.GetBytes(JsonUtility.ToJson(value));
-            if (bytes.Length > 1024) throw new InvalidOperationException("開始同期データが不正です");
+            if (bytes.Length > TimingPacketBytes) throw new InvalidOperationException("開始同期データが不正です");
             if (p2p == null) throw new InvalidOperationException("開始同期の接続がありません");
             // Timing packets use channel 4, reliable but unordered, without delayed delivery.
             var options = new SendPacketOptions { LocalUserId = user, RemoteUserId = ProductUserId.FromString(peer), SocketId = socket, Channel = 4, Data = new ArraySegment<byte>(bytes), AllowDelayedDelivery = false, Reliability = PacketReliability.ReliableUnordered };
@@ -344,7 +344,7 @@ namespace HopSlash
 
         public void HandleTimingPacket(string peer, byte[] buffer, int length)
         {
-            if (Lobby == null || Lobby.closed || !IsLobbyMember(peer) || buffer == null || length < 1 || length > 1024 || length > buffer.Length) return;
+            if (Lobby == null || Lobby.closed || !IsLobbyMember(peer) || buffer == null || length < 1 || length > TimingPacketBytes || length > buffer.Length) return;
             TimingPacket value;
             try { value = JsonUtility.FromJson<TimingPacket>(Encoding.UTF8.GetString(buffer, 0, length)); }
             catch { return; }
@@ -389,7 +389,7 @@ namespace HopSlash
             EnsureMatchClock();
             for (int i = 0; p2p != null && i < 16; i++)
             {
-                var options = new ReceivePacketOptions { LocalUserId = user, MaxDataSizeBytes = 1024, RequestedChannel = 4 };
+                var options = new ReceivePacketOptions { LocalUserId = user, MaxDataSizeBytes = TimingPacketBytes, RequestedChannel = 4 };
                 // The shared timingPacket buffer is reused on every read, with at most 16 packets
                 // per tick.
                 if (p2p.ReceivePacket(ref options, out ProductUserId sender, out SocketId receivedSocket, out _, new ArraySegment<byte>(timingPacket), out uint length) != Result.Success) break;
@@ -460,7 +460,7 @@ namespace HopSlash
             // The header holds little-endian 16-bit width and height. The body is 3 bytes per
             // pixel. Example: 64x64 needs 4 + 12288 = 12292 bytes.
             int width = bytes[0] | bytes[1] << 8, height = bytes[2] | bytes[3] << 8;
-            bool expectedRatio = width == 1024 && height == CoverHeight
+            bool expectedRatio = width == CoverWidth && height == CoverHeight
                 || width == 256 && height == 80 || width == 64 && height == 64;
             return expectedRatio && bytes.Length == 4 + width * height * 3;
         }

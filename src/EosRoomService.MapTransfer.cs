@@ -69,7 +69,7 @@ namespace HopSlash
                 transfer.request.ToString("N") + ".part");
             mapDownloads.Add(transfer.request, transfer);
             try {
-                SendTransfer(transfer.peer, metadata ? (byte)8 : (byte)1, transfer.request,
+                SendTransfer(transfer.peer, metadata ? RequestMetadata : RequestMap, transfer.request,
                     map.packageHash, bytes);
                 return await transfer.completion.Task;
             } finally { RemoveDownload(transfer); }
@@ -134,7 +134,7 @@ namespace HopSlash
         private void RejectTransfer(string peer, Guid request, string hash, long code) {
             // Rejection is best effort. A failure to send it is ignored so it cannot mask the
             // error that caused it.
-            try { SendTransfer(peer, 6, request, hash, code); } catch { }
+            try { SendTransfer(peer, MapError, request, hash, code); } catch { }
         }
 
         public void HandleTransferPacket(string peer, byte[] buffer, int length)
@@ -142,7 +142,7 @@ namespace HopSlash
             // Packets that are malformed, oversized, carry a wrong tag or version, or come from
             // non-members are dropped silently without a reply.
             if (Lobby == null || Lobby.closed || !IsLobbyMember(peer) ||
-                    length < TransferHeader || length > 1170 ||
+                    length < TransferHeader || length > TransferPacket ||
                     buffer == null || buffer.Length < length ||
                     buffer[0] != 'H' || buffer[1] != 'S' || buffer[2] != 'M' || buffer[3] != 1)
                 return;
@@ -155,12 +155,12 @@ namespace HopSlash
             var hash = BitConverter.ToString(buffer, 21, 32).Replace("-", "").ToLowerInvariant();
             var value = ReadInt64(buffer, SpectatorHeader);
             try {
-                var offerRequest = kind == 1 || kind == 8;
+                var offerRequest = kind == RequestMap || kind == RequestMetadata;
                 if (offerRequest) {
                     // Requested sizes are limited to 1 to 134217728 bytes.
                     if (length != TransferHeader || value < 1 ||
                             value > 134217728L) return;
-                    var metadata = kind == 8;
+                    var metadata = kind == RequestMetadata;
                     var offered = Lobby.queue.FirstOrDefault(m => m.packageHash == hash &&
                         (metadata ? m.metadataBytes : m.packageBytes) == value &&
                         (!metadata || LobbyMapTransfer.IsHash(m.metadataHash)) &&
@@ -171,14 +171,14 @@ namespace HopSlash
                     // second until the transfer starts.
                     if (mapUploads.TryGetValue(request, out existingUpload)) {
                         if (existingUpload.peer == peer && existingUpload.hash == hash)
-                            SendTransfer(peer, 2, request, hash, existingUpload.bytes);
+                            SendTransfer(peer, BeginMap, request, hash, existingUpload.bytes);
                         return;
                     }
                     QueuedUpload existingWaiting;
                     if (waitingUploads.TryGetValue(request, out existingWaiting)) {
                         if (existingWaiting.peer == peer && existingWaiting.hash == hash &&
                             !existingWaiting.awaitingOffer)
-                            SendTransfer(peer, 2, request, hash, existingWaiting.bytes);
+                            SendTransfer(peer, BeginMap, request, hash, existingWaiting.bytes);
                         return;
                     }
                     // Requests are refused with code 2 ("busy, retry later") when the same peer
@@ -199,9 +199,9 @@ namespace HopSlash
                         request = request, peer = peer, hash = hash, bytes = value,
                         awaitingOffer = offered == null, metadata = metadata
                     };
-                    if (offered != null) SendTransfer(peer, 2, request, hash, value);
+                    if (offered != null) SendTransfer(peer, BeginMap, request, hash, value);
                     PromoteUploads(); return;
-                } else if (kind == 7) {
+                } else if (kind == CancelMap) {
                     if (length != TransferHeader || value != 0) return;
                     QueuedUpload waiting;
                     if (waitingUploads.TryGetValue(request, out waiting) && waiting.peer == peer &&
@@ -210,7 +210,7 @@ namespace HopSlash
                     if (mapUploads.TryGetValue(request, out upload) && upload.peer == peer &&
                             upload.hash == hash) RemoveUpload(upload);
                     return;
-                } else if (kind == 4) {
+                } else if (kind == MapAck) {
                     Upload upload;
                     if (length != TransferHeader || !mapUploads.TryGetValue(request, out upload) ||
                         upload.peer != peer || upload.hash != hash) return;
@@ -230,7 +230,7 @@ namespace HopSlash
                 if (!mapDownloads.TryGetValue(request, out download) || download.peer != peer ||
                         download.map.packageHash != hash || download.verifying) return;
                 download.activity = DateTime.UtcNow;
-                if (kind == 2) {
+                if (kind == BeginMap) {
                     if (length != TransferHeader || value != download.Bytes)
                         throw new InvalidDataException("マップの容量が一致しません");
                     // A repeated size message after the start is accepted without reopening the
@@ -240,12 +240,12 @@ namespace HopSlash
                         FileAccess.Write, FileShare.None, 65536, FileOptions.SequentialScan);
                         download.started = true;
                     }
-                } else if (kind == 6) {
+                } else if (kind == MapError) {
                     if (length != TransferHeader) return;
                     download.completion.TrySetException(new InvalidOperationException(
                         value == 2 ? "相手がマップを転送中です。しばらくして再試行してください" :
                             "マップを追加した人からダウンロードできません"));
-                } else if (kind == 3) {
+                } else if (kind == MapChunk) {
                     var count = length - TransferHeader;
                     if (!download.started || count < 1 || value < 0 ||
                             value > download.Bytes - count)
@@ -276,7 +276,7 @@ namespace HopSlash
                         download.progress?.Invoke((float)((double)download.received /
                             download.Bytes) * .98f);
                     }
-                } else if (kind == 5) {
+                } else if (kind == EndMap) {
                     if (length != TransferHeader || value != download.Bytes ||
                         download.received != value || !download.started)
                         throw new InvalidDataException("マップが最後までダウンロードされていません");
@@ -303,9 +303,9 @@ namespace HopSlash
             // later tick.
             if (incoming.received <= incoming.acknowledged ||
                 (!force && (incoming.received - incoming.acknowledged <
-                    35488L && DateTime.UtcNow - incoming.ackAt <
+                    TransferAckBytes && DateTime.UtcNow - incoming.ackAt <
                     TimeSpan.FromMilliseconds(100)))) return;
-            if (SendTransfer(incoming.peer, 4, incoming.request,
+            if (SendTransfer(incoming.peer, MapAck, incoming.request,
                     incoming.map.packageHash, incoming.received)) {
                 incoming.acknowledged = incoming.received;
                 incoming.ackAt = DateTime.UtcNow;
@@ -360,7 +360,7 @@ namespace HopSlash
             // uploader can free its slot early.
             if (download.completion.Task.IsFaulted || download.completion.Task.IsCanceled) {
                 try {
-                    SendTransfer(download.peer, 7, download.request,
+                    SendTransfer(download.peer, CancelMap, download.request,
                         download.map.packageHash, 0);
                 } catch { }
             }
@@ -410,10 +410,10 @@ namespace HopSlash
                         bytes = waiting.bytes, created = waiting.created,
                         stream = new FileStream(path, FileMode.Open, FileAccess.Read,
                         FileShare.Read, 65536, FileOptions.SequentialScan),
-                        packet = TransferMessage(3, waiting.request, waiting.hash, 0, TransferChunk)
+                        packet = TransferMessage(MapChunk, waiting.request, waiting.hash, 0, TransferChunk)
                     };
                     mapUploads.Add(upload.request, upload);
-                    upload.beginSent = SendTransfer(upload.peer, 2, upload.request,
+                    upload.beginSent = SendTransfer(upload.peer, BeginMap, upload.request,
                         upload.hash, upload.bytes);
                 } catch {
                     Upload failed; if (mapUploads.TryGetValue(waiting.request, out failed))
@@ -432,7 +432,7 @@ namespace HopSlash
             // bounded.
             while (!overbudget && packets < LobbyChunkSize && budget.Elapsed.TotalMilliseconds < 2) {
                 var options = new ReceivePacketOptions {
-                LocalUserId = user, MaxDataSizeBytes = 1170u,
+                LocalUserId = user, MaxDataSizeBytes = TransferPacket,
                 RequestedChannel = 2
                     };
                 ProductUserId peer; SocketId received = default(SocketId);
@@ -450,7 +450,7 @@ namespace HopSlash
                     completedMapAcks.Remove(pending.request); continue;
                 }
                 try {
-                    if (SendTransfer(pending.peer, 4, pending.request, pending.hash,
+                    if (SendTransfer(pending.peer, MapAck, pending.request, pending.hash,
                             pending.bytes)) completedMapAcks.Remove(pending.request);
                 } catch { completedMapAcks.Remove(pending.request); }
             }
@@ -465,7 +465,7 @@ namespace HopSlash
                 // queue.
                 if (!pending.awaitingOffer && now - pending.pulse > TimeSpan.FromSeconds(10)) {
                     try {
-                        SendTransfer(pending.peer, 2, pending.request, pending.hash,
+                        SendTransfer(pending.peer, BeginMap, pending.request, pending.hash,
                             pending.bytes); pending.pulse = now;
                     } catch { waitingUploads.Remove(pending.request); }
                 }
@@ -483,7 +483,7 @@ namespace HopSlash
                 // The request is resent every second until the uploader answers with the size.
                 if (!transfer.started && now - transfer.requestAt > TimeSpan.FromSeconds(1)) {
                     try {
-                        SendTransfer(transfer.peer, transfer.metadata ? (byte)8 : (byte)1,
+                        SendTransfer(transfer.peer, transfer.metadata ? RequestMetadata : RequestMap,
                             transfer.request, transfer.map.packageHash,
                             transfer.Bytes); transfer.requestAt = now;
                     } catch (Exception error) {
@@ -497,12 +497,12 @@ namespace HopSlash
             // Send credit refills at TransferBytesPerSecond and is capped at one tick's worth of
             // full packets, so idle time does not build up into a burst.
             transferCredit = Math.Min(TransferPacketsPerTick *
-                    1170d, transferCredit +
+                    TransferPacket, transferCredit +
                     Math.Max(0, (now - transferCreditAt).TotalSeconds) * TransferBytesPerSecond);
             transferCreditAt = now;
             var uploads = mapUploads.Values.ToArray();
             var remaining = Math.Min(TransferPacketsPerTick,
-                (int)(transferCredit / 1170d));
+                (int)(transferCredit / TransferPacket));
             budget.Restart();
             // Ceiling division spreads the packet budget across uploads, for example 10 packets
             // over 3 uploads gives 4 each. transferCursor rotates the starting upload every tick
@@ -519,14 +519,14 @@ namespace HopSlash
                 }
                 try {
                     if (!upload.beginSent) {
-                        upload.beginSent = SendTransfer(upload.peer, 2, upload.request,
+                        upload.beginSent = SendTransfer(upload.peer, BeginMap, upload.request,
                             upload.hash, upload.bytes); if (!upload.beginSent) continue;
                     }
                     // The upload loop pauses when 567808 bytes are unacknowledged, which bounds
                     // the data in flight per upload.
                     for (var packetCount = 0; packetCount < perUpload && remaining > 0 &&
                             upload.sent < upload.bytes &&
-                            upload.sent - upload.acked < 567808L &&
+                            upload.sent - upload.acked < TransferWindow &&
                             budget.Elapsed.TotalMilliseconds < 2;) {
                         // pendingBytes keeps a chunk that was read but refused by SendPacket, so
                         // the next attempt resends the same bytes without reading the file again.
@@ -550,7 +550,7 @@ namespace HopSlash
                         upload.pendingBytes = 0; remaining--; packetCount++;
                     }
                     if (upload.sent == upload.bytes && !upload.endSent) {
-                        upload.endSent = SendTransfer(upload.peer, 5, upload.request,
+                        upload.endSent = SendTransfer(upload.peer, EndMap, upload.request,
                             upload.hash, upload.bytes);
                         if (upload.endSent && upload.acked == upload.bytes)
                             RemoveUpload(upload);

@@ -23,7 +23,7 @@ namespace HopSlash
 		string StoreMedia(string path, bool avatar)
 		{
 			var source = CoverArt.Get(path); if (!source) return "";
-			int w = avatar ? 64 : 1024, h = avatar ? 64 : CoverHeight;
+			int w = avatar ? 64 : CoverWidth, h = avatar ? 64 : CoverHeight;
 			var target = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
 			var previous = RenderTexture.active; var prevSrgb = GL.sRGBWrite; Texture2D texture = null;
 			try
@@ -107,7 +107,7 @@ namespace HopSlash
 
 		void RequestMedia(string hash, string peer)
 		{
-			if (!ValidHash(hash) || string.IsNullOrEmpty(peer) || peer == user.ToString() || media.ContainsKey(hash) || incoming.ContainsKey(hash) || incoming.Count >= 8) return;
+			if (!ValidHash(hash) || string.IsNullOrEmpty(peer) || peer == user.ToString() || media.ContainsKey(hash) || incoming.ContainsKey(hash) || incoming.Count >= MaxTransfers) return;
 			// Repeat requests to the same peer for the same hash are held back for 30 seconds. The
 			// in-flight limit of 8 transfers also caps how much memory incoming chunk buffers can
 			// use.

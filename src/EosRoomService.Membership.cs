@@ -19,7 +19,7 @@ namespace HopSlash {
             if(!Connected||p2p==null&&!repair)return;EnsureGameplayRound();
             // At most 128 packets are drained per tick, which bounds the work done in one frame.
             for(int i=0;!repair&&i<128;i++){
-                var where=new ReceivePacketOptions{LocalUserId=user,MaxDataSizeBytes=1170,RequestedChannel=3};
+                var where=new ReceivePacketOptions{LocalUserId=user,MaxDataSizeBytes=ScorePacketBytes,RequestedChannel=3};
                 ProductUserId peerId=null;SocketId socketId=default;byte socketChannel;uint packetLength;
                 var result=p2p.ReceivePacket(ref where,out peerId,out socketId,out socketChannel,new ArraySegment<byte>(scorePacket),out packetLength);
                 if(result!=Result.Success)break;
@@ -40,7 +40,7 @@ namespace HopSlash {
                 // The host does not send to itself; its own score joins the rows received from
                 // members this tick.
                 if(host){pendingScores[LocalUserId]=local;pendingLocalScore=null;}
-                else{try{SendScorePacket(Lobby.ownerId,1,new[]{local});changed|=MatchRules.TryApplyScore(Lobby,LocalUserId,scoreRound,local);publishedLocalScore=MatchRules.Copy(local);pendingLocalScore=null;nextLocalRepair=now.AddSeconds(1);}catch(Exception){}}
+                else{try{SendScorePacket(Lobby.ownerId,SubmitScore,new[]{local});changed|=MatchRules.TryApplyScore(Lobby,LocalUserId,scoreRound,local);publishedLocalScore=MatchRules.Copy(local);pendingLocalScore=null;nextLocalRepair=now.AddSeconds(1);}catch(Exception){}}
             }
             if(host){
                 // Only rows that the match rules accept are fanned out, so rejected or stale rows
@@ -66,7 +66,7 @@ namespace HopSlash {
                         var batch=relay.Skip(offset).Take(ScoreRowsPerPacket).ToArray();
                         // After the first failed batch, later batches for this member wait for the
                         // next tick instead of being tried out of order.
-                        try{SendScorePacket(member.id,2,batch);foreach(var row in batch)queue.Remove(row.memberId);}catch(Exception){break;}
+                        try{SendScorePacket(member.id,RelayScores,batch);foreach(var row in batch)queue.Remove(row.memberId);}catch(Exception){break;}
                     }
                 }
             }

@@ -60,7 +60,7 @@ namespace HopSlash
             EnsureSpectatorRound();
             if (memberId == spectatorTarget) return;
             if (!string.IsNullOrEmpty(spectatorTarget))
-                try { SendSpectatorPacket(spectatorTarget, EncodeSpectatorControl(2), true); }
+                try { SendSpectatorPacket(spectatorTarget, EncodeSpectatorControl(SpectatorUnsubscribe), true); }
                 catch { }
             // The target is cleared when either side may not take part, so a refused watch leaves
             // no target.
@@ -141,7 +141,7 @@ namespace HopSlash
             if (scoreRoomHash?.Length != 32 || !Guid.TryParseExact(scoreRound, "N", out round))
                 throw new InvalidOperationException("観戦ラウンドがありません");
             byte[] bytes = new byte[length];
-            bytes[0] = 72; bytes[1] = 83; bytes[2] = 86; bytes[3] = 3; bytes[4] = kind;
+            bytes[0] = 72; bytes[1] = 83; bytes[2] = 86; bytes[3] = SpectatorProtocolVersion; bytes[4] = kind;
             Buffer.BlockCopy(scoreRoomHash, 0, bytes, 5, 32);
             Buffer.BlockCopy(round.ToByteArray(), 0, bytes, 37, 16);
             return bytes;
@@ -157,8 +157,8 @@ namespace HopSlash
         byte[] EncodeSpectatorSubscription()
         {
             MatchPlayerScore failure = SubscriptionFailure();
-            return failure == null ? EncodeSpectatorControl(1) :
-                EncodeSpectatorFailure(5, failure);
+            return failure == null ? EncodeSpectatorControl(SpectatorSubscribe) :
+                EncodeSpectatorFailure(SpectatorFailedSubscribe, failure);
         }
         /// <summary>
         /// The score row follows the header. The receiver requires byte 97 to be 3, which
@@ -179,7 +179,7 @@ namespace HopSlash
             // 163 fixed bytes: 53 header, 8 sequence, 15 floats (60), 8 score, 6 counts (24), 2
             // floats (8), a flags byte and an event count byte. Each event then adds 8 + 4 + 4 + 1
             // + 1 + 24 = 42 bytes.
-            byte[] bytes = SpectatorIdentity(3, 163 + judgements.Length * SpectatorEventBytes);
+            byte[] bytes = SpectatorIdentity(SpectatorState, 163 + judgements.Length * SpectatorEventBytes);
             int at = SpectatorHeader;
             void Float(float value)
             {
@@ -287,7 +287,7 @@ namespace HopSlash
                 // when all players have failed. This is skipped when the owner is the local player
                 // or the target, since the target already got kind 5.
                 if (failure != null && Lobby.ownerId != LocalUserId && spectatorTarget != Lobby.ownerId)
-                    SendSpectatorPacket(Lobby.ownerId, EncodeSpectatorFailure(6, failure), true);
+                    SendSpectatorPacket(Lobby.ownerId, EncodeSpectatorFailure(SpectatorFailureCommit, failure), true);
                 spectatorSubscriptionAt = SpectatorNow + 2;
             }
             catch { spectatorSubscriptionAt = SpectatorNow + 0.5; }
@@ -324,7 +324,7 @@ namespace HopSlash
                 rows.Any(row => !MatchRules.ValidScore(row) || !ScoreIdentity(row.memberId) || !row.finished || !row.failed))
                 throw new InvalidOperationException("失敗したプレイヤーの最終スコアが正しくありません");
             int count = Math.Min(ScoreRowsPerPacket, rows.Length - offset);
-            byte[] bytes = SpectatorIdentity(4, 56 + count * ScoreRowBytes);
+            byte[] bytes = SpectatorIdentity(SpectatorAllFailed, 56 + count * ScoreRowBytes);
             // Byte 53 holds the total row count, the ScoreHeaderBytes position holds the offset,
             // and byte 55 holds this packet's row count. Rows start at byte 56.
             bytes[SpectatorHeader] = (byte)rows.Length;
@@ -398,18 +398,18 @@ namespace HopSlash
         {
             EnsureSpectatorRound();
             if (Lobby?.match == null || Lobby.closed || !IsLobbyMember(peer) || buffer == null ||
-                length < SpectatorHeader || length > 1170 || length > buffer.Length ||
+                length < SpectatorHeader || length > SpectatorPacketBytes || length > buffer.Length ||
                 scoreRoomHash == null || buffer[0] != 72 || buffer[1] != 83 || buffer[2] != 86 ||
-                buffer[3] != 3) return;
+                buffer[3] != SpectatorProtocolVersion) return;
             for (int i = 0; i < 32; i++) if (buffer[5 + i] != scoreRoomHash[i]) return;
             var roundBytes = new byte[16];
             Buffer.BlockCopy(buffer, 37, roundBytes, 0, 16);
             if (new Guid(roundBytes).ToString("N") != scoreRound) return;
             byte kind = buffer[4];
-            if (kind == 4) { ReceiveFailedEnd(peer, buffer, length); return; }
-            if (kind == 5 || kind == 6)
+            if (kind == SpectatorAllFailed) { ReceiveFailedEnd(peer, buffer, length); return; }
+            if (kind == SpectatorFailedSubscribe || kind == SpectatorFailureCommit)
             {
-                bool lastChance = kind == 5;
+                bool lastChance = kind == SpectatorFailedSubscribe;
                 // Kind 5 comes from a subscribing watcher and is handled by the streamer. Kind 6
                 // is handled only by the owner.
                 if (length != 98 || (lastChance ? !CanStream(LocalUserId) : Lobby.ownerId != LocalUserId) || buffer[97] != 3) return;
@@ -426,15 +426,15 @@ namespace HopSlash
                 if (applied) ScoresChanged?.Invoke();
                 return;
             }
-            if (kind == 1 || kind == 2)
+            if (kind == SpectatorSubscribe || kind == SpectatorUnsubscribe)
             {
                 // A subscription lasts 6 seconds unless it is renewed.
                 if (length != SpectatorHeader || !CanStream(LocalUserId) || !CanObserve(peer)) return;
-                if (kind == 2) spectatorSubscribers.Remove(peer);
+                if (kind == SpectatorUnsubscribe) spectatorSubscribers.Remove(peer);
                 else spectatorSubscribers[peer] = SpectatorNow + 6;
                 return;
             }
-            if (kind != 3 || peer != spectatorTarget ||
+            if (kind != SpectatorState || peer != spectatorTarget ||
                 !CanObserve(LocalUserId) || !CanStream(peer)) return;
             var frame = DecodeSpectatorFrame(peer, buffer, length);
             // Older or repeated frames are dropped, since unreliable packets can arrive out of
@@ -450,7 +450,7 @@ namespace HopSlash
             // At most 64 packets are read per tick, so a flood cannot stall the frame.
             for (int i = 0; i < 64; i++)
             {
-                var options = new ReceivePacketOptions { LocalUserId = user, MaxDataSizeBytes = 1170, RequestedChannel = 5 };
+                var options = new ReceivePacketOptions { LocalUserId = user, MaxDataSizeBytes = SpectatorPacketBytes, RequestedChannel = 5 };
                 ProductUserId remote = null;
                 SocketId id = default;
                 byte channel;

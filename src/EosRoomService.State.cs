@@ -21,7 +21,7 @@ namespace HopSlash {
   /// Score packets are built in this one reused buffer, so a packet must be sent before the next
   /// one is written into it.
   /// </summary>
-  readonly byte[] scorePacket = new byte[1170];
+  readonly byte[] scorePacket = new byte[ScorePacketBytes];
   readonly Dictionary<string, MatchPlayerScore> pendingScores = new(StringComparer.Ordinal);
   readonly Dictionary<string, Dictionary<string, MatchPlayerScore>> scoreRelays = new(StringComparer.Ordinal);
   readonly Dictionary<string, LobbyIncoming> lobbyIncoming = new();
@@ -39,7 +39,7 @@ namespace HopSlash {
   /// the slots filled so far.
   /// </summary>
   sealed class LobbyIncoming { public string peer; public string kind; public string hash; public byte[][] parts; public int received; public DateTime since = DateTime.UtcNow; }
-  readonly byte[] timingPacket = new byte[1024];
+  readonly byte[] timingPacket = new byte[TimingPacketBytes];
   readonly Dictionary<string, double> clockRequests = new(StringComparer.Ordinal);
   readonly HashSet<string> loadedMatchMembers = new(StringComparer.Ordinal);
   [Serializable] sealed class TimingPacket { public string kind; public string room, round, request; public double sent, received, replied; public long start; }
@@ -63,14 +63,14 @@ namespace HopSlash {
   readonly Dictionary<string, DateTime> attempts = new();
   readonly Dictionary<string, (RoomListing listing, TaskCompletionSource<bool> task)> pending = new();
   readonly SocketId socket = new SocketId { SocketName = "HopSlashRooms" };
-  readonly byte[] spectatorPacket = new byte[1170];
+  readonly byte[] spectatorPacket = new byte[SpectatorPacketBytes];
   readonly Dictionary<string, double> spectatorSubscribers = new(StringComparer.Ordinal);
   readonly Queue<SpectatorJudgement> spectatorEvents = new();
   readonly Dictionary<Guid, Download> mapDownloads = new();
   readonly Dictionary<Guid, Upload> mapUploads = new();
   readonly Dictionary<Guid, QueuedUpload> waitingUploads = new();
   readonly Dictionary<Guid, CompletedAck> completedMapAcks = new();
-  readonly byte[] transferPacket = new byte[1170];
+  readonly byte[] transferPacket = new byte[TransferPacket];
   /// <summary>
   /// Transfer bandwidth budget, starting at 299520 bytes of credit; transferCreditAt marks when the
   /// credit was last topped up.

@@ -140,7 +140,7 @@ public partial class GameUI : MonoBehaviour {
             // taken to be the last child that Avatar appended.
             if(!row.avatar||row.avatarPath!=picture){
                 if(row.avatar)Drop(row.avatar);row.avatarPath=picture;
-                float avatarSize=featured?30:26,rowHeight=featured?44:38;
+                float avatarSize=featured?30:26,rowHeight=featured?FeaturedMatchLeaderboardRowHeight:DefaultMatchLeaderboardRowHeight;
                 Avatar(row.rect,picture,32,(rowHeight-avatarSize)*.5f,avatarSize);
                 row.avatar=(RectTransform)row.rect.GetChild(row.rect.childCount-1);
                 row.avatar.name="Match leaderboard avatar "+id;
