@@ -41,7 +41,7 @@ namespace HopSlash
         static bool ValidField(string value)
         {
             if (string.IsNullOrWhiteSpace(value) || value.Any(char.IsControl)) return false;
-            try { return new UTF8Encoding(false, true).GetByteCount(value) <= 128; }
+            try { return StrictUtf8.GetByteCount(value) <= 128; }
             catch (EncoderFallbackException) { return false; }
         }
 
