@@ -48,7 +48,7 @@ namespace HopSlash
                 caption.resizeTextForBestFit = false;
                 bool centered = caption.alignment == TextAnchor.MiddleCenter || caption.alignment == TextAnchor.UpperCenter || caption.alignment == TextAnchor.LowerCenter;
                 // Centred text moves right by about half of LeadingWidth. Other alignments move by
-                // the full 29 units, and line 52 narrows the rect by the same amount so the right
+                // the full 29 units, and the rect is narrowed below by the same amount so the right
                 // edge stays put.
                 caption.rectTransform.anchoredPosition = originalPosition + Vector2.right * (centered ? 14.5f : LeadingWidth);
                 caption.rectTransform.sizeDelta = originalSize - (centered ? Vector2.zero : Vector2.right * LeadingWidth);
