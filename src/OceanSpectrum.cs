@@ -117,10 +117,10 @@ namespace HopSlash
             };
             band.initial.SetPixels(data);
             band.initial.Apply(false, true);
-            band.a = Buffer("Ocean spectrum A");
-            band.b = Buffer("Ocean spectrum B");
-            band.c = Buffer("Ocean transform A");
-            band.d = Buffer("Ocean transform B");
+            band.spectrumA = Buffer("Ocean spectrum A");
+            band.spectrumB = Buffer("Ocean spectrum B");
+            band.transformA = Buffer("Ocean transform A");
+            band.transformB = Buffer("Ocean transform B");
             band.displacement = Buffer("Ocean displacement " + length, true);
             band.normal = Buffer("Ocean normals " + length, true);
             return band;
@@ -137,13 +137,13 @@ namespace HopSlash
                 Band band = bands[i];
                 shader.SetFloat("Length", band.length);
                 shader.SetTexture(evolve, "Initial", band.initial);
-                shader.SetTexture(evolve, "OutputA", band.a);
-                shader.SetTexture(evolve, "OutputB", band.b);
+                shader.SetTexture(evolve, "OutputA", band.spectrumA);
+                shader.SetTexture(evolve, "OutputB", band.spectrumB);
                 shader.Dispatch(evolve, Size / 8, Size / 8, 1);
 
                 // Ping-pong pair: each inverse step reads one pair and writes the other, then they
                 // swap, so after 16 steps the result sits in inA/inB.
-                var inA = band.a; var inB = band.b; var outA = band.c; var outB = band.d;
+                var inA = band.spectrumA; var inB = band.spectrumB; var outA = band.transformA; var outB = band.transformB;
                 for (int axis = 0; axis < 2; axis++)
                 for (int step = 0; step < 8; step++)
                 {
@@ -179,7 +179,7 @@ namespace HopSlash
             foreach (var band in bands)
             {
                 UnityEngine.Object.Destroy(band.initial);
-                foreach (var texture in new[] {band.a, band.b, band.c, band.d, band.displacement, band.normal})
+                foreach (var texture in new[] {band.spectrumA, band.spectrumB, band.transformA, band.transformB, band.displacement, band.normal})
                 { texture.Release(); UnityEngine.Object.Destroy(texture); }
             }
             UnityEngine.Object.Destroy(shader);
@@ -189,7 +189,7 @@ namespace HopSlash
         {
             public float length;
             public Texture2D initial;
-            public RenderTexture a, b, c, d, displacement, normal;
+            public RenderTexture spectrumA, spectrumB, transformA, transformB, displacement, normal;
         }
     }
 }

@@ -394,11 +394,11 @@ public sealed class SkyRuinsStage : MonoBehaviour {
             a.root.localPosition=new Vector3(sign*inner,-innerDrop,R(-14f,14f));
             float outerDrop=Mathf.Max(42f,ho*R(.44f,.59f));
             b.root.localPosition=new Vector3(sign*outer,-outerDrop,R(-24f,24f));
-            Vector3 outerOffset=b.root.localPosition; float laterOffset=Mathf.Abs(outerOffset.x-a.root.localPosition.x);
+            Vector3 outerOffset=b.root.localPosition; float lateralOffset=Mathf.Abs(outerOffset.x-a.root.localPosition.x);
             // Limits the outer tower's z offset to 0.9 × its lateral distance. This keeps the pair
             // within about 42° of the x axis, so side bridges run across the skyway rather than
             // along it.
-            outerOffset.z=a.root.localPosition.z+Mathf.Clamp(outerOffset.z-a.root.localPosition.z,-0.9f*laterOffset,0.9f*laterOffset);
+            outerOffset.z=a.root.localPosition.z+Mathf.Clamp(outerOffset.z-a.root.localPosition.z,-0.9f*lateralOffset,0.9f*lateralOffset);
             b.root.localPosition=outerOffset;
             if(facing){
                 // Facing pairs use fixed drops, matching the height targets computed above, so
@@ -499,14 +499,14 @@ public sealed class SkyRuinsStage : MonoBehaviour {
         SunDirection=SolarDirectionAt(DayPhase); MoonDirection=-SunDirection;
         SunElevationDegrees=Mathf.Asin(Mathf.Clamp(SunDirection.y,-1f,1f))*Mathf.Rad2Deg;
         SunAzimuthDegrees=Mathf.Repeat(Mathf.Atan2(SunDirection.x,SunDirection.z)*Mathf.Rad2Deg,360f);
-        float moonEvaluation=Mathf.Asin(Mathf.Clamp(MoonDirection.y,-1f,1f))*Mathf.Rad2Deg;
+        float moonElevation=Mathf.Asin(Mathf.Clamp(MoonDirection.y,-1f,1f))*Mathf.Rad2Deg;
         float day=DaylightAt(SunElevationDegrees), twilight=TwilightAt(SunElevationDegrees);
         // sunCycle runs 0 at noon to 1 at midnight, choosing evening colours in the afternoon and
         // dawn colours toward morning.
         float sunCycle=Mathf.SmoothStep(0,1,.5f-.5f*Mathf.Sin((DayPhase-.25f)*Mathf.PI*2f));
         // Moonlight fades out as daylight rises, so the two lights never compete at full strength
         // in daytime.
-        float sunVisibility=HorizonVisibility(SunElevationDegrees), moonVisibility=HorizonVisibility(moonEvaluation)*(1-day);
+        float sunVisibility=HorizonVisibility(SunElevationDegrees), moonVisibility=HorizonVisibility(moonElevation)*(1-day);
         Shader.SetGlobalVector("_SkyRuinsSunDirection",SunDirection);
         Shader.SetGlobalVector("_SkyRuinsMoonDirection",MoonDirection);
         Shader.SetGlobalFloat("_SkyRuinsSunVisibility",sunVisibility);
@@ -535,7 +535,7 @@ public sealed class SkyRuinsStage : MonoBehaviour {
         sunlight.transform.rotation=Quaternion.LookRotation(-SunDirection,Vector3.up);
         moonlight.transform.rotation=Quaternion.LookRotation(-MoonDirection,Vector3.up);
         sunlight.shadowStrength=.76f*Mathf.SmoothStep(0f,1f,Mathf.InverseLerp(.3f,7f,SunElevationDegrees));
-        moonlight.shadowStrength=.82f*Mathf.SmoothStep(0f,1f,Mathf.InverseLerp(.3f,7f,moonEvaluation));
+        moonlight.shadowStrength=.82f*Mathf.SmoothStep(0f,1f,Mathf.InverseLerp(.3f,7f,moonElevation));
         sunlight.color=SolarTransmission(SunElevationDegrees); sunlight.intensity=2.8f*sunVisibility;
         moonlight.color=new Color(.36f,.66f,1f); moonlight.intensity=2.4f*moonVisibility;
         // Lights below visibility are disabled rather than left at near-zero intensity.

@@ -48,21 +48,21 @@ public class StageRenderer:MonoBehaviour {
   noteOutlineMaterial.SetFloat("_NearDistance",6);noteOutlineMaterial.SetFloat("_FarWidthScale",0.12f);
   noteOutlineMaterial.enableInstancing=true;ownedMaterials.Add(noteOutlineMaterial);
   for(int i=0;i<rainbowOutlineMaterials.Length;i++){
-   Material haloMaterial=new Material(noteOutlineMaterial);
+   Material outlineMaterial=new Material(noteOutlineMaterial);
    // Hue is evenly distributed, so any number of steps spans the full wheel.
    Color colour=Color.HSVToRGB(i/(float)rainbowOutlineMaterials.Length,1,1);
-   haloMaterial.SetColor("_OutlineColor",colour);haloMaterial.SetFloat("_Width",.8f);
-   haloMaterial.SetFloat("_Intensity",2.2f);haloMaterial.SetFloat("_CoreMix",1);
-   Material coreMaterial=new Material(haloMaterial);
-   coreMaterial.SetFloat("_Width",4.2f);coreMaterial.SetFloat("_Intensity",1);
-   coreMaterial.SetFloat("_CoreMix",0);coreMaterial.SetColor("_OutlineColor",colour);
+   outlineMaterial.SetColor("_OutlineColor",colour);outlineMaterial.SetFloat("_Width",.8f);
+   outlineMaterial.SetFloat("_Intensity",2.2f);outlineMaterial.SetFloat("_CoreMix",1);
+   Material haloMaterial=new Material(outlineMaterial);
+   haloMaterial.SetFloat("_Width",4.2f);haloMaterial.SetFloat("_Intensity",1);
+   haloMaterial.SetFloat("_CoreMix",0);haloMaterial.SetColor("_OutlineColor",colour);
    // The 4.2-wide material draws at the base queue and the 0.8-wide one at the queue after it, so
    // the narrow layer lands on top.
-   coreMaterial.renderQueue=noteOutlineMaterial.renderQueue;haloMaterial.renderQueue=noteOutlineMaterial.renderQueue+1;
+   haloMaterial.renderQueue=noteOutlineMaterial.renderQueue;outlineMaterial.renderQueue=noteOutlineMaterial.renderQueue+1;
    // The 0.8-wide, 2.2-intensity material is stored in rainbowOutlineMaterials. The 4.2-wide one
    // is stored in rainbowHaloMaterials.
-   haloMaterial.enableInstancing=true;rainbowOutlineMaterials[i]=haloMaterial;ownedMaterials.Add(haloMaterial);
-   coreMaterial.enableInstancing=true;rainbowHaloMaterials[i]=coreMaterial;ownedMaterials.Add(coreMaterial);
+   outlineMaterial.enableInstancing=true;rainbowOutlineMaterials[i]=outlineMaterial;ownedMaterials.Add(outlineMaterial);
+   haloMaterial.enableInstancing=true;rainbowHaloMaterials[i]=haloMaterial;ownedMaterials.Add(haloMaterial);
   }
  }
  internal void ConfigureNoteOutlinePresentation(bool postProcessing){
