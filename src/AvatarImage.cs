@@ -212,26 +212,26 @@ namespace HopSlash
             // from those two places rather than the user's PATH.
             start.EnvironmentVariables["PATH"] = tools + Path.PathSeparator +
                 Environment.GetFolderPath(Environment.SpecialFolder.System);
-            using var guard = new System.Diagnostics.Process { StartInfo = start };
+            using var process = new System.Diagnostics.Process { StartInfo = start };
             // Until Start succeeds, dispose/cancel must not signal an unrelated reused PID.
-            guard.Start();
+            process.Start();
             using var registration = timeout.Token.Register(() =>
             {
                 try
                 {
-                    if (!guard.HasExited) guard.Kill();
+                    if (!process.HasExited) process.Kill();
                 }
                 catch (InvalidOperationException) { }
                 catch (System.ComponentModel.Win32Exception) { }
             });
-            var output = ReadConvertedBytes(guard.StandardOutput.BaseStream, timeout.Token);
-            var errors = ReadErrors(guard.StandardError);
+            var output = ReadConvertedBytes(process.StandardOutput.BaseStream, timeout.Token);
+            var errors = ReadErrors(process.StandardError);
             // Decode and exit concurrently, even when a small PNG exceeds the pipe buffer.
-            var input = WriteImage(guard.StandardInput.BaseStream, bytes, timeout.Token);
+            var input = WriteImage(process.StandardInput.BaseStream, bytes, timeout.Token);
             // Waiting for exit runs while the three stream tasks are still in flight. If the
             // output were read only after exit, ffmpeg could block on a full stdout pipe and never
             // exit.
-            await Task.Run(guard.WaitForExit).ConfigureAwait(false);
+            await Task.Run(process.WaitForExit).ConfigureAwait(false);
             // A failing stream task surfaces here. When the caller's token fired it becomes
             // OperationCanceledException, and when only the 15 s limit fired it becomes a
             // TimeoutException.
@@ -246,7 +246,7 @@ namespace HopSlash
                 throw new TimeoutException("画像の読み込みに時間がかかりすぎました。別の画像を選んでください");
             // A PNG shorter than 33 bytes cannot hold the signature plus the IHDR chunk that
             // ReadHeader requires, so it is treated as a failed conversion.
-            if (guard.ExitCode != 0 || output.Result.Length < 33)
+            if (process.ExitCode != 0 || output.Result.Length < 33)
                 throw new ArgumentException("WebP画像を読み込めませんでした。画像を保存し直してください");
             return output.Result;
         }
