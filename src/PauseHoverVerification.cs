@@ -92,7 +92,7 @@ namespace HopSlash
             Check(buttons.Select(b => b.name).SequenceEqual(
                 new[] { "Button RESUME", "Button RETRY", "Button BACK TO MENU" }),
                 description + " preserves the existing labels and action order");
-            RectTransform home = (RectTransform)buttons[0].transform.parent;
+            RectTransform pauseMenu = (RectTransform)buttons[0].transform.parent;
             Check(buttons.All(b =>
             {
                 RectTransform rect = (RectTransform)b.transform;
@@ -100,8 +100,8 @@ namespace HopSlash
                 // Assumes each button is anchored at the parent's top-left with y growing
                 // downward, so its rectangle must fit within 0..width and 0..height of the Pause
                 // container.
-                return pos.x >= 0 && pos.x + rect.rect.width <= home.rect.width &&
-                       -pos.y >= 0 && -pos.y + rect.rect.height < home.rect.height;
+                return pos.x >= 0 && pos.x + rect.rect.width <= pauseMenu.rect.width &&
+                       -pos.y >= 0 && -pos.y + rect.rect.height < pauseMenu.rect.height;
             }), description + " keeps all complete hit rectangles inside the viewport");
         }
         IEnumerator Capture(string name, int width = 1920, int height = 1080)

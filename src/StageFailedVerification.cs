@@ -94,15 +94,15 @@ namespace HopSlash
             // them by hand. A child IEnumerator is pushed and stepped here instead of being handed
             // to Unity, and only plain yield values such as null or wait objects are passed on to
             // Unity.
-            var guard=new Stack<IEnumerator>();
-            guard.Push(Run());
-            while(guard.Count>0)
+            var routines=new Stack<IEnumerator>();
+            routines.Push(Run());
+            while(routines.Count>0)
             {
                 bool advanced=false;object value=null;Exception error=null;
                 try
                 {
-                    advanced=guard.Peek().MoveNext();
-                    if(advanced)value=guard.Peek().Current;
+                    advanced=routines.Peek().MoveNext();
+                    if(advanced)value=routines.Peek().Current;
                 }
                 catch(Exception e)
                 {
@@ -117,19 +117,19 @@ namespace HopSlash
                 }
                 if(!advanced)
                 {
-                    var finished=guard.Pop() as IDisposable;
+                    var finished=routines.Pop() as IDisposable;
                     if(finished!=null) finished.Dispose();
                 }
-                else if(value is IEnumerator child)guard.Push(child);
+                else if(value is IEnumerator child)routines.Push(child);
                 else yield return value;
             }
             // Disposing the iterators left on the stack runs their pending finally blocks. A
             // failure during disposal is recorded and does not stop the cleanup of the others.
-            while(guard.Count>0)
+            while(routines.Count>0)
             {
                 try
                 {
-                    var iterator=guard.Pop() as IDisposable;
+                    var iterator=routines.Pop() as IDisposable;
                     if(iterator!=null) iterator.Dispose();
                 }
                 catch(Exception e)

@@ -49,20 +49,20 @@ namespace HopSlash
             foreach (float scale in new[]{.85f,1f,1.15f}) foreach (int step in Enumerable.Range(0,8))
             {
                 var mid=CutCase(Vector2.zero,0,step,scale,false);
-                actualGeometry &= mid.hit==1 && mid.pts==1 && mid.ms==500;
+                actualGeometry &= mid.hits==1 && mid.perfects==1 && mid.score==500;
                 var diagonal=CutCase(new Vector2(.36f,.36f),0,step,scale,false);
-                actualGeometry &= diagonal.hit==1 && diagonal.pts==1;
+                actualGeometry &= diagonal.hits==1 && diagonal.perfects==1;
                 var corner=CutCase(new Vector2(.4f,.4f),0,step,scale,false);
-                fourCorners &= corner.hit==1 && corner.dir==1 && corner.ms==100;
+                fourCorners &= corner.hits==1 && corner.goods==1 && corner.score==100;
             }
             Check(actualGeometry && fourCorners,"Actual blade collisions classify centre/corner correctly at all eight rotations and three note sizes");
             // Offsets of ±.1 lie inside the fixed reach, so timing must not change the score.
             var early=CutCase(Vector2.zero,-.1f,0,1,false); var onTime=CutCase(Vector2.zero,0,0,1,false); var late=CutCase(Vector2.zero,.1f,0,1,false);
-            Check(early.pts==1 && onTime.pts==1 && late.pts==1 && early.ms==late.ms, "Early, on-time and late centre cuts within the fixed physical reach have identical PERFECT scores");
+            Check(early.perfects==1 && onTime.perfects==1 && late.perfects==1 && early.score==late.score, "Early, on-time and late centre cuts within the fixed physical reach have identical PERFECT scores");
             // An offset of .2 lies beyond that reach and must yield no hit.
             var outsideReach=CutCase(Vector2.zero,.2f,0,1,false);
-            Check(outsideReach.hit==0, "Notes outside physical saber reach cannot be cut");
-            Check(CutCase(Vector2.zero,0,0,1,true).hit==0 && CutCase(Vector2.zero,0,-1,1,true).hit==1,"Direction arrows still reject reversed cuts while dots accept them");
+            Check(outsideReach.hits==0, "Notes outside physical saber reach cannot be cut");
+            Check(CutCase(Vector2.zero,0,0,1,true).hits==0 && CutCase(Vector2.zero,0,-1,1,true).hits==1,"Direction arrows still reject reversed cuts while dots accept them");
             ((MethodInfo)typeof(HopSlashApp).GetMethod("ClearNotes",flags)).Invoke(app,null);
             app.Settings = JsonUtility.FromJson<GameSettings>(original); app.Difficulty=originalDifficulty; app.ApplySettings(false);
 
@@ -95,10 +95,10 @@ namespace HopSlash
         }
 
         /// <summary>
-        /// One probe cut through the real collision path (ProcessProbe): hit is the number of
-        /// notes cut, pts the PERFECT count, dir the GOOD count and ms the single-note score.
+        /// One probe cut through the real collision path (ProcessProbe): hits counts the notes cut,
+        /// perfects the PERFECT count, goods the GOOD count and score the single-note score.
         /// </summary>
-        (int hit, int pts, int dir, long ms) CutCase(Vector2 local, float offset, int direction, float size, bool reverse)
+        (int hits, int perfects, int goods, long score) CutCase(Vector2 local, float offset, int direction, float size, bool reverse)
         {
             var flags=BindingFlags.Instance|BindingFlags.NonPublic;
             var live=(List<HopSlashApp.LiveNote>)typeof(HopSlashApp).GetField("active",flags).GetValue(app);

@@ -43,7 +43,7 @@ namespace HopSlash
 			Check(missed.Score < complete.Score && new RunScoring(100, 0, 1f).Score == 0,
 				"Misses lose the missed note's score and reset later combo bonuses; zero hits score zero");
 			bool reversing = true, balanced = true, alternating = true, noOverlap = true, outwardSeparation = true, reversedPair = true;
-			int charts = 0, reversals = 0, checkedPairs = 0, diagonalPassages = 0;
+			int charts = 0, diagonals = 0, checkedPairs = 0, diagonalPassages = 0;
 			// Only cached analyses whose file names end in "-v5.json" are read; with no matching
 			// files the counters stay zero and the reversal, dot and separation checks fail.
 			foreach (string path in Directory.GetFiles(Path.Combine(GameStorage.Root, "Cache"), "*-v5.json")) {
@@ -88,10 +88,10 @@ namespace HopSlash
 					alternating &= notes.Zip(notes.Skip(1), (a, b) => b.time - a.time).All(delta => delta > .001f);
 					// An odd direction value is a diagonal, so this counts diagonals that remain
 					// after the reversal rule.
-					reversals += directional.Count(n => n.direction % 2 == 1); charts++;
+					diagonals += directional.Count(n => n.direction % 2 == 1); charts++;
 				}
 			}
-			Check(reversing && reversals > 10, "All " + charts + " cached directional charts reverse each stroke while retaining diagonals");
+			Check(reversing && diagonals > 10, "All " + charts + " cached directional charts reverse each stroke while retaining diagonals");
 			Check(balanced, "Every cached chart distributes notes across all three rows without an upper-row bias");
 			Check(alternating, "Accented pairs have distinct arrival times instead of simultaneous hit planes");
 			Check(reversedPair && checkedPairs > 0, "Dots preserve the latent reversal: arrow-dot-arrow has matching outer arrow directions");

@@ -99,10 +99,10 @@ namespace HopSlash
             // the original values can still be restored.
             var originalSettings = JsonUtility.ToJson(app.Settings);
             var allVisible = true;
-            foreach (var viewpoint in new float[]{60f, 90f})
+            foreach (var fov in new float[]{60f, 90f})
                 foreach (var distance in new float[]{2.8f, 5f})
                 {
-                    app.Settings.fov = viewpoint;
+                    app.Settings.fov = fov;
                     app.Settings.hitDistance = distance;
                     app.Settings.noteSize = 1.15f;
                     app.ApplySettings(false);
@@ -110,20 +110,20 @@ namespace HopSlash
                     // The margin follows the layout scale, so the clearance grows with the stage
                     // rather than staying fixed in world units.
                     var margin = .759f * scale;
-                    // These are the two opposite outer notes. The top one is checked against the
-                    // bottom and left edges, and the bottom one against the top and right edges.
-                    var top = app.Stage.NotePosition(new SlashNote{x = -1.725f, y = .9f}, 0f);
-                    var bottom = app.Stage.NotePosition(new SlashNote{x = 1.725f, y = 3.2f}, 0f);
+                    // Two opposite outer notes: the lower-left one is checked against the bottom
+                    // and left edges, and the upper-right one against the top and right edges.
+                    var lowerLeft = app.Stage.NotePosition(new SlashNote{x = -1.725f, y = .9f}, 0f);
+                    var upperRight = app.Stage.NotePosition(new SlashNote{x = 1.725f, y = 3.2f}, 0f);
                     app.Stage.Saber(new Vector2(Screen.width * .5f, 0f), true);
                     // Each screen-edge aim must place the blade beyond the note edge plus the
                     // margin. One miss in any of the four combinations fails the whole check.
-                    allVisible &= app.Stage.BladeStart.y < top.y - margin;
+                    allVisible &= app.Stage.BladeStart.y < lowerLeft.y - margin;
                     app.Stage.Saber(new Vector2(Screen.width * .5f, Screen.height), true);
-                    allVisible &= app.Stage.BladeStart.y > bottom.y + margin;
+                    allVisible &= app.Stage.BladeStart.y > upperRight.y + margin;
                     app.Stage.Saber(new Vector2(0f, Screen.height * .5f), true);
-                    allVisible &= Mathf.Min(app.Stage.BladeStart.x, app.Stage.BladeEnd.x) < top.x - margin;
+                    allVisible &= Mathf.Min(app.Stage.BladeStart.x, app.Stage.BladeEnd.x) < lowerLeft.x - margin;
                     app.Stage.Saber(new Vector2(Screen.width, Screen.height * .5f), true);
-                    allVisible &= Mathf.Max(app.Stage.BladeStart.x, app.Stage.BladeEnd.x) > bottom.x + margin;
+                    allVisible &= Mathf.Max(app.Stage.BladeStart.x, app.Stage.BladeEnd.x) > upperRight.x + margin;
                 }
             // The blade is hidden before settings are restored, so the probe swing does not stay
             // on screen.
@@ -164,8 +164,8 @@ namespace HopSlash
             {
                 // Files without events are skipped and do not count toward the two-song minimum.
                 var analysis = JsonUtility.FromJson<SongAnalysis>(File.ReadAllText(file)); if (analysis.events == null) continue;
-                // Masks 0 to 6 cover the seven difficulties named in the check message.
-                foreach (var mask in Enumerable.Range(0, 7)) allCachedChartsCompliant &= CenterRecovery(ChartGenerator.Generate(analysis, mask, 0f, true));
+                // Difficulties 0 to 6 cover the seven named in the check message.
+                foreach (var difficulty in Enumerable.Range(0, 7)) allCachedChartsCompliant &= CenterRecovery(ChartGenerator.Generate(analysis, difficulty, 0f, true));
                 cachedChartCount++;
             }
             // At least two cached songs are required, so an empty cache cannot pass by default.
@@ -245,15 +245,15 @@ namespace HopSlash
             Check(slider.targetGraphic is CircleGraphic, "Menu volume thumb is round");
             // The press test uses the MODS footer button. Its anchored position must not move
             // while its surface graphic animates.
-            var play = footerButtons.First(b => b.name == "Button MODS"); var press = play.GetComponent<ButtonPressMotion>();
-            var rect = (RectTransform)play.transform; var origin = rect.anchoredPosition;
+            var mods = footerButtons.First(b => b.name == "Button MODS"); var press = mods.GetComponent<ButtonPressMotion>();
+            var rect = (RectTransform)mods.transform; var origin = rect.anchoredPosition;
             press.OnPointerDown(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
             yield return new WaitForSecondsRealtime(.08f);
-            Check(((GlassSurface)play.targetGraphic).press > .5f && rect.anchoredPosition == origin,
+            Check(((GlassSurface)mods.targetGraphic).press > .5f && rect.anchoredPosition == origin,
                 "Button surface presses inward while its hit rectangle stays fixed");
             press.OnPointerUp(new PointerEventData(EventSystem.current));
             yield return new WaitForSecondsRealtime(.2f);
-            Check(((GlassSurface)play.targetGraphic).press < .01f, "Button release eases back to rest");
+            Check(((GlassSurface)mods.targetGraphic).press < .01f, "Button release eases back to rest");
 
             // A random suffix keeps these names from clashing with collections that already exist.
             var nameA = "QA collection " + Guid.NewGuid().ToString("N").Substring(0, 6);
@@ -293,7 +293,7 @@ namespace HopSlash
             yield return Capture("revision-visual-settings.png");
             // Cycles all eight note colours through ApplySettings, so each one is applied at least
             // once.
-            foreach (var note in Enumerable.Range(0, 8)) { app.Settings.noteColor = note; app.ApplySettings(false); }
+            foreach (var colour in Enumerable.Range(0, 8)) { app.Settings.noteColor = colour; app.ApplySettings(false); }
             Check(GameSettings.NoteColors.Distinct().Count() == 8, "Eight distinct note material colours are available");
             var architecture = app.Stage.GetComponentInChildren<ArchitectureStage>();
             if (!architecture) architecture = FindAnyObjectByType<ArchitectureStage>();
