@@ -251,12 +251,12 @@ namespace HopSlash
                 for (var y = Screen.height / 2 - 40; y < Screen.height / 2 + 40; y++)
                     for (var x = Screen.width / 2 - 70; x < Screen.width / 2 + 70; x++)
                     {
-                        var index2 = y * Screen.width + x;
-                        darkEnergy += dp[index2].r + dp[index2].g + dp[index2].b;
-                        glowEnergy += gp[index2].r + gp[index2].g + gp[index2].b;
-                        totals[0] += gp[index2].r;
-                        totals[1] += gp[index2].g;
-                        totals[2] += gp[index2].b;
+                        var pixel = y * Screen.width + x;
+                        darkEnergy += dp[pixel].r + dp[pixel].g + dp[pixel].b;
+                        glowEnergy += gp[pixel].r + gp[pixel].g + gp[pixel].b;
+                        totals[0] += gp[pixel].r;
+                        totals[1] += gp[pixel].g;
+                        totals[2] += gp[pixel].b;
                     }
                 // Glow must lift the window's summed RGB by at least 15 percent, and above 10000
                 // in absolute terms, so a near-black note cannot pass on ratio alone.
@@ -458,11 +458,11 @@ namespace HopSlash
                 for (var y = height / 2 - 240; y < height / 2 + 240; y++)
                     for (var x = width / 2 - 300; x < width / 2 + 300; x++)
                     {
-                        var index2 = y * width + x;
+                        var pixel = y * width + x;
                         // Strict red pixel: red of at least 220, green and blue of at most 30.
-                        if (b[index2].r < 220 || b[index2].g > 30 || b[index2].b > 30) continue;
-                        if (!Body(a[index2], background)) outside++;
-                        else if (Body(a[index2 - 5], background) && Body(a[index2 + 5], background) && Body(a[index2 - 5 * width], background) && Body(a[index2 + 5 * width], background)) interior++;
+                        if (b[pixel].r < 220 || b[pixel].g > 30 || b[pixel].b > 30) continue;
+                        if (!Body(a[pixel], background)) outside++;
+                        else if (Body(a[pixel - 5], background) && Body(a[pixel + 5], background) && Body(a[pixel - 5 * width], background) && Body(a[pixel + 5 * width], background)) interior++;
                     }
                 // The same outside/interior limits as the white pass, applied to red pixels only.
                 Check(outside > 100 && interior < 15, $"one red hue follows only the outer {views[index]} silhouette, with no rainbow stripes or internal face-edge lines / outside={outside} interior={interior}");
@@ -496,8 +496,8 @@ namespace HopSlash
                 rainbowMaterials.Add(hueMaterial);
                 // Expected hue for chart position index: index % 17 over 17, so index 8 gives
                 // about .47 and index 17 wraps back to red.
-                var actual = Color.HSVToRGB((index % 17) / 17f, 1f, 1f);
-                stableHue &= Vector3.Distance(new Vector3(actual.r, actual.g, actual.b), new Vector3(hueMaterial.GetColor("_OutlineColor").r, hueMaterial.GetColor("_OutlineColor").g, hueMaterial.GetColor("_OutlineColor").b)) < .0001f;
+                var expected = Color.HSVToRGB((index % 17) / 17f, 1f, 1f);
+                stableHue &= Vector3.Distance(new Vector3(expected.r, expected.g, expected.b), new Vector3(hueMaterial.GetColor("_OutlineColor").r, hueMaterial.GetColor("_OutlineColor").g, hueMaterial.GetColor("_OutlineColor").b)) < .0001f;
                 // Neighbouring chart notes must never share a hue material, including 16 to 17
                 // across the wrap.
                 if (index > 0) sequential &= !ReferenceEquals(rainbowMaterials[index - 1], hueMaterial);
@@ -542,12 +542,12 @@ namespace HopSlash
             Check(mirrorStable, "MIRROR copies positions and directions without changing rainbow order, including simultaneous notes");
             // After the object is despawned and taken from the pool again,
             // the exact same logical note returns to its hue.
-            var recycleChart = new SlashNote { time = 7.231f, x = -1.725f, y = 3.2f, direction = 5 };
-            var firstRecycleObject = app.Stage.SpawnNote(recycleChart);
+            var recycleNote = new SlashNote { time = 7.231f, x = -1.725f, y = 3.2f, direction = 5 };
+            var firstRecycleObject = app.Stage.SpawnNote(recycleNote);
             firstRecycleObject.transform.position = Vector3.one * 1000f;
             var recycledMaterial = firstRecycleObject.transform.Find("Crystal/White note silhouette").GetComponent<MeshRenderer>().sharedMaterial;
             app.Stage.Despawn(firstRecycleObject);
-            var recycledObject = app.Stage.SpawnNote(recycleChart);
+            var recycledObject = app.Stage.SpawnNote(recycleNote);
             recycledObject.transform.position = Vector3.one * 1000f;
             // The pool hands back the same GameObject, and it must come back with the same hue
             // material.
@@ -699,7 +699,7 @@ namespace HopSlash
             var cellHeight = 920f / rows;
             // World height of one pixel at 5 m, for example 2 * tan(30°) * 5 / 1080 ≈ .00535 at
             // FOV 60. It only holds for notes placed at depth 5.
-            var radius = 2f * Mathf.Tan(camera.fieldOfView * Mathf.Deg2Rad * .5f) * 5f / 1080f; // world size of one pixel at 5m
+            var pixelSize = 2f * Mathf.Tan(camera.fieldOfView * Mathf.Deg2Rad * .5f) * 5f / 1080f; // world size of one pixel at 5m
             for (var row = 0; row < rows; row++)
             {
                 var body = new Material(Resources.Load<Shader>("NoteLit"));
@@ -717,7 +717,7 @@ namespace HopSlash
                     note.transform.position = camera.ScreenToWorldPoint(new Vector3(60f + (column + .5f) * cellWidth, 80f + (rows - row - .5f) * cellHeight, 5f));
                     note.transform.rotation = Quaternion.identity;
                     // 42px body at the review projection.
-                    note.transform.localScale = Vector3.one * (42f * radius / .91f);
+                    note.transform.localScale = Vector3.one * (42f * pixelSize / .91f);
                     note.transform.Find("Direction").gameObject.SetActive(false);
                     // Per-row fixture body material. It is swapped back before despawn.
                     note.transform.Find("Crystal").GetComponent<Renderer>().sharedMaterial = body;
@@ -727,11 +727,11 @@ namespace HopSlash
             }
             // Restrict this camera's volumes to an isolated review profile
             // on the note layer.
-            var gallery = camera.GetUniversalAdditionalCameraData();
-            var reviewLayerMask = gallery.volumeLayerMask;
+            var cameraData = camera.GetUniversalAdditionalCameraData();
+            var savedVolumeLayerMask = cameraData.volumeLayerMask;
             // Only volumes on layer 30 affect this camera, so the review profile replaces any
             // scene volume.
-            gallery.volumeLayerMask = 1 << 30; // this same camera, not the real scene
+            cameraData.volumeLayerMask = 1 << 30; // this same camera, not the real scene
             var reviewVolumeObject = new GameObject("Isolated rainbow HDR and bloom review", typeof(Volume));
             reviewVolumeObject.layer = 30;
             var reviewVolume = reviewVolumeObject.GetComponent<Volume>();
@@ -747,7 +747,7 @@ namespace HopSlash
             bloom.scatter.Override(.5f);
             bloom.clamp.Override(8f);
             reviewVolume.profile.Add<Tonemapping>(false).mode.Override(TonemappingMode.ACES);
-            gallery.renderPostProcessing = false;
+            cameraData.renderPostProcessing = false;
             ApplyOutline(app, false);
             app.Stage.ConfigureNoteOutlinePresentation(false); // deterministic LOW/no-post render
             yield return null;
@@ -768,7 +768,7 @@ namespace HopSlash
             var coreMask = ScreenCapture.CaptureScreenshotAsTexture();
             foreach (var note in notes) note.transform.Find("Crystal/Note silhouette colour halo").gameObject.SetActive(true);
 
-            gallery.renderPostProcessing = true; // actual shipped ACES path
+            cameraData.renderPostProcessing = true; // actual shipped ACES path
             app.Stage.ConfigureNoteOutlinePresentation(true);
             // Two frames after enabling post, so the post stack and volume change are applied
             // before the capture.
@@ -834,8 +834,8 @@ namespace HopSlash
                                 var modeKey = (nativeColor.r << 16) | (nativeColor.g << 8) | nativeColor.b;
                                 nativeRimCounts.TryGetValue(modeKey, out var modeCount);
                                 nativeRimCounts[modeKey] = modeCount + 1;
-                                var originalColor = postPixels[index];
-                                postRimRGBSum += new Vector3(originalColor.r, originalColor.g, originalColor.b);
+                                var postColor = postPixels[index];
+                                postRimRGBSum += new Vector3(postColor.r, postColor.g, postColor.b);
                                 cell.postRimPixels++;
                             }
                             // Moderate gates after ACES tonemapping on the
@@ -847,8 +847,8 @@ namespace HopSlash
                             // core-only render and measure that same screen region
                             // in the real ACES output.
                             Color.RGBToHSV(coreMaskPixels[index], out _, out var coreSaturation, out var coreValue);
-                            var removedWhiteCore = coreValue > .75f && coreSaturation < .2f;
-                            if (removedWhiteCore)
+                            var inWhiteCore = coreValue > .75f && coreSaturation < .2f;
+                            if (inWhiteCore)
                             {
                                 Color.RGBToHSV(postPixels[index], out _, out var appliedSaturation, out var appliedValue);
                                 cell.nativeWhiteCorePixels++;
@@ -869,12 +869,12 @@ namespace HopSlash
                             if (weakPixels[index].r + weakPixels[index].g + weakPixels[index].b > postNoBloomPixels[index].r + postNoBloomPixels[index].g + postNoBloomPixels[index].b + 9) cell.weakBloomPixels++;
                         }
                     }
-                var modeKey2 = 0;
+                var modalKey = 0;
                 // Strict greater-than keeps the first key on ties. With no rim pixels the key
                 // stays 0 and nativeModePixels stays 0, which fails the later check for more than
                 // 15.
-                foreach (var count in nativeRimCounts) if (count.Value > cell.nativeModePixels) { modeKey2 = count.Key; cell.nativeModePixels = count.Value; }
-                cell.nativeRimRgb = new[] { (modeKey2 >> 16) & 255, (modeKey2 >> 8) & 255, modeKey2 & 255 };
+                foreach (var count in nativeRimCounts) if (count.Value > cell.nativeModePixels) { modalKey = count.Key; cell.nativeModePixels = count.Value; }
+                cell.nativeRimRgb = new[] { (modalKey >> 16) & 255, (modalKey >> 8) & 255, modalKey & 255 };
                 // LOW/no-post native render: the modal native rim colour is the
                 // intended discrete hue. Post retains the actual bright white core
                 // in the pixel modes; its mean hue is tested separately below.
@@ -945,10 +945,10 @@ namespace HopSlash
                 app.Stage.Despawn(note);
             }
             foreach (var material in bodyMaterials) Destroy(material);
-            gallery.renderPostProcessing = false;
+            cameraData.renderPostProcessing = false;
             // The camera's own volume mask is restored, so later rendering sees the scene volumes
             // again.
-            gallery.volumeLayerMask = reviewLayerMask;
+            cameraData.volumeLayerMask = savedVolumeLayerMask;
             // The outline palette is matched back to the main stage camera's post setting rather
             // than left at the review choice.
             app.Stage.ConfigureNoteOutlinePresentation(app.Stage.Camera.GetUniversalAdditionalCameraData().renderPostProcessing);
