@@ -229,18 +229,18 @@ namespace HopSlash
         /// </summary>
         static Bounds GeometryBounds(Transform root)
         {
-            bool first = false;
+            bool found = false;
             Bounds bounds = default;
             foreach (Renderer r in root.GetComponentsInChildren<Renderer>(true))
             {
                 if (!r.enabled || !r.gameObject.activeInHierarchy) continue;
                 if (!r.GetComponent<MeshFilter>()?.sharedMesh) continue;
-                if (first)
+                if (found)
                     bounds.Encapsulate(r.bounds);
                 else
                 {
                     bounds = r.bounds;
-                    first = true;
+                    found = true;
                 }
             }
             return bounds;
@@ -763,7 +763,7 @@ namespace HopSlash
                 && Mathf.Abs(bridge.localScale.y - 1f) < .0001f;
             bool widthAndArch = true, structuralDeck = true;
             float first = 0f, previousEnd = 0f, previousPitch = 0f;
-            float previousEnduringRange = 0f;
+            float previousOwnMaximum = 0f;
             for (int i = 0; i < active.Length; i++)
             {
                 Transform slot = active[i];
@@ -771,9 +771,9 @@ namespace HopSlash
                 // second is in the bay's own frame, so probes can be placed at the bay's ends.
                 bool endpoints = StructuralDeckRange(slot, bridge,
                     cache, out float localMinimum, out float localMaximum);
-                bool enduring = StructuralDeckRange(slot, slot,
-                    cache, out float enduringMinimum, out float enduringMaximum);
-                structuralDeck &= endpoints && enduring;
+                bool ownFrame = StructuralDeckRange(slot, slot,
+                    cache, out float ownMinimum, out float ownMaximum);
+                structuralDeck &= endpoints && ownFrame;
                 float pitch = localMaximum - localMinimum;
                 smallestPitch = Mathf.Min(smallestPitch, pitch);
                 largestPitch = Mathf.Max(largestPitch, pitch);
@@ -823,9 +823,9 @@ namespace HopSlash
                         // At each join the probe goes down at the previous bay's far end and at
                         // this bay's near end. Both must find paving at the same bedding depth.
                         bool previous = StructuralDeckContact(active[i - 1],
-                            new Vector3(lateral, .2f, previousEnduringRange), cache, out float previousDepth);
+                            new Vector3(lateral, .2f, previousOwnMaximum), cache, out float previousDepth);
                         bool current = StructuralDeckContact(slot,
-                            new Vector3(lateral, .2f, enduringMinimum), cache, out float currentDepth);
+                            new Vector3(lateral, .2f, ownMinimum), cache, out float currentDepth);
                         structuralDeck &= previous && current
                             && Mathf.Abs(previousDepth - .206f) < .002f
                             && Mathf.Abs(currentDepth - .206f) < .002f;
@@ -846,15 +846,15 @@ namespace HopSlash
                     }
                     // A pier must stand under both sides of every join, at -90 m.
                     widthAndArch &= LocalGeometryContact(active[i - 1],
-                        new Vector3(4f, -90f, previousEnduringRange), Vector3.left, 8f,
+                        new Vector3(4f, -90f, previousOwnMaximum), Vector3.left, 8f,
                         cache, false, out float previousSpring)
                         && LocalGeometryContact(slot,
-                        new Vector3(4f, -90f, enduringMinimum), Vector3.left, 8f,
+                        new Vector3(4f, -90f, ownMinimum), Vector3.left, 8f,
                         cache, false, out float currentSpring);
                 }
                 previousEnd = localMaximum;
                 previousPitch = pitch;
-                previousEnduringRange = enduringMaximum;
+                previousOwnMaximum = ownMaximum;
             }
             // A single bay has no joins, so its paving is probed across the middle instead.
             if (active.Length == 1)
@@ -1176,14 +1176,14 @@ namespace HopSlash
             // depends on fog being zero near and full far.
             Check(Vector4.Distance(profile, new Vector4(230f, 230f, 0f, .035f)) < .00001f, label
                   + " architecture exposes far-only aerial perspective with no near or eye-height fog layer");
-            bool unchangedByThirtyEightChunks = true;
+            bool clearNearby = true;
             bool concealedPoolBoundary = true;
             bool boundedByZero = true;
             foreach (float height in new[] { -30f, 5f, 60f, 220f, 500f })
             {
                 // Fog is zero up to 220 m and over 0.995 at 300 m. Each sampled height must also
                 // rise monotonically within 0 to 1 out to 420 m.
-                unchangedByThirtyEightChunks &=
+                clearNearby &=
                     SkyRuinsStage.ArchitectureFogAt(80f, height) == 0f
                     && SkyRuinsStage.ArchitectureFogAt(160f, height) == 0f
                     && SkyRuinsStage.ArchitectureFogAt(220f, height) == 0f;
@@ -1196,7 +1196,7 @@ namespace HopSlash
                     previous = value;
                 }
             }
-            Check(unchangedByThirtyEightChunks && concealedPoolBoundary && boundedByZero,
+            Check(clearNearby && concealedPoolBoundary && boundedByZero,
                 label + " bounded far-only profile leaves 80m/160m/220m stonework clear and conceals 300m architecture at all sampled heights");
             Transform[] instances = ruins.GetComponentsInChildren<Transform>(true)
                 .Where(t => t.name.StartsWith("Endless skyway chunk ", StringComparison.Ordinal)).ToArray();
