@@ -523,17 +523,16 @@ namespace HopSlash
             private Color[] firstHeights;
 
             [DebuggerHidden]
-            public OceanSpectrumCheck(int a)
+            public OceanSpectrumCheck(int state)
             {
-                state = a;
+                this.state = state;
             }
 
             bool System.Collections.IEnumerator.MoveNext()
             {
-                int num = state;
                 VerificationRunner verificationRunner = runner;
                 bool result;
-                switch (num)
+                switch (state)
                 {
                     case 0:
                         state = -1;
@@ -564,30 +563,30 @@ namespace HopSlash
                             // State is set to -1 before the checks run. A further MoveNext after
                             // this step therefore falls to the default case and returns false.
                             state = -1;
-                            Color[] array = ReadPixels(ocean.Spectrum.Displacement);
-                            Color[] array2 = ReadPixels(ocean.Spectrum.DetailNormals);
+                            Color[] heights = ReadPixels(ocean.Spectrum.Displacement);
+                            Color[] normals = ReadPixels(ocean.Spectrum.DetailNormals);
                             // Summing the four channels means one NaN or infinity in any channel
                             // makes the sum non-finite. So a single test covers the whole colour,
                             // across both height samples and the normals.
-                            bool flag = firstHeights.Concat(array).Concat(array2).All((Color c) => !float.IsNaN(c.r + c.g + c.b + c.a) && !float.IsInfinity(c.r + c.g + c.b + c.a));
+                            bool finite = firstHeights.Concat(heights).Concat(normals).All((Color c) => !float.IsNaN(c.r + c.g + c.b + c.a) && !float.IsInfinity(c.r + c.g + c.b + c.a));
                             // Height lives in the green channel. This is the root mean square of
                             // the second sample. For example, heights 0.1, -0.1, 0.1, -0.1 give
                             // sqrt(0.01) = 0.1, which is inside the 0.05 to 0.6 band.
-                            double num2 = Math.Sqrt(array.Average((Color c) => c.g * c.g));
+                            double rms = Math.Sqrt(heights.Average((Color c) => c.g * c.g));
                             // Zip pairs the texels by index, so both samples must come from
                             // textures of the same size. The result is the mean absolute change
                             // per texel over the wait. Above 0.001 counts as moving, and a frozen
                             // surface gives 0.
-                            double num3 = firstHeights.Zip(array, (Color a, Color b) => Math.Abs(a.g - b.g)).Average();
+                            double meanChange = firstHeights.Zip(heights, (Color a, Color b) => Math.Abs(a.g - b.g)).Average();
                             // Passing needs four things together. All values are finite. The RMS
                             // is between 0.05 and 0.6. The mean height is within 0.02 of zero,
                             // which means centred. The surface moved between the two samples. A
                             // flat zero surface fails on RMS even though it is centred.
-                            verificationRunner.Check(flag && num2 > 0.05 && num2 < 0.6 && Math.Abs(array.Average((Color c) => c.g)) < 0.02 && num3 > 0.001, "Ocean heights stay finite, centred and animated at a bounded physical scale (RMS " + num2.ToString("F3") + " m)");
+                            verificationRunner.Check(finite && rms > 0.05 && rms < 0.6 && Math.Abs(heights.Average((Color c) => c.g)) < 0.02 && meanChange > 0.001, "Ocean heights stay finite, centred and animated at a bounded physical scale (RMS " + rms.ToString("F3") + " m)");
                             // Each normal in RGB must have length within 0.02 of 1. For example,
                             // (0, 0.99, 0) passes and (0, 0.97, 0) fails. Alpha, the crest value,
                             // must stay in [0, 1].
-                            verificationRunner.Check(array2.All((Color c) => Math.Abs(new Vector3(c.r, c.g, c.b).magnitude - 1f) < 0.02 && c.a >= 0f && c.a <= 1f), "Ocean normal vectors and crest compression stay valid across the whole surface");
+                            verificationRunner.Check(normals.All((Color c) => Math.Abs(new Vector3(c.r, c.g, c.b).magnitude - 1f) < 0.02 && c.a >= 0f && c.a <= 1f), "Ocean normal vectors and crest compression stay valid across the whole surface");
                             result = false;
                             break;
                         }

@@ -37,10 +37,10 @@ namespace HopSlash
             create.GetComponent<ButtonPressMotion>().OnPointerDown(pointer); yield return new WaitForSecondsRealtime(.1f);
             Check(create.GetComponent<NeonSurface>().press > .9f && rect.anchoredPosition == position, "Press sinks drawn content toward its centre while the hit rectangle stays fixed");
             create.GetComponent<ButtonPressMotion>().OnPointerUp(pointer); yield return Capture("v12-home-hover.png");
-            var c = (AudioClip)typeof(HopSlashApp).GetField("hoverSound", flags).GetValue(app); var e = new float[c.samples]; c.GetData(e, 0);
-            Check(c.length < .07f && e.Max(Mathf.Abs) < .3f, "Hover sound is a quiet short tick");
-            app.Hover(); float f = (float)typeof(HopSlashApp).GetField("lastHover", flags).GetValue(app); app.Hover();
-            Check(f == (float)typeof(HopSlashApp).GetField("lastHover", flags).GetValue(app), "Rapid hover events are throttled");
+            var hoverClip = (AudioClip)typeof(HopSlashApp).GetField("hoverSound", flags).GetValue(app); var samples = new float[hoverClip.samples]; hoverClip.GetData(samples, 0);
+            Check(hoverClip.length < .07f && samples.Max(Mathf.Abs) < .3f, "Hover sound is a quiet short tick");
+            app.Hover(); float lastHover = (float)typeof(HopSlashApp).GetField("lastHover", flags).GetValue(app); app.Hover();
+            Check(lastHover == (float)typeof(HopSlashApp).GetField("lastHover", flags).GetValue(app), "Rapid hover events are throttled");
             yield return Click("Button OPTION"); yield return new WaitForSecondsRealtime(.2f);
             Check(app.SettingsOpen && app.UI.GetComponentsInChildren<Button>().Count(b => new[] { "Button AUDIO", "Button INPUT", "Button APPEARANCE", "Button STAGE", "Button DISPLAY" }.Contains(b.name) && b.GetComponent<ButtonPressMotion>().selected) == 1, "Active settings tab is visibly selected"); yield return Capture("v12-options.png");
             yield return Click("Nav CREATE"); Check(!app.SettingsOpen && app.ScreenState == GameScreen.Create, "Top navigation exits settings cleanly"); yield return Click("Nav PLAY"); yield return new WaitForSecondsRealtime(.5f);
@@ -134,9 +134,9 @@ namespace HopSlash
             // Health is read after the first miss, so the check compares the second miss against a
             // value already lowered once. This shows the damage adds up instead of only being set
             // once.
-            miss.Invoke(app, new object[] { false }); float h = app.Health; miss.Invoke(app, new object[] { false });
+            miss.Invoke(app, new object[] { false }); float health = app.Health; miss.Invoke(app, new object[] { false });
             var veil = app.UI.GetComponentInChildren<DamageVeil>();
-            Check(app.Health < h && veil.level > .1f && veil.pulse > 0, "Successive misses accumulate a red side veil and hidden damage");
+            Check(app.Health < health && veil.level > .1f && veil.pulse > 0, "Successive misses accumulate a red side veil and hidden damage");
             Check(!app.UI.GetComponentsInChildren<Text>().Any(t => t.text.Contains("HP") || t.text.Contains("HEALTH")), "Gameplay does not expose a health number or bar");
             yield return Capture("v12-damage.png"); int records = app.History.records.Count;
             // Twelve more misses are expected to reach zero health at difficulty 2, given the
