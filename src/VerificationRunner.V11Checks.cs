@@ -63,7 +63,7 @@ namespace HopSlash
             var outsideReach=CutCase(Vector2.zero,.2f,0,1,false);
             Check(outsideReach.hits==0, "Notes outside physical saber reach cannot be cut");
             Check(CutCase(Vector2.zero,0,0,1,true).hits==0 && CutCase(Vector2.zero,0,-1,1,true).hits==1,"Direction arrows still reject reversed cuts while dots accept them");
-            ((MethodInfo)typeof(HopSlashApp).GetMethod("ClearNotes",flags)).Invoke(app,null);
+            typeof(HopSlashApp).GetMethod("ClearNotes",flags).Invoke(app,null);
             app.Settings = JsonUtility.FromJson<GameSettings>(original); app.Difficulty=originalDifficulty; app.ApplySettings(false);
 
             Queue(new Vector2(Screen.width*.55f,Screen.height*.48f),0);

@@ -38,7 +38,7 @@ namespace HopSlash
             yield return null;
             // Buttons carrying NavMorph are excluded so that only the three home actions are
             // compared, and the count of 3 also fails if any of them is missing or duplicated.
-            var homeActions = ((Component)app.UI).GetComponentsInChildren<Button>()
+            var homeActions = app.UI.GetComponentsInChildren<Button>()
                 .Where(b => new[] { "Button PLAY", "Button CREATE", "Button OPTION" }.Contains(b.name) && !b.GetComponent<NavMorph>())
                 .ToArray();
             Check(homeActions.Length == 3 && homeActions.Select(b => b.GetComponentInChildren<Text>().fontSize).Distinct().Count() == 1,
@@ -46,8 +46,8 @@ namespace HopSlash
 
             app.GoCreate(song);
             yield return null;
-            var createPage = ((Component)app.UI).transform.Find("Create");
-            var choices = ((Component)createPage).GetComponentsInChildren<Button>().Where(b => b.name.StartsWith("Generate difficulty ")).ToArray();
+            var createPage = app.UI.transform.Find("Create");
+            var choices = createPage.GetComponentsInChildren<Button>().Where(b => b.name.StartsWith("Generate difficulty ")).ToArray();
             var firstChoice = choices[0];
             // The selection state is read before the click so the check holds whichever way the
             // first difficulty starts out.
@@ -57,7 +57,7 @@ namespace HopSlash
             // Re-finding "Create" after the click and testing every captured button for truthiness
             // confirms that nothing was destroyed or rebuilt, because a destroyed Unity object
             // compares as false.
-            Check(createPage && createPage == ((Component)app.UI).transform.Find("Create") && choices.All(b => b)
+            Check(createPage && createPage == app.UI.transform.Find("Create") && choices.All(b => b)
                 && firstChoice.GetComponent<ButtonPressMotion>().selected != priorIntent,
                 "CREATE changes only the selected difficulty, preserving the page and all fields");
             Check(choices.All(b => b.GetComponent<NeonSurface>().accent.a == 1f && !b.GetComponentInChildren<Text>().text.Contains("✓")),
@@ -68,24 +68,24 @@ namespace HopSlash
             app.GoHome();
             app.UI.OpenSettings();
             yield return Click("Button APPEARANCE");
-            Check(((Component)app.UI).GetComponentsInChildren<Text>().Any(t => t.text == "ソードのプリセット" && t.font.name.Contains("Rounded")),
+            Check(app.UI.GetComponentsInChildren<Text>().Any(t => t.text == "ソードのプリセット" && t.font.name.Contains("Rounded")),
                 "Japanese UI uses bundled M PLUS Rounded bold");
-            Check(((Component)app.UI).GetComponentsInChildren<NeonSurface>().Any(n => n.name == "Saber colour preview" && n.emphasis == 1 && n.accent.a == 1),
+            Check(app.UI.GetComponentsInChildren<NeonSurface>().Any(n => n.name == "Saber colour preview" && n.emphasis == 1 && n.accent.a == 1),
                 "Sword colour preview emits its selected solid neon colour");
             foreach (var tab in new[] { "APPEARANCE", "INPUT", "AUDIO", "STAGE", "DISPLAY" })
             {
                 yield return Click("Button " + tab);
-                Check(!((Component)app.UI).GetComponentsInChildren<Text>().Any(t => t.text == "NO FAIL" || t.text == "FREE CUT"), "Options omit duplicated MODS: " + tab);
-                Check(((Component)app.UI).GetComponentsInChildren<Slider>().All(s =>
+                Check(!app.UI.GetComponentsInChildren<Text>().Any(t => t.text == "NO FAIL" || t.text == "FREE CUT"), "Options omit duplicated MODS: " + tab);
+                Check(app.UI.GetComponentsInChildren<Slider>().All(s =>
                 {
-                    var fill = ((Component)s.fillRect).GetComponent<NeonSurface>();
+                    var fill = s.fillRect.GetComponent<NeonSurface>();
                     // The cast to object makes this a plain reference test rather than Unity's
                     // overloaded null check.
                     return (object)fill != null && fill.capsule && fill.accent.b == 1;
                 }), "Sliders use luminous rounded cyan fills: " + tab);
             }
             yield return Click("Button AUDIO");
-            var toggle = ((Component)app.UI).GetComponentInChildren<ToggleSwitch>();
+            var toggle = app.UI.GetComponentInChildren<ToggleSwitch>();
             bool initial = toggle.value;
             toggle.GetComponent<Button>().onClick.Invoke();
             yield return new WaitForSecondsRealtime(0.2f);
@@ -95,19 +95,19 @@ namespace HopSlash
                 "Animated switch applies and saves its state immediately");
             // The second click restores the original toggle state before the capture. The first
             // click rebuilt the settings page, so the switch is looked up again.
-            ((Component)app.UI).GetComponentInChildren<ToggleSwitch>().GetComponent<Button>().onClick.Invoke();
+            app.UI.GetComponentInChildren<ToggleSwitch>().GetComponent<Button>().onClick.Invoke();
             yield return Capture("v13-audio.png");
             app.UI.CloseSettings();
 
             app.UI.Tutorial();
             yield return null;
-            Check(((Component)app.UI).GetComponentsInChildren<Text>().Any(t => t.text == "曲を追加する") && ((Component)app.UI).GetComponentsInChildren<Text>().Any(t => t.text == "基本操作"),
+            Check(app.UI.GetComponentsInChildren<Text>().Any(t => t.text == "曲を追加する") && app.UI.GetComponentsInChildren<Text>().Any(t => t.text == "基本操作"),
                 "Help groups controls, import, library, MODS and records");
             yield return Capture("v13-help.png");
             // The point is 12 pixels from the left edge at mid height, which is meant to fall
             // outside the Help panel.
             yield return ClickPoint(new Vector2(12, Screen.height * 0.5f));
-            var help = ((Component)app.UI).transform.Find("How to play");
+            var help = app.UI.transform.Find("How to play");
             // The check passes if the panel is destroyed or only deactivated.
             Check(!help || !help.gameObject.activeSelf, "Clicking outside Help dismisses it");
 
@@ -115,7 +115,7 @@ namespace HopSlash
             while (app.Busy || app.SelectionLoading) yield return null;
             app.GoLibrary();
             yield return new WaitForSecondsRealtime(0.3f);
-            var libraryScroll = ((Component)app.UI).GetComponentInChildren<LibraryAutoScroll>();
+            var libraryScroll = app.UI.GetComponentInChildren<LibraryAutoScroll>();
             var scrollRect = libraryScroll.GetComponent<SmoothScrollRect>();
             var origin = (Vector2)scrollRect.viewport.TransformPoint(scrollRect.viewport.rect.center);
             scrollRect.onUserScroll?.Invoke();
@@ -129,7 +129,7 @@ namespace HopSlash
             Queue(origin + Vector2.down * 140, 2);
             yield return new WaitForSecondsRealtime(0.3f);
             Check(scrollRect.content.anchoredPosition.y > 170
-                && ((Behaviour)libraryScroll.transform.Find("Auto scroll thumb").GetComponent<NeonSurface>()).enabled,
+                && libraryScroll.transform.Find("Auto scroll thumb").GetComponent<NeonSurface>().enabled,
                 "Holding right mouse scrolls from the anchor and displays the proportional thumb");
             var thumbMesh = libraryScroll.transform.Find("Auto scroll thumb").GetComponent<NeonSurface>().canvasRenderer.GetMesh();
             var thumbUVs = new List<Vector4>(); thumbMesh.GetUVs(1, thumbUVs);
@@ -140,8 +140,8 @@ namespace HopSlash
             // The two frames let the release be processed before the thumb and the context menu
             // are checked.
             Queue(origin + Vector2.down * 140, 0); yield return null; yield return null;
-            Check(!((Behaviour)libraryScroll.transform.Find("Auto scroll thumb").GetComponent<NeonSurface>()).enabled
-                && !((Component)app.UI).transform.Find("Map context menu"),
+            Check(!libraryScroll.transform.Find("Auto scroll thumb").GetComponent<NeonSurface>().enabled
+                && !app.UI.transform.Find("Map context menu"),
                 "Releasing auto-scroll hides the thumb without opening a context menu");
 
             // The fixture shares the real song's path, so the File.Exists check below shows that
@@ -152,7 +152,7 @@ namespace HopSlash
             // non-public binding flags.
             typeof(GameUI).GetMethod("MapContext", flags).Invoke(app.UI, new object[] { fixture });
             yield return null;
-            var hold = ((Component)app.UI).GetComponentInChildren<HoldToConfirm>();
+            var hold = app.UI.GetComponentInChildren<HoldToConfirm>();
             while (app.Busy || app.SelectionLoading) yield return null;
             var holdRect = (RectTransform)hold.transform;
             var holdPoint = (Vector2)holdRect.TransformPoint(holdRect.rect.center);
@@ -177,9 +177,9 @@ namespace HopSlash
             // affected by it.
             app.StartRun(); app.IsPractice = true;
             yield return null;
-            Check(!((Component)app.UI).transform.Find("Menu transport") || !((Component)app.UI).transform.Find("Menu transport").gameObject.activeInHierarchy, "Gameplay hides the top menu bar");
+            Check(!app.UI.transform.Find("Menu transport") || !app.UI.transform.Find("Menu transport").gameObject.activeInHierarchy, "Gameplay hides the top menu bar");
             app.Pause(); yield return null;
-            var pauseButtons = ((Component)((Component)app.UI).transform.Find("Pause")).GetComponentsInChildren<Button>();
+            var pauseButtons = app.UI.transform.Find("Pause").GetComponentsInChildren<Button>();
             Check(pauseButtons.Length == 3 && pauseButtons.Select(b => ((RectTransform)b.transform).rect.size).Distinct().Count() == 1
                 && pauseButtons.All(b => !b.GetComponent<ButtonPressMotion>().selected), "Pause buttons share one size and start unfilled");
             yield return Capture("v13-pause.png");
