@@ -36,8 +36,7 @@ namespace HopSlash
             center /= count;
             // The face normal comes from the first two rim points, so its sign depends on their
             // winding.
-            Vector3 plane = Vector3.Cross(rim[0] - center, rim[1] - center);
-            Vector3 normal = plane.normalized;
+            Vector3 normal = Vector3.Cross(rim[0] - center, rim[1] - center).normalized;
             List<Vector3> outVertices = new List<Vector3>();
             List<Vector2> uvs = new List<Vector2>();
             List<int> outTriangles = new List<int>();
@@ -53,8 +52,7 @@ namespace HopSlash
                 // whatever the winding.
                 if (Vector3.Dot(previous, center - point) < 0) previous = -previous;
                 if (Vector3.Dot(next, center - point) < 0) next = -next;
-                plane = previous + next;
-                Vector3 miter = plane.normalized;
+                Vector3 miter = (previous + next).normalized;
                 // A miter divides the width by the cosine of the corner half-angle, clamped at
                 // .25; at a 90 degree corner the cosine is about .707, so the length is .168 /
                 // .707, about .238.

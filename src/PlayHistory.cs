@@ -37,8 +37,7 @@ namespace HopSlash
             {
                 if (File.Exists(FilePath))
                 {
-                    PlayHistory history = JsonUtility.FromJson<PlayHistory>(File.ReadAllText(FilePath));
-                    return history ?? new PlayHistory();
+                    return JsonUtility.FromJson<PlayHistory>(File.ReadAllText(FilePath)) ?? new PlayHistory();
                 }
             }
             catch (Exception e)

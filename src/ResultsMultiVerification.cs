@@ -66,7 +66,7 @@ public sealed class ResultsMultiVerification:MonoBehaviour {
   }
   // No EOS product settings are bundled, so the real service must fail to connect with its own
   // error message instead of hanging.
-  IRoomService service=app.Multi.Service;Task connect=service.Connect(new MultiplayerProfile{name="Stray"});while(!connect.IsCompleted)yield return null;Check(connect.IsFaulted&&connect.Exception.GetBaseException().Message.Contains("製品設定"),"missing EOS configuration is an explicit controlled error");
+  Task connect=app.Multi.Service.Connect(new MultiplayerProfile{name="Stray"});while(!connect.IsCompleted)yield return null;Check(connect.IsFaulted&&connect.Exception.GetBaseException().Message.Contains("製品設定"),"missing EOS configuration is an explicit controlled error");
   // Names must be 1 to 20 characters and not only whitespace, and a single non-Latin character
   // counts as valid.
   Check(MultiplayerProfile.NameError("")!=""&&MultiplayerProfile.NameError(" ")!=""&&MultiplayerProfile.NameError(new string('a',21))!=""&&MultiplayerProfile.NameError("名")==""&&MultiplayerProfile.NameError(new string('a',20))=="","profile name boundary checks");

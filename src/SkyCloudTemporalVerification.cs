@@ -38,8 +38,7 @@ namespace HopSlash
             // Runs only with isolated storage and when explicitly requested on the command line.
             if (!GameStorage.Isolated ||
                 !Environment.GetCommandLineArgs().Contains("--verify-cloud-temporal")) return;
-            GameObject host = new GameObject("Explicit isolated native cloud temporal verification");
-            var verification = host.AddComponent<SkyCloudTemporalVerification>();
+            var verification = new GameObject("Explicit isolated native cloud temporal verification").AddComponent<SkyCloudTemporalVerification>();
             // The optimization flag is captured here, before Run starts, so Start can restore a
             // real value even if Run exits before reaching its own capture.
             verification.originalOptimization = SkyRuinsCloudRendering.SampleOptimizationEnabled;

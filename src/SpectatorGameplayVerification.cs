@@ -96,7 +96,7 @@ namespace HopSlash
         /// member is a guest.
         /// </summary>
         private static LobbySnapshot Model(RoomMap map, bool watching = false, bool solo = false) {
-            var model = new LobbySnapshot { roomId = new string('a', 64), ownerId = watching && !solo ? Player : Self, name = "Native spectator fixture", startMode = RoomStartMode.HostOnly,
+            return new LobbySnapshot { roomId = new string('a', 64), ownerId = watching && !solo ? Player : Self, name = "Native spectator fixture", startMode = RoomStartMode.HostOnly,
                 queue = new System.Collections.Generic.List<RoomMap>{ JsonUtility.FromJson<RoomMap>(JsonUtility.ToJson(map)) },
                 members = solo ? new System.Collections.Generic.List<LobbyMember>{
                     new LobbyMember{id=Self,name="Local observer",spectating=true,ready=true}
@@ -106,7 +106,6 @@ namespace HopSlash
                     new LobbyMember{id=Other,name="実際のプレイヤー B",spectating=!watching,ready=true},
                     new LobbyMember{id=Watcher,name="Other observer",spectating=true,ready=true}
                 } };
-            return model;
         }
         private System.Collections.IEnumerator VerifyLateJoin(RoomMap map)
         {

@@ -38,8 +38,7 @@ namespace HopSlash
             // The runner exists only when the process was started with this flag, so normal
             // launches never create it.
             if (!Environment.GetCommandLineArgs().Contains("--verify-hopslash")) return;
-            var go = new GameObject("Explicit verification run");
-            go.AddComponent<VerificationRunner>();
+            new GameObject("Explicit verification run").AddComponent<VerificationRunner>();
         }
 
         IEnumerator ArtworkChecks()

@@ -40,9 +40,7 @@ namespace HopSlash
         public static string FindTool(string name, string toolRoot)
         {
             string candidate = Path.GetFullPath(Path.Combine(toolRoot, name));
-            bool exists = File.Exists(candidate);
-            if (!exists) return null;
-            return candidate;
+            return File.Exists(candidate) ? candidate : null;
         }
 
         /// <summary>
