@@ -22,7 +22,7 @@ namespace HopSlash
             public float minimumPhase, maximumPhase;
             public float meanCloudRegionFrameDifference, maximumCloudRegionFrameDifference;
             public bool phaseFixed, geometryStable;
-            public float width = 960f, height = 540f, requestedFps = 30f;
+            public float width = Width, height = Height, requestedFps = RequestedFps;
         }
 
         [Serializable]

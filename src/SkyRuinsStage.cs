@@ -429,7 +429,7 @@ public sealed class SkyRuinsStage : MonoBehaviour {
             bridge.root.localScale=new Vector3(.8f,1,1); LayoutBridgeBays(bridge,bridgeDirection.magnitude);
             // Requires both towers on the same side of the skyway and the bridge heading at least
             // 25° away from the z axis, so the span cannot cross the path.
-            bool foldedBridge=r.NextDouble()<.46; bool disjoint=a.root.localPosition.x*b.root.localPosition.x>0 && Mathf.Abs(along.x)>=Mathf.Sin(25f*Mathf.Deg2Rad);
+            bool foldedBridge=r.NextDouble()<.46; bool disjoint=a.root.localPosition.x*b.root.localPosition.x>0 && Mathf.Abs(along.x)>=Mathf.Sin(MinimumBridgeRoadAngleDegrees*Mathf.Deg2Rad);
             // A bridge needs both towers visible, a valid height gap, a span longer than 15 units
             // (compared squared) and either a facing chunk or a 46 % roll.
             bool tethered=hasA && hasB && validGap && disjoint && bridgeDirection.sqrMagnitude>15f*15f && (facing || foldedBridge);
