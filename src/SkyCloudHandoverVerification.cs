@@ -104,7 +104,7 @@ namespace HopSlash
                 Difference(center,after,out _,out row.centerToAfterMeanDifference,out row.centerToAfterMaximumDifference);
                 int visibleSea=0;
                 // Counts sea-region pixels where removing the sea changes any channel by more than
-                // 2 of 255; check 88 needs over 3% of that region, so the zero-jump result is not
+                // 2 of 255; the check below needs over 3% of that region, so the zero-jump result is not
                 // explained by clouds being invisible.
                 for(int y=0;y<Height;++y)for(int x=0;x<Width;++x)if(CloudROI(x,y,true)){++visibleSea;int i=y*Width+x;if(Mathf.Max(Mathf.Abs(center[i].r-absent[i].r),Mathf.Max(Mathf.Abs(center[i].g-absent[i].g),Mathf.Abs(center[i].b-absent[i].b)))>2)++row.visibleSeaDifferencePixels;}
                 row.seaOffsetAfter=ruins.CloudSeaOffset;row.skyOffsetAfter=ruins.SkyCloudOffset;metrics.crossings.Add(row);
